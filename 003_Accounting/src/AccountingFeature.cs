@@ -1,0 +1,3 @@
+namespace Accounting;
+
+public sealed record AccountingFeature(bool Enabled);

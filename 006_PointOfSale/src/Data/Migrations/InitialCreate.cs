@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PointOfSale.Data.Migrations
+{
+    public partial class InitialCreate : Migration
+    {
+    }
+}

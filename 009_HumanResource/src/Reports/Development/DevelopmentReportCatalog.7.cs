@@ -1,0 +1,5 @@
+namespace HumanResource.Reports.Development;
+
+public static partial class DevelopmentReportCatalog
+{
+}

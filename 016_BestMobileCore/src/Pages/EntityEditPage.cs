@@ -1,0 +1,24 @@
+namespace Best.Mobile.Core.Pages;
+
+/// <summary>Edits one entity and its ordered items through a form that is loaded the first time the page
+/// appears.</summary>
+public sealed class EntityEditPage : PageBase
+{
+    readonly EntityForm form;
+    bool loaded;
+
+    /// <summary>
+    /// Being async void, any exception from loading is not caught here.
+    /// </summary>
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // The flag is set before the await, so if the page appears again while loading is still
+        // running, loading does not start a second time.
+        if (!loaded)
+        {
+            loaded = true;
+            await form.EnsureLoadedAsync();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace Education.Data.Migrations
+{
+    partial class EducationDbContextModelSnapshot : ModelSnapshot
+    {
+    }
+}
