@@ -142,7 +142,7 @@ public sealed class LocalStore : IDisposable
     /// Refresh the local view of a record. Skipped if there is unsynced work for it, because
     /// the server currently holds an older version and would overwrite the edit the user made.
     /// </summary>
-    public Task<bool> UpsertServerAsync(string resource, JsonObject record, string search, bool keepIfDirty) => Locked(() =>
+    public Task<bool> UpsertServerAsync(string resource, JsonObject record, string search, bool keepIfDirty = true) => Locked(() =>
     {
         var id = IdOf(record);
         // Never overwrite a local edit with the server's older copy -- that silently loses the
@@ -240,7 +240,7 @@ public sealed class LocalStore : IDisposable
         r.IsDBNull(9) ? null : r.GetString(9), r.IsDBNull(10) ? null : r.GetString(10),
         DateTime.Parse(r.GetString(11), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
 
-    public Task<PendingChange> EnqueueAsync(string resource, string op, int recordId, string clientKey, JsonObject payload, long? baseVersion) => Locked(() =>
+    public Task<PendingChange> EnqueueAsync(string resource, string op, int recordId, string clientKey, JsonObject payload, long? baseVersion = null) => Locked(() =>
     {
         // One change per record. Editing a record you haven't synced yet folds into its
         // existing entry instead of queueing a second upload for the same thing.

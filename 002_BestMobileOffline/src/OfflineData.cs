@@ -144,12 +144,12 @@ public sealed class OfflineData
         {
             // Put the phone and the office back in agreement first: anything still queued
             // needs to be settled before a direct save.
-            if ((await store.CountsAsync()).Waiting > 0)
+            if (await WaitingAsync() > 0)
                 await engine.PushAsync(cancellationToken);
 
             // Counted again because the push can leave changes behind (refused, conflicting or
             // offline); then this save is queued too.
-            if ((await store.CountsAsync()).Waiting == 0)
+            if (await WaitingAsync() == 0)
             {
                 try
                 {
@@ -171,6 +171,13 @@ public sealed class OfflineData
         // Reached when offline, signed out, depending on a temporary id, with a change already
         // queued for this record, or after a failed direct save.
         return await QueueAsync(resource, id, values, existing, reference, cancellationToken);
+    }
+
+    /// <summary>Every change still in the queue: pending, refused or in conflict.</summary>
+    private async Task<int> WaitingAsync()
+    {
+        var (pending, failed, conflicts) = await store.CountsAsync();
+        return pending + failed + conflicts;
     }
 
     private async Task<SaveResult> QueueAsync(string resource, int? id, JsonObject values,

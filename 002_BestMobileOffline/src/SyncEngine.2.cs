@@ -5,6 +5,7 @@ using System.Net;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using Best.Api.Contracts;
 using Best.ApiClient;
 
 namespace Best.Mobile.Offline;
@@ -323,7 +324,7 @@ public sealed class SyncEngine(BestApi api, LocalStore store, SyncModel model)
                         // Only a record the store reports as changed counts
                         // as pulled.
                         if (await store.UpsertServerAsync(
-                                resource.Key, row, resource.SearchText(row), touch: true))
+                                resource.Key, row, resource.SearchText(row), keepIfDirty: true))
                         {
                             pulled++;
                         }
