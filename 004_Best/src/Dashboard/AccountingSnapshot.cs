@@ -40,7 +40,7 @@ public static class AccountingSnapshot
                 cash + bank < 0 ? SnapshotTone.Bad : SnapshotTone.Good, "/accounting/reports/bank-balances", "bank"),
             new("Income this month", ModuleSnapshot.Money(income), "by the books", SnapshotTone.Good, "/accounting/module-summary", "money_in"),
             new("Expenses this month", ModuleSnapshot.Money(direct + indirect),
-                $"direct {ModuleSnapshot.Money(direct)} - indirect {ModuleSnapshot.Money(indirect)}", SnapshotTone.Neutral,
+                $"direct {ModuleSnapshot.Money(direct)} - indirect {ModuleSnapshot.Money(indirect)}", SnapshotTone.Plain,
                 "/accounting/module-summary", "money_out"),
             new(review.Surplus >= 0 ? "Surplus this year" : "Deficit this year", ModuleSnapshot.Money(Math.Abs(review.Surplus)),
                 $"income {ModuleSnapshot.Money(review.Income)} less expenses {ModuleSnapshot.Money(review.Expense)}",
@@ -55,7 +55,7 @@ public static class AccountingSnapshot
             // For example, 4,500 used of 6,000 allocated reads "75%".
             cards.Add(new("Funds used", review.ExpenseAllocated > 0 ? $"{review.ExpenseUsed * 100 / review.ExpenseAllocated:0}%" : "-",
                 $"{ModuleSnapshot.Money(review.ExpenseUsed)} of {ModuleSnapshot.Money(review.ExpenseAllocated)} allocated"
-                + (over > 0 ? $" - {over} over" : string.Empty), over > 0 ? SnapshotTone.Bad : SnapshotTone.Neutral,
+                + (over > 0 ? $" - {over} over" : string.Empty), over > 0 ? SnapshotTone.Bad : SnapshotTone.Plain,
                 "/accounting/budget-review", "calculator"));
         }
 
@@ -63,7 +63,7 @@ public static class AccountingSnapshot
         if (indirect > 0)
         {
             notes.Add(new($"Indirect expenses (salaries, office and other running costs) are {ModuleSnapshot.Money(indirect)} so far this month - about "
-                          + $"{ModuleSnapshot.Money(ModuleSnapshot.MonthProjection(indirect, today))} by the month end at this pace.", SnapshotTone.Neutral,
+                          + $"{ModuleSnapshot.Money(ModuleSnapshot.MonthProjection(indirect, today))} by the month end at this pace.", SnapshotTone.Plain,
                           "/accounting/module-summary"));
         }
         // Funds ahead of plan or over - the ones that need attention.
@@ -75,7 +75,7 @@ public static class AccountingSnapshot
         }
         if (review.Rows.Count == 0)
         {
-            notes.Add(new("No funds are allocated for the year yet - add them under Budgets to see how each is used.", SnapshotTone.Neutral,
+            notes.Add(new("No funds are allocated for the year yet - add them under Budgets to see how each is used.", SnapshotTone.Plain,
                 "/accounting/budgets"));
         }
         else if (review.Unbudgeted.Count > 0)
@@ -99,7 +99,7 @@ public static class AccountingSnapshot
                 cards.Insert(1, new("Owed to us", ModuleSnapshot.Money(owed.Sum(o => o.Outstanding)),
                     $"{owed.Count} owing - over 90 days {ModuleSnapshot.Money(old)}", old > 0 ? SnapshotTone.Bad : SnapshotTone.Warn,
                     "/accounting/receivables", "money_in"));
-                notes.Add(new($"Receivable by module: {byModule}.", SnapshotTone.Neutral, "/accounting/receivables"));
+                notes.Add(new($"Receivable by module: {byModule}.", SnapshotTone.Plain, "/accounting/receivables"));
             }
         }
 

@@ -53,27 +53,27 @@ public static class PosSnapshot
 
         var cards = new List<SnapshotCard>
         {
-            new("Sales today", ModuleSnapshot.Money(todaySales), $"{todayBills} bill(s)", SnapshotTone.Positive, "/point-of-sale/sale-bills", icon: "sale"),
-            new("Sales this month", ModuleSnapshot.Money(monthSales), $"last month {ModuleSnapshot.Money(lastMonthSales)}", SnapshotTone.Neutral, "/point-of-sale/sale-bills", icon: "invoice"),
+            new("Sales today", ModuleSnapshot.Money(todaySales), $"{todayBills} bill(s)", SnapshotTone.Good, "/point-of-sale/sale-bills", icon: "sale"),
+            new("Sales this month", ModuleSnapshot.Money(monthSales), $"last month {ModuleSnapshot.Money(lastMonthSales)}", SnapshotTone.Plain, "/point-of-sale/sale-bills", icon: "invoice"),
             new(
                 "Owed by customers",
                 ModuleSnapshot.Money(customerDues.Sum(b => b.Outstanding)),
                 $"{customerDues.Count} customer(s)",
-                customerDues.Count > 0 ? SnapshotTone.Attention : SnapshotTone.Positive,
+                customerDues.Count > 0 ? SnapshotTone.Warn : SnapshotTone.Good,
                 "/point-of-sale/outstanding",
                 icon: "money_in"),
             new(
                 "Owed to suppliers",
                 ModuleSnapshot.Money(supplierDues.Sum(b => b.Outstanding)),
                 $"{supplierDues.Count} supplier(s)",
-                SnapshotTone.Neutral,
+                SnapshotTone.Plain,
                 "/point-of-sale/outstanding",
                 icon: "money_out"),
             new(
                 "Stock at cost",
                 ModuleSnapshot.Money(insights.Sum(i => i.StockValue)),
                 $"{insights.Count(i => i.OnHand > 0)} product(s) in stock",
-                SnapshotTone.Neutral,
+                SnapshotTone.Plain,
                 "/point-of-sale/stock-status",
                 icon: "category"),
         };
@@ -82,7 +82,7 @@ public static class PosSnapshot
         notes.Add(new SnapshotNote(
             $"At this pace the month will close at about {ModuleSnapshot.Money(monthPace)} of sales" +
             (ModuleSnapshot.Against(monthPace, lastMonthSales, "last month") is { } pace ? $" - {pace}." : "."),
-            monthPace >= lastMonthSales ? SnapshotTone.Positive : SnapshotTone.Attention,
+            monthPace >= lastMonthSales ? SnapshotTone.Good : SnapshotTone.Warn,
             "/point-of-sale/sales-by-staff"));
 
         var reorder = insights.Where(i => i.Reorder).ToList();
@@ -90,7 +90,7 @@ public static class PosSnapshot
         {
             notes.Add(new SnapshotNote(
                 $"{reorder.Count} product(s) to re-order - about {ModuleSnapshot.Money(reorder.Sum(i => i.SuggestedOrder * i.Product.CostPrice))} at cost.",
-                SnapshotTone.Attention,
+                SnapshotTone.Warn,
                 "/point-of-sale/stock-movement"));
         }
 
@@ -103,7 +103,7 @@ public static class PosSnapshot
             notes.Add(new SnapshotNote(
                 $"{expiring.Count - expired.Count} batch(es) expire within 30 days" +
                 $"{(expired.Count > 0 ? $", {expired.Count} already expired" : string.Empty)} - stock worth {ModuleSnapshot.Money(expiring.Sum(e => e.Value))}.",
-                expired.Count > 0 ? SnapshotTone.Critical : SnapshotTone.Attention,
+                expired.Count > 0 ? SnapshotTone.Bad : SnapshotTone.Warn,
                 "/point-of-sale/stock-movement"));
         }
 
@@ -113,7 +113,7 @@ public static class PosSnapshot
         {
             notes.Add(new SnapshotNote(
                 $"{nonMoving.Count} product(s) are not moving - {ModuleSnapshot.Money(nonMoving.Sum(i => i.StockValue))} of stock holding the rack.",
-                SnapshotTone.Neutral,
+                SnapshotTone.Plain,
                 "/point-of-sale/stock-movement"));
         }
 
@@ -127,7 +127,7 @@ public static class PosSnapshot
         {
             notes.Add(new SnapshotNote(
                 $"{openOrders} sales order(s) waiting to be picked or invoiced.",
-                SnapshotTone.Neutral,
+                SnapshotTone.Plain,
                 "/point-of-sale/sales-orders"));
         }
 

@@ -75,28 +75,28 @@ public static class HrSnapshot
         {
             new("Employees",
                 employees.Count.ToString("N0"), $"{departments} department(s)",
-                SnapshotTone.Neutral, "/human-resource/employees", "employee"),
+                SnapshotTone.Plain, "/human-resource/employees", "employee"),
 
             new("Last payroll - net pay",
                 ModuleSnapshot.Money(lastNet),
                 lastRun != null ? lastRun.PeriodLabel : "no payroll finalised yet",
-                SnapshotTone.Neutral, "/human-resource/payroll", "payroll"),
+                SnapshotTone.Plain, "/human-resource/payroll", "payroll"),
 
             new("Staff cost of that month",
                 ModuleSnapshot.Money(lastGross + lastEmployer),
                 $"pay {ModuleSnapshot.Money(lastGross)} + employer PF and ESI {ModuleSnapshot.Money(lastEmployer)}",
-                SnapshotTone.Neutral, "/human-resource/payroll", "money_out"),
+                SnapshotTone.Plain, "/human-resource/payroll", "money_out"),
 
             new("PF and ESI to remit",
                 ModuleSnapshot.Money(lastStatutory),
                 lastRun != null ? $"for {lastRun.PeriodLabel}, both shares" : "-",
-                lastStatutory > 0 ? SnapshotTone.Attention : SnapshotTone.Neutral,
+                lastStatutory > 0 ? SnapshotTone.Warn : SnapshotTone.Plain,
                 "/human-resource/pf-esi-savings", "calculator"),
 
             new("Attendance this month",
                 rate.HasValue ? $"{rate.Value:0.#}%" : "-",
                 statuses.Count > 0 ? $"{statuses.Count(s => s == AttendanceStatus.Absent)} absence(s)" : "not marked",
-                SnapshotTone.Neutral, "/human-resource/attendance", "attendance")
+                SnapshotTone.Plain, "/human-resource/attendance", "attendance")
         };
 
         var notes = new List<SnapshotNote>();
@@ -104,19 +104,19 @@ public static class HrSnapshot
             $"The next payroll is likely to cost about {ModuleSnapshot.Money(monthCost)} (pay of {employees.Count} employee(s) for a month, with the employer's PF and ESI)" +
             (lastGross + lastEmployer > 0m && ModuleSnapshot.Against(monthCost, lastGross + lastEmployer, "the last one") is { } against
                 ? " - " + against + "." : "."),
-            SnapshotTone.Neutral, "/human-resource/payroll"));
+            SnapshotTone.Plain, "/human-resource/payroll"));
 
         // Mid-life work that needs a decision.
         int leaveWaiting = await context.LeaveRequests.AsNoTracking()
             .CountAsync(l => l.Status == LeaveStatus.Applied, cancellationToken);
         if (leaveWaiting > 0)
-            notes.Add(new SnapshotNote($"{leaveWaiting} leave request(s) waiting for a decision.", SnapshotTone.Attention, "/human-resource/leave"));
+            notes.Add(new SnapshotNote($"{leaveWaiting} leave request(s) waiting for a decision.", SnapshotTone.Warn, "/human-resource/leave"));
 
         var claimsWaiting = await context.AllowanceClaims.AsNoTracking()
             .Where(c => c.Status == ClaimStatus.Submitted).Select(c => c.Amount).ToListAsync(cancellationToken);
         if (claimsWaiting.Count > 0)
             notes.Add(new SnapshotNote($"{claimsWaiting.Count} allowance claim(s) of {ModuleSnapshot.Money(claimsWaiting.Sum())} waiting to be approved.",
-                SnapshotTone.Attention, "/human-resource/allowance-claims"));
+                SnapshotTone.Warn, "/human-resource/allowance-claims"));
 
         // Documents expiring or expired; relieved staff; savings being repaid.
         var soon = today.AddDays(30);
@@ -126,14 +126,14 @@ public static class HrSnapshot
             .CountAsync(d => !d.IsSuperseded && d.ValidUntil != null && d.ValidUntil <= soon, cancellationToken);
         if (expiring > 0)
             notes.Add(new SnapshotNote($"{expiring} employee document(s) expire within 30 days or have expired.",
-                SnapshotTone.Attention, "/human-resource/employees"));
+                SnapshotTone.Warn, "/human-resource/employees"));
 
         // Counts notices whose last working day is today or later, so people leaving today are
         // still counted.
         int serving = await context.RelievingRequests.AsNoTracking()
             .CountAsync(r => (r.Status == RelievingStatus.Approved || r.Status == RelievingStatus.Cleared) && r.LastWorkingDay >= today, cancellationToken);
         if (serving > 0)
-            notes.Add(new SnapshotNote($"{serving} employee(s) are serving notice.", SnapshotTone.Neutral, "/human-resource/relieving"));
+            notes.Add(new SnapshotNote($"{serving} employee(s) are serving notice.", SnapshotTone.Plain, "/human-resource/relieving"));
 
         // Requested withdrawals are the ones to be paid back with the next payroll, as the note
         // says.
@@ -141,7 +141,7 @@ public static class HrSnapshot
             .Where(w => w.Status == SavingsWithdrawalStatus.Requested).Select(w => w.Amount).ToListAsync(cancellationToken);
         if (returns.Count > 0)
             notes.Add(new SnapshotNote($"{ModuleSnapshot.Money(returns.Sum())} of savings is to be paid back with the next payroll ({returns.Count} request(s)).",
-                SnapshotTone.Neutral, "/human-resource/savings-withdrawals"));
+                SnapshotTone.Plain, "/human-resource/savings-withdrawals"));
 
         return new ModuleSnapshot("Human Resource", today, cards, notes);
     }

@@ -77,19 +77,19 @@ public static class EduSnapshot
         var cards = new List<SnapshotCard>
         {
             new("Students on the rolls", studying.ToString("N0"), $"{classes} class(es)",
-                SnapshotTone.Quiet, "/education/students", "employee"),
+                SnapshotTone.Plain, "/education/students", "employee"),
             new("Fees collected this month", ModuleSnapshot.Money(collectedThisMonth),
-                $"last month {ModuleSnapshot.Money(collectedLastMonth)}", SnapshotTone.FavourableNeutral, "/education/fee-receipts", "sale"),
+                $"last month {ModuleSnapshot.Money(collectedLastMonth)}", SnapshotTone.Good, "/education/fee-receipts", "sale"),
             new("Fees outstanding", ModuleSnapshot.Money(invoices.Sum(i => i.Balance)),
                 $"{invoices.Select(i => i.StudentId).Distinct().Count()} student(s)",
-                invoices.Count > 0 ? SnapshotTone.Warning : SnapshotTone.FavourableNeutral, "/education/fee-invoices", "invoice"),
+                invoices.Count > 0 ? SnapshotTone.Warn : SnapshotTone.Good, "/education/fee-invoices", "invoice"),
             new("Overdue", ModuleSnapshot.Money(overdue.Sum(i => i.Balance)), $"{overdue.Count} invoice(s) past the due date",
-                overdue.Count > 0 ? SnapshotTone.Alarm : SnapshotTone.FavourableNeutral, "/education/fee-invoices", "money_in"),
+                overdue.Count > 0 ? SnapshotTone.Bad : SnapshotTone.Good, "/education/fee-invoices", "money_in"),
             new("Attendance, last 7 days", attendance is null ? "-" : $"{attendance:0.#}%",
                 records.Count == 0 ? "not marked" : $"{records.Count(a => a == AttendanceStatus.Absent)} absence(s)",
-                attendance is { } v && v < 75 ? SnapshotTone.Warning : SnapshotTone.Quiet, "/education/attendance", "attendance"),
+                attendance is { } v && v < 75 ? SnapshotTone.Warn : SnapshotTone.Plain, "/education/attendance", "attendance"),
             new("Caution deposits held", ModuleSnapshot.Money(depositsHeld),
-                "to refund when students leave", SnapshotTone.Quiet, "/education/caution-deposits", "money_out"),
+                "to refund when students leave", SnapshotTone.Plain, "/education/caution-deposits", "money_out"),
         };
 
         var notes = new List<SnapshotNote>();
@@ -98,19 +98,19 @@ public static class EduSnapshot
         // collections it is favourable; otherwise it is a warning.
         notes.Add(new($"At this pace about {ModuleSnapshot.Money(monthProjection)} of fees will be collected this month" +
                       (against != null ? $" - {against}." : "."),
-            monthProjection >= collectedLastMonth ? SnapshotTone.FavourableNeutral : SnapshotTone.Warning, "/education/fee-receipts"));
+            monthProjection >= collectedLastMonth ? SnapshotTone.Good : SnapshotTone.Warn, "/education/fee-receipts"));
 
         if (dueSoon.Count > 0)
         {
             notes.Add(new($"{ModuleSnapshot.Money(dueSoon.Sum(i => i.Balance))} of fees fall due in the next 30 days " +
-                          $"({dueSoon.Count} invoice(s)).", SnapshotTone.Quiet, "/education/fee-invoices"));
+                          $"({dueSoon.Count} invoice(s)).", SnapshotTone.Plain, "/education/fee-invoices"));
         }
 
         var duesNow = await FeeRules.DueNowAsync(context, today, cancellationToken);
         if (duesNow.Count > 0)
         {
             notes.Add(new($"{duesNow.Count} fee instalment(s) are due to be invoiced.",
-                SnapshotTone.Warning, "/education/fee-run"));
+                SnapshotTone.Warn, "/education/fee-run"));
         }
 
         // Takes the nearest active exam starting today or later. An exam already under way is not
@@ -142,7 +142,7 @@ public static class EduSnapshot
             notes.Add(new($"{exam.Name} begins {(daysAway == 0 ? "today" : $"in {daysAway} day(s)")}: " +
                           $"halls allocated for {halled} of {totalSessions} session(s)" +
                           (notPaid > 0 ? $", examination fee not paid by {notPaid} candidate(s)." : "."),
-                daysAway <= 7 && (halled < totalSessions || notPaid > 0) ? SnapshotTone.Warning : SnapshotTone.Quiet,
+                daysAway <= 7 && (halled < totalSessions || notPaid > 0) ? SnapshotTone.Warn : SnapshotTone.Plain,
                 "/education/hall-allocation"));
         }
 
@@ -152,7 +152,7 @@ public static class EduSnapshot
         if (unpublished > 0)
         {
             notes.Add(new($"{unpublished} finished examination(s) have results not yet published.",
-                SnapshotTone.Warning, "/education/results"));
+                SnapshotTone.Warn, "/education/results"));
         }
 
         // Covers applications awaiting a decision as well as approved ones not yet admitted.
@@ -161,7 +161,7 @@ public static class EduSnapshot
         if (pipeline > 0)
         {
             notes.Add(new($"{pipeline} admission application(s) waiting for a decision or to be admitted.",
-                SnapshotTone.Quiet, "/education/admissions"));
+                SnapshotTone.Plain, "/education/admissions"));
         }
 
         // A book due today is not overdue yet.
@@ -169,7 +169,7 @@ public static class EduSnapshot
             .CountAsync(b => b.Status == BookIssueStatus.Issued && b.DueDate < today, cancellationToken);
         if (booksDue > 0)
         {
-            notes.Add(new($"{booksDue} library book(s) are overdue.", SnapshotTone.Warning, "/education/book-issues"));
+            notes.Add(new($"{booksDue} library book(s) are overdue.", SnapshotTone.Warn, "/education/book-issues"));
         }
 
         return new ModuleSnapshot("Education", today, cards, notes);

@@ -193,22 +193,22 @@ public class ModuleSnapshotStrip : ComponentBase
     };
 
     /// <summary>
-    /// Any tone other than Good, Warning or Problem gets no extra class and shows the default
+    /// Any tone other than Good, Warn or Bad gets no extra class and shows the default
     /// styling.
     /// </summary>
     private static string? ValueClass(SnapshotTone tone) => tone switch
     {
         SnapshotTone.Good => "mgmt-good",
-        SnapshotTone.Warning => "mgmt-warn",
-        SnapshotTone.Problem => "mgmt-bad",
+        SnapshotTone.Warn => "mgmt-warn",
+        SnapshotTone.Bad => "mgmt-bad",
         _ => null,
     };
 
     private static string? NoteClass(SnapshotTone tone) => tone switch
     {
         SnapshotTone.Good => "snapshot-good",
-        SnapshotTone.Warning => "snapshot-warn",
-        SnapshotTone.Problem => "snapshot-bad",
+        SnapshotTone.Warn => "snapshot-warn",
+        SnapshotTone.Bad => "snapshot-bad",
         _ => null,
     };
 }
