@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
 
@@ -21,6 +22,8 @@ public static class ModuleSchema
             infrastructure.AddOrUpdateExtension(relational.WithMigrationsHistoryTableSchema(schema));
         // One context type builds one model per schema.
         options.ReplaceService<IModelCacheKeyFactory, SchemaModelCacheKeyFactory>();
+        // The migrations are written without a schema, so the model differs from their snapshot by it.
+        options.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
         return options;
     }
 
