@@ -2,6 +2,7 @@ using Best.Core.Data;
 using Best.Core.Tenancy;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Core.Tests;
 
@@ -32,6 +33,30 @@ public class SchemaTests
     }
 
     [Fact]
+    public async Task Migrations_written_without_a_schema_land_in_the_module_schema_of_one_database()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("BEST_SQLITE_FOLDER", folder);
+        BooksContext Open(string schema)
+        {
+            var builder = new DbContextOptionsBuilder<BooksContext>().UseSqlServer("Server=.;Database=Shared;Trusted_Connection=True");
+            builder.UseModuleSchema(schema);
+            return new(builder.Options);
+        }
+
+        await using (var acct = Open("acct")) await acct.Database.MigrateAsync();
+        await using (var hr = Open("hr")) await hr.Database.MigrateAsync();
+        await using (var acct = Open("acct"))
+        {
+            acct.Add(new Note { SerialNumber = "N0001", Text = "books" });
+            await acct.SaveChangesAsync();
+        }
+
+        await using (var hr = Open("hr")) Assert.Empty(await hr.Set<Note>().ToListAsync());
+        await using (var acct = Open("acct")) Assert.Single(await acct.Set<Note>().ToListAsync());
+    }
+
+    [Fact]
     public void Each_tenant_opens_its_own_schema_of_the_module()
     {
         var factory = new TenantDbContextFactory<BooksContext>("acct", Options, o => new BooksContext(o));
@@ -48,4 +73,19 @@ public class SchemaTests
         // Outside any tenant there is no copy to open.
         Assert.Throws<InvalidOperationException>(() => factory.CreateDbContext());
     }
+}
+
+/// <summary>A migration as the modules' are written: no schema named.</summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(BooksContext)), Migration("20260101000000_Notes")]
+public sealed class NotesMigration : Migration
+{
+    protected override void Up(MigrationBuilder migrationBuilder) =>
+        migrationBuilder.CreateTable("Notes", c => new
+        {
+            Id = c.Column<int>(nullable: false).Annotation("Sqlite:Autoincrement", true),
+            SerialNumber = c.Column<string>(nullable: false),
+            Text = c.Column<string>(nullable: false),
+            CreatedUtc = c.Column<DateTime>(nullable: false),
+            UpdatedUtc = c.Column<DateTime>(nullable: true),
+        }, constraints: t => t.PrimaryKey("PK_Notes", x => x.Id));
 }

@@ -1,7 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Internal;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage;
+using System.Collections;
+using System.Reflection;
 
 namespace Best.Core.Data;
 
@@ -22,7 +27,9 @@ public static class ModuleSchema
             infrastructure.AddOrUpdateExtension(relational.WithMigrationsHistoryTableSchema(schema));
         // One context type builds one model per schema.
         options.ReplaceService<IModelCacheKeyFactory, SchemaModelCacheKeyFactory>();
-        // The migrations are written without a schema, so the model differs from their snapshot by it.
+        // The migrations are written without a schema: their tables go into this one.
+        options.ReplaceService<IMigrationsAssembly, SchemaMigrationsAssembly>();
+        // The snapshot is written without a schema too, so the model differs from it by that alone.
         options.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
         return options;
     }
@@ -35,6 +42,43 @@ public static class ModuleSchema
 
     private static string? SchemaOf(DbContext context) =>
         context.GetService<IDbContextOptions>().FindExtension<SchemaExtension>()?.Schema;
+
+#pragma warning disable EF1001 // MigrationsAssembly is EF's own; only its migrations' schema is filled in here.
+    private sealed class SchemaMigrationsAssembly(ICurrentDbContext currentContext, IDbContextOptions options,
+        IMigrationsIdGenerator idGenerator, IDiagnosticsLogger<DbLoggerCategory.Migrations> logger)
+        : MigrationsAssembly(currentContext, options, idGenerator, logger)
+    {
+        public override Migration CreateMigration(TypeInfo migrationClass, string activeProvider)
+        {
+            var migration = base.CreateMigration(migrationClass, activeProvider);
+            if (SchemaOf(currentContext.Context) is { } schema)
+            {
+                foreach (var operation in migration.UpOperations) FillSchema(operation, schema);
+                // A migration need not be reversible: its Down is then filled if it is ever asked for.
+                try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
+                catch (NotSupportedException) { }
+            }
+            return migration;
+        }
+
+        /// <summary>Sets every schema the operation (and the columns, keys and indexes in it) leaves empty.</summary>
+        private static void FillSchema(object operation, string schema)
+        {
+            foreach (var property in operation.GetType().GetProperties())
+            {
+                if (property.PropertyType == typeof(string) && property.CanWrite && property.Name.EndsWith("Schema")
+                    && property.GetValue(operation) is null)
+                    property.SetValue(operation, schema);
+                else if (typeof(MigrationOperation).IsAssignableFrom(property.PropertyType)
+                    && property.GetValue(operation) is { } inner)
+                    FillSchema(inner, schema);
+                else if (property.PropertyType != typeof(string) && typeof(IEnumerable).IsAssignableFrom(property.PropertyType)
+                    && property.GetIndexParameters().Length == 0 && property.GetValue(operation) is IEnumerable items)
+                    foreach (var item in items.OfType<MigrationOperation>()) FillSchema(item, schema);
+            }
+        }
+    }
+#pragma warning restore EF1001
 
     private sealed class SchemaModelCacheKeyFactory : IModelCacheKeyFactory
     {

@@ -24,7 +24,7 @@ public sealed class TenantDbContextFactory<TContext>(
 }
 
 /// <summary>Options for a context kept in one schema of a shared database.</summary>
-public static partial class TenantDbOptions
+public static class TenantDbOptions
 {
     /// <summary>
     /// Options on <paramref name="connection"/> with the tables in <paramref name="schema"/>;
@@ -34,15 +34,9 @@ public static partial class TenantDbOptions
         Action<DbContextOptionsBuilder>? extra = null) where TContext : DbContext
     {
         var builder = new DbContextOptionsBuilder<TContext>();
-        UseServer(builder, connection);
+        builder.UseSqlServer(connection);
         builder.UseModuleSchema(schema);
         extra?.Invoke(builder);
         return builder.Options;
     }
-
-    /// <summary>
-    /// Puts the database server's provider on the options. Implemented beside the SQL Server
-    /// provider once the project references it; until then the options carry no provider.
-    /// </summary>
-    static partial void UseServer(DbContextOptionsBuilder builder, string connection);
 }
