@@ -33,7 +33,20 @@ internal static class Program
     {
         // One tray per session; a second launch must not stack icons.
         using var mutex = new Mutex(true, @"Local\Best.TrayStatus", out var firstInstance);
+        // Mono keeps a named mutex inside its own process, so there a lock on a per-user file tells the second launch.
+        using var monoLock = Type.GetType("Mono.Runtime") is null ? null : new FileStream(
+            Path.Combine(Path.GetTempPath(), $"Best.TrayStatus.{Environment.UserName}.lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
         if (!firstInstance)
+        {
+            return;
+        }
+
+        try
+        {
+            monoLock?.Lock(0, 1);
+        }
+        catch (IOException)
         {
             return;
         }
@@ -103,6 +116,13 @@ internal static class Program
     {
         // Shell execution hands the URL to the default browser; without it Process.Start would try
         // to run the URL as a file.
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            // Mono's shell execution gives up on a URL even where xdg-open stands, so there xdg-open is called itself.
+            Process.Start("xdg-open", AppUrl);
+            return;
+        }
+
         Process.Start(new ProcessStartInfo(AppUrl) { UseShellExecute = true });
     }
 
