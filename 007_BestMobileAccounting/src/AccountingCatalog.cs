@@ -77,7 +77,7 @@ public sealed class AccountingCatalog
             Key = $"acct-{key}", Title = title, Plural = plural, Icon = icon, Route = $"/accounting/{key}",
             Description = description,
             Remote = new RemoteResource<VoucherRequestDto, VoucherDto>($"acct-{key}", prefix, pick),
-            HasLines = true, LinesKind = LinesKind.Amounts, LinesWord = "Accounts",
+            HasLines = true, LinesKind = LinesKind.VoucherAmount, LinesWord = "Accounts",
             EditableAfterSave = ["referenceNo", "narration"],
             LockedNote =
                 "This voucher is posted and cannot be changed: only its reference and narration. " +
@@ -90,7 +90,7 @@ public sealed class AccountingCatalog
                 new Field { Name = "date", Label = "Date", Kind = FieldKind.Date },
                 CashBankField("settlementHeadId", settlement),
                 new Field { Name = "referenceNo", Label = "Reference No", Hint = "cheque, UTR or bill number" },
-                new Field { Name = "narration", Label = "Narration", Kind = FieldKind.MultiText, Hint = "what this is for" },
+                new Field { Name = "narration", Label = "Narration", Kind = FieldKind.Multiline, Hint = "what this is for" },
                 Info("amount", "Amount", FieldKind.Money),
                 Info("status", "Status")
             ],
@@ -124,7 +124,7 @@ public sealed class AccountingCatalog
             CashBankField("counterHeadId", "To (money arrives)"),
             new Field { Name = "amount", Label = "Amount", Kind = FieldKind.Money, Required = true },
             new Field { Name = "referenceNo", Label = "Reference No", Hint = "cheque, UTR or bill number" },
-            new Field { Name = "narration", Label = "Narration", Kind = FieldKind.MultiText, Hint = "what this is for" },
+            new Field { Name = "narration", Label = "Narration", Kind = FieldKind.Multiline, Hint = "what this is for" },
             Info("status", "Status")
         ],
         RowTitle = o => Values.Join(" -> ", Values.Text(o, "settlementHeadName"), Values.Text(o, "counterHeadName")),
@@ -143,7 +143,7 @@ public sealed class AccountingCatalog
         Icon = "journal", Route = "/accounting/journal",
         Description = "Adjustments between accounts, no cash or bank.",
         Remote = new RemoteResource<VoucherRequestDto, VoucherDto>("acct-journal", "JV", a => a.JournalVouchers),
-        HasLines = true, LinesKind = LinesKind.DebitCredit, LinesWord = "Accounts",
+        HasLines = true, LinesKind = LinesKind.VoucherDebitCredit, LinesWord = "Accounts",
         EditableAfterSave = ["referenceNo", "narration"],
         LockedNote =
             "This voucher is posted and cannot be changed: only its reference and narration. " +
@@ -155,7 +155,7 @@ public sealed class AccountingCatalog
             Info("serialNumber", "Voucher No"),
             new Field { Name = "date", Label = "Date", Kind = FieldKind.Date },
             new Field { Name = "referenceNo", Label = "Reference No", Hint = "cheque, UTR or bill number" },
-            new Field { Name = "narration", Label = "Narration", Kind = FieldKind.MultiText, Hint = "what this is for" },
+            new Field { Name = "narration", Label = "Narration", Kind = FieldKind.Multiline, Hint = "what this is for" },
             Info("amount", "Amount", FieldKind.Money),
             Info("status", "Status")
         ],

@@ -53,7 +53,7 @@ public sealed class HumanResourceCatalog
             Info("serialNumber", "Department No"),
             new Field { Name = "code", Label = "Code", Required = true, Hint = "e.g. SITE" },
             new Field { Name = "name", Label = "Name", Required = true, Hint = "e.g. Site Operations" },
-            new Field { Name = "isActive", Label = "Active", Kind = FieldKind.Switch, DefaultText = "true" }
+            new Field { Name = "isActive", Label = "Active", Kind = FieldKind.Bool, DefaultText = "true" }
         },
         RowTitle = o => Text(o, "name"),
         RowSubtitle = o => Join(" · ", Text(o, "serialNumber"), Text(o, "code")),
@@ -82,7 +82,7 @@ public sealed class HumanResourceCatalog
             new Field { Name = "name", Label = "Name", Required = true, Hint = "full name" },
             new Field
             {
-                Name = "departmentId", Label = "Department", Kind = FieldKind.Picker, LookupResource = "departments",
+                Name = "departmentId", Label = "Department", Kind = FieldKind.Lookup, LookupResource = "departments",
                 LookupDisplay = DepartmentChoice, Nullable = true, Hint = "pick the department - or + to add one"
             },
             new Field { Name = "designation", Label = "Designation", Hint = "e.g. Site supervisor" },
@@ -93,7 +93,7 @@ public sealed class HumanResourceCatalog
             new Field { Name = "relievedDate", Label = "Relieved", Kind = FieldKind.Date, Nullable = true },
             new Field { Name = "payPeriod", Label = "Pay Period", Kind = FieldKind.Choice, Choices = HrChoices.PayPeriods, DefaultText = "Monthly" },
             new Field { Name = "payRate", Label = "Pay Rate (per month/day/week)", Kind = FieldKind.Money },
-            new Field { Name = "isActive", Label = "Active", Kind = FieldKind.Switch, DefaultText = "true" },
+            new Field { Name = "isActive", Label = "Active", Kind = FieldKind.Bool, DefaultText = "true" },
             new Field { Name = "address", Label = "Address", Kind = FieldKind.Multiline, Hint = "street, town and PIN" }
         },
         RowTitle = o => Text(o, "name"),
@@ -121,10 +121,10 @@ public sealed class HumanResourceCatalog
             EmployeePicker(),
             new Field { Name = "date", Label = "Date", Kind = FieldKind.Date },
             new Field { Name = "status", Label = "Status", Kind = FieldKind.Choice, Choices = HrChoices.AttendanceStatuses, DefaultText = "Present" },
-            new Field { Name = "hours", Label = "Hours (optional)", Kind = FieldKind.Number, Nullable = true },
+            new Field { Name = "hours", Label = "Hours (optional)", Kind = FieldKind.Decimal, Nullable = true },
             new Field
             {
-                Name = "projectId", Label = "Project site (optional)", Kind = FieldKind.Picker, Nullable = true,
+                Name = "projectId", Label = "Project site (optional)", Kind = FieldKind.Lookup, Nullable = true,
                 Hint = "project worked on",
                 LoadItems = async (_, get) =>
                 {
@@ -173,8 +173,8 @@ public sealed class HumanResourceCatalog
             new Field { Name = "leaveType", Label = "Leave type", Kind = FieldKind.Choice, Choices = HrChoices.LeaveTypes, DefaultText = "Casual" },
             new Field { Name = "fromDate", Label = "From", Kind = FieldKind.Date },
             new Field { Name = "toDate", Label = "To", Kind = FieldKind.Date },
-            new Field { Name = "halfDay", Label = "Half day", Kind = FieldKind.Switch },
-            Info("days", "Working days", FieldKind.Number),
+            new Field { Name = "halfDay", Label = "Half day", Kind = FieldKind.Bool },
+            Info("days", "Working days", FieldKind.Decimal),
             new Field { Name = "status", Label = "Status", Kind = FieldKind.Choice, Choices = HrChoices.LeaveStatuses, DefaultText = "Applied" },
             new Field { Name = "reason", Label = "Reason", Hint = "why - optional" },
             new Field { Name = "decisionNote", Label = "Decision note", Hint = "approved / rejected because ... - optional" }
@@ -223,7 +223,7 @@ public sealed class HumanResourceCatalog
     {
         Name = "employeeId",
         Label = "Employee",
-        Kind = FieldKind.Picker,
+        Kind = FieldKind.Lookup,
         LookupResource = "employees",
         LookupDisplay = EmployeeChoice,
         Required = true,

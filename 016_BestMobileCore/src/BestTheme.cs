@@ -55,6 +55,12 @@ public static class BestTheme
 	/// <summary>Red.</summary>
 	public static readonly Color Danger = Color.FromArgb("#DC3545");
 
+	/// <summary>A line that is not drawn, for a border that keeps its place but shows none.</summary>
+	public static readonly Color NoLine = Colors.Transparent;
+
+	/// <summary>The size of a caption over a group of controls.</summary>
+	public const double FontLabel = 13;
+
 	/// <summary>Green.</summary>
 	public static readonly Color Success = Color.FromArgb("#198754");
 }

@@ -61,8 +61,8 @@ public sealed class ChatView : ContentView
             IsVisible = false,
             Children =
             {
-                FieldEditors.FloatingBox("Group name", groupName, null, true).Box,
-                FieldEditors.FloatingBox("Members", groupMembers, null, false).Box,
+                FieldEditors.FloatingBox("Group name", groupName, null, true).box,
+                FieldEditors.FloatingBox("Members", groupMembers, null, false).box,
                 new HorizontalStackLayout
                 {
                     Spacing = 6,

@@ -72,8 +72,8 @@ public sealed class ReportView : ContentView
                 },
             }, span: 3);
         }
-        filters.Add(FloatingBox("From", from).editor, span: 3);
-        filters.Add(FloatingBox("To", to).editor, span: 3);
+        filters.Add(FloatingBox("From", from).box, span: 3);
+        filters.Add(FloatingBox("To", to).box, span: 3);
         filters.Add(new HorizontalStackLayout { Spacing = 10, Margin = new Thickness(0, 10, 0, 0), Children = { load, busy } }, span: optionalPeriod ? 3 : 6);
 
         Content = new ScrollView

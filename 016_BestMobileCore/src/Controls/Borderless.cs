@@ -17,8 +17,8 @@ public static class Borderless
     {
         // Appended mappings run after the handler's own border mapping, so the strip wins on each
         // mapped update. Both handlers use the same key.
-        EntryHandler.Mapper.AppendToMapping("BestOneEdge", (handler, _) => Strip(handler.PlatformView));
-        EditorHandler.Mapper.AppendToMapping("BestOneEdge", (handler, _) => Strip(handler.PlatformView));
+        EntryHandler.Mapper.AppendToMapping("BestOneEdge", (handler, _) => { if (handler.PlatformView is TextBox box) Strip(box); });
+        EditorHandler.Mapper.AppendToMapping("BestOneEdge", (handler, _) => { if (handler.PlatformView is TextBox box) Strip(box); });
     }
 
     // The theme resources the text box draws its border and background from, cleared to transparent.

@@ -13,6 +13,14 @@ public sealed class TabStrip : ContentView
 
     public int Selected { get; private set; } = -1;
 
+    /// <summary>The captions in a row, the selected tab's content under them.</summary>
+    public TabStrip()
+    {
+        captions = new HorizontalStackLayout { Spacing = 0 };
+        body = new ContentView();
+        Content = new VerticalStackLayout { Spacing = 0, Children = { captions, body } };
+    }
+
     public TabStrip Add(string caption, View content)
     {
         Label label = new Label { Text = caption, FontSize = 14, Padding = new Thickness(14, 8, 14, 6), TextColor = BestTheme.TextMuted };

@@ -77,9 +77,9 @@ public sealed class TypeaheadComboBox : ContentView
         rowsScroller = new ScrollView
         {
             Content = rowsPanel, HeightRequest = RowHeight * RowsVisible,
-            ScrollBarVisibility = ScrollBarVisibility.Default,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Default,
         };
-        dropdown = new Border { BackgroundColor = BestTheme.CanvasFill, StrokeThickness = 1, Stroke = BestTheme.NoLine, IsVisible = false, ZIndex = 1, Content = rowsScroller };
+        dropdown = new Border { BackgroundColor = BestTheme.CardBackground, StrokeThickness = 1, Stroke = BestTheme.NoLine, IsVisible = false, ZIndex = 1, Content = rowsScroller };
         HostedDropdown.Attach(this, dropdown);
 
         Border closed = new Border { StrokeThickness = 1, Stroke = BestTheme.NoLine, Content = closedRow };

@@ -7,6 +7,16 @@ public sealed class EntityEditPage : PageBase
     readonly EntityForm form;
     bool loaded;
 
+    /// <summary>The record with <paramref name="id"/>, or a new one for null; a save goes back to the
+    /// page before and tells it through <paramref name="saved"/>.</summary>
+    public EntityEditPage(Services.SessionService session, Model.EntityDef def, int? id, Action<string> saved)
+        : base(session, $"{def.Module}  >  {def.Plural}  >  {(id is null ? "New" : def.Title)}", true, false)
+    {
+        form = new EntityForm(session, def, id);
+        form.Saved += async message => { saved(message); await Navigation.PopAsync(); };
+        SetBody(form);
+    }
+
     /// <summary>
     /// Being async void, any exception from loading is not caught here.
     /// </summary>

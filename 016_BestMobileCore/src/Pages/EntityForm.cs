@@ -127,7 +127,7 @@ public sealed partial class EntityForm : ContentView
 
         if (def.HasLines)
         {
-            lines = def.LinesKind == LinesKind.Simple
+            lines = def.LinesKind == LinesKind.Document
                 ? new LinesEditor(def.LinesWord)
                 : new VoucherLinesEditor(session, def.LinesKind == LinesKind.VoucherDebitCredit);
             lines.LinesChanged += PreviewSoon;
@@ -449,7 +449,7 @@ public sealed partial class EntityForm : ContentView
             editor.Write(null);
         }
 
-        if (def.LinesKind == LinesKind.Simple)
+        if (def.LinesKind == LinesKind.Document)
         {
             // A simple lines editor starts with one section header and one empty line, so there is
             // a line to type into.
@@ -931,7 +931,7 @@ public sealed partial class EntityForm : ContentView
             SetProblem(editor, EmailProblem(editor));
         }
 
-        if (lines is not null && def.LinesKind == LinesKind.Simple
+        if (lines is not null && def.LinesKind == LinesKind.Document
             && !body["lines"]!.AsArray().Any(l => l is JsonObject o && o["isSectionHeader"]?.GetValue<bool>() != true))
         {
             linesProblem = def.Key == "proposals" ? "Add at least one line of work to the proposal." : $"Add at least one line to the {def.Title.ToLowerInvariant()}.";
@@ -941,7 +941,7 @@ public sealed partial class EntityForm : ContentView
 
         // The description check runs only if the count check passed, so one lines message shows at
         // a time.
-        if (linesProblem is null && lines is not null && def.LinesKind == LinesKind.Simple
+        if (linesProblem is null && lines is not null && def.LinesKind == LinesKind.Document
             && body["lines"]!.AsArray().Any(l => l is JsonObject o && string.IsNullOrWhiteSpace(o["description"]?.ToString())))
         {
             linesProblem = "Every line needs a description.";

@@ -86,11 +86,9 @@ public sealed class EntityListPage : PageBase
 		container.Add(busy);
 		// The list, skeleton, empty label and add button share the second row; later children draw
 		// on top, so the button stays above the placeholders.
-		SetBody(new Grid
-		{
-			RowDefinitions = { new(GridLength.Auto), new(GridLength.Star) },
-			Children = { { container, 0, 0 }, { refresh, 0, 1 }, { skeleton, 0, 1 }, { empty, 0, 1 }, { add, 0, 1 } },
-		});
+		var body = new Grid { RowDefinitions = { new(GridLength.Auto), new(GridLength.Star) } };
+		body.Add(container, 0, 0); body.Add(refresh, 0, 1); body.Add(skeleton, 0, 1); body.Add(empty, 0, 1); body.Add(add, 0, 1);
+		SetBody(body);
 	}
 
 	protected override async void OnAppearing()
@@ -150,9 +148,10 @@ public sealed class EntityListPage : PageBase
 		badge.SetBinding(VisualElement.IsVisibleProperty, "HasBadge");
 
 		var info = new VerticalStackLayout { Spacing = 2, Children = { title, subtitle, badge } };
+		var cells = new Grid { ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) }, ColumnSpacing = 10 };
+		cells.Add(info, 0, 0); cells.Add(trailing, 1, 0);
 		var card = new Border { Style = BestTheme.CardStyle, Margin = new Thickness(12, 4), Padding = new Thickness(14, 10),
-			Content = new Grid { ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) }, ColumnSpacing = 10,
-				Children = { { info, 0, 0 }, { trailing, 1, 0 } } } };
+			Content = cells };
 		Cards.AddHoverGlow(card);
 
 		// The card knows its own record; open it rather than making the user find the right button.
@@ -250,7 +249,13 @@ public sealed class EntityListPage : PageBase
 /// <summary>One row in the list, with an optional second line (the badge) for the state the row is in.</summary>
 public sealed class RowVm (JsonObject record, string title, string subtitle, string trailing)
 {
-	public string Badge { get; } = string.Empty;
+	public string Badge { get; } = record[Offline.OfflineData.SyncField]?.ToString() switch
+	{
+		"pending" => "Waiting to sync",
+		"failed" => "Not accepted: " + Short(record[Offline.OfflineData.ErrorField]?.ToString()),
+		"conflict" => "Changed on the server - review it",
+		_ => string.Empty,
+	};
 	public bool HasBadge => Badge.Length > 0;
 
 	/// <summary>Why the server refused a saved change; kept to a line that fits the row.</summary>
@@ -261,12 +266,12 @@ public sealed class RowVm (JsonObject record, string title, string subtitle, str
 		return text.Length > 90 ? text[..87] + "..." : text;
 	}
 
-	public Color BadgeColor { get; } = BestTheme.TextMuted;
+	public Color BadgeColor { get; } = record[Offline.OfflineData.SyncField]?.ToString() is "failed" or "conflict" ? BestTheme.Danger : BestTheme.TextMuted;
 	public JsonObject Record { get; } = record;
 	public string SerialText { get; }
 	public string Title { get; } = title;
 	public string Subtitle { get; } = subtitle;
 	public string Trailing { get; } = trailing;
-	public int? Id { get; }
+	public int? Id { get; } = Model.Values.Int(record, "id");
 	public IReadOnlyList<string> Cells { get; init; }
 }

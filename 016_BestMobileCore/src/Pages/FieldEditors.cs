@@ -87,7 +87,7 @@ public static class FieldEditors
     /// Public wrapper around the classic floating-label field box. Host pages
     /// that need extra surrounding chrome still use the same input styling.
     /// </summary>
-    public static (View view, Action<string> setError) FloatingBox(
+    public static (View box, Action<string> setError) FloatingBox(
         string caption,
         View control,
         string? hint = null,

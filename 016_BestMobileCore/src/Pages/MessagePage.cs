@@ -10,7 +10,7 @@ public sealed class MessagePage : PageBase
     /// nothing to act on.
     /// </summary>
     public MessagePage(SessionService session, string path, string message)
-        : base(session, path, backButton: true, clock: false)
+        : base(session, path, showBack: true)
     {
         SetBody(new Microsoft.Maui.Controls.Label
         {

@@ -2,7 +2,6 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 using Best.Mobile.Core.Controls;
 using Best.Mobile.Core.Model;
-using Best.Mobile.Core.Modules;
 using Best.Mobile.Core.Services;
 
 namespace Best.Mobile.Core.Pages;
@@ -12,10 +11,11 @@ namespace Best.Mobile.Core.Pages;
 public sealed class ModuleLandingPage : PageBase
 {
     public ModuleLandingPage(SessionService session, IMobileModule module)
+        : base(session, module.Title, true, false)
     {
         Title = module.Title;
         VerticalStackLayout group (string caption, IReadOnlyList<View> entries) =>
-            new() { Spacing = 12, Children = { new Label { Text = caption, FontSize = BestTheme.FontLabel, TextColor = BestTheme.TextMuted }, new GridFlow(entries) } };
+            new() { Spacing = 12, Children = { new Label { Text = caption, FontSize = BestTheme.FontLabel, TextColor = BestTheme.TextMuted }, new CardGrid(entries) } };
         View Card(MenuScreen screen) => Cards.Card(
             screen.Icon, screen.Caption, screen.Description,
             () => screen.Native is { } entity
@@ -23,7 +23,7 @@ public sealed class ModuleLandingPage : PageBase
                 : Navigation.PushAsync(new WebScreenPage(session, module.Title, screen.Caption, screen.Route)));
 
         // Screens with a null Group are left out when any group exists.
-        IReadOnlyList<MenuScreen> screens = ScreenCatalog.For(module.Key);
+        IReadOnlyList<MenuScreen> screens = ModuleMenu.Screens(session, module.Key, module.Entities);
         if (screens.Any(s => s.Group != null))
         {
             // The desktop menu's groups verbatim, in first-seen order.
@@ -34,9 +34,9 @@ public sealed class ModuleLandingPage : PageBase
                 .Where(s => s.Group != null).GroupBy(s => s.Group)
                 .Select(g => group(g.Key!, g.Select(Card).ToList())))
                 groups.Add(section);
-            Content = Wrap(groups);
+            SetBody(new ScrollView { Content = groups });
         }
         else
-            Content = Wrap(new GridFlow(screens.Select(Card).ToList()));
+            SetBody(new ScrollView { Content = new CardGrid(screens.Select(Card).ToList()) });
     }
 }

@@ -309,7 +309,7 @@ public sealed class SyncIssuesPage : PageBase
     private readonly VerticalStackLayout list;
     private readonly Label none = new() { Text = "No drafts need correcting.", TextColor = BestTheme.TextMuted, HorizontalOptions = LayoutOptions.Center, Margin = new Thickness(0, 30, 0, 0) };
 
-    public SyncIssuesPage(SessionService session) : base(session, "Sync  >  Drafts to correct", live: true)
+    public SyncIssuesPage(SessionService session) : base(session, "Sync  >  Drafts to correct", showBack: true)
     {
         list = new VerticalStackLayout { Spacing = 10, Padding = new Thickness(14, 14, 14, 24) };
         SetBody(new ScrollView { Content = list });

@@ -41,7 +41,7 @@ public sealed class WebModule : IMobileModule
 public sealed class WebScreenPage : PageBase
 {
     public WebScreenPage(SessionService session, string module, string caption, string route)
-        : base(session, $"{module}  >  {caption}", backButton: true, clock: false)
+        : base(session, $"{module}  >  {caption}", showBack: true)
     {
         SetBody(new WebScreenView(session, route));
     }

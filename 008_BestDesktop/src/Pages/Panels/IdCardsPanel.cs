@@ -250,7 +250,7 @@ public sealed class IdCardsPanel : ContentView
         }
         // Dates are parsed relative to today, and an unparsable date stops the step with a message
         // rather than posting a guess.
-        if (!DateEntry.TryParse(date, today: DateTime.Today, value: out var parsed))
+        if (!DateEntry.TryParse(date, relativeTo: null, today: DateTime.Today, value: out var parsed))
         {
             Say("That date is not a date.", true);
             return;
@@ -260,7 +260,7 @@ public sealed class IdCardsPanel : ContentView
         // Return by is optional: skipping or entering an unparsable date both simply omit the
         // field.
         if (returnBy && await dialogs.DisplayPromptAsync("ID card", "Return by (optional):", cancel: "Skip") is { Length: > 0 } by
-            && DateEntry.TryParse(by, today: DateTime.Today, value: out var byDate))
+            && DateEntry.TryParse(by, relativeTo: null, today: DateTime.Today, value: out var byDate))
         {
             body["returnBy"] = byDate.ToString("yyyy-MM-dd");
         }

@@ -1,0 +1,185 @@
+using System.Text.Json.Nodes;
+using Best.ApiClient;
+using Best.Mobile.Accounting;
+using Best.Mobile.Contracting;
+using Best.Mobile.Core;
+using Best.Mobile.Core.Model;
+using Best.Mobile.Core.Pages;
+using Best.Mobile.Core.Services;
+using Best.Mobile.HumanResource;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Mobile.Tests;
+
+/// <summary>The mobile libraries' jobs, on a session composed as the desktop program composes it:
+/// the three modules registered on a MAUI app and one SessionService over them.</summary>
+public sealed class MobileTests : IAsyncLifetime
+{
+    private readonly Device device = new();
+    private Office office = null!;
+    private SessionService session = null!;
+
+    public async Task InitializeAsync()
+    {
+        office = await Office.StartAsync();
+        var builder = MauiApp.CreateBuilder().UseBestContracting().UseBestHumanResource().UseBestAccounting();
+        builder.Services.AddSingleton<SessionService>();
+        session = builder.Build().Services.GetRequiredService<SessionService>();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Settled();
+        session.Store.Dispose();
+        await office.DisposeAsync();
+    }
+
+    private async Task Settled()
+    {
+        for (var i = 0; session.Engine.IsRunning && i < 500; i++) await Task.Delay(10);
+    }
+
+    private async Task SignedInAsync()
+    {
+        await session.SignInAsync(office.Url, "admin@example.com", "secret", true);
+        await Settled();
+    }
+
+    private EntityDef Def(string key) => session.Entities.First(d => d.Key == key);
+
+    private static IEnumerable<IVisualTreeElement> Tree(IVisualTreeElement root) =>
+        root.GetVisualChildren().SelectMany(c => Tree(c).Prepend(c));
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; !done() && i < 300; i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task SignsInWithServerSettingsThenOut()
+    {
+        var signedOut = false;
+        session.SignedOut += (_, _) => signedOut = true;
+
+        await SignedInAsync();
+
+        Assert.Equal("admin@example.com", session.Current?.Email);
+        Assert.Equal("dd/MM/yyyy", AppFormats.DatePattern);
+        Assert.True(session.CanOpen("/contracting/suppliers"));
+        Assert.False(session.CanOpen("/contracting/invoices"));
+        Assert.True(session.CanWorkOffline("admin@example.com"));
+
+        await session.SignOutAsync();
+
+        Assert.True(signedOut);
+        Assert.Null(session.Current);
+        Assert.Equal(1, office.SignOuts);
+    }
+
+    [Fact]
+    public async Task AccountWithoutAdminRoleIsSignedBackOut()
+    {
+        var refused = await Assert.ThrowsAsync<ApiException>(() => session.SignInAsync(office.Url, "clerk@example.com", "secret", true));
+
+        Assert.True(refused.IsForbidden);
+        Assert.Null(session.Current);
+        Assert.Equal(1, office.SignOuts);
+    }
+
+    [Fact]
+    public async Task AnotherAccountIsRefusedWhileChangesWait()
+    {
+        await SignedInAsync();
+        await session.SignOutAsync();
+        session.WorkOffline(office.Url, "admin@example.com");
+        await session.Data.SaveAsync("suppliers", null, new JsonObject { ["name"] = "Made offline" });
+        await Settled();
+
+        var refused = await Assert.ThrowsAsync<ApiException>(() => session.SignInAsync(office.Url, "other@example.com", "secret", true));
+
+        Assert.Contains("admin@example.com", refused.Message);
+        Assert.Single(await session.Store.PendingAsync());
+    }
+
+    [Fact]
+    public async Task ListPagesAndSearchesTheOfflineCopy()
+    {
+        for (var i = 1; i <= 30; i++) office.Add(i == 17 ? "Zenith Cement" : $"Supplier {i}");
+        await SignedInAsync();
+        var page = new EntityListPage(session, Def("suppliers"));
+        // A page appears once it is in a window of an application.
+        _ = new Window(page) { Parent = new Application() };
+        page.SendAppearing();
+        var list = Tree(page).OfType<CollectionView>().Single();
+        List<RowVm> Rows() => [.. ((IEnumerable<RowVm>)list.ItemsSource)];
+
+        await Until(() => Rows().Count == 25);
+        list.RemainingItemsThresholdReachedCommand.Execute(null);
+        await Until(() => Rows().Count == 30);
+
+        Tree(page).OfType<Entry>().First().Text = "zenith";
+
+        await Until(() => Rows() is [{ Title: "Zenith Cement", Id: 17 }]);
+    }
+
+    [Fact]
+    public async Task FormRefusesEmptyRequiredFieldThenQueuesAndSyncsTheSave()
+    {
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("suppliers"), null);
+        await form.EnsureLoadedAsync();
+        string? said = null;
+        form.Saved += message => said = message;
+
+        await form.SaveAsync();
+
+        Assert.Null(said);
+        Assert.Contains(Tree(form).OfType<Label>(), l => l.IsVisible && l.Text == "The Name field is required.");
+        Assert.Empty(await session.Store.ChangesAsync());
+
+        device.NetworkAccess = NetworkAccess.None;
+        form.SetValue("name", "Acme Traders");
+        await form.SaveAsync();
+        await Settled();
+        device.NetworkAccess = NetworkAccess.Internet;
+        await session.SyncAsync();
+
+        Assert.Contains("kept on this phone", said);
+        Assert.Empty(await session.Store.ChangesAsync());
+        Assert.Equal("Acme Traders", office.Find(1)?.Name);
+    }
+
+    [Fact]
+    public async Task JournalLineTakesOneSideAndBlankLinesAreNotSent()
+    {
+        var form = new EntityForm(session, Def("acct-journal"), null);
+        await form.EnsureLoadedAsync();
+        var lines = Tree(form).OfType<VoucherLinesEditor>().Single();
+        lines.Load([new JsonObject { ["accountHeadId"] = 4, ["credit"] = 250 }, new JsonObject()]);
+
+        Tree(lines).OfType<Entry>().First(e => e.Keyboard == Keyboard.Numeric).Text = "250";
+
+        var line = Assert.Single(lines.ToJson()).AsObject();
+        Assert.Equal(250m, Values.Number(line, "debit"));
+        Assert.Equal(0m, Values.Number(line, "credit"));
+    }
+
+    [Fact]
+    public async Task PurchaseBillSavedOfflineCarriesItsTax()
+    {
+        var saved = await session.Data.SaveAsync("purchase-bills", null, new JsonObject
+        {
+            ["projectId"] = 1, ["supplierId"] = 1, ["basicAmount"] = 10000m, ["discount"] = 500m,
+            ["cgstRate"] = 9m, ["sgstRate"] = 9m, ["igstRate"] = 0m, ["otherChargesAmount"] = 100m,
+        });
+
+        Assert.True(saved.Queued);
+        Assert.Equal(9500m, Values.Number(saved.Record, "taxableAmount"));
+        Assert.Equal(855m, Values.Number(saved.Record, "cgstAmount"));
+        Assert.Equal(855m, Values.Number(saved.Record, "sgstAmount"));
+        Assert.Equal(11310m, Values.Number(saved.Record, "amount"));
+    }
+}

@@ -1,0 +1,77 @@
+using System.Net;
+using System.Security.Claims;
+using Best.Api.Contracts;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Mobile.Tests;
+
+/// <summary>The office for the tests: cookie sign-in (a "clerk" address gets no admin role), the
+/// sign-in extras the app asks for, and the supplier routes as the API answers them.</summary>
+public sealed class Office : IAsyncDisposable
+{
+    private readonly WebApplication app;
+    private readonly List<SupplierDto> suppliers = [];
+
+    public int SignOuts { get; private set; }
+
+    private Office()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, 0));
+        builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
+        builder.Services.AddAuthorization();
+        app = builder.Build();
+
+        var auth = app.MapGroup("/api/v1/auth");
+        auth.MapPost("/login", async (LoginRequest r, HttpContext http) =>
+        {
+            string[] roles = r.Email.StartsWith("clerk", StringComparison.Ordinal) ? ["Viewer"] : ["Admin"];
+            await http.SignInAsync(new ClaimsPrincipal(new ClaimsIdentity(
+                [new Claim(ClaimTypes.Name, r.Email), .. roles.Select(role => new Claim(ClaimTypes.Role, role))], CookieAuthenticationDefaults.AuthenticationScheme)));
+            return Results.Ok(new SessionDto(r.Email, roles));
+        });
+        auth.MapPost("/logout", async (HttpContext http) => { SignOuts++; await http.SignOutAsync(); return Results.NoContent(); });
+        auth.MapGet("/formats", () => new FormatSettingsDto("dd/MM/yyyy", "Rs.")).RequireAuthorization();
+        auth.MapGet("/pages", () => new[] { "/contracting/suppliers" }).RequireAuthorization();
+
+        var group = app.MapGroup("/api/v1/suppliers").RequireAuthorization(p => p.RequireRole("Admin"));
+        group.MapGet("/", (int? page, int? pageSize) =>
+        {
+            lock (suppliers)
+                return new PagedResult<SupplierDto>([.. suppliers.Skip(((page ?? 1) - 1) * (pageSize ?? 25)).Take(pageSize ?? 25)],
+                    page ?? 1, pageSize ?? 25, suppliers.Count, DateTime.UtcNow);
+        });
+        group.MapGet("/{id:int}", (int id) => Find(id) is { } s ? Results.Ok(s) : Results.NotFound());
+        group.MapPost("/", (SupplierRequest r) => Results.Created("/api/v1/suppliers", Add(r.Name, r.Phone)));
+    }
+
+    public string Url => app.Urls.First();
+
+    public static async Task<Office> StartAsync()
+    {
+        var office = new Office();
+        await office.app.StartAsync();
+        return office;
+    }
+
+    public SupplierDto Add(string name, string? phone = null)
+    {
+        lock (suppliers)
+        {
+            var made = new SupplierDto(suppliers.Count + 1, $"S{suppliers.Count + 1:D4}", name, phone, null, null, null, true, DateTime.UtcNow, null);
+            suppliers.Add(made);
+            return made;
+        }
+    }
+
+    public SupplierDto? Find(int id) { lock (suppliers) return suppliers.FirstOrDefault(s => s.Id == id); }
+
+    public async ValueTask DisposeAsync() => await app.DisposeAsync();
+}
