@@ -35,6 +35,12 @@ public sealed class LegacyImportService
     /// <summary>Exports the *.mdb and reads it; nothing is written to any financial year until <see cref="ImportAsync"/>.</summary>
     public async Task<LegacyBook> ReadAsync(string mdbPath, CancellationToken cancellationToken = default)
     {
+        // A folder the tables were already exported to (on a Windows PC) is read as it is.
+        if (Directory.Exists(mdbPath))
+        {
+            return await Task.Run(() => LegacyCsvReader.ReadFolder(mdbPath, Path.GetFileName(Path.TrimEndingDirectorySeparator(mdbPath))), cancellationToken);
+        }
+
         var folder = Path.Combine(Path.GetTempPath(), "best-legacy-csv-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -344,7 +350,7 @@ public sealed class LegacyImportService
                     continue;
                 }
 
-                var lines = planned.Lines.Select(l => new VoucherLineRequest(chart.Resolve(l), l.Debit, l.Credit, Note: null)).ToList();
+                var lines = planned.Lines.Select(l => new VoucherLineRequest(chart.Resolve(l), l.Debit, l.Credit, Narration: null)).ToList();
                 // Checks run in order shape, then date, then heads, so each later check sees only
                 // lines that passed the earlier one.
                 var problems = VoucherRules.ShapeProblems(lines);
@@ -358,7 +364,7 @@ public sealed class LegacyImportService
                 }
                 if (problems.Count == 0)
                 {
-                    problems.AddRange(VoucherRules.HeadProblems(planned.Type, lines, heads, allowUngrouped: true));
+                    problems.AddRange(VoucherRules.HeadProblems(planned.Type, lines, heads, checkActive: true));
                 }
 
                 // A voucher that fails a rule is listed as a reject and skipped; it does not stop

@@ -2,6 +2,8 @@ using System.Globalization;
 
 namespace Accounting.Reports;
 
+// Another version of LedgerRowKind.cs and StatementRowKind.cs, which the reports use: out of the build.
+#if OTHER_ROW_KINDS
 // Display row kinds for the ledger statements
 public enum LedgerRowKind
 {
@@ -11,6 +13,8 @@ public enum LedgerRowKind
 	Subtotal,
 	Total
 }
+
+#endif
 
 // A display row of a ledger-format report.
 // Date is null on every row which carries no date.
@@ -40,6 +44,7 @@ public sealed class LedgerRow
 	public int Emphasis => Kind == LedgerRowKind.Item ? 0 : 1; // emphasis on every row but items
 }
 
+#if OTHER_ROW_KINDS
 // Display row kinds for the Receipt & Payment Statement
 public enum StatementRowKind
 {
@@ -53,6 +58,8 @@ public enum StatementRowKind
 	Subtotal
 }
 
+#endif
+
 // A display row of the Receipt & Payment Statement: one name column plus one
 // Receipts column and one Payments column
 public sealed class StatementRow
@@ -62,7 +69,7 @@ public sealed class StatementRow
 	public decimal Payments { get; init; }
 	public StatementRowKind Kind { get; init; }
 	// derived styling flag — no manual assignment
-	public int Emphasis => Kind is StatementRowKind.Heading or StatementRowKind.SubItem ? 0 : 1;
+	public int Emphasis => Kind is StatementRowKind.Item or StatementRowKind.SubItem ? 0 : 1;
 }
 
 // A display row of the Deficit Statement

@@ -92,8 +92,8 @@ public static class Budgets
                 module,
                 books.GetValueOrDefault(module),
                 Income: rows.Where(a => a.Type == AccountType.Income).Sum(a => a.Amount),
-                Spent: rows.Where(a => a.Type == AccountType.Expense && a.Direct).Sum(a => a.Amount),
-                Overheads: rows.Where(a => a.Type == AccountType.Expense && !a.Direct).Sum(a => a.Amount));
+                DirectExpense: rows.Where(a => a.Type == AccountType.Expense && a.Direct).Sum(a => a.Amount),
+                IndirectExpense: rows.Where(a => a.Type == AccountType.Expense && !a.Direct).Sum(a => a.Amount));
         }).ToList();
     }
 
@@ -168,7 +168,7 @@ public static class Budgets
 
         decimal Total(AccountType type) => cells.Where(c => heads[c.HeadId].Group.AccountType == type).Sum(c => AmountOf(type, c.Debit, c.Credit));
 
-        return new BudgetReview(usage, unbudgeted, Income: Total(AccountType.Income), SpentSoFar: Total(AccountType.Expense));
+        return new BudgetReview(usage, unbudgeted, Income: Total(AccountType.Income), Expense: Total(AccountType.Expense));
     }
 
     // ---- Before you save -----------------------------

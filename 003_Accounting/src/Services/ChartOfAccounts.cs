@@ -96,6 +96,30 @@ public static class ChartOfAccounts
         return (head, true);
     }
 
+    /// <summary>Returns the bank head with this code - creating and saving it under the Bank Accounts
+    /// group, with its bank account, when it is not there.</summary>
+    public static async Task<AccountHead> EnsureBankAsync(
+        AccountingDbContext context, string code, string bankName, string? branch, string? accountNumber, string? ifsc,
+        CancellationToken cancellationToken = default)
+    {
+        AccountHead? existing = await context.AccountHeads.FirstOrDefaultAsync(h => h.Code == code, cancellationToken);
+        if (existing is not null)
+            return existing;
+
+        AccountGroup group = await context.AccountGroups.FirstOrDefaultAsync(g => g.Code == BankGroupCode, cancellationToken)
+            ?? throw new InvalidOperationException($"The chart of accounts has no Bank Accounts group (code {BankGroupCode}).");
+        var bank = new BankAccount { BankName = bankName, Branch = branch, AccountNumber = accountNumber, IfscCode = ifsc };
+        // The head is named as the bank account shows, the bank and its number.
+        var head = new AccountHead { Code = code, Name = bank.Display, Group = group, CashBankKind = CashBankKind.Bank };
+        head.SerialNumber = await SerialNumbers.NextAsync(context, nameof(AccountHead), "AH");
+        bank.AccountHead = head;
+        bank.SerialNumber = await SerialNumbers.NextAsync(context, nameof(BankAccount), "BA");
+        context.AccountHeads.Add(head);
+        context.BankAccounts.Add(bank);
+        await context.SaveChangesAsync(cancellationToken);
+        return head;
+    }
+
     /// <summary>
     /// Adds the group to the context without saving; the caller saves once every group and head
     /// exists.

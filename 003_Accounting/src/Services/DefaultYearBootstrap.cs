@@ -62,7 +62,7 @@ public sealed class DefaultYearBootstrap
 
             // Inactive years count too, so a database whose years are all inactive gets no new
             // one.
-            if ((await _years!.ListAsync(includeInactive: true, cancellationToken)).Count > 0)
+            if ((await _years!.ListAsync(includeArchived: true, cancellationToken)).Count > 0)
             {
                 _done = true;
                 return null;

@@ -22,6 +22,7 @@ public static class SqlServerDbContextOptionsExtensions
             .ReplaceService<ISqlGenerationHelper, StandInSqlGenerationHelper>()
             .ReplaceService<IHistoryRepository, StandInHistoryRepository>()
             .ReplaceService<IMigrationsSqlGenerator, StandInMigrationsSqlGenerator>()
+            .ReplaceService<IRelationalTypeMappingSource, StandInTypeMappingSource>()
             .AddInterceptors(SysCatalogInterceptor.Instance)
             // Schemas are kept (as name prefixes), so SQLite's "schemas are ignored" warning does not hold.
             .ConfigureWarnings(warnings => warnings.Ignore(SqliteEventId.SchemaConfiguredWarning));
