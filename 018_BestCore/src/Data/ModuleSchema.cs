@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -32,8 +31,6 @@ public static class ModuleSchema
         options.ReplaceService<IMigrationsAssembly, SchemaMigrationsAssembly>();
         // The snapshot is written without a schema too, so the model differs from it by that alone.
         options.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
-        // ...and their tables, indexes and rows go into the schema when they run.
-        options.ReplaceService<IMigrationsAssembly, SchemaMigrationsAssembly>();
         return options;
     }
 
@@ -56,7 +53,14 @@ public static class ModuleSchema
             var migration = base.CreateMigration(migrationClass, activeProvider);
             if (SchemaOf(currentContext.Context) is { } schema)
             {
-                foreach (var operation in migration.UpOperations) FillSchema(operation, schema);
+                var tables = currentContext.Context.Model.GetRelationalModel();
+                foreach (var operation in migration.UpOperations)
+                {
+                    FillSchema(operation, schema);
+                    // Seed rows name their column types, which the migration's own model holds without the schema.
+                    if (operation is InsertDataOperation { ColumnTypes: null } insert && tables.FindTable(insert.Table, schema) is { } table)
+                        insert.ColumnTypes = insert.Columns.Select(c => table.FindColumn(c)?.StoreType!).ToArray();
+                }
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
@@ -87,45 +91,6 @@ public static class ModuleSchema
     {
         public object Create(DbContext context, bool designTime) => (context.GetType(), SchemaOf(context), designTime);
     }
-
-#pragma warning disable EF1001 // EF's own migrations assembly, with the schema put on what it builds.
-    private sealed class SchemaMigrationsAssembly(ICurrentDbContext currentContext, IDbContextOptions options,
-        IMigrationsIdGenerator idGenerator, IDiagnosticsLogger<DbLoggerCategory.Migrations> logger)
-        : MigrationsAssembly(currentContext, options, idGenerator, logger)
-    {
-        public override Migration CreateMigration(TypeInfo migrationClass, string activeProvider)
-        {
-            var migration = base.CreateMigration(migrationClass, activeProvider);
-            if (options.FindExtension<SchemaExtension>()?.Schema is { } schema)
-            {
-                var tables = currentContext.Context.Model.GetRelationalModel();
-                foreach (var operation in migration.UpOperations.Concat(migration.DownOperations))
-                {
-                    Stamp(operation, schema);
-                    // Seed rows name their column types, which the migration's own model holds without the schema.
-                    if (operation is InsertDataOperation { ColumnTypes: null } insert && tables.FindTable(insert.Table, schema) is { } table)
-                        insert.ColumnTypes = insert.Columns.Select(c => table.FindColumn(c)?.StoreType!).ToArray();
-                }
-            }
-            return migration;
-        }
-
-        /// <summary>Sets every schema an operation, or a part of it (a table's columns and keys), leaves unset.</summary>
-        private static void Stamp(MigrationOperation operation, string schema)
-        {
-            foreach (var property in operation.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
-            {
-                var value = property.GetValue(operation);
-                if (property.PropertyType == typeof(string) && property.Name.EndsWith("Schema", StringComparison.Ordinal) && property.CanWrite && value is null)
-                    property.SetValue(operation, schema);
-                else if (value is MigrationOperation part)
-                    Stamp(part, schema);
-                else if (value is IEnumerable<MigrationOperation> parts)
-                    foreach (var each in parts) Stamp(each, schema);
-            }
-        }
-    }
-#pragma warning restore EF1001
 
     private sealed class SchemaExtension(string schema) : IDbContextOptionsExtension
     {
