@@ -53,7 +53,14 @@ public static class ModuleSchema
             var migration = base.CreateMigration(migrationClass, activeProvider);
             if (SchemaOf(currentContext.Context) is { } schema)
             {
-                foreach (var operation in migration.UpOperations) FillSchema(operation, schema);
+                var tables = currentContext.Context.Model.GetRelationalModel();
+                foreach (var operation in migration.UpOperations)
+                {
+                    FillSchema(operation, schema);
+                    // Seed rows name their column types, which the migration's own model holds without the schema.
+                    if (operation is InsertDataOperation { ColumnTypes: null } insert && tables.FindTable(insert.Table, schema) is { } table)
+                        insert.ColumnTypes = insert.Columns.Select(c => table.FindColumn(c)?.StoreType!).ToArray();
+                }
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
