@@ -39,7 +39,7 @@ public class AddRowButton : ComponentBase
         builder.AddComponentParameter(5, "tabindex", "-1");
         builder.AddComponentParameter(6, "RenderStyle", ButtonRenderStyle.Secondary);
         builder.AddComponentParameter(7, "RenderStyleMode", ButtonRenderStyleMode.Outline);
-        builder.AddAttribute(8, "ChildContent", (RenderFragment)RenderContent);
+        builder.AddAttribute(8, "ChildContent", (RenderFragment<RenderFragment>)(_ => RenderContent));
         builder.CloseComponent();
     }
 

@@ -1,4 +1,3 @@
-using Best.Domain.Party;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -11,6 +11,9 @@ public sealed class ExtractPager<T> : IGridPaging
     private IReadOnlyList<T> source;
     private IReadOnlyList<T> rows;
 
+    /// <summary>The text each row is searched in.</summary>
+    public ExtractPager(Func<T, string> haystack) => Haystack = haystack;
+
     public int PageIndex { get; set; }
     public int PageSize { get; private set; }
     public bool ShowSearch { get; private set; }

@@ -1,5 +1,3 @@
-using Best.Domain.Account;
-using Best.Domain.Account.Entities;
 using System;
 using System.Threading;
 

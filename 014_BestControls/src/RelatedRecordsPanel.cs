@@ -44,7 +44,7 @@ namespace Best.Controls
         private readonly string FilterId = $"related-period-{Interlocked.Increment(ref instanceCount)}";
         private DateTime? periodFrom;
         private DateTime? periodTo;
-        private readonly ExtractPager<TItem> pager = new() { Small = true };
+        private readonly ExtractPager<TItem> pager = new(SearchText);
 
         private IReadOnlyList<TItem>? loadedItems;
 
@@ -122,7 +122,7 @@ namespace Best.Controls
                 builder.CloseElement();
                 builder.AddMarkupContent(18, "\r\n                    ");
                 builder.OpenComponent<AppDateEdit<DateTime?>>(19);
-                builder.AddComponentParameter(20, "Id", FilterId + "-from");
+                builder.AddComponentParameter(20, "InputId", FilterId + "-from");
                 builder.AddComponentParameter(21, "Date", periodFrom);
                 builder.AddComponentParameter(22, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
                 {
@@ -142,7 +142,7 @@ namespace Best.Controls
                 builder.CloseElement();
                 builder.AddMarkupContent(30, "\r\n                    ");
                 builder.OpenComponent<AppDateEdit<DateTime?>>(31);
-                builder.AddComponentParameter(32, "Id", FilterId + "-to");
+                builder.AddComponentParameter(32, "InputId", FilterId + "-to");
                 // Keeps the To picker from going earlier than From; the filter itself does not
                 // enforce From <= To, so an inverted range yields no rows.
                 builder.AddComponentParameter(33, "MinDate", periodFrom);

@@ -12,7 +12,7 @@ namespace Best.Controls;
 /// Report filter bar, generic over the date type, with either a From/To range or a single "as on"
 /// date plus load, export and print actions.
 /// </summary>
-public class ReportFilterBar<TDate> : ComponentBase
+public partial class ReportFilterBar<TDate> : ComponentBase
 {
     [Inject] private IJSRuntime JS { get; set; } = default!;
 

@@ -66,19 +66,19 @@ public class BudgetReviewPage : AccountingViewPage
             builder.AddAttribute(21, "style", "width: 180px;");
             builder.AddMarkupContent(22, "<label class=\"form-label mb-1 small\" for=\"budgetReviewAsOnInput\">As on</label>");
             builder.OpenComponent<AppDateEdit<DateTime>>(23);
-            builder.AddComponentParameter(24, "Id", "budgetReviewAsOnInput");
+            builder.AddComponentParameter(24, "InputId", "budgetReviewAsOnInput");
             builder.AddComponentParameter(25, "Compact", (bool?)true);
-            builder.AddComponentParameter(26, "Value", asOn);
+            builder.AddComponentParameter(26, "Date", asOn);
             // Each date change reloads the whole review for the new cut-off, so the cards and both
             // grids always match the date shown in the field.
-            builder.AddComponentParameter(27, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
+            builder.AddComponentParameter(27, "DateChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
             {
                 asOn = value;
                 await LoadAsync();
             }));
             // The editor takes a ValueExpression pointing at the field, and it has to point at
             // asOn so that it matches the value being bound.
-            builder.AddComponentParameter(28, "ValueExpression", (Expression<Func<DateTime>>)(() => asOn));
+            builder.AddComponentParameter(28, "DateExpression", (Expression<Func<DateTime>>)(() => asOn));
             builder.CloseComponent();
             builder.CloseElement();
             builder.OpenComponent<DxButton>(30);
@@ -414,9 +414,9 @@ public class BudgetReviewPage : AccountingViewPage
     static BadgeTone ToneOf(BudgetState state) => state switch
     {
         BudgetState.Over => BadgeTone.Danger,
-        BudgetState.Near => BadgeTone.Warning,
+        BudgetState.Near => BadgeTone.Warn,
         BudgetState.NotStarted => BadgeTone.Info,
-        _ => BadgeTone.Neutral,
+        _ => BadgeTone.Muted,
     };
 
     /// <summary>

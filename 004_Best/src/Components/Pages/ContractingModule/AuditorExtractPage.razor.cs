@@ -92,9 +92,9 @@ public class AuditorExtractPage : ComponentBase
     private void BuildPanel(RenderTreeBuilder builder)
     {
         builder.OpenComponent<ReportFilterBar<DateTime>>(0);
-        builder.AddComponentParameter(1, "StorageKey", "audit");
+        builder.AddComponentParameter(1, "IdPrefix", "audit");
         builder.AddComponentParameter(2, "OnLoad", EventCallback.Factory.Create(this, LoadAsync));
-        builder.AddComponentParameter(3, "LoadButtonCssClass", "load-extract-btn");
+        builder.AddComponentParameter(3, "LoadCssClass", "load-extract-btn");
         // Loading is disabled while a load is running, which stops two loads from overlapping and
         // racing to set result.
         builder.AddComponentParameter(4, "LoadEnabled", !isLoading);

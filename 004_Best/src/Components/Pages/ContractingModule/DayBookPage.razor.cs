@@ -71,7 +71,7 @@ namespace Best.Components.Pages.ContractingModule
         private void BuildReport(RenderTreeBuilder builder)
         {
             builder.OpenComponent<ReportFilterBar<DateTime>>(0);
-            builder.AddComponentParameter(1, "Id", "dayBook");
+            builder.AddComponentParameter(1, "IdPrefix", "dayBook");
             builder.AddComponentParameter(2, "OnLoad",
                 EventCallback.Factory.Create(this, LoadAsync));
             builder.AddComponentParameter(3, "LoadButtonId", "load-daybook-btn");

@@ -60,8 +60,8 @@ public class ProjectProfitPage : ComponentBase
     {
         builder.OpenComponent<ReportFilterBar<DateTime?>>(0);
         builder.AddComponentParameter(1, "IdPrefix", "profit");
-        builder.AddComponentParameter(2, "FromPlaceholder", "Start");
-        builder.AddComponentParameter(3, "ToPlaceholder", "Today");
+        builder.AddComponentParameter(2, "FromNullText", "Start");
+        builder.AddComponentParameter(3, "ToNullText", "Today");
         builder.AddComponentParameter(4, "OnLoad", EventCallback.Factory.Create(this, LoadAsync));
         builder.AddComponentParameter(5, "LoadButtonId", "load-profit-btn");
         builder.AddComponentParameter(6, "LoadEnabled", !isLoading);

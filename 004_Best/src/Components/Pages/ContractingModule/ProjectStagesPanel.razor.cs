@@ -137,10 +137,10 @@ namespace Best.Components.Pages.ContractingModule
                     RenderAllocationBadge(builder, BadgeTone.Danger, "Over-allocated");
                     break;
                 case AllocationState.Under:
-                    RenderAllocationBadge(builder, BadgeTone.Warning, "Not fully allocated");
+                    RenderAllocationBadge(builder, BadgeTone.Warn, "Not fully allocated");
                     break;
                 case AllocationState.Balanced:
-                    RenderAllocationBadge(builder, BadgeTone.Success, "Fully allocated");
+                    RenderAllocationBadge(builder, BadgeTone.Ok, "Fully allocated");
                     break;
             }
         }

@@ -348,10 +348,10 @@ public class ReceivablesPage : ComponentBase
         builder.AddComponentParameter(9, "PrintUrl", PrintUrl);
         builder.AddComponentParameter(10, "PrintButtonId", "print-receivables-btn");
         builder.AddComponentParameter(11, "PrintEnabled", Visible.Count > 0);
-        builder.AddComponentParameter(12, "Value", asOn);
+        builder.AddComponentParameter(12, "AsOn", asOn);
         // Changing the date only stores it; the report is rebuilt when Load is pressed.
-        builder.AddComponentParameter(13, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => { asOn = value; }));
-        builder.AddComponentParameter(14, "ValueExpression", (Expression<Func<DateTime>>)(() => asOn));
+        builder.AddComponentParameter(13, "AsOnChanged", EventCallback.Factory.Create<DateTime>(this, value => { asOn = value; }));
+        builder.AddComponentParameter(14, "AsOnExpression", (Expression<Func<DateTime>>)(() => asOn));
         builder.AddAttribute(15, "ChildContent", (RenderFragment)RenderFilters);
         builder.CloseComponent();
 

@@ -215,7 +215,7 @@ namespace Best.Components.Pages.EducationModule
                 if (((AcademicYear)cell.DataItem).IsCurrent)
                 {
                     badge.OpenComponent<StatusBadge>(0);
-                    badge.AddComponentParameter(1, "Tone", BadgeTone.Success);
+                    badge.AddComponentParameter(1, "Tone", BadgeTone.Ok);
                     badge.AddComponentParameter(2, "Text", "Current");
                     badge.CloseComponent();
                 }

@@ -223,15 +223,15 @@ public class AttendancePage : EduViewPage
             builder.OpenElement(6, "div");
             builder.AddAttribute(7, "class", "d-flex gap-2 flex-wrap pb-1 ms-auto");
             builder.AddAttribute(8, "id", "attendanceCounts");
-            Badge(builder, 9, BadgeTone.Success,
+            Badge(builder, 9, BadgeTone.Ok,
                 $"Present {Count(AttendanceStatus.Present)}", "attendancePresent");
-            Badge(builder, 10, Count(AttendanceStatus.Absent) > 0 ? BadgeTone.Danger : BadgeTone.Neutral,
+            Badge(builder, 10, Count(AttendanceStatus.Absent) > 0 ? BadgeTone.Danger : BadgeTone.Muted,
                 $"Absent {Count(AttendanceStatus.Absent)}", "attendanceAbsent");
-            Badge(builder, 11, Count(AttendanceStatus.Late) > 0 ? BadgeTone.Warning : BadgeTone.Neutral,
+            Badge(builder, 11, Count(AttendanceStatus.Late) > 0 ? BadgeTone.Warn : BadgeTone.Muted,
                 $"Late {Count(AttendanceStatus.Late)}", "attendanceLate");
-            Badge(builder, 12, Count(AttendanceStatus.HalfDay) > 0 ? BadgeTone.Warning : BadgeTone.Neutral,
+            Badge(builder, 12, Count(AttendanceStatus.HalfDay) > 0 ? BadgeTone.Warn : BadgeTone.Muted,
                 $"Half day {Count(AttendanceStatus.HalfDay)}", "attendanceHalfDay");
-            Badge(builder, 13, Count(AttendanceStatus.Leave) > 0 ? BadgeTone.Info : BadgeTone.Neutral,
+            Badge(builder, 13, Count(AttendanceStatus.Leave) > 0 ? BadgeTone.Info : BadgeTone.Muted,
                 $"Leave {Count(AttendanceStatus.Leave)}", "attendanceLeave");
             builder.CloseElement();
         }
@@ -258,7 +258,7 @@ public class AttendancePage : EduViewPage
 
         builder.OpenElement(17, "div");
         builder.AddAttribute(18, "class", "d-flex align-items-center gap-2 mb-2");
-        Badge(builder, 19, alreadyMarked ? BadgeTone.Info : BadgeTone.Warning,
+        Badge(builder, 19, alreadyMarked ? BadgeTone.Info : BadgeTone.Warn,
             alreadyMarked ? "Marked for " + MarkedFor + " - saving replaces it" : "Not marked yet for " + MarkedFor,
             "attendanceMarkedBadge");
 

@@ -183,9 +183,9 @@ public class BookIssues : EduEntryPage<BookIssue>
 
     private BadgeTone StatusTone(BookIssue issue) => issue.Status switch
     {
-        BookIssueStatus.Returned => BadgeTone.Positive,
-        BookIssueStatus.Lost => BadgeTone.Attention,
-        _ => IsOverdue(issue) ? BadgeTone.Attention : BadgeTone.Info,
+        BookIssueStatus.Returned => BadgeTone.Ok,
+        BookIssueStatus.Lost => BadgeTone.Warn,
+        _ => IsOverdue(issue) ? BadgeTone.Warn : BadgeTone.Info,
     };
 
     /// <summary>
@@ -377,21 +377,21 @@ public class BookIssues : EduEntryPage<BookIssue>
         // 0 and would read as none left.
         if (Entity.BookId > 0)
         {
-            AddBadge(builder, 20, copiesOnShelf > 0 ? BadgeTone.Positive : BadgeTone.Attention,
+            AddBadge(builder, 20, copiesOnShelf > 0 ? BadgeTone.Ok : BadgeTone.Warn,
                 $"Copies on the shelf: {copiesOnShelf}", "bookIssueOnShelf");
         }
 
         // The due badge shows only for a positive amount left to pay.
         if (Entity.FineDue > 0)
         {
-            AddBadge(builder, 30, BadgeTone.Attention, $"Fine due: {Entity.FineDue:N2}", "bookIssueFineDue");
+            AddBadge(builder, 30, BadgeTone.Warn, $"Fine due: {Entity.FineDue:N2}", "bookIssueFineDue");
         }
 
         // Shown in place of any payment editing. The paid box and paid-on date below go read-only
         // for such a fine.
         if (FineFromDeposit)
         {
-            AddBadge(builder, 40, BadgeTone.Neutral,
+            AddBadge(builder, 40, BadgeTone.Muted,
                 "Fine set off against the caution deposit by a No Due Certificate", "bookIssueFineFromDeposit");
         }
 
@@ -454,13 +454,13 @@ public class BookIssues : EduEntryPage<BookIssue>
             b.OpenComponent<AppDateEdit<DateTime>>(0);
             b.AddComponentParameter(1, "InputId", "bookIssueDateInput");
             b.AddComponentParameter(2, "ShowValidationIcon", (bool?)true);
-            b.AddComponentParameter(3, "Value", Entity.IssueDate);
-            b.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value =>
+            b.AddComponentParameter(3, "Date", Entity.IssueDate);
+            b.AddComponentParameter(4, "DateChanged", EventCallback.Factory.Create<DateTime>(this, value =>
             {
                 Entity.IssueDate = value;
                 IssueDateChanged();
             }));
-            b.AddComponentParameter(5, "ValueExpression", (Expression<Func<DateTime>>)(() => Entity.IssueDate));
+            b.AddComponentParameter(5, "DateExpression", (Expression<Func<DateTime>>)(() => Entity.IssueDate));
             b.CloseComponent();
         });
 
@@ -471,13 +471,13 @@ public class BookIssues : EduEntryPage<BookIssue>
             b.AddComponentParameter(2, "ShowValidationIcon", (bool?)true);
             // The picker offers no due date before the issue date.
             b.AddComponentParameter(3, "MinDate", (DateTime?)Entity.IssueDate);
-            b.AddComponentParameter(4, "Value", Entity.DueDate);
-            b.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value =>
+            b.AddComponentParameter(4, "Date", Entity.DueDate);
+            b.AddComponentParameter(5, "DateChanged", EventCallback.Factory.Create<DateTime>(this, value =>
             {
                 Entity.DueDate = value;
                 Recompute();
             }));
-            b.AddComponentParameter(6, "ValueExpression", (Expression<Func<DateTime>>)(() => Entity.DueDate));
+            b.AddComponentParameter(6, "DateExpression", (Expression<Func<DateTime>>)(() => Entity.DueDate));
             b.CloseComponent();
         });
 
@@ -487,13 +487,13 @@ public class BookIssues : EduEntryPage<BookIssue>
             b.AddComponentParameter(1, "InputId", "bookIssueReturnInput");
             b.AddComponentParameter(2, "ShowValidationIcon", (bool?)false);
             b.AddComponentParameter(3, "NullText", "#when it came back");
-            b.AddComponentParameter(4, "Value", Entity.ReturnDate);
-            b.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
+            b.AddComponentParameter(4, "Date", Entity.ReturnDate);
+            b.AddComponentParameter(5, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
             {
                 Entity.ReturnDate = value;
                 Recompute();
             }));
-            b.AddComponentParameter(6, "ValueExpression", (Expression<Func<DateTime?>>)(() => Entity.ReturnDate));
+            b.AddComponentParameter(6, "DateExpression", (Expression<Func<DateTime?>>)(() => Entity.ReturnDate));
             b.CloseComponent();
         });
 
@@ -565,9 +565,9 @@ public class BookIssues : EduEntryPage<BookIssue>
                 // A payment cannot be dated in the future.
                 b.AddComponentParameter(3, "MaxDate", (DateTime?)Today);
                 b.AddComponentParameter(4, "ReadOnly", FineFromDeposit);
-                b.AddComponentParameter(5, "Value", Entity.FinePaidOn);
-                b.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<DateTime?>(this, value => Entity.FinePaidOn = value));
-                b.AddComponentParameter(7, "ValueExpression", (Expression<Func<DateTime?>>)(() => Entity.FinePaidOn));
+                b.AddComponentParameter(5, "Date", Entity.FinePaidOn);
+                b.AddComponentParameter(6, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value => Entity.FinePaidOn = value));
+                b.AddComponentParameter(7, "DateExpression", (Expression<Func<DateTime?>>)(() => Entity.FinePaidOn));
                 b.CloseComponent();
             });
 

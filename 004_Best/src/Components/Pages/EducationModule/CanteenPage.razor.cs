@@ -89,12 +89,12 @@ public class CanteenPage : EduViewPage
         __builder.CloseComponent();
         __builder.AddMarkupContent(31, "\r\n            ");
         __builder.OpenComponent<global::Best.Controls.StatusBadge>(32);
-        __builder.AddComponentParameter(33, "Tone", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Best.Controls.BadgeTone>(global::Best.Controls.BadgeTone.Neutral));
+        __builder.AddComponentParameter(33, "Tone", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Best.Controls.BadgeTone>(global::Best.Controls.BadgeTone.Muted));
         __builder.AddComponentParameter(34, "Text", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>($"Today: {billsToday} bill(s), {salesToday:N2}"));
         __builder.CloseComponent();
         __builder.AddMarkupContent(35, "\r\n            ");
         __builder.OpenComponent<global::Best.Controls.StatusBadge>(36);
-        __builder.AddComponentParameter(37, "Tone", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Best.Controls.BadgeTone>(global::Best.Controls.BadgeTone.Success));
+        __builder.AddComponentParameter(37, "Tone", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Best.Controls.BadgeTone>(global::Best.Controls.BadgeTone.Ok));
         __builder.AddComponentParameter(38, "Text", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>($"This month: {salesMonth:N2}"));
         __builder.CloseComponent();
         __builder.CloseElement();

@@ -423,7 +423,7 @@ public class Exams : EduEntryPage<Exam>
                 // The badge reads IsPublished from the row item directly.
                 var exam = (Exam)cell.DataItem;
                 badge.OpenComponent<StatusBadge>(0);
-                badge.AddComponentParameter(1, "Tone", exam.IsPublished ? BadgeTone.Success : BadgeTone.Neutral);
+                badge.AddComponentParameter(1, "Tone", exam.IsPublished ? BadgeTone.Ok : BadgeTone.Muted);
                 badge.AddComponentParameter(2, "Text", exam.IsPublished ? "Published" : "Not published");
                 badge.CloseComponent();
             }));

@@ -200,10 +200,10 @@ namespace Best.Components.Pages.EducationModule
             ? BadgeTone.Danger
             : invoice.Status switch
             {
-                InvoiceStatus.Paid => BadgeTone.Success,
+                InvoiceStatus.Paid => BadgeTone.Ok,
                 InvoiceStatus.PartlyPaid => BadgeTone.Info,
-                InvoiceStatus.Cancelled => BadgeTone.Secondary,
-                _ => BadgeTone.Warning,
+                InvoiceStatus.Cancelled => BadgeTone.Muted,
+                _ => BadgeTone.Warn,
             };
 
         private void Recalculate() => FeeRules.Recalculate(Entity);
@@ -801,7 +801,7 @@ namespace Best.Components.Pages.EducationModule
             var percent = ConcessionPercentOf(Entity.StudentId);
             if (percent > 0)
             {
-                Badge(builder, 5, BadgeTone.Secondary, $"Concession {percent:0.##}%", "feeInvoiceConcessionBadge");
+                Badge(builder, 5, BadgeTone.Muted, $"Concession {percent:0.##}%", "feeInvoiceConcessionBadge");
             }
             builder.CloseElement();
         }

@@ -91,7 +91,7 @@ public class HallAllocationPage : EduViewPage
         if (Loading)
         {
             builder.OpenComponent<Skeleton>(117);
-            builder.AddComponentParameter(118, "Kind", Skeleton.SkeletonKind.Grid);
+            builder.AddComponentParameter(118, "Kind", Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(119, "Count", 1);
             builder.CloseComponent();
         }
@@ -251,13 +251,13 @@ public class HallAllocationPage : EduViewPage
             builder.OpenComponent<StatusBadge>(97);
             // Green only when the picked seats cover every candidate. A session with no candidates
             // stays a warning even though 0 >= 0.
-            builder.AddComponentParameter(98, "Tone", SeatsPicked >= session.Candidates && session.Candidates > 0 ? BadgeTone.Success : BadgeTone.Warning);
+            builder.AddComponentParameter(98, "Tone", SeatsPicked >= session.Candidates && session.Candidates > 0 ? BadgeTone.Ok : BadgeTone.Warn);
             builder.AddComponentParameter(99, "Text", $"Seats picked: {SeatsPicked} of {session.Candidates} candidates");
             builder.AddComponentParameter(100, "Id", "hallSeatsPicked");
             builder.CloseComponent();
 
             builder.OpenComponent<StatusBadge>(102);
-            builder.AddComponentParameter(103, "Tone", seats.Count > 0 ? BadgeTone.Info : BadgeTone.Neutral);
+            builder.AddComponentParameter(103, "Tone", seats.Count > 0 ? BadgeTone.Info : BadgeTone.Muted);
             builder.AddComponentParameter(104, "Text", seats.Count > 0 ? $"{seats.Count} seated in {AllocatedRooms.Count} hall(s)" : "Not allocated yet");
             builder.AddComponentParameter(105, "Id", "hallSeated");
             builder.CloseComponent();

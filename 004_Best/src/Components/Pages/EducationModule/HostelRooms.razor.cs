@@ -204,7 +204,7 @@ public class HostelRooms : EduEntryPage<HostelRoom>
                 b.OpenComponent<Best.Controls.StatusBadge>(127);
                 // Full counts as danger: 4 taken of 4 beds shows red, as does more taken than
                 // beds.
-                b.AddAttribute(128, "Tone", taken >= Entity.Beds ? Best.Controls.BadgeTone.Danger : Best.Controls.BadgeTone.Success);
+                b.AddAttribute(128, "Tone", taken >= Entity.Beds ? Best.Controls.BadgeTone.Danger : Best.Controls.BadgeTone.Ok);
                 b.AddAttribute(129, "Text", $"{taken} of {Entity.Beds} beds taken today");
                 b.CloseComponent();
                 b.CloseElement();

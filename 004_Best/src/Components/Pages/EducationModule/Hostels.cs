@@ -225,7 +225,7 @@ public class Hostels : EduEntryPage<Hostel>
             builder.CloseComponent();
             builder.OpenComponent<StatusBadge>(10);
             builder.AddComponentParameter(11, "Tone",
-                rooms.Count > 0 && rooms.All(r => r.Full) ? BadgeTone.Warning : BadgeTone.Neutral);
+                rooms.Count > 0 && rooms.All(r => r.Full) ? BadgeTone.Warn : BadgeTone.Muted);
             builder.AddComponentParameter(12, "Text", $"{rooms.Sum(r => r.Taken)} staying, {rooms.Sum(r => r.Free)} free");
             builder.CloseComponent();
             builder.AddMarkupContent(13, "<a href=\"/education/hostel-rooms\" class=\"small\">Rooms and beds</a>");

@@ -158,10 +158,10 @@ public class MarksPage : EduViewPage
         builder.AddContent(6, $"out of {current.MaxMarks.ToString("0.##")}, pass {current.PassingMarks.ToString("0.##")}");
         builder.CloseElement();
         RenderBadge(builder, 7, BadgeTone.Info, $"Entered {rows.Count(r => !r.Absent && r.Marks != null)}", "marksEntered");
-        RenderBadge(builder, 8, BadgeTone.Neutral, $"Absent {rows.Count(r => r.Absent)}", "marksAbsent");
-        RenderBadge(builder, 9, Remaining == 0 ? BadgeTone.Success : BadgeTone.Danger, $"Remaining {Remaining}", "marksRemaining");
+        RenderBadge(builder, 8, BadgeTone.Muted, $"Absent {rows.Count(r => r.Absent)}", "marksAbsent");
+        RenderBadge(builder, 9, Remaining == 0 ? BadgeTone.Ok : BadgeTone.Danger, $"Remaining {Remaining}", "marksRemaining");
         if (published)
-            RenderBadge(builder, 10, BadgeTone.Warning, "Results are published - a change here changes them", "marksPublished");
+            RenderBadge(builder, 10, BadgeTone.Warn, "Results are published - a change here changes them", "marksPublished");
         builder.CloseElement();
 
         builder.OpenElement(11, "div");

@@ -99,25 +99,25 @@ namespace Best.Components.Pages.EducationModule
                 fields.AddAttribute(108, "class", "d-flex align-items-center gap-2 mt-1 flex-wrap");
 
                 fields.OpenComponent<StatusBadge>(109);
-                fields.AddComponentParameter(110, "Tone", dues.FeeBalance > 0 ? BadgeTone.Danger : BadgeTone.Success);
+                fields.AddComponentParameter(110, "Tone", dues.FeeBalance > 0 ? BadgeTone.Danger : BadgeTone.Ok);
                 fields.AddComponentParameter(111, "Text", $"Fees balance: {dues.FeeBalance:N2}");
                 fields.AddComponentParameter(112, "Id", "noDueFees");
                 fields.CloseComponent();
 
                 fields.OpenComponent<StatusBadge>(114);
-                fields.AddComponentParameter(115, "Tone", dues.LibraryFines > 0 ? BadgeTone.Danger : BadgeTone.Success);
+                fields.AddComponentParameter(115, "Tone", dues.LibraryFines > 0 ? BadgeTone.Danger : BadgeTone.Ok);
                 fields.AddComponentParameter(116, "Text", $"Library fines: {dues.LibraryFines:N2}");
                 fields.AddComponentParameter(117, "Id", "noDueFines");
                 fields.CloseComponent();
 
                 fields.OpenComponent<StatusBadge>(119);
-                fields.AddComponentParameter(120, "Tone", dues.BooksOut > 0 ? BadgeTone.Danger : BadgeTone.Success);
+                fields.AddComponentParameter(120, "Tone", dues.BooksOut > 0 ? BadgeTone.Danger : BadgeTone.Ok);
                 fields.AddComponentParameter(121, "Text", $"Books not returned: {dues.BooksOut}");
                 fields.AddComponentParameter(122, "Id", "noDueBooks");
                 fields.CloseComponent();
 
                 fields.OpenComponent<StatusBadge>(124);
-                fields.AddComponentParameter(125, "Tone", dues.DepositHeld > 0 ? BadgeTone.Info : BadgeTone.Neutral);
+                fields.AddComponentParameter(125, "Tone", dues.DepositHeld > 0 ? BadgeTone.Info : BadgeTone.Muted);
                 fields.AddComponentParameter(126, "Text", $"Caution deposit held: {dues.DepositHeld:N2}");
                 fields.AddComponentParameter(127, "Id", "noDueDeposit");
                 fields.CloseComponent();

@@ -62,23 +62,23 @@ namespace Best.Components.Pages.EducationModule
         // Colour a notice by what it means.
         private static BadgeTone KindTone(NoticeKind kind) => kind switch
         {
-            NoticeKind.Announcement => BadgeTone.Warning,
-            NoticeKind.Holiday => BadgeTone.Primary,
-            NoticeKind.Event => BadgeTone.Success,
+            NoticeKind.Announcement => BadgeTone.Warn,
+            NoticeKind.Holiday => BadgeTone.Info,
+            NoticeKind.Event => BadgeTone.Ok,
             NoticeKind.Reminder => BadgeTone.Info,
-            _ => BadgeTone.Secondary
+            _ => BadgeTone.Muted
         };
 
         // How a notice stands on the board today.
         private BadgeTone BoardTone(Notice notice)
         {
             if (!notice.IsPublished)
-                return BadgeTone.Secondary;
+                return BadgeTone.Muted;
             if (notice.IsShownOn(Today))
-                return BadgeTone.Success;
+                return BadgeTone.Ok;
             // A published notice not showing today is either still to start or already past its
             // end; a future start day tells the two apart.
-            return notice.ShowFrom.Date > Today ? BadgeTone.Info : BadgeTone.Secondary;
+            return notice.ShowFrom.Date > Today ? BadgeTone.Info : BadgeTone.Muted;
         }
 
         private string BoardText(Notice notice)

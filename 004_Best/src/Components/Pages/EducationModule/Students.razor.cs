@@ -718,7 +718,7 @@ public class Students : EduEntryPage<Student>
                         __builder3.AddAttribute(383, "class", "d-flex align-items-center gap-2 flex-wrap mt-1");
 
                         __builder3.OpenComponent<StatusBadge>(384);
-                        __builder3.AddComponentParameter(385, "Tone", BadgeTone.Neutral);
+                        __builder3.AddComponentParameter(385, "Tone", BadgeTone.Muted);
                         __builder3.AddComponentParameter(386, "Text", record.AcademicYear?.Name ?? "-");
                         __builder3.CloseComponent();
 
@@ -1099,11 +1099,11 @@ public class Students : EduEntryPage<Student>
 
     private static BadgeTone StatusTone(StudentStatus status) => status switch
     {
-        StudentStatus.Studying => BadgeTone.Success,
+        StudentStatus.Studying => BadgeTone.Ok,
         StudentStatus.Graduated => BadgeTone.Info,
         StudentStatus.NotReturned => BadgeTone.Danger,
-        StudentStatus.Left => BadgeTone.Warning,
-        _ => BadgeTone.Neutral
+        StudentStatus.Left => BadgeTone.Warn,
+        _ => BadgeTone.Muted
     };
 
     /// <summary>
@@ -1112,9 +1112,9 @@ public class Students : EduEntryPage<Student>
     private static BadgeTone ResultTone(YearResult result) => result switch
     {
         YearResult.Promoted => BadgeTone.Info,
-        YearResult.Repeated or YearResult.NotDecided => BadgeTone.Success,
+        YearResult.Repeated or YearResult.NotDecided => BadgeTone.Ok,
         YearResult.TransferCertificate => BadgeTone.Danger,
-        _ => BadgeTone.Neutral
+        _ => BadgeTone.Muted
     };
 
     /// <summary>The concession as it reads on the grid: a percentage, or nothing.</summary>

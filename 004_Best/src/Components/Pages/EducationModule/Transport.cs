@@ -208,7 +208,7 @@ public class Transport : EduEntryPage<StudentTransport>
         __builder2.OpenComponent<global::Best.Controls.StatusBadge>(121);
         // The badge turns to Warning once the count reaches capacity, not only past it. With
         // capacity 40, 39 taken shows Info and 40 taken shows Warning.
-        __builder2.AddComponentParameter(122, "Tone", seatsTaken >= vehicle.Capacity ? global::Best.Controls.BadgeTone.Warning : global::Best.Controls.BadgeTone.Info);
+        __builder2.AddComponentParameter(122, "Tone", seatsTaken >= vehicle.Capacity ? global::Best.Controls.BadgeTone.Warn : global::Best.Controls.BadgeTone.Info);
         __builder2.AddComponentParameter(123, "Text", $"{seatsTaken} of {vehicle.Capacity} seats taken");
         __builder2.CloseComponent();
         __builder2.CloseElement();

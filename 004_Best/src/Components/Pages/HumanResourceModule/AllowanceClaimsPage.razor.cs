@@ -133,8 +133,8 @@ namespace Best.Components.Pages.HumanResourceModule
         {
             ClaimStatus.Approved => BadgeTone.Info,
             ClaimStatus.Rejected => BadgeTone.Danger,
-            ClaimStatus.Paid => BadgeTone.Success,
-            _ => BadgeTone.Neutral
+            ClaimStatus.Paid => BadgeTone.Ok,
+            _ => BadgeTone.Muted
         };
 
         /// <summary>

@@ -57,9 +57,9 @@ public partial class AttendanceEntries : HrEntryPage<Attendance>
 
     private static BadgeTone StatusTone(AttendanceStatus status) => status switch
     {
-        AttendanceStatus.Present => BadgeTone.Positive,
-        AttendanceStatus.HalfDay => BadgeTone.Warning,
-        _ => BadgeTone.Neutral
+        AttendanceStatus.Present => BadgeTone.Ok,
+        AttendanceStatus.HalfDay => BadgeTone.Warn,
+        _ => BadgeTone.Muted
     };
 
     /// <summary>A fresh entry is for today - the person at the screen almost always means now.</summary>

@@ -78,7 +78,7 @@ using Microsoft.AspNetCore.Authorization;
             __builder.AddMarkupContent(11, "<p class=\"text-muted small mb-2\">\r\n        Salary paid and tax deducted in a tax year (April to March), added up from the finalised payroll runs. The Estimate is worked out from the\r\n        employee\'s pay rate and tax declarations for the whole year - it is a guide, shown only for an employee with a declaration for the year.\r\n        TDS short / excess is the estimate less the TDS deducted so far. Print a row for the employee\'s own records - it is not Form 16.\r\n    </p>");
             if (loading) {
                 __builder.OpenComponent<Best.Controls.Skeleton>(12);
-                __builder.AddComponentParameter(13, "Kind", Best.Controls.Skeleton.SkeletonKind.Grid);
+                __builder.AddComponentParameter(13, "Kind", Best.Controls.Skeleton.SkeletonKind.Table);
                 __builder.AddComponentParameter(14, "Count", (int)(1));
                 __builder.CloseComponent();
             } else {

@@ -59,7 +59,7 @@ public class CompOffPage : ComponentBase
         if (loading)
         {
             __builder.OpenComponent<Best.Controls.Skeleton>(12);
-            __builder.AddComponentParameter(13, "Kind", Best.Controls.Skeleton.SkeletonKind.Row);
+            __builder.AddComponentParameter(13, "Kind", Best.Controls.Skeleton.SkeletonKind.Table);
             __builder.AddComponentParameter(14, "Count", 1);
             __builder.CloseComponent();
         }

@@ -102,7 +102,7 @@ namespace Best.Components.Pages.HumanResourceModule
             if (loading)
             {
                 builder.OpenComponent<Skeleton>(30);
-                builder.AddComponentParameter(31, "Kind", Skeleton.SkeletonKind.Grid);
+                builder.AddComponentParameter(31, "Kind", Skeleton.SkeletonKind.Table);
                 builder.AddComponentParameter(32, "Count", 1);
                 builder.CloseComponent();
             }

@@ -165,7 +165,7 @@ public class DocumentsExpiring : ComponentBase
         if (loading)
         {
             builder.OpenComponent<Skeleton>(50);
-            builder.AddComponentParameter(51, "Kind", Skeleton.SkeletonKind.Grid);
+            builder.AddComponentParameter(51, "Kind", Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(52, "Count", 1);
             builder.CloseComponent();
         }

@@ -38,7 +38,7 @@ namespace Best.Components.Pages.HumanResourceModule
                     break;
                 case DocumentExpiryState.ExpiringSoon:
                     builder.OpenComponent<StatusBadge>(5);
-                    builder.AddComponentParameter(6, "Tone", BadgeTone.Warning);
+                    builder.AddComponentParameter(6, "Tone", BadgeTone.Warn);
                     builder.AddComponentParameter(7, "data-state", "expiring");
                     builder.AddAttribute(8, "ChildContent", (RenderFragment)(content =>
                         content.AddContent(9, DocumentRules.ExpiryText(ValidUntil, Today))));
@@ -46,7 +46,7 @@ namespace Best.Components.Pages.HumanResourceModule
                     break;
                 case DocumentExpiryState.Valid:
                     builder.OpenComponent<StatusBadge>(10);
-                    builder.AddComponentParameter(11, "Tone", BadgeTone.Success);
+                    builder.AddComponentParameter(11, "Tone", BadgeTone.Ok);
                     builder.AddComponentParameter(12, "data-state", "valid");
                     // Only the valid badge passes fixed Text instead of ChildContent, since it
                     // shows no expiry date.

@@ -234,9 +234,9 @@ public partial class IdCardsPanel
 
     private static BadgeTone StatusTone(IdCardStatus status) => status switch
     {
-        IdCardStatus.Active => BadgeTone.Success,
+        IdCardStatus.Active => BadgeTone.Ok,
         IdCardStatus.Expired => BadgeTone.Muted,
-        IdCardStatus.Lost => BadgeTone.Warning,
+        IdCardStatus.Lost => BadgeTone.Warn,
         IdCardStatus.Deactivated => BadgeTone.Muted,
         _ => BadgeTone.Info,
     };

@@ -97,7 +97,7 @@ public class PayDeductionsPage : ComponentBase
         if (loading)
         {
             builder.OpenComponent<Best.Controls.Skeleton>(8);
-            builder.AddComponentParameter(9, "Kind", Best.Controls.Skeleton.SkeletonKind.list);
+            builder.AddComponentParameter(9, "Kind", Best.Controls.Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(10, "Count", 1);
             builder.CloseComponent();
         }

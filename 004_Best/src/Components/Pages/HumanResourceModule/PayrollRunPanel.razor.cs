@@ -159,7 +159,7 @@ public class PayrollRunPanel : ComponentBase
         if (current.IsFinalised)
         {
             builder.OpenComponent<StatusBadge>(11);
-            builder.AddComponentParameter(12, "Tone", BadgeTone.Success);
+            builder.AddComponentParameter(12, "Tone", BadgeTone.Ok);
             builder.AddComponentParameter(13, "Id", "payrollStatus");
             builder.AddComponentParameter(14, "Text", "Finalised");
             builder.CloseComponent();
@@ -486,7 +486,7 @@ public class PayrollRunPanel : ComponentBase
                 if (onHold.Contains(line.EmployeeId))
                 {
                     content.OpenComponent<StatusBadge>(213);
-                    content.AddComponentParameter(214, "Tone", BadgeTone.Warning);
+                    content.AddComponentParameter(214, "Tone", BadgeTone.Warn);
                     content.AddComponentParameter(215, "Text", "Hold - no due pending");
                     content.AddComponentParameter(216, "CssClass", "ms-1");
                     content.CloseComponent();
@@ -889,7 +889,7 @@ public class PayrollRunPanel : ComponentBase
                 if (posting.Status == PayrollPostingStatus.Posted)
                 {
                     content.OpenComponent<StatusBadge>(475);
-                    content.AddComponentParameter(476, "Tone", BadgeTone.Success);
+                    content.AddComponentParameter(476, "Tone", BadgeTone.Ok);
                     content.AddComponentParameter(477, "data-status", "posted");
                     content.AddComponentParameter(478, "Text", "Posted");
                     content.CloseComponent();

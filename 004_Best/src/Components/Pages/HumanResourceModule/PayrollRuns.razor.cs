@@ -240,7 +240,7 @@ public class PayrollRuns : HrEntryPage<PayrollRun>
         {
             PayrollRun r = (PayrollRun)context.DataItem;
             cell.OpenComponent<StatusBadge>(0);
-            cell.AddComponentParameter(1, "Tone", r.IsFinalised ? BadgeTone.Success : BadgeTone.Warning);
+            cell.AddComponentParameter(1, "Tone", r.IsFinalised ? BadgeTone.Ok : BadgeTone.Warn);
             cell.AddComponentParameter(2, "data-status", r.Status);
             cell.AddAttribute(3, "ChildContent", (RenderFragment)(badge => badge.AddContent(0, r.Status)));
             cell.CloseComponent();
@@ -259,7 +259,7 @@ public class PayrollRuns : HrEntryPage<PayrollRun>
                 if (((PayrollRun)context.DataItem).IsPosted)
                 {
                     cell.OpenComponent<StatusBadge>(0);
-                    cell.AddComponentParameter(1, "Tone", BadgeTone.Success);
+                    cell.AddComponentParameter(1, "Tone", BadgeTone.Ok);
                     cell.AddComponentParameter(2, "data-status", "posted");
                     cell.AddComponentParameter(3, "Text", "Posted");
                     cell.CloseComponent();

@@ -84,7 +84,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
         // picked neither is shown.
         if (Entity.HasNoDue)
         {
-            AddBadge(builder, 20, BadgeTone.Good, $"No Due Certificate issued {Entity.NoDueIssuedOn:dd-MMM-yyyy}", "relievingNoDue");
+            AddBadge(builder, 20, BadgeTone.Ok, $"No Due Certificate issued {Entity.NoDueIssuedOn:dd-MMM-yyyy}", "relievingNoDue");
         }
         else if (Entity.EmployeeId > 0)
         {
@@ -148,7 +148,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
                 builder.OpenElement(84, "td");
                 bool withEmployee = asset.Status == AssetStatus.WithEmployee;
                 AddBadge(builder, 85,
-                    withEmployee ? BadgeTone.Danger : asset.ReturnCondition == AssetCondition.Good ? BadgeTone.Good : BadgeTone.Warn,
+                    withEmployee ? BadgeTone.Danger : asset.ReturnCondition == AssetCondition.Good ? BadgeTone.Ok : BadgeTone.Warn,
                     withEmployee ? "With employee" : $"Returned - {asset.ReturnCondition}",
                     null);
                 builder.CloseElement();
@@ -472,8 +472,8 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
     {
         RelievingStatus.Open => BadgeTone.Info,
         RelievingStatus.Accepted => BadgeTone.Warn,
-        RelievingStatus.Relieved => BadgeTone.Good,
-        _ => BadgeTone.Neutral
+        RelievingStatus.Relieved => BadgeTone.Ok,
+        _ => BadgeTone.Muted
     };
 
     /// <summary>The notice moves the last working day with it.</summary>

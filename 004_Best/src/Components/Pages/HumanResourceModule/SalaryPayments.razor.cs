@@ -188,9 +188,9 @@ public class SalaryPayments : HrEntryPage<SalaryPayment>
         field.AddComponentParameter(1, "InputId", inputId);
         if (minDate is not null)
             field.AddComponentParameter(2, "MinDate", (DateTime?)minDate());
-        field.AddComponentParameter(3, "Value", value());
-        field.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, setValue));
-        field.AddComponentParameter(5, "ValueExpression", expression);
+        field.AddComponentParameter(3, "Date", value());
+        field.AddComponentParameter(4, "DateChanged", EventCallback.Factory.Create<DateTime>(this, setValue));
+        field.AddComponentParameter(5, "DateExpression", expression);
         field.CloseComponent();
     };
 

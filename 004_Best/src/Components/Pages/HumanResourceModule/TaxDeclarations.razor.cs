@@ -634,10 +634,10 @@ public class TaxDeclarations : HrEntryPage<TaxDeclaration>
 
     private static BadgeTone Tone(TaxDeclarationStatus status) => status switch
     {
-        TaxDeclarationStatus.Approved => BadgeTone.Success,
+        TaxDeclarationStatus.Approved => BadgeTone.Ok,
         TaxDeclarationStatus.Rejected => BadgeTone.Danger,
-        TaxDeclarationStatus.Submitted => BadgeTone.Warning,
-        _ => BadgeTone.Secondary
+        TaxDeclarationStatus.Submitted => BadgeTone.Warn,
+        _ => BadgeTone.Muted
     };
 
     /// <summary>Approving fills the approved amount from the declared one when none was given; moving off Approved clears the approved amount.</summary>

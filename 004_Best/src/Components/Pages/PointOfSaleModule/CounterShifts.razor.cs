@@ -91,7 +91,7 @@ public class CounterShiftsPage : PosEntryPage<CounterShift>
                     // hand-over to a manager can only be accepted.
                     var id = shift.Id; var open = shift.HandoverRole == HandoverRole.Cashier;
                     __builder2.OpenElement(10, "div"); __builder2.AddAttribute(11, "class", "d-flex align-items-center gap-2 flex-wrap py-1 shift-waiting-row"); __builder2.AddAttribute(12, "data-shift", shift.SerialNumber);
-                    __builder2.OpenComponent<StatusBadge>(13); __builder2.AddAttribute(14, "Tone", BadgeTone.Warning); __builder2.AddAttribute(15, "Text", "Handed to you"); __builder2.CloseComponent();
+                    __builder2.OpenComponent<StatusBadge>(13); __builder2.AddAttribute(14, "Tone", BadgeTone.Warn); __builder2.AddAttribute(15, "Text", "Handed to you"); __builder2.CloseComponent();
                     __builder2.AddMarkupContent(16, "\r\n                            ");
                     __builder2.OpenElement(17, "span"); __builder2.OpenElement(18, "strong"); __builder2.AddContent(19, shift.SerialNumber); __builder2.CloseElement(); __builder2.AddContent(20, " - "); __builder2.AddContent(21, shift.Counter?.Name ?? "counter"); __builder2.AddContent(22, " from "); __builder2.AddContent(23, shift.Cashier);
                     __builder2.AddMarkupContent(24, ":\r\n                                cash "); __builder2.AddContent(25, shift.CountedCash.ToString("N2")); __builder2.AddContent(26, " ("); __builder2.AddContent(27, CounterShifts.DifferenceText(shift.Difference)); __builder2.AddContent(28, "), "); __builder2.AddContent(29, shift.BillCount); __builder2.AddContent(30, " bill(s) of "); __builder2.AddContent(31, shift.SalesTotal.ToString("N2"));
@@ -700,9 +700,9 @@ public class CounterShiftsPage : PosEntryPage<CounterShift>
     /// </summary>
     private BadgeTone StatusTone => Entity.Status switch
     {
-        ShiftStatus.Open => BadgeTone.Success,
-        ShiftStatus.HandedOver => BadgeTone.Warning,
-        _ => BadgeTone.Neutral,
+        ShiftStatus.Open => BadgeTone.Ok,
+        ShiftStatus.HandedOver => BadgeTone.Warn,
+        _ => BadgeTone.Muted,
     };
 
     /// <summary>The slip's lines - live off the bills for an open shift, frozen off the shift once handed over.</summary>

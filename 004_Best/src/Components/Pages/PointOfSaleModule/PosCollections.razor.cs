@@ -93,7 +93,7 @@ public class PosCollections : PosEntryPage<PosCollection>
             builder.AddContent(10, ":");
             builder.CloseElement();
             builder.OpenComponent<StatusBadge>(11);
-            builder.AddComponentParameter(12, "Tone", outstanding > 0 ? BadgeTone.Amber : BadgeTone.Green);
+            builder.AddComponentParameter(12, "Tone", outstanding > 0 ? BadgeTone.Warn : BadgeTone.Ok);
             builder.AddComponentParameter(13, "Text", outstanding.ToString("N2"));
             builder.CloseComponent();
 
@@ -109,7 +109,7 @@ public class PosCollections : PosEntryPage<PosCollection>
                 builder.AddContent(18, ":");
                 builder.CloseElement();
                 builder.OpenComponent<StatusBadge>(19);
-                builder.AddComponentParameter(20, "Tone", BadgeTone.Red);
+                builder.AddComponentParameter(20, "Tone", BadgeTone.Danger);
                 builder.AddComponentParameter(21, "Text", picked.Balance.ToString("N2"));
                 builder.AddComponentParameter(22, "Id", "collectionBillBalance");
                 builder.CloseComponent();
@@ -137,10 +137,10 @@ public class PosCollections : PosEntryPage<PosCollection>
             item.OpenComponent<AppDateEdit<DateTime>>(0);
             item.AddComponentParameter(1, "InputId", "collectionDateInput");
             item.AddComponentParameter(2, "ValidationEnabled", (bool?)true);
-            item.AddComponentParameter(3, "Value", Entity.DocumentDate);
-            item.AddComponentParameter(4, "ValueChanged",
+            item.AddComponentParameter(3, "Date", Entity.DocumentDate);
+            item.AddComponentParameter(4, "DateChanged",
                 EventCallback.Factory.Create<DateTime>(this, value => Entity.DocumentDate = value));
-            item.AddComponentParameter(5, "ValueExpression", (Expression<Func<DateTime>>)(() => Entity.DocumentDate));
+            item.AddComponentParameter(5, "DateExpression", (Expression<Func<DateTime>>)(() => Entity.DocumentDate));
             item.CloseComponent();
         });
 

@@ -301,7 +301,7 @@ namespace Best.Components.Pages.PointOfSaleModule
             builder.AddAttribute(1, "class", "d-flex align-items-center gap-3 mt-4 mb-2 flex-wrap");
             builder.AddMarkupContent(2, "<strong>Waiting to be posted</strong>");
             builder.OpenComponent<StatusBadge>(3);
-            builder.AddComponentParameter(4, "Tone", pending.Count > 0 ? BadgeTone.Warning : BadgeTone.Success);
+            builder.AddComponentParameter(4, "Tone", pending.Count > 0 ? BadgeTone.Warn : BadgeTone.Ok);
             // This handles the singular. One entry reads "1 entry", five read "5 entries", and
             // zero shows "Nothing waiting" in the success tone.
             builder.AddComponentParameter(5, "Text", pending.Count == 0 ? "Nothing waiting" : $"{pending.Count} entr{(pending.Count == 1 ? "y" : "ies")}");
@@ -459,7 +459,7 @@ namespace Best.Components.Pages.PointOfSaleModule
                         badge.OpenComponent<StatusBadge>(36);
                         // Any status other than Posted is shown in the danger tone as reversed,
                         // with the reversing voucher's number.
-                        badge.AddComponentParameter(37, "Tone", p.Status == PosPostingStatus.Posted ? BadgeTone.Success : BadgeTone.Danger);
+                        badge.AddComponentParameter(37, "Tone", p.Status == PosPostingStatus.Posted ? BadgeTone.Ok : BadgeTone.Danger);
                         badge.AddComponentParameter(38, "Text", p.Status == PosPostingStatus.Posted ? "Posted" : "Reversed by " + p.ReversalVoucherNumber);
                         badge.CloseComponent();
                     }));

@@ -119,7 +119,7 @@ public class PosSupplierPayments : PosEntryPage<PosSupplierPayment>
             builder.OpenComponent<StatusBadge>(11);
             // Any positive amount still owed shows as a warning; zero or a negative (overpaid)
             // balance shows as neutral.
-            builder.AddComponentParameter(12, "Tone", outstanding > 0 ? BadgeTone.Warning : BadgeTone.Neutral);
+            builder.AddComponentParameter(12, "Tone", outstanding > 0 ? BadgeTone.Warn : BadgeTone.Muted);
             builder.AddComponentParameter(13, "Text", outstanding.ToString("N2"));
             builder.CloseComponent();
             builder.CloseElement();

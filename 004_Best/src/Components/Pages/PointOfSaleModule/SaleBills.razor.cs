@@ -202,9 +202,9 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
             date.OpenComponent<AppDateEdit<DateTime>>(0);
             date.AddComponentParameter(1, "InputId", "saleBillDateInput");
             date.AddComponentParameter(2, "ValidationEnabled", (bool?)true);
-            date.AddComponentParameter(3, "Value", Entity.DocumentDate);
-            date.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => Entity.DocumentDate = value));
-            date.AddComponentParameter(5, "ValueExpression", (Expression<Func<DateTime>>)(() => Entity.DocumentDate));
+            date.AddComponentParameter(3, "Date", Entity.DocumentDate);
+            date.AddComponentParameter(4, "DateChanged", EventCallback.Factory.Create<DateTime>(this, value => Entity.DocumentDate = value));
+            date.AddComponentParameter(5, "DateExpression", (Expression<Func<DateTime>>)(() => Entity.DocumentDate));
             date.CloseComponent();
         });
 
@@ -320,7 +320,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
             if (myShift is not null)
             {
                 head.OpenComponent<StatusBadge>(7);
-                head.AddComponentParameter(8, "Tone", BadgeTone.Neutral);
+                head.AddComponentParameter(8, "Tone", BadgeTone.Muted);
                 head.AddComponentParameter(9, "Text", myShift.Counter?.Name + " - shift " + myShift.SerialNumber);
                 head.AddComponentParameter(10, "Id", "saleBillShift");
                 head.CloseComponent();
@@ -339,7 +339,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
             if (Entity.SalesOrder is not null || Entity.SalesOrderId.HasValue)
             {
                 head.OpenComponent<StatusBadge>(18);
-                head.AddComponentParameter(19, "Tone", BadgeTone.Warning);
+                head.AddComponentParameter(19, "Tone", BadgeTone.Warn);
                 head.AddComponentParameter(20, "Text", "Invoice of a sales order");
                 head.CloseComponent();
             }
@@ -347,7 +347,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
             if (!string.IsNullOrEmpty(salaryRun))
             {
                 head.OpenComponent<StatusBadge>(21);
-                head.AddComponentParameter(22, "Tone", BadgeTone.Neutral);
+                head.AddComponentParameter(22, "Tone", BadgeTone.Muted);
                 head.AddComponentParameter(23, "Text", "Taken from salary - payroll " + salaryRun);
                 head.AddComponentParameter(24, "Id", "saleBillSalaryRun");
                 head.CloseComponent();

@@ -199,7 +199,7 @@ public class SalesOrders : PosDocumentPage<SalesOrder, SalesOrderLine>
         if (!string.IsNullOrEmpty(pick))
         {
             b.OpenComponent<StatusBadge>(11);
-            b.AddComponentParameter(12, "Tone", BadgeTone.Primary);
+            b.AddComponentParameter(12, "Tone", BadgeTone.Info);
             b.AddComponentParameter(13, "Text", "Picking list " + pick);
             b.CloseComponent();
         }
@@ -535,11 +535,11 @@ public class SalesOrders : PosDocumentPage<SalesOrder, SalesOrderLine>
 
     static BadgeTone StatusTone(SalesOrderStatus status) => status switch
     {
-        SalesOrderStatus.Open => BadgeTone.Warning,           // taken, to do
+        SalesOrderStatus.Open => BadgeTone.Warn,           // taken, to do
         SalesOrderStatus.Picking => BadgeTone.Info,            // the picking list is out
-        SalesOrderStatus.Picked => BadgeTone.Success,          // all picked, ready to invoice
-        SalesOrderStatus.Invoiced => BadgeTone.Primary,        // the bill is made
-        _ => BadgeTone.Neutral,
+        SalesOrderStatus.Picked => BadgeTone.Ok,          // all picked, ready to invoice
+        SalesOrderStatus.Invoiced => BadgeTone.Info,        // the bill is made
+        _ => BadgeTone.Muted,
     };
 
     // ---------------------------------------------------------------- editing

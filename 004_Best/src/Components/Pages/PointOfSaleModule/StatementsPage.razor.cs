@@ -155,15 +155,15 @@ namespace Best.Components.Pages.PointOfSaleModule
             builder.OpenComponent<AppDateEdit<DateTime>>(47);
             builder.AddComponentParameter(48, "InputId", "statementFromInput");
             builder.AddComponentParameter(49, "Required", (bool?)true);
-            builder.AddComponentParameter(50, "Value", from);
-            builder.AddComponentParameter(51, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
+            builder.AddComponentParameter(50, "Date", from);
+            builder.AddComponentParameter(51, "DateChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
             {
                 from = value;
                 // Every change of a day reloads the statement at once, with the other day left as
                 // it is.
                 await LoadAsync();
             }));
-            builder.AddComponentParameter(52, "ValueExpression", (Expression<Func<DateTime>>)(() => from));
+            builder.AddComponentParameter(52, "DateExpression", (Expression<Func<DateTime>>)(() => from));
             builder.CloseComponent();
             builder.CloseElement();
 
@@ -176,13 +176,13 @@ namespace Best.Components.Pages.PointOfSaleModule
             // The to day cannot be picked before the from day. Moving the from day later does not
             // change a to day that is already set.
             builder.AddComponentParameter(59, "MinDate", (DateTime?)from);
-            builder.AddComponentParameter(60, "Value", to);
-            builder.AddComponentParameter(61, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
+            builder.AddComponentParameter(60, "Date", to);
+            builder.AddComponentParameter(61, "DateChanged", EventCallback.Factory.Create<DateTime>(this, async value =>
             {
                 to = value;
                 await LoadAsync();
             }));
-            builder.AddComponentParameter(62, "ValueExpression", (Expression<Func<DateTime>>)(() => to));
+            builder.AddComponentParameter(62, "DateExpression", (Expression<Func<DateTime>>)(() => to));
             builder.CloseComponent();
             builder.CloseElement();
 
@@ -245,7 +245,7 @@ namespace Best.Components.Pages.PointOfSaleModule
             if (Loading)
             {
                 builder.OpenComponent<Skeleton>(93);
-                builder.AddComponentParameter(94, "Kind", Skeleton.SkeletonKind.Grid);
+                builder.AddComponentParameter(94, "Kind", Skeleton.SkeletonKind.Table);
                 builder.AddComponentParameter(95, "Count", 1);
                 builder.CloseComponent();
             }

@@ -175,7 +175,7 @@ public class StockLedgerPage : PosViewPage
         if (Loading)
         {
             builder.OpenComponent<Skeleton>(77);
-            builder.AddComponentParameter(78, "Kind", Skeleton.SkeletonKind.Grid);
+            builder.AddComponentParameter(78, "Kind", Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(79, "Count", 1);
             builder.CloseComponent();
         }

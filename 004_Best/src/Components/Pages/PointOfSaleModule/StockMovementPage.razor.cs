@@ -94,9 +94,9 @@ public class StockMovementPage : PosViewPage
         builder.OpenComponent<Best.Controls.StatusBadge>(0);
         builder.AddAttribute(1, nameof(Best.Controls.StatusBadge.Tone), i.Movement switch
         {
-            MovementClass.Fast => Best.Controls.BadgeTone.Success,
-            MovementClass.NonMoving => Best.Controls.BadgeTone.Warning,
-            _ => Best.Controls.BadgeTone.Neutral,
+            MovementClass.Fast => Best.Controls.BadgeTone.Ok,
+            MovementClass.NonMoving => Best.Controls.BadgeTone.Warn,
+            _ => Best.Controls.BadgeTone.Muted,
         });
         builder.AddAttribute(2, nameof(Best.Controls.StatusBadge.Text), StockInsights.Label(i.Movement));
         builder.CloseComponent();
@@ -200,13 +200,13 @@ public class StockMovementPage : PosViewPage
         builder.AddAttribute(25, "id", "stockMovementCounts");
         // Reorder, Fast and NonMoving are computed properties, so every read here filters and
         // sorts the whole insights list again.
-        CountBadge(builder, 26, Reorder.Count > 0 ? BadgeTone.Danger : BadgeTone.Success,
+        CountBadge(builder, 26, Reorder.Count > 0 ? BadgeTone.Danger : BadgeTone.Ok,
             $"Re-order: {Reorder.Count}", "reorderCount");
-        CountBadge(builder, 27, BadgeTone.Success,
+        CountBadge(builder, 27, BadgeTone.Ok,
             $"Fast moving: {Fast.Count}", "fastCount");
-        CountBadge(builder, 28, NonMoving.Count > 0 ? BadgeTone.Warning : BadgeTone.Success,
+        CountBadge(builder, 28, NonMoving.Count > 0 ? BadgeTone.Warn : BadgeTone.Ok,
             $"Non-moving: {NonMoving.Count} ({NonMoving.Sum(i => i.StockValue):N0} at cost)", "nonMovingCount");
-        CountBadge(builder, 29, expiring.Any(b => b.Expired) ? BadgeTone.Danger : expiring.Count > 0 ? BadgeTone.Warning : BadgeTone.Success,
+        CountBadge(builder, 29, expiring.Any(b => b.Expired) ? BadgeTone.Danger : expiring.Count > 0 ? BadgeTone.Warn : BadgeTone.Ok,
             $"Expiring: {expiring.Count}", "expiringCount");
         builder.CloseElement();
 
@@ -217,7 +217,7 @@ public class StockMovementPage : PosViewPage
         if (Loading)
         {
             builder.OpenComponent<Skeleton>(30);
-            builder.AddComponentParameter(31, "Kind", Skeleton.SkeletonKind.Grid);
+            builder.AddComponentParameter(31, "Kind", Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(32, "Count", 1);
             builder.CloseComponent();
         }
@@ -367,7 +367,7 @@ public class StockMovementPage : PosViewPage
                 if (item.OnClearance)
                 {
                     clearance.OpenComponent<StatusBadge>(0);
-                    clearance.AddComponentParameter(1, "Tone", BadgeTone.Warning);
+                    clearance.AddComponentParameter(1, "Tone", BadgeTone.Warn);
                     clearance.AddComponentParameter(2, "Text", $"On clearance {item.Product.ClearanceDiscountPercent:0.##}%");
                     clearance.CloseComponent();
                     clearance.AddContent(3, " ");
@@ -430,7 +430,7 @@ public class StockMovementPage : PosViewPage
             {
                 var batch = (ExpiringBatch)cell.DataItem;
                 status.OpenComponent<StatusBadge>(0);
-                status.AddComponentParameter(1, "Tone", batch.Expired ? BadgeTone.Danger : BadgeTone.Warning);
+                status.AddComponentParameter(1, "Tone", batch.Expired ? BadgeTone.Danger : BadgeTone.Warn);
                 // DaysLeft is negative for an expired batch, so it is negated for the text. A
                 // DaysLeft of -3 reads "Expired 3 day(s) ago", and 0 reads "Expires today".
                 status.AddComponentParameter(2, "Text", batch.Expired

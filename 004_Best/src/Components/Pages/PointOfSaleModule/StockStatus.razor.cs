@@ -116,7 +116,7 @@ public class StockStatus : PosViewPage
         if (Loading)
         {
             builder.OpenComponent<Skeleton>(9);
-            builder.AddComponentParameter(10, "Kind", Skeleton.SkeletonKind.Grid);
+            builder.AddComponentParameter(10, "Kind", Skeleton.SkeletonKind.Table);
             builder.AddComponentParameter(11, "Count", 1);
             builder.CloseComponent();
         }
@@ -270,7 +270,7 @@ public class StockStatus : PosViewPage
         if (row.Low)
         {
             badges.OpenComponent<StatusBadge>(0);
-            badges.AddComponentParameter(1, "Tone", BadgeTone.Warning);
+            badges.AddComponentParameter(1, "Tone", BadgeTone.Warn);
             badges.AddComponentParameter(2, "Text", "Low");
             badges.CloseComponent();
         }
@@ -285,7 +285,7 @@ public class StockStatus : PosViewPage
         if (row.Product.IsPerishable)
         {
             badges.OpenComponent<StatusBadge>(6);
-            badges.AddComponentParameter(7, "Tone", BadgeTone.Secondary);
+            badges.AddComponentParameter(7, "Tone", BadgeTone.Muted);
             badges.AddComponentParameter(8, "Text", "Perishable");
             badges.CloseComponent();
         }

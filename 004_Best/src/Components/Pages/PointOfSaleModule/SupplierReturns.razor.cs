@@ -270,7 +270,7 @@ namespace Best.Components.Pages.PointOfSaleModule;
                 builder.AddContent(50, ":");
                 builder.CloseElement();
                 builder.OpenComponent<StatusBadge>(51);
-                builder.AddComponentParameter(52, "Tone", outstanding > 0 ? BadgeTone.Warning : BadgeTone.Neutral);
+                builder.AddComponentParameter(52, "Tone", outstanding > 0 ? BadgeTone.Warn : BadgeTone.Muted);
                 builder.AddComponentParameter(53, "Text", outstanding.ToString("N2"));
                 builder.CloseComponent();
                 builder.CloseElement();

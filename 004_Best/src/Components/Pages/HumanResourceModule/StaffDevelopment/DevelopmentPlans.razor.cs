@@ -180,13 +180,13 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
                 item.OpenComponent<AppDateEdit<DateTime?>>(63);
                 item.AddComponentParameter(64, "InputId", "planStartInput");
                 item.AddComponentParameter(65, "Required", (bool?)true);
-                item.AddComponentParameter(66, "Value", Entity.StartDate);
-                item.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
+                item.AddComponentParameter(66, "Date", Entity.StartDate);
+                item.AddComponentParameter(67, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
                 {
                     Entity.StartDate = value;
                     SuggestFinish();
                 }));
-                item.AddComponentParameter(68, "ValueExpression", (Expression<Func<DateTime?>>)(() => Entity.StartDate));
+                item.AddComponentParameter(68, "DateExpression", (Expression<Func<DateTime?>>)(() => Entity.StartDate));
                 item.CloseComponent();
             }));
             layout.CloseComponent();
@@ -200,13 +200,13 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
                 item.AddComponentParameter(75, "InputId", "planFinishInput");
                 item.AddComponentParameter(76, "MinDate", Entity.StartDate);
                 item.AddComponentParameter(77, "NullText", "#start + milestone years");
-                item.AddComponentParameter(78, "Value", Entity.FinishDate);
-                item.AddComponentParameter(79, "ValueChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
+                item.AddComponentParameter(78, "Date", Entity.FinishDate);
+                item.AddComponentParameter(79, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value =>
                 {
                     Entity.FinishDate = value;
                     finishTyped = true;
                 }));
-                item.AddComponentParameter(80, "ValueExpression", (Expression<Func<DateTime?>>)(() => Entity.FinishDate));
+                item.AddComponentParameter(80, "DateExpression", (Expression<Func<DateTime?>>)(() => Entity.FinishDate));
                 item.CloseComponent();
             }));
             layout.CloseComponent();
@@ -218,10 +218,10 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
             {
                 item.OpenComponent<AppDateEdit<DateTime?>>(86);
                 item.AddComponentParameter(87, "InputId", "planNoticeInput");
-                item.AddComponentParameter(88, "Value", Entity.NoticeDate);
-                item.AddComponentParameter(89, "ValueChanged",
+                item.AddComponentParameter(88, "Date", Entity.NoticeDate);
+                item.AddComponentParameter(89, "DateChanged",
                     EventCallback.Factory.Create<DateTime?>(this, value => Entity.NoticeDate = value));
-                item.AddComponentParameter(90, "ValueExpression", (Expression<Func<DateTime?>>)(() => Entity.NoticeDate));
+                item.AddComponentParameter(90, "DateExpression", (Expression<Func<DateTime?>>)(() => Entity.NoticeDate));
                 item.CloseComponent();
             }));
             layout.CloseComponent();
@@ -267,7 +267,7 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
         fields.AddMarkupContent(118, "<strong>Milestones</strong>");
         fields.OpenComponent<StatusBadge>(119);
         // The badge is green only at exactly 100%, the same test the save uses.
-        fields.AddComponentParameter(120, "Tone", TargetTotal == 100 ? BadgeTone.Success : BadgeTone.Warning);
+        fields.AddComponentParameter(120, "Tone", TargetTotal == 100 ? BadgeTone.Ok : BadgeTone.Warn);
         fields.AddComponentParameter(121, "Text", $"Target {TargetTotal:0.##}%");
         fields.AddComponentParameter(122, "Id", "planTargetBadge");
         fields.CloseComponent();
@@ -281,14 +281,14 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
             fields.AddComponentParameter(126, "Id", "planAchievedBadge");
             fields.CloseComponent();
             fields.OpenComponent<StatusBadge>(128);
-            fields.AddComponentParameter(129, "Tone", Entity.IsActive ? BadgeTone.Success : BadgeTone.Neutral);
+            fields.AddComponentParameter(129, "Tone", Entity.IsActive ? BadgeTone.Ok : BadgeTone.Muted);
             fields.AddComponentParameter(130, "Text", Entity.IsActive ? "Open" : "Closed - " + Entity.ClosedReason);
             fields.AddComponentParameter(131, "Id", "planOpenBadge");
             fields.CloseComponent();
             if (Entity.ApprovalStep is { } step)
             {
                 fields.OpenComponent<StatusBadge>(132);
-                fields.AddComponentParameter(133, "Tone", step == PlanApprovalStep.Approved ? BadgeTone.Success : BadgeTone.Warning);
+                fields.AddComponentParameter(133, "Tone", step == PlanApprovalStep.Approved ? BadgeTone.Ok : BadgeTone.Warn);
                 fields.AddComponentParameter(134, "Text", DevelopmentText.Text(step));
                 fields.AddComponentParameter(135, "Id", "planApprovalBadge");
                 fields.CloseComponent();
@@ -361,10 +361,10 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
             fields.OpenElement(174, "td");
             fields.OpenComponent<AppDateEdit<DateTime?>>(175);
             fields.AddComponentParameter(176, "InputId", $"planMilestoneFrom{index}");
-            fields.AddComponentParameter(177, "Value", line.StartDate);
-            fields.AddComponentParameter(178, "ValueChanged",
+            fields.AddComponentParameter(177, "Date", line.StartDate);
+            fields.AddComponentParameter(178, "DateChanged",
                 EventCallback.Factory.Create<DateTime?>(this, value => line.StartDate = value));
-            fields.AddComponentParameter(179, "ValueExpression", (Expression<Func<DateTime?>>)(() => line.StartDate));
+            fields.AddComponentParameter(179, "DateExpression", (Expression<Func<DateTime?>>)(() => line.StartDate));
             fields.CloseComponent();
             fields.CloseElement();
 
@@ -372,10 +372,10 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
             fields.OpenComponent<AppDateEdit<DateTime?>>(182);
             fields.AddComponentParameter(183, "InputId", $"planMilestoneTo{index}");
             fields.AddComponentParameter(184, "MinDate", line.StartDate);
-            fields.AddComponentParameter(185, "Value", line.EndDate);
-            fields.AddComponentParameter(186, "ValueChanged",
+            fields.AddComponentParameter(185, "Date", line.EndDate);
+            fields.AddComponentParameter(186, "DateChanged",
                 EventCallback.Factory.Create<DateTime?>(this, value => line.EndDate = value));
-            fields.AddComponentParameter(187, "ValueExpression", (Expression<Func<DateTime?>>)(() => line.EndDate));
+            fields.AddComponentParameter(187, "DateExpression", (Expression<Func<DateTime?>>)(() => line.EndDate));
             fields.CloseComponent();
             fields.CloseElement();
 
@@ -388,7 +388,7 @@ public class DevelopmentPlans : DevelopmentEntryPage<DevelopmentPlan>
             if (line.IsComplete)
             {
                 fields.OpenComponent<StatusBadge>(194);
-                fields.AddComponentParameter(195, "Tone", BadgeTone.Success);
+                fields.AddComponentParameter(195, "Tone", BadgeTone.Ok);
                 fields.AddComponentParameter(196, "Text", "Complete");
                 fields.CloseComponent();
             }

@@ -105,7 +105,7 @@ public class ProgressDueSection : ComponentBase
                         cell.OpenComponent<StatusBadge>(44);
                         // Overdue rows get the danger tone and rows that are only due get the
                         // warning tone, matching the header badge.
-                        cell.AddComponentParameter(45, "Tone", row.Overdue ? BadgeTone.Danger : BadgeTone.Warning);
+                        cell.AddComponentParameter(45, "Tone", row.Overdue ? BadgeTone.Danger : BadgeTone.Warn);
                         cell.AddComponentParameter(46, "Text", row.Days);
                         cell.CloseComponent();
                     }));

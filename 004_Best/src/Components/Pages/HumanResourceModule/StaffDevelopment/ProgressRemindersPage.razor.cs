@@ -204,7 +204,7 @@ public class ProgressRemindersPage : ComponentBase
         {
             var reminder = (Reminder)context.DataItem;
             cell.OpenComponent<StatusBadge>(76);
-            cell.AddComponentParameter(77, "Tone", reminder.IsOverdue ? BadgeTone.Danger : BadgeTone.Warning);
+            cell.AddComponentParameter(77, "Tone", reminder.IsOverdue ? BadgeTone.Danger : BadgeTone.Warn);
             cell.AddComponentParameter(78, "Text", reminder.DaysText);
             cell.CloseComponent();
         }));

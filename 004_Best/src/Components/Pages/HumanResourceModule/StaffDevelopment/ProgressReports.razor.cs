@@ -51,9 +51,9 @@ public partial class ProgressReports
     private static BadgeTone StageTone( BeStage stage ) => stage switch
     {
         BeStage.TakenUp => BadgeTone.Danger,
-        BeStage.Notice or BeStage.Notice2 => BadgeTone.Warning,
-        BeStage.Dismissed => BadgeTone.Success,
-        _ => BadgeTone.Neutral
+        BeStage.Notice or BeStage.Notice2 => BadgeTone.Warn,
+        BeStage.Dismissed => BadgeTone.Ok,
+        _ => BadgeTone.Muted
     };
 
     /// <inheritdoc />

@@ -225,7 +225,7 @@ public class Redesignations : DevelopmentEntryPage<Redesignation>
             if (Entity.Applied)
             {
                 item.OpenComponent<StatusBadge>(108);
-                item.AddComponentParameter(109, "Tone", BadgeTone.Success);
+                item.AddComponentParameter(109, "Tone", BadgeTone.Ok);
                 item.AddComponentParameter(110, "Text", "Written onto the trainee");
                 item.AddComponentParameter(111, "Id", "redesignationApplied");
                 item.AddComponentParameter(112, "CssClass", "mt-4");
