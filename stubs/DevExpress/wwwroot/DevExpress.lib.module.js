@@ -42,7 +42,8 @@ window.dxStub = {
         const url = URL.createObjectURL(new Blob([buffer], { type: 'application/pdf' }));
         window.open(url, '_blank');
     },
-    scrollTo(element) {
+    scrollToId(id) {
+        const element = document.getElementById(id);
         if (element) element.scrollIntoView({ block: 'start', behavior: 'smooth' });
     }
 };
