@@ -21,7 +21,16 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
     [Parameter(CaptureUnmatchedValues = true)] public IReadOnlyDictionary<string, object>? AdditionalAttributes { get; set; }
 
     internal int Order { get; set; }
+    internal string Key { get; } = Guid.NewGuid().ToString("N");
     private string? shape;
+
+    /// <summary>An empty marker whose place in the page tells the grid where the column was declared.</summary>
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
+    {
+        builder.OpenElement(0, "i");
+        builder.AddAttribute(1, "data-dxs-col", Key);
+        builder.CloseElement();
+    }
 
     protected override void OnInitialized() => Grid?.AddColumn(this);
 

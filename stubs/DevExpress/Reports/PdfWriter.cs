@@ -22,6 +22,9 @@ internal static class PdfWriter
             page.Width = XUnit.FromPoint(printed.Width * Point);
             page.Height = XUnit.FromPoint(printed.Height * Point);
             using var gfx = XGraphics.FromPdfPage(page);
+            // Shading goes down first, so a neighbour's shading never covers a drawn border.
+            foreach (var box in printed.Items.OfType<BoxItem>().Where(b => b.Back.A > 0))
+                gfx.DrawRectangle(new XSolidBrush(C(box.Back)), R(box.Bounds));
             foreach (var item in printed.Items)
                 Draw(gfx, item, index + 1, pages.Count);
         }
@@ -38,7 +41,6 @@ internal static class PdfWriter
         {
             case BoxItem box:
                 var r = R(box.Bounds);
-                if (box.Back.A > 0) gfx.DrawRectangle(new XSolidBrush(C(box.Back)), r);
                 var pen = new XPen(C(box.BorderColor), 0.75);
                 if (box.Borders.HasFlag(BorderSide.Left)) gfx.DrawLine(pen, r.Left, r.Top, r.Left, r.Bottom);
                 if (box.Borders.HasFlag(BorderSide.Right)) gfx.DrawLine(pen, r.Right, r.Top, r.Right, r.Bottom);

@@ -21,6 +21,9 @@ window.dxStub = {
         element.style.left = Math.max(0, Math.min(r.left, window.innerWidth - element.offsetWidth - 4)) + 'px';
         element.style.top = (above ? r.top - element.offsetHeight : r.bottom + 2) + 'px';
     },
+    columnOrder(element) {
+        return element ? [...element.querySelectorAll('[data-dxs-col]')].map(e => e.dataset.dxsCol) : [];
+    },
     focusIn(element) {
         if (!element) return;
         const field = element.querySelector('input:not([type=hidden]):not([disabled]), select, textarea');
