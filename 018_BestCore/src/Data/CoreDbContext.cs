@@ -12,6 +12,9 @@ public class CoreDbContext : IdentityDbContext<ApplicationUser>
 {
     protected CoreDbContext(DbContextOptions options) : base(options) { }
 
+    /// <summary>The core tables on their own, for an application that adds none.</summary>
+    public CoreDbContext(DbContextOptions<CoreDbContext> options) : base(options) { }
+
     public DbSet<Module> Modules => Set<Module>();
 
     public DbSet<UserPreference> UserPreferences => Set<UserPreference>();
@@ -20,5 +23,24 @@ public class CoreDbContext : IdentityDbContext<ApplicationUser>
     {
         base.OnModelCreating(modelBuilder);
         modelBuilder.Entity<Module>().HasIndex(m => m.Key).IsUnique();
+        modelBuilder.Entity<AppSetting>();
+        modelBuilder.Entity<PageGrant>().HasIndex(g => new { g.Route, g.Role }).IsUnique();
+        modelBuilder.Entity<CampaignOffer>();
+        modelBuilder.Entity<BusinessRuleSet>().HasIndex(r => r.Name).IsUnique();
+        modelBuilder.Entity<DemoRequest>();
+        modelBuilder.Entity<Meeting>().HasIndex(m => m.StartUtc);
+        modelBuilder.Entity<MeetingAttendee>().HasIndex(a => new { a.MeetingId, a.UserId }).IsUnique();
+        modelBuilder.Entity<ChatChannel>().HasIndex(c => c.DirectKey);
+        modelBuilder.Entity<ChatMember>().HasIndex(m => new { m.ChannelId, m.UserId }).IsUnique();
+        modelBuilder.Entity<ChatPost>().HasIndex(p => p.ChannelId);
+        modelBuilder.Entity<Ticket>().HasIndex(t => t.Status);
+        modelBuilder.Entity<TicketComment>().HasIndex(c => c.TicketId);
     }
+}
+
+/// <summary>Design-time: the core migrations are made against the stand-in server.</summary>
+internal sealed class CoreDesignTimeFactory : Microsoft.EntityFrameworkCore.Design.IDesignTimeDbContextFactory<CoreDbContext>
+{
+    public CoreDbContext CreateDbContext(string[] args) =>
+        new(new DbContextOptionsBuilder<CoreDbContext>().UseSqlServer("Server=.;Database=best_core;Trusted_Connection=True").Options);
 }

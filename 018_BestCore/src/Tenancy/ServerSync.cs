@@ -51,3 +51,59 @@ public sealed class ServerCopyGuard : SaveChangesInterceptor
             throw new InvalidOperationException("This is a server copy: its data changes only through server sync.");
     }
 }
+
+/// <summary>The module databases this install syncs with head office.</summary>
+public sealed class ServerSyncClient(IReadOnlyList<SyncSource> sources, ISyncLocalSafety safety)
+{
+    public IReadOnlyList<SyncSource> Sources { get; } = sources;
+
+    /// <summary>Raised once a copy has been put back.</summary>
+    public event Action? Restored;
+
+    /// <summary>Puts the named copy of the databases back.</summary>
+    public async Task RestoreAsync(string backup, CancellationToken cancellationToken)
+    {
+        await safety.RestoreDatabasesAsync(backup, cancellationToken);
+        Restored?.Invoke();
+    }
+}
+
+/// <summary>
+/// The applying end of server sync: a copy made at migrations this build knows is put in after a
+/// restore point is taken, and each module's database is brought up to this build's last migration;
+/// a failure puts the restore point back.
+/// The install then holds a server copy (<see cref="ServerCopyGuard"/>).
+/// </summary>
+public sealed class ServerSyncApplier(ISyncLocalSafety safety)
+{
+    /// <summary>Raised once a copy has been applied.</summary>
+    public event Action? Applied;
+
+    public async Task ApplyAsync(string copy, IReadOnlyDictionary<string, string> migrationByModule, CancellationToken cancellationToken)
+    {
+        var latest = new Dictionary<string, string>();
+        foreach (var (module, migration) in migrationByModule)
+        {
+            var known = await safety.KnownMigrationsAsync(module, cancellationToken);
+            if (!known.Contains(migration))
+                throw new InvalidOperationException($"The copy of {module} was made at migration {migration}, which this build does not know.");
+            latest[module] = known[^1];
+        }
+
+        var restorePoint = await safety.BackupDatabasesAsync(cancellationToken)
+            ?? throw new InvalidOperationException("No restore point could be taken; the copy is not applied.");
+        try
+        {
+            await safety.RestoreDatabasesAsync(copy, cancellationToken);
+            foreach (var (module, migration) in latest)
+                await safety.MigrateAsync(module, migration, cancellationToken);
+        }
+        catch
+        {
+            await safety.RestoreDatabasesAsync(restorePoint, CancellationToken.None);
+            throw;
+        }
+        ServerCopyGuard.IsServerCopy = true;
+        Applied?.Invoke();
+    }
+}
