@@ -1,7 +1,6 @@
 namespace Best.Api;
 
 using System.Collections.Generic;
-using Best.Core.Results;
 
 /// <summary>
 /// Transport-neutral result of calling the API application layer.

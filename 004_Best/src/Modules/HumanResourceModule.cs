@@ -66,12 +66,12 @@ public sealed class HumanResourceModule(bool accounting = false) : IAppModule
     {
         // The module Key is passed along with the connection name. Renaming Key therefore changes
         // what that lookup receives as well as the module's identity.
-        var connectionString = configuration.Connection("HumanResourceConnection", Key);
+        var connectionString = BestDatabase.Connection(configuration, "HumanResourceConnection", Key);
         services.AddSingleton(new HumanResourceFeature(true));
 
         // Registered as a factory rather than a single context. Each endpoint creates its own
         // short-lived context, which suits concurrent requests and Blazor circuits.
-        services.AddModuleDbContextFactory(
+        services.AddModuleDbContextFactory<HumanResourceDbContext>(
             configuration,
             connectionString,
             "hr",
@@ -240,49 +240,49 @@ public sealed class HumanResourceModule(bool accounting = false) : IAppModule
     [
         ModulePage.Group("Staff development"),
         new("Trainees", "Employees on development and who looks after them.", "/human-resource/trainees", "employee", "SuperAdmin",
-            with: "trainee development staff developee"),
+            search: "trainee development staff developee"),
         new("Development Plans", "Milestones each trainee works through, target %.", "/human-resource/development-plans", "project", "SuperAdmin",
-            with: "plan milestone agreement development"),
+            search: "plan milestone agreement development"),
         new("Plan Approvals", "Plan document steps up to L&D approval.", "/human-resource/plan-approvals", "contract", "SuperAdmin",
-            with: "plan approval signature draft final escalation"),
+            search: "plan approval signature draft final escalation"),
         new("Progress Reports", "Periodic AE / ME / BE ratings and achieved %.", "/human-resource/progress-reports", "kpi_scorecard", "SuperAdmin",
-            with: "progress report rating appraisal"),
+            search: "progress report rating appraisal"),
         new("Review Meetings", "Development review and coaching meetings.", "/human-resource/review-meetings", "quote", "SuperAdmin",
-            with: "review coaching meeting"),
+            search: "review coaching meeting"),
         new("Progress Reminders", "Progress reports due soon or overdue.", "/human-resource/progress-reminders", "audit_changehistory", "SuperAdmin",
-            with: "reminder overdue due outstanding"),
+            search: "reminder overdue due outstanding"),
         new("Development Reports", "Trainee, plan, progress and committee reports.", "/human-resource/development-reports", "report", "SuperAdmin",
-            with: "report print summary development"),
+            search: "report print summary development"),
 
         ModulePage.Group("Development committee"),
         new("BE Cases", "Below-expectation cases for the committee.", "/human-resource/be-cases", "audit_changehistory", "SuperAdmin",
-            with: "below expectation committee cases surveillance"),
+            search: "below expectation committee cases surveillance"),
         new("Committee Meetings", "BE committee meetings and the cases taken up.", "/human-resource/committee-meetings", "organization", "SuperAdmin",
-            with: "committee meeting minutes"),
+            search: "committee meeting minutes"),
         new("Committee Actions", "Committee actions and decisions, owner, status.", "/human-resource/committee-actions", "list", "SuperAdmin",
-            with: "committee action decision follow up"),
+            search: "committee action decision follow up"),
 
         ModulePage.Group("Career moves"),
         new("Promotions", "Interim promotions and confirmations.", "/human-resource/promotions", "sale", "SuperAdmin",
-            with: "promotion confirmation interim"),
+            search: "promotion confirmation interim"),
         new("Redesignations", "Change of position, department or supervisor.", "/human-resource/redesignations", "contract", "SuperAdmin",
-            with: "redesignation transfer position change memo"),
+            search: "redesignation transfer position change memo"),
         new("Delegations", "A supervisor hands trainees over for a while.", "/human-resource/delegations", "vendor", "SuperAdmin",
-            with: "delegation handover leave"),
+            search: "delegation handover leave"),
         new("Qualifications", "Academic qualifications held or in progress.", "/human-resource/qualifications", "category", "SuperAdmin",
-            with: "academic qualification degree"),
+            search: "academic qualification degree"),
         new("Internships", "Internships outside the trainee's department.", "/human-resource/internships", "folder", "SuperAdmin",
-            with: "internship attachment"),
+            search: "internship attachment"),
 
         ModulePage.Group("Development setup"),
         new("Development Roles", "Supervisors, coaches, L&D, committee members.", "/human-resource/development-roles", "customer", "SuperAdmin",
-            with: "role supervisor coach mentor committee"),
+            search: "role supervisor coach mentor committee"),
         new("Positions", "Positions with grade, department, reporting line.", "/human-resource/positions", "organization", "SuperAdmin",
-            with: "position job grade designation"),
+            search: "position job grade designation"),
         new("Milestones", "The milestones development plans are built from.", "/human-resource/milestones", "kpi_scorecard", "SuperAdmin",
-            with: "milestone catalogue"),
+            search: "milestone catalogue"),
         new("Development Lookups", "Tracks, grades, divisions and other code lists.", "/human-resource/development-lookups", "list", "SuperAdmin",
-            with: "lookup code list track grade division")
+            search: "lookup code list track grade division")
     ];
 
     /// <summary>
@@ -318,13 +318,13 @@ public sealed class HumanResourceModule(bool accounting = false) : IAppModule
             ModulePage.Group("Attendance and leave"),
             new("Attendance", "Present, absent or half day, per employee.", "/human-resource/attendance", "attendance", "SuperAdmin"),
             new("Leave", "Leave applied and approved; marks attendance.", "/human-resource/leave", "attendance", "SuperAdmin",
-                with: "leave holiday absence sick casual earned"),
+                search: "leave holiday absence sick casual earned"),
             new("Holidays", "The company's holidays, year by year.", "/human-resource/holidays", "attendance", "SuperAdmin",
-                with: "holiday calendar festival yearly list"),
+                search: "holiday calendar festival yearly list"),
             new("Comp-off", "Days earned by working on a holiday, and taken.", "/human-resource/comp-off", "attendance", "SuperAdmin",
-                with: "comp off compensatory holiday worked balance"),
+                search: "comp off compensatory holiday worked balance"),
             new("Weekly Roster", "Who works which shift each day of a week.", "/human-resource/weekly-roster", "attendance", "SuperAdmin",
-                with: "roster rota shift schedule duty week hours timetable"),
+                search: "roster rota shift schedule duty week hours timetable"),
 
             ModulePage.Group("Payroll"),
             new("Payroll", "Monthly pay runs: earnings, deductions, net.", "/human-resource/payroll", "payroll", "SuperAdmin"),
@@ -333,40 +333,40 @@ public sealed class HumanResourceModule(bool accounting = false) : IAppModule
             new("Pay Heads",
                 "Your own allowances and deductions, set up once.",
                 "/human-resource/pay-heads", "category", "SuperAdmin",
-                with: "pay head allowance deduction setup configure mobile limit conveyance uniform union monthly"),
+                search: "pay head allowance deduction setup configure mobile limit conveyance uniform union monthly"),
 
             new("Allowance Claims",
                 "Mobile and other bills claimed, paid with salary.",
                 "/human-resource/allowance-claims", "money_in", "SuperAdmin",
-                with: "claim reimbursement mobile bill allowance internet fuel travel medical upload"),
+                search: "claim reimbursement mobile bill allowance internet fuel travel medical upload"),
             new("PF, ESI and Savings",
                 "Monthly PF / ESI statement, savings held, rates.",
                 "/human-resource/pf-esi-savings", "calculator", "SuperAdmin",
-                with: "pf esi provident fund uan statutory festival fund kitty savings tds rates challan"),
+                search: "pf esi provident fund uan statutory festival fund kitty savings tds rates challan"),
             new("Savings Withdrawals",
                 "Savings asked back - paid with the next payroll.",
                 "/human-resource/savings-withdrawals", "money_out", "SuperAdmin",
-                with: "kitty savings festival fund withdrawal payout request"),
+                search: "kitty savings festival fund withdrawal payout request"),
 
             ModulePage.Group("Tax"),
             new("Tax Declarations",
                 "Tax benefits claimed, proofs, the TDS estimate.",
                 "/human-resource/tax-declarations", "document", "SuperAdmin",
-                with: "income tax tds 80c 80d hra declaration proof investment benefit regime"),
+                search: "income tax tds 80c 80d hra declaration proof investment benefit regime"),
             new("Annual Tax Statement",
                 "A year's salary and tax per employee, to print.",
                 "/human-resource/tax-statement", "report", "SuperAdmin",
-                with: "annual salary tax statement tds deducted year form 16 working professional tax estimate"),
+                search: "annual salary tax statement tds deducted year form 16 working professional tax estimate"),
 
             ModulePage.Group("Assets and exit"),
             new("Employee Assets",
                 "Laptop, mobile, vehicle held - issue and return.",
                 "/human-resource/employee-assets", "order_item", "SuperAdmin",
-                with: "asset laptop mobile bike car sim tools issue return handover"),
+                search: "asset laptop mobile bike car sim tools issue return handover"),
             new("Relieving",
                 "Notice period, assets back, No Due Certificate.",
                 "/human-resource/relieving", "contract", "SuperAdmin",
-                with: "relieving resignation exit notice period no due certificate final settlement last salary"),
+                search: "relieving resignation exit notice period no due certificate final settlement last salary"),
 
         };
 
