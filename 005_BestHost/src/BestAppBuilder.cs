@@ -60,7 +60,8 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
         else
             Services.AddDbContextFactory<TDb>(options => options.UseSqlServer(connection));
         Services.TryAddScoped(sp => sp.GetRequiredService<IDbContextFactory<TDb>>().CreateDbContext());
-        Services.AddSingleton<IDbContextFactory<CoreDbContext>, DerivedCoreDbContextFactory<TDb>>();
+        if (typeof(TDb) != typeof(CoreDbContext))
+            Services.AddSingleton<IDbContextFactory<CoreDbContext>, DerivedCoreDbContextFactory<TDb>>();
 
         Services.AddIdentity<ApplicationUser, IdentityRole>(options =>
             {

@@ -21,6 +21,8 @@ public class CoreDbContext : IdentityDbContext<ApplicationUser>
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // A tenant's copy of the core tables is in the tenant's own schema.
+        modelBuilder.ApplyModuleSchema(this);
         base.OnModelCreating(modelBuilder);
         modelBuilder.Entity<Module>().HasIndex(m => m.Key).IsUnique();
         modelBuilder.Entity<AppSetting>();
