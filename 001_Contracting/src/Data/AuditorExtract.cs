@@ -8,6 +8,9 @@ namespace Contracting.Data;
 /// bill register and a receipt register for one period. Pure read-only; no
 /// file I/O happens here.
 /// </summary>
+// Left out of the build: BillingRegisterRepository.cs holds the version of these two rows that
+// the callers read (GstCharged/SubTotal/Balance, EntryNo/SupplierBillNo/HasScan); see README.
+#if AUDITOR_EXTRACT_OWN_ROWS
 public sealed record InvoiceExtractRow(
     string InvoiceNo, DateTime Date, string Customer, string CustomerGstin,
     string Project, bool IncludesGst, decimal BasicAmount,
@@ -25,6 +28,8 @@ public sealed record PurchaseBillExtractRow(
     decimal Cgst, decimal Sgst, decimal Igst,
     string OtherChargesLabel, decimal OtherCharges, decimal RoundOff, decimal Amount,
     bool HasDocument, string? DocumentPath, string? DocumentFileName);
+
+#endif
 
 /// <param name="RefNo">
 /// The receipt's own reference — Receipt.RefNo.

@@ -1,4 +1,3 @@
-using Contracting.Helpers;
 using Contracting.Models;
 using Microsoft.EntityFrameworkCore;
 

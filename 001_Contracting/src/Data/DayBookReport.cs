@@ -30,7 +30,7 @@ public static class DayBookReport
 
         // Bill-payment expenses are left out of the expense total.
         Dictionary<DateTime, decimal> expenses = await SumByDate(context.ProjectExpenses
-            .Where(e => e.ExpenseType != ProjectExpenseType.BillPayment && e.ExpenseDate >= start && e.ExpenseDate <= end)
+            .Where(e => e.ExpenseType != ExpenseType.SupplierPayment && e.ExpenseDate >= start && e.ExpenseDate <= end)
             .GroupBy(e => e.ExpenseDate.Date)
             .Select(g => new DaySum(g.Key, g.Sum(e => e.Amount))));
 

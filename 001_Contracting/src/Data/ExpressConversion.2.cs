@@ -52,7 +52,7 @@ public static class ExpressConversion
         if (string.IsNullOrWhiteSpace(request.ProjectName))
             return ExpressConversionResult.Fail("Give the project a name.");
         // Rejects casts of undefined numbers into the category enum, not just the default value.
-        if (!Enum.IsDefined(request.Category))
+        if (request.Category == ProjectCategory.None || !Enum.IsDefined(request.Category))
             return ExpressConversionResult.Fail("Pick the project's category (Construction, Interior or Exterior).");
 
         // The serial counters shared with the original entry screens

@@ -8,10 +8,10 @@ public enum ExpenseType { ProjectExpense, DirectPurchase, SupplierPayment }
 /// </summary>
 public enum PaymentMethod { Cash, Bank, Upi, Cheque }
 /// <summary>
-/// Numbering starts at 1, so a default zero value matches no named category and can mark one that
-/// was never set.
+/// Numbering starts at 1, so the default zero, None, matches no named category and can mark one that
+/// was never set (a stage template for any work).
 /// </summary>
-public enum ProjectCategory { Construction = 1, Interior = 2, Exterior = 3 }
+public enum ProjectCategory { None = 0, Construction = 1, Interior = 2, Exterior = 3 }
 
 /// <summary>Proposal lifecycle.</summary>
 public enum ProposalStatus { Draft, Sent, Confirmed }
