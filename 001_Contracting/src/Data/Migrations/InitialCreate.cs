@@ -22,7 +22,7 @@ namespace Contracting.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     ExpenseDate = table.Column<DateTime>(type: "TEXT", nullable: false),
                     Description = table.Column<string>(type: "TEXT", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -37,7 +37,7 @@ namespace Contracting.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     ExpenseDate = table.Column<DateTime>(type: "TEXT", nullable: false),
                     Description = table.Column<string>(type: "TEXT", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -89,9 +89,9 @@ namespace Contracting.Data.Migrations
                     UpiId = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
                     PrinterName = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     AskToPrintAfterSave = table.Column<bool>(type: "INTEGER", nullable: false),
-                    DefaultCgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    DefaultSgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    DefaultIgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    DefaultCgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    DefaultSgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    DefaultIgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -129,8 +129,8 @@ namespace Contracting.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     Date = table.Column<DateTime>(type: "TEXT", nullable: false),
                     YearName = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    ReceiptsTotal = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    PaymentsTotal = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    ReceiptsTotal = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    PaymentsTotal = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     EntryCount = table.Column<int>(type: "INTEGER", nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     PostedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -246,7 +246,7 @@ namespace Contracting.Data.Migrations
                     Type = table.Column<int>(type: "INTEGER", nullable: false),
                     VoucherNumber = table.Column<string>(type: "TEXT", nullable: false),
                     Description = table.Column<string>(type: "TEXT", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     PanNumber = table.Column<string>(type: "TEXT", nullable: true),
                     VoucherDate = table.Column<DateTime>(type: "TEXT", nullable: false)
                 },
@@ -265,8 +265,8 @@ namespace Contracting.Data.Migrations
                     CustomerId = table.Column<int>(type: "INTEGER", nullable: false),
                     Category = table.Column<int>(type: "INTEGER", nullable: false),
                     SiteAddress = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
-                    CostPerSquareFoot = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: true),
-                    AreaSquareFeet = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: true),
+                    CostPerSquareFoot = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: true),
+                    AreaSquareFeet = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: true),
                     DurationValue = table.Column<int>(type: "INTEGER", nullable: false),
                     DurationUnit = table.Column<int>(type: "INTEGER", nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
@@ -299,7 +299,7 @@ namespace Contracting.Data.Migrations
                     SourceSerial = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     VoucherId = table.Column<int>(type: "INTEGER", nullable: false),
                     VoucherNumber = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     ReversalVoucherNumber = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true)
                 },
@@ -323,7 +323,7 @@ namespace Contracting.Data.Migrations
                     StageTemplateId = table.Column<int>(type: "INTEGER", nullable: false),
                     Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
-                    Percent = table.Column<decimal>(type: "TEXT", precision: 5, scale: 2, nullable: false),
+                    Percent = table.Column<decimal>(type: "decimal(5,2)", precision: 5, scale: 2, nullable: false),
                     Sequence = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
@@ -349,21 +349,21 @@ namespace Contracting.Data.Migrations
                     CustomerGstin = table.Column<string>(type: "TEXT", maxLength: 15, nullable: true),
                     IncludesGst = table.Column<bool>(type: "INTEGER", nullable: false),
                     InterState = table.Column<bool>(type: "INTEGER", nullable: false),
-                    CgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    SgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    CgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    SgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     TaxInclusive = table.Column<bool>(type: "INTEGER", nullable: false),
                     TaxEditedManually = table.Column<bool>(type: "INTEGER", nullable: false),
                     SeveralRates = table.Column<bool>(type: "INTEGER", nullable: false),
-                    IgstPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    IgstPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     ShowBankDetails = table.Column<bool>(type: "INTEGER", nullable: false),
-                    SubTotal = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    CgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    SgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    IgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    SubTotal = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    CgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    SgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    IgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     OtherChargesLabel = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
-                    OtherChargesAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    RoundOff = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    TotalAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    OtherChargesAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    RoundOff = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    TotalAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Notes = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
                     SerialNumber = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -396,12 +396,12 @@ namespace Contracting.Data.Migrations
                     Sequence = table.Column<int>(type: "INTEGER", nullable: false),
                     Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
-                    AllocatedAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    AllocatedAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     PlannedStart = table.Column<DateTime>(type: "TEXT", nullable: true),
                     PlannedEnd = table.Column<DateTime>(type: "TEXT", nullable: true),
                     ActualStart = table.Column<DateTime>(type: "TEXT", nullable: true),
                     ActualEnd = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    PercentComplete = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    PercentComplete = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     Remarks = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -434,11 +434,11 @@ namespace Contracting.Data.Migrations
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     Notes = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
                     ProposalDate = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    AdvancePercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    ProgressPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    CompletionPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    AdvancePercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    ProgressPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    CompletionPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     ShowBankDetails = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Total = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Total = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     SerialNumber = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -464,7 +464,7 @@ namespace Contracting.Data.Migrations
                     DeliveryAddress = table.Column<string>(type: "TEXT", nullable: false),
                     SupplierId = table.Column<int>(type: "INTEGER", nullable: false),
                     ProjectId = table.Column<int>(type: "INTEGER", nullable: false),
-                    TotalAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    TotalAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -490,13 +490,13 @@ namespace Contracting.Data.Migrations
                     Id = table.Column<int>(type: "INTEGER", nullable: false)
                         .Annotation("Sqlite:Autoincrement", true),
                     InvoiceId = table.Column<int>(type: "INTEGER", nullable: false),
-                    GstPercent = table.Column<decimal>(type: "TEXT", precision: 5, scale: 2, nullable: false),
+                    GstPercent = table.Column<decimal>(type: "decimal(5,2)", precision: 5, scale: 2, nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
                     SortOrder = table.Column<int>(type: "INTEGER", nullable: false),
                     IsSectionHeader = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Quantity = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Quantity = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Unit = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
-                    Rate = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    Rate = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -520,8 +520,8 @@ namespace Contracting.Data.Migrations
                     ChangedBy = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
                     OldStatus = table.Column<int>(type: "INTEGER", nullable: false),
                     NewStatus = table.Column<int>(type: "INTEGER", nullable: false),
-                    OldPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    NewPercent = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    OldPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    NewPercent = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Note = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true)
                 },
                 constraints: table =>
@@ -545,9 +545,9 @@ namespace Contracting.Data.Migrations
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
                     SortOrder = table.Column<int>(type: "INTEGER", nullable: false),
                     IsSectionHeader = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Quantity = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Quantity = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Unit = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
-                    Rate = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    Rate = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -570,7 +570,7 @@ namespace Contracting.Data.Migrations
                     CustomerId = table.Column<int>(type: "INTEGER", nullable: true),
                     ProposalId = table.Column<int>(type: "INTEGER", nullable: true),
                     InvoiceId = table.Column<int>(type: "INTEGER", nullable: true),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     ReceiptDate = table.Column<DateTime>(type: "TEXT", nullable: false),
                     PaymentMethod = table.Column<int>(type: "INTEGER", nullable: false),
                     RefNo = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
@@ -619,20 +619,20 @@ namespace Contracting.Data.Migrations
                     StageId = table.Column<int>(type: "INTEGER", nullable: true),
                     BillNumber = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
                     BillDate = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    BasicAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    Discount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    CgstRate = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    CgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    SgstRate = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    SgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    IgstRate = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    IgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    BasicAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    Discount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    CgstRate = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    CgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    SgstRate = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    SgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    IgstRate = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    IgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     TaxInclusive = table.Column<bool>(type: "INTEGER", nullable: false),
                     TaxEditedManually = table.Column<bool>(type: "INTEGER", nullable: false),
                     OtherChargesLabel = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
-                    OtherChargesAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    RoundOff = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    OtherChargesAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    RoundOff = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
                     SerialNumber = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -681,7 +681,7 @@ namespace Contracting.Data.Migrations
                     StageId = table.Column<int>(type: "INTEGER", nullable: true),
                     Category = table.Column<int>(type: "INTEGER", nullable: false),
                     ExpenseDate = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
                     PaidTo = table.Column<string>(type: "TEXT", maxLength: 150, nullable: true),
                     PaymentMethod = table.Column<int>(type: "INTEGER", nullable: false),
@@ -738,13 +738,13 @@ namespace Contracting.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     PurchaseBillId = table.Column<int>(type: "INTEGER", nullable: false),
                     Sequence = table.Column<int>(type: "INTEGER", nullable: false),
-                    TaxableAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    CgstRate = table.Column<decimal>(type: "TEXT", precision: 5, scale: 2, nullable: false),
-                    CgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    SgstRate = table.Column<decimal>(type: "TEXT", precision: 5, scale: 2, nullable: false),
-                    SgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    IgstRate = table.Column<decimal>(type: "TEXT", precision: 5, scale: 2, nullable: false),
-                    IgstAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    TaxableAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    CgstRate = table.Column<decimal>(type: "decimal(5,2)", precision: 5, scale: 2, nullable: false),
+                    CgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    SgstRate = table.Column<decimal>(type: "decimal(5,2)", precision: 5, scale: 2, nullable: false),
+                    SgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    IgstRate = table.Column<decimal>(type: "decimal(5,2)", precision: 5, scale: 2, nullable: false),
+                    IgstAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -777,14 +777,8 @@ namespace Contracting.Data.Migrations
             // (CompanySettings tells this seed row by its name, GSTIN and bank account number).
             migrationBuilder.InsertData(
                 table: "CompanyProfiles",
-                columns: new[] { "Name", "Tagline", "AddressLine1", "AddressLine2", "City", "Phone", "Email", "Gstin",
-                    "LegalName", "Constitution", "StateName", "StateCode", "IsGstRegistered", "GstRegistrationType",
-                    "PrincipalPlaceOfBusiness", "BankAccountName", "BankName", "BankBranch", "BankAccountNumber",
-                    "BankIfsc", "UpiId", "PrinterName", "AskToPrintAfterSave", "DefaultCgstPercent",
-                    "DefaultSgstPercent", "DefaultIgstPercent" },
-                columnTypes: new[] { "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT",
-                    "TEXT", "INTEGER", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "INTEGER",
-                    "TEXT", "TEXT", "TEXT" },
+                columns: new[] { "Name", "Tagline", "AddressLine1", "AddressLine2", "City", "Phone", "Email", "Gstin", "LegalName", "Constitution", "StateName", "StateCode", "IsGstRegistered", "GstRegistrationType", "PrincipalPlaceOfBusiness", "BankAccountName", "BankName", "BankBranch", "BankAccountNumber", "BankIfsc", "UpiId", "PrinterName", "AskToPrintAfterSave", "DefaultCgstPercent", "DefaultSgstPercent", "DefaultIgstPercent" },
+                columnTypes: new[] { "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "INTEGER", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "TEXT", "INTEGER", "decimal(18,2)", "decimal(18,2)", "decimal(18,2)" },
                 values: new object[] { "Vee Kay", "Builders and Interior Contractors", "", "", "", "", "", "33AAAAA0000A1Z0",
                     "Vee Kay", "Proprietorship", "Tamil Nadu", "33", true, "Regular",
                     "Tamil Nadu", "Vee Kay", "", "", "00000000000",
