@@ -105,6 +105,8 @@ public enum AttendanceStatus
     Present = 1,
     Absent = 2,
     HalfDay = 3,
+    /// <summary>On approved leave - written by the leave rules when a request is approved.</summary>
+    OnLeave = 4,
 }
 
 
@@ -255,6 +257,8 @@ public enum PayrollPostingStatus
 /// <summary>A performance rating.</summary>
 public enum Rating
 {
+    /// <summary>No rating given yet.</summary>
+    NotRated = 0,
     AboveExpectation = 1,
     MeetsExpectation = 2,
     BelowExpectation = 3,
@@ -352,6 +356,8 @@ public enum DevelopmentLookupKind
 /// <c>EmpTaxRegime.DefaultRegime/Regime</c> (1 = New, 2 = Old) — do not reorder.</summary>
 public enum TaxRegime
 {
+    /// <summary>No regime chosen yet.</summary>
+    None = 0,
     /// <summary>
     /// The codes match the stored regime columns, so New must stay 1 and Old must stay 2.
     /// </summary>

@@ -40,9 +40,6 @@ public abstract class HrEntity : SerialEntity
 /// balance refresh credits the employee's allocation.</summary>
 public enum LeaveEntitlementLevel { None, Annual, Monthly, Weekly }
 
-/// <summary>Lifecycle of a leave application.</summary>
-public enum LeaveStatus { Applied, Approved, Rejected, Cancelled }
-
 /// <summary>The kind of leave rule.</summary>
 public enum LeaveRuleType
 {

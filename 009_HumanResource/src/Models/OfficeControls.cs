@@ -3,17 +3,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace HumanResource.Models;
 
-/// <summary>What kind of identity document an
-/// <see cref="EmployeeDocument"/> is.</summary>
-public enum EmployeeDocumentType
-{
-    /// <summary>
-    /// The enum's numeric values follow this order, so inserting a member in the middle changes the
-    /// meaning of stored values.
-    /// </summary>
-    Photo, Certificate, BankDetails, Aadhaar, Pan, DrivingLicence, Passport, ExperienceCertificate
-}
-
 /// <summary>
 /// Display/validation helpers for <see cref="EmployeeDocumentType"/>.
 /// </summary>
@@ -122,9 +111,6 @@ public class EmployeeDocument : HrRecord
     [NotMapped] public string TypeLabel => EmployeeDocumentTypes.Label(DocumentType);
 }
 
-/// <summary>Lifecycle of an issued asset.</summary>
-public enum AssetStatus { Issued, Returned, PartiallyReturned }
-
 /// <summary>
 /// An asset one employee has been issued — laptops, mobile phones, ID
 /// cards, tools, uniforms, sim cards. Issue/return tracking plus
@@ -171,8 +157,7 @@ public class EmployeeAsset : HrEntity
 
 /// <summary>
 /// An employee-exit / relieving case. <see cref="Status"/> advances
-/// through Requested → NoticeServed → NoDueIssued → Relieved (or
-/// Cancelled).
+/// through Requested → Accepted → Relieved (or Withdrawn).
 /// </summary>
 public class RelievingRequest : HrEntity
 {
@@ -201,12 +186,14 @@ public class RelievingRequest : HrEntity
     [StringLength(300)] public string? Notes { get; set; }
 
     /// <summary>
-    /// Requested, NoticeServed and NoDueIssued count as live; Relieved and Cancelled do not.
+    /// Requested and Accepted count as live; Relieved and Withdrawn do not.
     /// </summary>
     [NotMapped] public bool IsLive =>
         Status is RelievingStatus.Requested
-            or RelievingStatus.NoticeServed
-            or RelievingStatus.NoDueIssued;
+            or RelievingStatus.Accepted;
+
+    /// <summary>True once the No Due Certificate has been issued.</summary>
+    [NotMapped] public bool HasNoDue => NoDueIssuedOn != null;
 }
 
 /// <summary>

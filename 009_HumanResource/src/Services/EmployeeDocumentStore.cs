@@ -188,8 +188,5 @@ public sealed partial class EmployeeDocumentStore
             : Path.Combine(rootPath, storedFileName);
 }
 
-/// <summary>What has been written to disk for one uploaded file.</summary>
-public sealed record StoredDocumentFile(string StoredFileName, string DisplayName, string ContentType, long Size);
-
 /// <summary>A user's mistake on the way in, not a server fault - the message is safe to show beside the file list.</summary>
 public sealed class DocumentUploadException(string message) : Exception(message);

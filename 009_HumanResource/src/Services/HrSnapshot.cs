@@ -131,7 +131,7 @@ public static class HrSnapshot
         // Counts notices whose last working day is today or later, so people leaving today are
         // still counted.
         int serving = await context.RelievingRequests.AsNoTracking()
-            .CountAsync(r => (r.Status == RelievingStatus.Approved || r.Status == RelievingStatus.Cleared) && r.LastWorkingDay >= today, cancellationToken);
+            .CountAsync(r => r.Status == RelievingStatus.Accepted && r.LastWorkingDay >= today, cancellationToken);
         if (serving > 0)
             notes.Add(new SnapshotNote($"{serving} employee(s) are serving notice.", SnapshotTone.Plain, "/human-resource/relieving"));
 

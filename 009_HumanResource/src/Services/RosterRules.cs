@@ -177,7 +177,7 @@ namespace HumanResource.Services
 			var to = from.AddDays(6);
 
 			var leave = await context.LeaveRequests.AsNoTracking()
-				.Where(l => l.Status == DecisionStatus.Approved && l.FromDate <= to && l.ToDate >= from)
+				.Where(l => l.Status == LeaveStatus.Approved && l.FromDate <= to && l.ToDate >= from)
 				.Select(l => new { l.EmployeeId, l.FromDate, l.ToDate })
 				.ToListAsync();
 

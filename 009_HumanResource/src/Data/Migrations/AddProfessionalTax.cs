@@ -12,5 +12,11 @@ namespace HumanResource.Data.Migrations
         public AddProfessionalTax()
         {
         }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Nothing to change: what this step was made for stands from the earlier migrations.
+        }
     }
 }

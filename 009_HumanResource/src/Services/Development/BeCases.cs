@@ -46,7 +46,7 @@ public static class BeCases
         // no filter, while an empty set yields no rows.
         var ids = visible?.ToList();
         var reports = await context.ProgressReports.AsNoTracking()
-            .Where(r => r.Rating != Rating.None && r.ReceivedOn != null && r.ReceivedOn < until
+            .Where(r => r.Rating != Rating.NotRated && r.ReceivedOn != null && r.ReceivedOn < until
                      && (ids == null || ids.Contains(r.TraineeId)))
             .Select(r => new
             {
@@ -87,7 +87,7 @@ public static class BeCases
         // Only open follow-up actions of the BE-case kind are listed, earliest due date first,
         // under the same trainee filter.
         var actions = await context.CommitteeActions.AsNoTracking()
-            .Where(a => a.FollowUp && !a.IsClosed && a.Kind == CommitteeActionKind.BeCase
+            .Where(a => a.FollowUp && !a.IsClosed && a.Kind == CommitteeItemKind.Action
                      && (ids == null || ids.Contains(a.TraineeId)))
             .OrderBy(a => a.DueDate)
             .Select(a => new FollowUpRow(a.Id, a.SerialNumber, a.CommitteeMeeting.SerialNumber,

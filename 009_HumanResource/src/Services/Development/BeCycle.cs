@@ -14,7 +14,7 @@ namespace HumanResource.Services.Development;
 public static class BeCycle
 {
     /// <summary>
-    /// The third BE rating in a run starts surveillance; the first two only record Noted.
+    /// The third BE rating in a run starts surveillance; the first two are only noted (Information).
     /// </summary>
     public const int BeReportsForAction = 3;
     public const int SurveillanceReportsToClear = 2;
@@ -49,7 +49,7 @@ public static class BeCycle
                 // Once on surveillance the flag stays set until cleared; further BE ratings cannot
                 // turn it off.
                 onSurveillance |= be >= BeReportsForAction;
-                r.BeStage = onSurveillance ? BeStage.Surveillance : BeStage.Noted;
+                r.BeStage = onSurveillance ? BeStage.Surveillance : BeStage.Information;
             }
             else if (onSurveillance)
             {
