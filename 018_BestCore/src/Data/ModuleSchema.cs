@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Internal;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
@@ -45,7 +46,8 @@ public static class ModuleSchema
 
 #pragma warning disable EF1001 // MigrationsAssembly is EF's own; only its migrations' schema is filled in here.
     private sealed class SchemaMigrationsAssembly(ICurrentDbContext currentContext, IDbContextOptions options,
-        IMigrationsIdGenerator idGenerator, IDiagnosticsLogger<DbLoggerCategory.Migrations> logger)
+        IMigrationsIdGenerator idGenerator, IDiagnosticsLogger<DbLoggerCategory.Migrations> logger,
+        IModelRuntimeInitializer modelInitializer)
         : MigrationsAssembly(currentContext, options, idGenerator, logger)
     {
         public override Migration CreateMigration(TypeInfo migrationClass, string activeProvider)
@@ -53,12 +55,41 @@ public static class ModuleSchema
             var migration = base.CreateMigration(migrationClass, activeProvider);
             if (SchemaOf(currentContext.Context) is { } schema)
             {
+                // Seed rows are written against the migration's own model, which names no schema:
+                // their column types are read from it before the schema is filled in.
+                if (migration.TargetModel is { } target)
+                {
+                    var tables = modelInitializer.Initialize(target, designTime: true).GetRelationalModel();
+                    foreach (var operation in migration.UpOperations) FillColumnTypes(operation, tables);
+                }
                 foreach (var operation in migration.UpOperations) FillSchema(operation, schema);
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
             }
             return migration;
+        }
+
+        /// <summary>Gives a seed-row operation the store types of its columns, from the table of that name.</summary>
+        private static void FillColumnTypes(MigrationOperation operation, IRelationalModel tables)
+        {
+            string[]? TypesOf(string table, string? schema, string[] columns) =>
+                tables.FindTable(table, schema) is { } found && columns.All(c => found.FindColumn(c) is not null)
+                    ? columns.Select(c => found.FindColumn(c)!.StoreType).ToArray()
+                    : null;
+            switch (operation)
+            {
+                case InsertDataOperation insert:
+                    insert.ColumnTypes ??= TypesOf(insert.Table, insert.Schema, insert.Columns);
+                    break;
+                case DeleteDataOperation delete:
+                    delete.KeyColumnTypes ??= TypesOf(delete.Table, delete.Schema, delete.KeyColumns);
+                    break;
+                case UpdateDataOperation update:
+                    update.KeyColumnTypes ??= TypesOf(update.Table, update.Schema, update.KeyColumns);
+                    update.ColumnTypes ??= TypesOf(update.Table, update.Schema, update.Columns);
+                    break;
+            }
         }
 
         /// <summary>Sets every schema the operation (and the columns, keys and indexes in it) leaves empty.</summary>
