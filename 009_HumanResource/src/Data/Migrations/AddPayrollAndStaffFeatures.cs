@@ -21,7 +21,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "EsiEmployee",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -30,7 +30,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "EsiEmployer",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -39,7 +39,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "EsiWages",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -48,7 +48,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "FestivalFund",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -57,7 +57,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "FestivalFundPayout",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -66,7 +66,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "KittySavings",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -75,7 +75,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "KittySavingsPayout",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -84,7 +84,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "OvertimeAmount",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -93,7 +93,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "OvertimeHours",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -109,7 +109,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "PfEmployee",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -118,7 +118,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "PfEmployer",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -127,7 +127,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "PfWages",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -136,7 +136,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "Reimbursements",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -145,7 +145,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "Tds",
                 table: "PayrollLines",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -174,7 +174,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "FestivalFundAmount",
                 table: "Employees",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -183,7 +183,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "KittySavingsAmount",
                 table: "Employees",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -192,7 +192,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "MonthlyTds",
                 table: "Employees",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -201,7 +201,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "OvertimeRate",
                 table: "Employees",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: false,
@@ -238,7 +238,7 @@ namespace HumanResource.Data.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "OvertimeHours",
                 table: "Attendances",
-                type: "TEXT",
+                type: "decimal(18,2)",
                 precision: 18,
                 scale: 2,
                 nullable: true);
@@ -255,12 +255,12 @@ namespace HumanResource.Data.Migrations
                     Identifier = table.Column<string>(type: "TEXT", maxLength: 60, nullable: true),
                     IssuedOn = table.Column<DateTime>(type: "TEXT", nullable: false),
                     ConditionAtIssue = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
-                    Value = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Value = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     ReturnedOn = table.Column<DateTime>(type: "TEXT", nullable: true),
                     ReturnCondition = table.Column<int>(type: "INTEGER", nullable: false),
                     ReturnNotes = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
-                    RecoveryAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    RecoveryAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     SerialNumber = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
@@ -306,7 +306,7 @@ namespace HumanResource.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
                     Kind = table.Column<int>(type: "INTEGER", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     AppliesToAll = table.Column<bool>(type: "INTEGER", nullable: false),
                     IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
                     Notes = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
@@ -363,11 +363,11 @@ namespace HumanResource.Data.Migrations
                     RequestedOn = table.Column<DateTime>(type: "TEXT", nullable: false),
                     Fund = table.Column<int>(type: "INTEGER", nullable: false),
                     FullBalance = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     PayrollRunId = table.Column<int>(type: "INTEGER", nullable: true),
                     PayrollRunNumber = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true),
-                    PaidAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    PaidAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Notes = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                     PaidOn = table.Column<DateTime>(type: "TEXT", nullable: true),
                     SerialNumber = table.Column<string>(type: "TEXT", maxLength: 30, nullable: false),
@@ -398,10 +398,10 @@ namespace HumanResource.Data.Migrations
                     Tan = table.Column<string>(type: "TEXT", maxLength: 10, nullable: true),
                     PfEmployeePercent = table.Column<decimal>(type: "decimal(5,2)", precision: 18, scale: 2, nullable: false),
                     PfEmployerPercent = table.Column<decimal>(type: "decimal(5,2)", precision: 18, scale: 2, nullable: false),
-                    PfWageCeiling = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    PfWageCeiling = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     EsiEmployeePercent = table.Column<decimal>(type: "decimal(5,2)", precision: 18, scale: 2, nullable: false),
                     EsiEmployerPercent = table.Column<decimal>(type: "decimal(5,2)", precision: 18, scale: 2, nullable: false),
-                    EsiWageLimit = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    EsiWageLimit = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     PfPayableHeadCode = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     EsiPayableHeadCode = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     EmployerContributionHeadCode = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
@@ -432,8 +432,8 @@ namespace HumanResource.Data.Migrations
                     FinancialYear = table.Column<int>(type: "INTEGER", nullable: false),
                     Section = table.Column<int>(type: "INTEGER", nullable: false),
                     Description = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                    DeclaredAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    ApprovedAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    DeclaredAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    ApprovedAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
                     Remarks = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                     StoredFileName = table.Column<string>(type: "TEXT", maxLength: 260, nullable: true),
@@ -469,8 +469,8 @@ namespace HumanResource.Data.Migrations
                     Description = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     BillNumber = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
                     BillDate = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
-                    ApprovedAmount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false),
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
+                    ApprovedAmount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     SubmittedOn = table.Column<DateTime>(type: "TEXT", nullable: false),
                     SalaryMonth = table.Column<DateTime>(type: "TEXT", nullable: false),
                     Status = table.Column<int>(type: "INTEGER", nullable: false),
@@ -513,7 +513,7 @@ namespace HumanResource.Data.Migrations
                         .Annotation("Sqlite:Autoincrement", true),
                     PayHeadId = table.Column<int>(type: "INTEGER", nullable: false),
                     EmployeeId = table.Column<int>(type: "INTEGER", nullable: false),
-                    Amount = table.Column<decimal>(type: "TEXT", precision: 18, scale: 2, nullable: false)
+                    Amount = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
                 {

@@ -46,7 +46,7 @@ namespace HumanResource.Data.Migrations
                     Friday = table.Column<string>(type: "TEXT", maxLength: 30, nullable: true),
                     Saturday = table.Column<string>(type: "TEXT", maxLength: 30, nullable: true),
                     Sunday = table.Column<string>(type: "TEXT", maxLength: 30, nullable: true),
-                    TotalHours = table.Column<decimal>(type: "TEXT", precision: 6, scale: 2, nullable: false),
+                    TotalHours = table.Column<decimal>(type: "decimal(6,2)", precision: 6, scale: 2, nullable: false),
                     SortOrder = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
