@@ -4,6 +4,24 @@ using Contracting.Models;
 
 namespace HumanResource.Models;
 
+#if OTHER_VERSIONS // another version of these enums; the callers use Models/Enums.cs
+/// <summary>How an employee is engaged: permanent &amp; full time,
+/// part-time or on contract.</summary>
+public enum EmploymentType { FullTime, PartTime, Contractual }
+
+/// <summary>Pay period for the employee's pay rate.</summary>
+public enum PayPeriod { Daily, Monthly }
+
+/// <summary>Income-tax regime for payroll TDS.</summary>
+public enum TaxRegime { New, Old }
+
+/// <summary>Lifecycle of an employee's exit / relieving case.</summary>
+public enum RelievingStatus { Requested = 1, NoticeServed, NoDueIssued, Relieved, Cancelled }
+
+/// <summary>Why an ID card was taken out of service.</summary>
+public enum IdCardDeactivationReason { Lost, Damaged, Duplicate, Expired, AccessData, Other }
+#endif
+
 /// <summary>
 /// An employee — the core identity for the HRMS, with the employment
 /// and statutory details captured at joining.

@@ -72,6 +72,8 @@ public enum AssetStatus
 /// <summary>The condition an asset is in.</summary>
 public enum AssetCondition
 {
+    /// <summary>Not returned yet - no condition recorded.</summary>
+    None = 0,
     Good = 1,
     Damaged = 2,
     Lost = 3,

@@ -40,6 +40,11 @@ public abstract class HrEntity : SerialEntity
 /// balance refresh credits the employee's allocation.</summary>
 public enum LeaveEntitlementLevel { None, Annual, Monthly, Weekly }
 
+#if OTHER_VERSIONS // another version of LeaveStatus; the callers use Models/Enums.cs
+/// <summary>Lifecycle of a leave application.</summary>
+public enum LeaveStatus { Applied, Approved, Rejected, Cancelled }
+#endif
+
 /// <summary>The kind of leave rule.</summary>
 public enum LeaveRuleType
 {

@@ -3,6 +3,19 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace HumanResource.Models;
 
+#if OTHER_VERSIONS // another version of EmployeeDocumentType; the callers use Models/Enums.cs
+/// <summary>What kind of identity document an
+/// <see cref="EmployeeDocument"/> is.</summary>
+public enum EmployeeDocumentType
+{
+    /// <summary>
+    /// The enum's numeric values follow this order, so inserting a member in the middle changes the
+    /// meaning of stored values.
+    /// </summary>
+    Photo, Certificate, BankDetails, Aadhaar, Pan, DrivingLicence, Passport, ExperienceCertificate
+}
+#endif
+
 /// <summary>
 /// Display/validation helpers for <see cref="EmployeeDocumentType"/>.
 /// </summary>
@@ -110,6 +123,11 @@ public class EmployeeDocument : HrRecord
 
     [NotMapped] public string TypeLabel => EmployeeDocumentTypes.Label(DocumentType);
 }
+
+#if OTHER_VERSIONS // another version of AssetStatus; the callers use Models/Enums.cs
+/// <summary>Lifecycle of an issued asset.</summary>
+public enum AssetStatus { Issued, Returned, PartiallyReturned }
+#endif
 
 /// <summary>
 /// An asset one employee has been issued — laptops, mobile phones, ID

@@ -43,7 +43,7 @@ public static class NoDueReport
             a.Identifier ?? string.Empty,
             a.IssuedOn.ToString("dd-MMM-yyyy"),
             a.ReturnedOn?.ToString("dd-MMM-yyyy") ?? string.Empty,
-            a.ReturnCondition == LostDamage.None ? string.Empty : a.ReturnCondition.ToString())).ToList();
+            a.ReturnCondition == AssetCondition.None ? string.Empty : a.ReturnCondition.ToString())).ToList();
 
         // The wording depends on whether any asset was issued, so an employee with none is not
         // said to have returned assets.

@@ -64,7 +64,7 @@ public static class RosterReport
 			// week starts on Monday the 8th.
 			columns.Add(new ReportColumn(days[i], $"{RosterRules.DayNames[i]} {monday.AddDays(i):dd}", 1.55f));
 		}
-		columns.Add(new ReportColumn("Total", "Total Hours", 1.1f, alignRight: true));
+		columns.Add(new ReportColumn("Total", "Total Hours", 1.1f, Right: true));
 
 		return DevelopmentReportBuilder.Create(new DevelopmentReportBuilder.Options
 		{

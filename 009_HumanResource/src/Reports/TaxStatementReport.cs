@@ -116,12 +116,12 @@ public static class TaxStatementReport
 			Columns =
 			[
 				new ReportColumn("Month", "Month", 1.3f),
-				new ReportColumn("Gross", "Gross", 1.3f, alignRight: true, format: "{0:N2}"),
-				new ReportColumn("Pf", "PF", 1.1f, alignRight: true, format: "{0:N2}"),
-				new ReportColumn("Esi", "ESI", 1.1f, alignRight: true, format: "{0:N2}"),
-				new ReportColumn("ProfessionalTax", "Professional tax", 1.3f, alignRight: true, format: "{0:N2}"),
-				new ReportColumn("Tds", "TDS", 1.1f, alignRight: true, format: "{0:N2}"),
-				new ReportColumn("Net", "Net pay", 1.3f, alignRight: true, format: "{0:N2}")
+				new ReportColumn("Gross", "Gross", 1.3f, Right: true, Format: "{0:N2}"),
+				new ReportColumn("Pf", "PF", 1.1f, Right: true, Format: "{0:N2}"),
+				new ReportColumn("Esi", "ESI", 1.1f, Right: true, Format: "{0:N2}"),
+				new ReportColumn("ProfessionalTax", "Professional tax", 1.3f, Right: true, Format: "{0:N2}"),
+				new ReportColumn("Tds", "TDS", 1.1f, Right: true, Format: "{0:N2}"),
+				new ReportColumn("Net", "Net pay", 1.3f, Right: true, Format: "{0:N2}")
 			],
 			Rows = rows,
 			Footer =

@@ -188,5 +188,12 @@ public sealed partial class EmployeeDocumentStore
             : Path.Combine(rootPath, storedFileName);
 }
 
+#if OTHER_VERSIONS // another version of StoredDocumentFile; the callers use Services/StoredDocumentFile.cs
+/// <summary>What has been written to disk for one uploaded file.</summary>
+public sealed record StoredDocumentFile(string StoredFileName, string DisplayName, string ContentType, long Size);
+#endif
+
+#if OTHER_VERSIONS // a second copy of DocumentUploadException; built once from Services/DocumentUploadException.cs
 /// <summary>A user's mistake on the way in, not a server fault - the message is safe to show beside the file list.</summary>
 public sealed class DocumentUploadException(string message) : Exception(message);
+#endif

@@ -5,6 +5,33 @@ using Microsoft.EntityFrameworkCore;
 
 namespace HumanResource.Services;
 
+#if OTHER_VERSIONS // another version of these records; the callers use Services/StatutoryFile.cs
+/// <summary>
+/// A statutory file output for a Finalised month (the EPFO ECR or the ESIC contribution CSV), delivered as a download.
+/// </summary>
+/// <param name="FileName">Name to offer in the browser's download prompt</param>
+/// <param name="Content">The file's UTF-8 text</param>
+/// <param name="LineCount">Detail lines written (excluding any header)</param>
+/// <param name="Skipped">Employees left out for want of the identifier (UAN / IP number) the file needs</param>
+public sealed record StatutoryFile(string FileName, string Content, int LineCount, IReadOnlyList<string> Skipped);
+
+/// <summary>
+/// The EPF ECR (Electronic Challan cum Return) detail line - the '#~#'-separated record: member UAN and name, the wage
+/// analysis (gross, EPF wages, EPS wages within the Rs 15,000 ceiling, EDLI wages), the contributions (employee share,
+/// EPS 8.33% and the employer's EPF balance), and the absent days.
+/// </summary>
+/// <param name="EdliWages">Wages on which EDLI (insurance) contribution is ascertained - here the EPS wages</param>
+public sealed record PfEcrRow(string Uan, string Name, decimal GrossWages, decimal EpfWages, decimal EpsWages,
+    decimal EdliWages, decimal EpfContribution, decimal EpsContribution, decimal EpfEpsDifference, int NcpDays,
+    decimal RefundOfAdvances);
+
+/// <summary>
+/// The ESIC monthly contribution detail line: the IP (insured person) number and name, the days worked, the wages,
+/// the reason code for zero days, and the leaving date for a leaver.
+/// </summary>
+public sealed record EsiRow(string IpNumber, string Name, int Days, decimal Wages, string ReasonCode, string LastWorkingDay);
+#endif
+
 public static class StatutoryFiles
 {
     /// <summary>The separator the EPFO ECR file's detail lines are joined with.</summary>

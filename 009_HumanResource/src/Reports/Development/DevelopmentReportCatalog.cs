@@ -208,7 +208,7 @@ public static partial class DevelopmentReportCatalog
         await Pending (db, visible, dates), header),
       DevelopmentReportKind.ProgressReports => await ProgressReports (db, visible, dates, header),
       DevelopmentReportKind.OutstandingProgressReports => await OutstandingProgressReports (
-        db, visible, filter.Department, filter.BrandingText, filter.AsAt ?? today, header),
+        db, visible, filter.DepartmentId, filter.BrandingText, filter.AsAt ?? today, header),
       DevelopmentReportKind.ProgressByTrainee => await ProgressByTrainee (
         db, visible, dates, header),
       DevelopmentReportKind.ReviewMeetings => await ReviewMeetings (
