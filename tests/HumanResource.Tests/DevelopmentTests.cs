@@ -163,5 +163,20 @@ public class DevelopmentTests : IAsyncLifetime
         Assert.Equal("Engineer", ((DevelopmentReportCatalog.PositionRow)(await RowsOf(DevelopmentReportKind.PositionReporting))[0]).Title);
         // A user who sees nobody gets empty reports.
         Assert.Empty(await RowsOf(DevelopmentReportKind.ProgressReports, []));
+
+        // The documents print one record each, and none of a trainee out of view.
+        var promotion = await hr.AddAsync(new Promotion { TraineeId = trainee.Id, Kind = PromotionKind.Interim, Status = PromotionStatus.Initiated }, PromotionKey, PromotionPrefix);
+        var redesignation = await hr.AddAsync(new Redesignation { TraineeId = trainee.Id, Status = RedesignationStatus.Draft }, RedesignationKey, RedesignationPrefix);
+        foreach (var (kind, id) in new[] { (DevelopmentDocumentKind.Plan, plan.Id), (DevelopmentDocumentKind.Progress, 1), (DevelopmentDocumentKind.Review, 1),
+                     (DevelopmentDocumentKind.Committee, meeting.Id), (DevelopmentDocumentKind.Promotion, promotion.Id), (DevelopmentDocumentKind.Redesignation, redesignation.Id) })
+        {
+            using var document = await DevelopmentReportCatalog.BuildDocumentAsync(context, kind, id, null, brand);
+            using var pdf = new MemoryStream();
+            document!.ExportToPdf(pdf);
+            Assert.True(pdf.Length > 0, kind.ToString());
+        }
+        var milestones = (List<DevelopmentReportCatalog.LineRow>)(await DevelopmentReportCatalog.BuildDocumentAsync(context, DevelopmentDocumentKind.Plan, plan.Id, null, brand))!.DataSource!;
+        Assert.Equal(("VIII.A.1 - Basics", "50%", "Complete"), (milestones[0].B, milestones[0].E, milestones[0].F));
+        Assert.Null(await DevelopmentReportCatalog.BuildDocumentAsync(context, DevelopmentDocumentKind.Plan, plan.Id, [], brand));
     }
 }

@@ -23,8 +23,8 @@ public static partial class DevelopmentReportCatalog
     /// committee minutes list only the cases and actions of these trainees (actions on
     /// no trainee are left out too). Null for the roles that see it all
     /// </param>
-    public static async Task<XtraReport?> BuildAsync(
-        ApplicationDbContext db,
+    public static async Task<XtraReport?> BuildDocumentAsync(
+        HumanResourceDbContext db,
         DevelopmentDocumentKind kind,
         int id,
         HashSet<int>? visible,
@@ -91,9 +91,9 @@ public static partial class DevelopmentReportCatalog
                 [
                     new ReportColumn("A", "#", 0.4f),
                     new ReportColumn("B", "Milestone", 4),
-                    new ReportColumn("C", "Target", 0.9f, align: true),
+                    new ReportColumn("C", "Target", 0.9f, Right: true),
                     new ReportColumn("D", "Period", 2.2f),
-                    new ReportColumn("E", "Achieved", 0.9f, align: true),
+                    new ReportColumn("E", "Achieved", 0.9f, Right: true),
                     new ReportColumn("F", "", 1)
                 ], rows, $"{plan.SerialNumber}_{trainee.Name}");
             }
@@ -127,7 +127,7 @@ public static partial class DevelopmentReportCatalog
                     new ReportField("Supervisor", Person(trainee.SupervisorId)),
                     new ReportField("Sent", Day(review.SentOn)),
                     new ReportField("Received", Day(review.ReceivedOn)),
-                    new ReportField("Overall rating", review.Rating == Rating.Unrated ? "Not rated" : Label(review.Rating)),
+                    new ReportField("Overall rating", review.Rating == Rating.NotRated ? "Not rated" : Label(review.Rating)),
                     new ReportField("Achieved this period", $"{review.AchievedPercent:0.##}%"),
                     new ReportField("Promotion required", review.PromotionRequired ? "Yes" : "No"),
                     new ReportField("Review meeting required", review.MeetingRequired ? "Yes" : "No")
@@ -141,8 +141,8 @@ public static partial class DevelopmentReportCatalog
                 [
                     new ReportColumn("A", "#", 0.4f),
                     new ReportColumn("B", "Milestone", 4),
-                    new ReportColumn("C", "Target", 1, align: true),
-                    new ReportColumn("D", "Achieved", 1, align: true),
+                    new ReportColumn("C", "Target", 1, Right: true),
+                    new ReportColumn("D", "Achieved", 1, Right: true),
                     new ReportColumn("E", "", 1),
                     new ReportColumn("F", "", 0.1f)
                 ], rows, $"{review.SerialNumber}_{trainee.Name}");
@@ -237,7 +237,7 @@ public static partial class DevelopmentReportCatalog
                     new ReportColumn("A", "Trainee", 2.4f),
                     new ReportColumn("B", "Report", 1),
                     new ReportColumn("C", "Stage", 1.1f),
-                    new ReportColumn("D", "BE reports", 0.9f, align: true),
+                    new ReportColumn("D", "BE reports", 0.9f, Right: true),
                     new ReportColumn("E", "Outcome", 3.6f),
                     new ReportColumn("F", "", 0.1f)
                 ], rows, $"{meeting.SerialNumber}_Minutes");
@@ -317,5 +317,15 @@ public static partial class DevelopmentReportCatalog
         string Position(int? positionId) => positionId is int p ? positions.GetValueOrDefault(p, "") : "";
 
         string Lookup(int? lookupId) => lookupId is int l ? lookups.GetValueOrDefault(l, "") : "";
+
+        // The document under the letterhead: its fields, an optional table and the headed sections.
+        XtraReport Report(string title, string subtitle, IReadOnlyList<ReportField> fields, IReadOnlyList<ReportSection> sections,
+            string? heading, IReadOnlyList<ReportColumn>? columns, List<LineRow>? rows, string displayName) =>
+            DevelopmentReportBuilder.Create(new DevelopmentReportBuilder.Options
+            {
+                Organisation = brand.Organisation, Tagline = brand.AddressAndContact, BrandColor = brand.BrandColor,
+                BandPicturePath = brand.BandPicturePath, Title = title, Subtitle = subtitle, Fields = fields, Sections = sections,
+                TableHeading = heading, Columns = columns ?? [], Rows = rows, DisplayName = displayName
+            });
     }
 }

@@ -82,6 +82,9 @@ public static partial class DevelopmentReportCatalog
 
   public sealed record class DelegationRow (string Delegation, string Trainee, string Department, string Dates);
 
+  /// <summary>A table line of a development document, its cells in column order.</summary>
+  public sealed record class LineRow (string A, string B, string C, string D, string E, string F);
+
   public sealed record class QualificationRow (string Trainee, string Title, string Type, string Institute,
     string Status, string Completed);
 
