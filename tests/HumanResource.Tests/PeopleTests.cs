@@ -62,6 +62,9 @@ public class PeopleTests : IAsyncLifetime
             HumanResourceSerials.AttendanceKey, HumanResourceSerials.AttendancePrefix);
         var leave = new LeaveRequest { EmployeeId = asha.Id, LeaveType = LeaveType.CompOff, FromDate = holiday.AddDays(3), ToDate = holiday.AddDays(4) };
 
+        // Attendance is never marked ahead of the day, and an absent day has no hours.
+        Assert.Equal(2, AttendanceRules.Problems(new Attendance { EmployeeId = asha.Id, Date = Today.AddDays(1), Status = AttendanceStatus.Absent, Hours = 4m }, Today).Count);
+
         await using var context = hr.Context();
         leave.Days = await LeaveRules.CountDaysAsync(context, leave.FromDate, leave.ToDate, leave.HalfDay);
         // Two days asked, one earned.
