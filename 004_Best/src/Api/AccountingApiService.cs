@@ -6,6 +6,8 @@ using Best.Api.Contracts;
 using Best.Core.Entry;
 using Contracting.Data;
 using Contracting.Models;
+using Voucher = Accounting.Models.Voucher;
+using VoucherType = Accounting.Models.VoucherType;
 using Microsoft.EntityFrameworkCore;
 
 namespace Best.Api;

@@ -1,9 +1,5 @@
-using Accounting.Data.EF;
-using Accounting.DataModels;
-using Accounting.Infrastructure;
 using Accounting.Services;
 using Contracting.Data;
-using Contracting.DataModels;
 using Contracting.Models;
 using Microsoft.EntityFrameworkCore;
 using PointOfSale.Data;

@@ -14,7 +14,7 @@ public sealed partial class DemoDataSeeder
 {
 
     public async Task SeedAsync(
-        IReadOnlyList<Employee> employees, DemoPlan plan)
+        IReadOnlyList<Employee> employees, DemoCalendar plan)
     {
         // The context is disposed at the end of the method. Everything is written by the two
         // SaveChangesAsync calls, so a failure before the first one leaves nothing saved.

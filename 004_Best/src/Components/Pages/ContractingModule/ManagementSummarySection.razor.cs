@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Best.Controls;
 using Best.Core.Components.Entry;
 using Contracting.Data;
+using Contracting.Models;
 using DevExpress.Blazor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;

@@ -1,4 +1,3 @@
-using Best.Components.Layout;
 using Best.Core.Components.Entry;
 using DevExpress.Blazor;
 using Best.Controls;
