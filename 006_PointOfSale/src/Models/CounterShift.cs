@@ -9,6 +9,7 @@ namespace PointOfSale.Models
     // sales + collections - refunds). The cash is handed over from the
     // counter's shift - the opening head with no cash received, or the shift
     // it took the cash over from.
+#if OTHER_VERSION // open or closed only: another version; the build uses ShiftStatus.cs (open, handed over, accepted)
     public enum ShiftStatus
     {
         /// <summary>
@@ -17,6 +18,7 @@ namespace PointOfSale.Models
         Open,
         Closed
     }
+#endif
 
     public class CounterShift : PosEntity
     {

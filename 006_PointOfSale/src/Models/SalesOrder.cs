@@ -58,7 +58,7 @@ namespace PointOfSale.Models
         public override IReadOnlyList<PosLine> AllLines => Lines;
 
         [NotMapped]
-        public bool IsLive => Status is SalesOrderStatus.Open or SalesOrderStatus.PartiallyBilled or SalesOrderStatus.Billed;
+        public bool IsLive => Status is SalesOrderStatus.Open or SalesOrderStatus.Picking or SalesOrderStatus.Picked;
     }
 
     // One line of a sales order. Quantity is what the order asks for.

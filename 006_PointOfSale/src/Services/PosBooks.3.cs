@@ -1,4 +1,3 @@
-using Best.Core.Extensions;
 using Microsoft.EntityFrameworkCore;
 using PointOfSale.Data;
 using PointOfSale.Models;
@@ -14,8 +13,8 @@ public static partial class PosBooks
     ///     The bills, with the amount already paid against each - only those still owing money when
     ///     <paramref name="onlyOwing" /> is set. The payments of <paramref name="exceptCollectionId" /> are left out.
     /// </summary>
-    public static async Task<List<BillBalance>> OutstandingBillsAsync(PointOfSaleDbContext context, int? customerId,
-        bool onlyOwing, int? exceptCollectionId, CancellationToken cancellationToken)
+    public static async Task<List<BillBalance>> BillBalancesAsync(PointOfSaleDbContext context, int? customerId = null,
+        bool onlyOwing = false, int? exceptCollectionId = null, CancellationToken cancellationToken = default)
     {
         // With onlyOwing, this SQL filter ignores collections. It only narrows the rows, and the
         // final Where on Balance drops bills that collections have settled.
@@ -35,13 +34,13 @@ public static partial class PosBooks
         // from GetValueOrDefault.
         var collected = await CollectedByBillAsync(context, customerId, exceptCollectionId, cancellationToken);
 
-        // Paid is collections plus AmountReceived plus RecoveredFromSalary, so Balance is
-        // presumably TotalAmount less that. For example, a 500.00 bill with 100.00 received, 50.00
-        // from salary and 200.00 collected shows 350.00 paid.
+        // Balance is TotalAmount less what was received, recovered from salary and collected. For
+        // example, a 500.00 bill with 100.00 received, 50.00 from salary and 200.00 collected
+        // leaves 150.00.
         return bills
-            .Select(b => new BillBalance(b.Id, b.SerialNumber, $"Bill {b.SerialNumber}", b.DocumentDate, b.CustomerId,
+            .Select(b => new BillBalance(b.Id, b.SerialNumber, b.DocumentDate, b.CustomerId,
                 b.Customer ?? b.CustomerName, b.PaymentMode, b.TotalAmount,
-                collected.GetValueOrDefault(b.Id) + b.AmountReceived + b.RecoveredFromSalary))
+                b.AmountReceived, b.RecoveredFromSalary, collected.GetValueOrDefault(b.Id)))
             .Where(b => !onlyOwing || b.Balance > 0)
             .ToList();
     }
@@ -51,8 +50,8 @@ public static partial class PosBooks
     ///     have nothing left to pay against, or the bill have to drop below what's already been paid on it. Returns
     ///     the messages to show, so the caller can stop before writing; empty means it's safe to save.
     /// </summary>
-    public static async Task<List<string>> ValidateBillUpdateAsync(PointOfSaleDbContext context, SaleBill bill,
-        CancellationToken cancellationToken)
+    public static async Task<List<string>> BillChangeProblemsAsync(PointOfSaleDbContext context, SaleBill bill,
+        CancellationToken cancellationToken = default)
     {
         var errors = new List<string>();
         var collections = await context.Collections.AsNoTracking()
@@ -85,7 +84,7 @@ public static partial class PosBooks
     ///     How much is already paid against each bill. Only counts collections pointed at a bill.
     /// </summary>
     public static async Task<Dictionary<int, decimal>> CollectedByBillAsync(PointOfSaleDbContext context,
-        int? customerId, int? exceptCollectionId, CancellationToken cancellationToken)
+        int? customerId = null, int? exceptCollectionId = null, CancellationToken cancellationToken = default)
     {
         // Collections without a bill are skipped here, so they never count against any bill.
         var payments = await context.Collections.AsNoTracking()

@@ -20,16 +20,16 @@ namespace PointOfSale.Services
         /// into the caller's context - which is later saved, or discarded, around this
         /// very validation.
         /// </summary>
-        public static async Task<List<string>> ValidateCollectionAsync(
+        public static async Task<List<string>> CollectionProblemsAsync(
             PointOfSaleDbContext context,
             PosCollection collection,
             CancellationToken cancellationToken = default)
         {
             List<string> errors = [];
-            // Salary and SaleMan are not money received at the counter, so they are refused
+            // Salary and Credit are not money received at the counter, so they are refused
             // whether or not a bill is named.
             if (collection.PaymentMode is PaymentMode.Salary
-                or PaymentMode.SaleMan)
+                or PaymentMode.Credit)
             {
                 errors.Add("Pick how the money was received - cash, card, UPI, cheque, demand draft or bank transfer.");
             }

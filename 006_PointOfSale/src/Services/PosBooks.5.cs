@@ -10,28 +10,28 @@ namespace PointOfSale.Services;
 /// via its AsNoTracking DbContext and joined in memory.</summary>
 public static partial class PosBooks
 {
-    /// <summary>Net balance + transaction count per customer, or for a single customer
+    /// <summary>Billed and settled per customer, or for a single customer
     /// id. POS <b>sale bills, sales returns and collections</b> only. A sale's cash
     /// <c>AmountReceived</c> nets off in the same row; a return refunds its full
     /// <c>TotalAmount</c>. Balance = amount to pay − amount received.</summary>
-    public static async Task<List<PosPartyBalance>> GetCustomerBalancesAsync(
-        PointOfSaleDbContext context, CancellationToken cancellationToken = default, int? customerId = null)
+    public static async Task<List<PosPartyBalance>> CustomerBalancesAsync(
+        PointOfSaleDbContext context, int? customerId = null, CancellationToken cancellationToken = default)
     {
-        // Bills paid as AdjustedInBill are left out, and bills with no customer cannot be assigned
-        // to anyone.
+        // Bills taken from salary are left out (they are owed by the staff member through payroll),
+        // and bills with no customer cannot be assigned to anyone.
         var bills =
             await context.SaleBills.AsNoTracking()
                 .Where(b => b.CustomerId != null
-                    && b.PaymentMode != PaymentMode.AdjustedInBill
+                    && b.PaymentMode != PaymentMode.Salary
                     && (customerId == null || b.CustomerId == customerId))
                 .Select(b => new { Id = b.CustomerId!.Value, b.TotalAmount, b.AmountReceived })
                 .ToListAsync(cancellationToken);
 
-        // Only returns whose refund is AdjustedInBill affect the balance. Returns refunded another
-        // way are left out.
+        // Only returns kept as credit affect the balance. Returns refunded another way are left
+        // out.
         var returns =
             await context.SalesReturns.AsNoTracking()
-                .Where(r => r.CustomerId != null && r.RefundMode == RefundMode.AdjustedInBill
+                .Where(r => r.CustomerId != null && r.RefundMode == PaymentMode.Credit
                     && (customerId == null || r.CustomerId == customerId))
                 .Select(r => new { Id = r.CustomerId!.Value, r.TotalAmount })
                 .ToListAsync(cancellationToken);
@@ -62,17 +62,15 @@ public static partial class PosBooks
                 decimal returnsTotal = returns.Where(r => r.Id == cid).Sum(r => r.TotalAmount);
                 decimal received = bills.Where(b => b.Id == cid).Sum(b => b.AmountReceived);
                 decimal paid = collections.Where(c => c.Id == cid).Sum(c => c.Amount);
-                // Every bill, return and collection counts as one document, whatever its amount.
-                int docs = bills.Count(b => b.Id == cid) + returns.Count(r => r.Id == cid) + collections.Count(c => c.Id == cid);
                 // Returns and collections both reduce what the customer owes. Example: bills 1000
                 // with 200 received, a 100 return and a 300 collection give 1000 − 100 − 200 − 300
                 // = 400.
-                decimal balance = billsTotal - returnsTotal - received - paid;
-                return new PosPartyBalance(p.Id, p.Name, balance, docs);
+                return new PosPartyBalance(p.Id, p.Name, p.Phone, billsTotal, returnsTotal + received + paid);
             })
             .ToList();
     }
 
+#if OTHER_VERSION // salesmen kept as staff records with pictures: another version; the build uses SalesByStaffAsync (PosBooks.6)
     /// <summary>Per-salesman summary over the range, money read from the single
     /// canonical SaleBill source. Bill TotalAmount is the impact total (cash row also
     /// +AmountReceived, credit row Amount=0). Incentive = SalesValue × % (display
@@ -113,4 +111,5 @@ public static partial class PosBooks
             .OrderByDescending(s => s.SalesValue)
             .ToList();
     }
+#endif
 }

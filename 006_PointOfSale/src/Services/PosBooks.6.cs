@@ -14,7 +14,7 @@ public static partial class PosBooks
     /// dates): invoice sub-totals less sales-return sub-totals. Only bills with a salesman are counted;
     /// returns with no link to their source bill are left out.
     /// </summary>
-    public static async Task<List<StaffSales>> StaffSalesAsync(PointOfSaleDbContext context, DateTime from, DateTime to, decimal incentivePercent, CancellationToken cancellationToken = default)
+    public static async Task<List<StaffSales>> SalesByStaffAsync(PointOfSaleDbContext context, DateTime from, DateTime to, decimal incentivePercent, CancellationToken cancellationToken = default)
     {
         // The end date is made exclusive at midnight of the following day so bills timed late on
         // the last day still count. For example, a range ending on the 5th takes documents before
@@ -36,19 +36,20 @@ public static partial class PosBooks
         // when its salesman also has a bill in the range; returns for other salesmen are dropped.
         // Net sales are ordered highest first, with ties broken by name.
         return bills
-            .GroupBy(b => SalesmanKey(b.SalesPersonEmployeeId, b.SalesPerson))
-            .Select(g => new StaffSales
-            {
-                EmployeeId = g.First().SalesPersonEmployeeId,
-                Name = SalesmanName(g.First().SalesPersonEmployeeId, g.First().SalesPerson),
-                Bills = g.Count(),
-                Returns = returns.Count(r => SalesmanKey(r.SalesPersonEmployeeId, r.SalesPerson) == g.Key),
-                BillSales = g.Sum(b => b.SubTotal),
-                ReturnSales = returns.Where(r => SalesmanKey(r.SalesPersonEmployeeId, r.SalesPerson) == g.Key).Sum(r => r.SubTotal),
-                IncentivePercent = incentivePercent,
-            })
+            .GroupBy(b => StaffKey(b.SalesPersonEmployeeId, b.SalesPerson))
+            .Select(g => new StaffSales(
+                g.First().SalesPersonEmployeeId,
+                SalesmanName(g.First().SalesPersonEmployeeId, g.First().SalesPerson),
+                g.Count(),
+                g.Sum(b => b.SubTotal),
+                returns.Where(r => StaffKey(r.SalesPersonEmployeeId, r.SalesPerson) == g.Key).Sum(r => r.SubTotal),
+                incentivePercent))
             .OrderByDescending(s => s.NetSales)
             .ThenBy(s => s.Name)
             .ToList();
     }
+
+    /// <summary>The name a sales person is listed under: the name on the bill, else the employee's number.</summary>
+    private static string SalesmanName(int? employeeId, string? name) =>
+        !string.IsNullOrWhiteSpace(name) ? name.Trim() : employeeId is { } id ? $"Employee #{id}" : string.Empty;
 }

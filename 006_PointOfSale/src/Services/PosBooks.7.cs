@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using PointOfSale.Data;
 using PointOfSale.Models;
 
 namespace PointOfSale.Services {
@@ -12,7 +13,7 @@ namespace PointOfSale.Services {
   public static partial class PosBooks {
 
     /// <summary> The statement of a party over a period - the documents that moved the balance, with a running balance. </summary>
-    public static async Task<PosStatement?> GetStatementAsync(PosContext context, int partyId, PosPartyKind kind,
+    public static async Task<PosStatement?> StatementAsync(PointOfSaleDbContext context, PosPartyKind kind, int partyId,
       DateTime from, DateTime to, CancellationToken cancellationToken = default) {
 
       DateTime start = from.Date;
@@ -55,7 +56,7 @@ namespace PointOfSale.Services {
         // What the customer was charged ...
 
         var bills = await context.SaleBills
-          .AsNoTracking().Where(b => b.CustomerId == partyId && b.PaymentMode != PaymentMode.CreditNote && b.DocumentDate < next)
+          .AsNoTracking().Where(b => b.CustomerId == partyId && b.PaymentMode != PaymentMode.Salary && b.DocumentDate < next)
           .Select(b => new { b.SerialNumber, b.DocumentDate, b.TotalAmount, b.AmountReceived, b.PaymentMode })
           .ToListAsync(cancellationToken);
 
@@ -73,7 +74,7 @@ namespace PointOfSale.Services {
         // ... what was taken back ... (a return for money moves nothing - it is the same as any other collection)
 
         var returns = await context.SalesReturns
-          .AsNoTracking().Where(r => r.CustomerId == partyId && r.RefundMode == RefundMode.Credit && r.DocumentDate < next)
+          .AsNoTracking().Where(r => r.CustomerId == partyId && r.RefundMode == PaymentMode.Credit && r.DocumentDate < next)
           .Select(r => new { r.SerialNumber, r.DocumentDate, r.TotalAmount, Bill = r.SaleBill != null ? r.SaleBill.SerialNumber : null })
           .ToListAsync(cancellationToken);
 
@@ -123,11 +124,13 @@ namespace PointOfSale.Services {
       decimal balance = raw.Where(e => e.date < start).Sum(e => e.debit - e.credit);
 
       // The opening balance above sums everything before the window. Only entries from start
-      // onward become lines. Ordinal serial comparison keeps the order the same under any culture.
+      // onward become lines, each carrying the balance after it. Ordinal serial comparison keeps
+      // the order the same under any culture.
+      decimal running = balance;
       List<PosStatementLine> lines = raw
         .Where(e => e.date >= start)
         .OrderBy(e => e.date).ThenBy(e => e.order).ThenBy(e => e.serial, StringComparer.Ordinal).ThenBy(e => e.lane)
-        .Select(e => new PosStatementLine(e.date, e.serial, e.narration, e.debit, e.credit))
+        .Select(e => new PosStatementLine(e.date, e.serial, e.narration, e.debit, e.credit, running += e.debit - e.credit))
         .ToList();
 
       // The normalized start and end are returned, not the raw arguments, so the header matches

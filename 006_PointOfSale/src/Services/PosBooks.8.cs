@@ -10,7 +10,7 @@ namespace PointOfSale.Services;
 public static partial class PosBooks
 {
     /// <summary>What each supplier stands at: goods taken in, paid and sent back, by supplier name.</summary>
-    public static async Task<List<PosPartyBalance>> Suppliers(PointOfSaleDbContext context, int? supplierId, CancellationToken cancellationToken)
+    public static async Task<List<PosPartyBalance>> SupplierBalancesAsync(PointOfSaleDbContext context, int? supplierId = null, CancellationToken cancellationToken = default)
     {
         // All three reads share one filter, so a null supplierId takes every supplier and a set id
         // narrows each source to that one supplier.
@@ -32,7 +32,7 @@ public static partial class PosBooks
                 decimal on = inwards.Where(i => i.Id == party.Id).Sum(o => o.TotalAmount);
                 decimal paid = payments.Where(p => p.Id == party.Id).Sum(p => p.Amount);
                 decimal back = returns.Where(r => r.Id == party.Id).Sum(r => r.TotalAmount);
-                return new PosPartyBalance(party.Id, party.Name, on, paid, back);
+                return new PosPartyBalance(party.Id, party.Name, party.Phone, on, paid + back);
             })
             .ToList();
         return balances;

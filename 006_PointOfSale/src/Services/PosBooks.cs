@@ -85,6 +85,7 @@ public static partial class PosBooks
 		return problems;
 	}
 
+#if OTHER_VERSION // balances kept on ledger accounts per party and collections split over bill lines: another version; the build uses PosBooks.3, .5 and .8
 	/// <summary>Every customer's balance - their opening balance plus everything posted to them.</summary>
 	public static async Task<List<PosPartyBalance>> CustomerBalancesAsync(
 		PointOfSaleDbContext context, int? customerId = null,
@@ -245,6 +246,7 @@ public static partial class PosBooks
 			b.Id, b.SerialNumber, b.DocumentDate, b.TotalAmount, allocated: collected[b.Id],
 			balance: balance[b.Id])).ToList();
 	}
+#endif
 
 	/// <summary>What has been collected so far on one bill.</summary>
 	public static decimal CollectedOn(SaleBill bill, IReadOnlyDictionary<int, decimal> collectedByBill)
@@ -254,6 +256,7 @@ public static partial class PosBooks
 	public static decimal BalanceOf(SaleBill bill, IReadOnlyDictionary<int, decimal> collectedByBill)
 		=> bill.Balance - CollectedOn(bill, collectedByBill);
 
+#if OTHER_VERSION // a cash desk over bill lines: another version; the build uses PosBooks.3 and .4
 	/// <summary>
 	/// Why a bill cannot be saved as it now stands — a cash desk cannot take back more than
 	/// what a bill still owes. Checked against the database as it stands; the bill's own
@@ -332,6 +335,7 @@ public static partial class PosBooks
 
 		return problems;
 	}
+#endif
 
 	/// <summary>Whether a kind of movement posts to the books at all.</summary>
 	/// <remarks>

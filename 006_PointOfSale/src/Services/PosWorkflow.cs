@@ -275,7 +275,7 @@ public static class PosWorkflow
             }).ToList()
         };
         // Totals must be worked out before the first save so the saved bill carries them.
-        PosTotals.Recalculate(bill, useRoundOff: true);
+        PosTotals.Recalculate(bill, roundToRupee: true);
         context.SaleBills.Add(bill);
         // The bill is saved on its own first so it has an Id for the order to point at.
         await context.SaveChangesAsync();

@@ -94,7 +94,7 @@ namespace PointOfSale.Services
 
             // Returns within the month are taken off the month's sale.
             var returns30 = await sales
-                .Where(m => m.Kind == StockMovementKind.Return && m.Date > from30)
+                .Where(m => m.Kind == StockMovementKind.SalesReturn && m.Date > from30)
                 .GroupBy(m => m.ProductId)
                 .Select(g => new { g.Key, Quantity = g.Sum(m => m.Quantity) })
                 .ToDictionaryAsync(x => x.Key, x => x.Quantity);
@@ -102,7 +102,7 @@ namespace PointOfSale.Services
             // Positive movements other than returns stand for stock coming in; their first date is
             // used for the rack age of a product that never sold.
             var adjustmentWindow = await sales
-                .Where(m => m.Quantity > 0 && m.Kind != StockMovementKind.Return)
+                .Where(m => m.Quantity > 0 && m.Kind != StockMovementKind.SalesReturn)
                 .GroupBy(m => m.ProductId)
                 .Select(g => new
                 {

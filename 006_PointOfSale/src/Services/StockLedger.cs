@@ -42,7 +42,7 @@ public static class StockLedger
 
         // Only orders in one of these three states hold stock back.
         var reservedRows = await context.SalesOrderLines.AsNoTracking()
-            .Where(l => (l.SalesOrder!.Status == DocumentStatus.Open || l.SalesOrder.Status == DocumentStatus.Authorised || l.SalesOrder.Status == DocumentStatus.Pending)
+            .Where(l => (l.SalesOrder!.Status == SalesOrderStatus.Open || l.SalesOrder.Status == SalesOrderStatus.Picking || l.SalesOrder.Status == SalesOrderStatus.Picked)
                 && (locationId == null || l.SalesOrder!.LocationId == locationId)
                 && (exceptOrderId == null || l.SalesOrderId != exceptOrderId))
             .GroupBy(l => new { l.ProductId, LocationId = l.SalesOrder!.LocationId })
@@ -187,7 +187,8 @@ public static class StockLedger
         foreach (StockMovement movement in rows.Where(r => r.ProductId > 0 && r.Quantity != 0m))
         {
             movement.SourceId = document.Id;
-            movement.Date = document.Date;
+            movement.SourceNumber = document.SerialNumber;
+            movement.Date = document.DocumentDate;
             // Transfer rows arrive with their own "To …" / "From …" party, so the document-level
             // party only fills rows that have none.
             movement.Party ??= party;

@@ -1,5 +1,4 @@
 using Contracting;
-using PointOfSale.Database;
 
 namespace PointOfSale.Services;
 

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Internal;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
@@ -57,8 +58,26 @@ public static class ModuleSchema
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
+                // Its target model is written without a schema as well; the seed rows and the table
+                // rebuilds of its operations look their tables up there, in this schema.
+                if (migration.TargetModel is not null) TargetModel.SetValue(migration, TargetModelIn(migration, schema));
             }
             return migration;
+        }
+
+        private static readonly FieldInfo TargetModel =
+            typeof(Migration).GetField("_targetModel", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        private static readonly MethodInfo BuildTargetModel =
+            typeof(Migration).GetMethod("BuildTargetModel", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        /// <summary>The migration's target model with its tables in <paramref name="schema"/>.</summary>
+        private static IModel TargetModelIn(Migration migration, string schema)
+        {
+            var builder = new ModelBuilder();
+            builder.HasDefaultSchema(schema);
+            BuildTargetModel.Invoke(migration, [builder]);
+            return builder.FinalizeModel();
         }
 
         /// <summary>Sets every schema the operation (and the columns, keys and indexes in it) leaves empty.</summary>
