@@ -281,7 +281,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -401,7 +401,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .HasMaxLength(200)
@@ -627,7 +627,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -702,7 +702,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CostPrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -713,7 +713,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("GstPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("HsnCode")
                         .HasMaxLength(10)
@@ -727,7 +727,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Mrp")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -736,7 +736,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("PackSize")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("PackUnit")
                         .HasMaxLength(20)
@@ -744,11 +744,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("ReorderLevel")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SalePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -831,11 +831,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("AmountReceived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -861,14 +861,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -882,7 +882,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("OtherChargesAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("OtherChargesLabel")
                         .HasMaxLength(100)
@@ -897,11 +897,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RecoveredFromSalary")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SalaryRunNumber")
                         .HasMaxLength(20)
@@ -927,21 +927,21 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("StaffEmployeeId")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -972,7 +972,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1006,7 +1006,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1016,11 +1016,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1039,7 +1039,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1060,14 +1060,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1098,7 +1098,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1121,21 +1121,21 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Status")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1164,7 +1164,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1198,7 +1198,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SalesOrderId")
                         .HasColumnType("INTEGER");
@@ -1208,11 +1208,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1231,7 +1231,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1249,14 +1249,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1277,7 +1277,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1289,18 +1289,18 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1331,7 +1331,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1365,7 +1365,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SalesReturnId")
                         .HasColumnType("INTEGER");
@@ -1375,11 +1375,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1398,7 +1398,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1409,14 +1409,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1433,7 +1433,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1442,18 +1442,18 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1480,7 +1480,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1514,7 +1514,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -1524,11 +1524,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1547,7 +1547,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1558,14 +1558,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1579,7 +1579,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1588,11 +1588,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime?>("SupplierBillDate")
                         .HasColumnType("TEXT");
@@ -1609,7 +1609,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1638,7 +1638,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1672,7 +1672,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -1682,11 +1682,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1793,7 +1793,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("UnitValue")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1812,7 +1812,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1823,14 +1823,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1844,7 +1844,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1853,11 +1853,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
@@ -1870,7 +1870,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1903,7 +1903,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1937,7 +1937,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -1947,11 +1947,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 

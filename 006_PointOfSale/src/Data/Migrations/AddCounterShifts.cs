@@ -231,11 +231,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CardSales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("CashCollections")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CashCount")
                     .HasMaxLength(200)
@@ -243,11 +243,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CashRefunds")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("CashSales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("Cashier")
                     .IsRequired()
@@ -259,7 +259,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CountedCash")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("CounterId")
                     .HasColumnType("INTEGER");
@@ -273,15 +273,15 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CreditSales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("Difference")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("ExpectedCash")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("HandedTo")
                     .HasMaxLength(256)
@@ -299,22 +299,22 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("OpeningCash")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("OtherSales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("ReceivedFromShiftId")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("SalarySales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SalesTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -333,7 +333,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("UpiSales")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -431,7 +431,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("CounterShiftId")
                     .HasColumnType("INTEGER");
@@ -612,7 +612,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("Fingerprint")
                     .HasMaxLength(200)
@@ -838,7 +838,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -913,7 +913,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CostPrice")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -924,7 +924,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("GstPercent")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("HsnCode")
                     .HasMaxLength(10)
@@ -938,7 +938,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Mrp")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("Name")
                     .IsRequired()
@@ -947,7 +947,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("PackSize")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("PackUnit")
                     .HasMaxLength(20)
@@ -955,11 +955,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("ReorderLevel")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SalePrice")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -1042,11 +1042,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("AmountReceived")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("CounterShiftId")
                     .HasColumnType("INTEGER");
@@ -1075,14 +1075,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -1096,7 +1096,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("OtherChargesAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("OtherChargesLabel")
                     .HasMaxLength(100)
@@ -1111,11 +1111,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RecoveredFromSalary")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SalaryRunNumber")
                     .HasMaxLength(20)
@@ -1141,21 +1141,21 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("StaffEmployeeId")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("TaxInclusive")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -1188,7 +1188,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -1222,7 +1222,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SaleBillId")
                     .HasColumnType("INTEGER");
@@ -1232,11 +1232,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -1255,7 +1255,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -1276,14 +1276,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -1314,7 +1314,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("SaleBillId")
                     .HasColumnType("INTEGER");
@@ -1337,21 +1337,21 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("Status")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("TaxInclusive")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -1380,7 +1380,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -1414,7 +1414,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SalesOrderId")
                     .HasColumnType("INTEGER");
@@ -1424,11 +1424,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -1447,7 +1447,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("CounterShiftId")
                     .HasColumnType("INTEGER");
@@ -1468,14 +1468,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -1496,7 +1496,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("SaleBillId")
                     .HasColumnType("INTEGER");
@@ -1508,18 +1508,18 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("TaxInclusive")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -1552,7 +1552,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -1586,7 +1586,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SalesReturnId")
                     .HasColumnType("INTEGER");
@@ -1596,11 +1596,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -1619,7 +1619,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -1630,14 +1630,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -1654,7 +1654,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -1663,18 +1663,18 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("TaxInclusive")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -1701,7 +1701,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -1735,7 +1735,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SortOrder")
                     .HasColumnType("INTEGER");
@@ -1745,11 +1745,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -1768,7 +1768,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -1779,14 +1779,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -1800,7 +1800,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -1809,11 +1809,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime?>("SupplierBillDate")
                     .HasColumnType("TEXT");
@@ -1830,7 +1830,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -1859,7 +1859,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -1893,7 +1893,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SortOrder")
                     .HasColumnType("INTEGER");
@@ -1903,11 +1903,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -2014,7 +2014,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("UnitValue")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -2033,7 +2033,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -2044,14 +2044,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -2065,7 +2065,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -2074,11 +2074,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("TaxInclusive")
                     .HasColumnType("INTEGER");
@@ -2091,7 +2091,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -2124,7 +2124,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -2158,7 +2158,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SortOrder")
                     .HasColumnType("INTEGER");
@@ -2168,11 +2168,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 
@@ -2191,7 +2191,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("CgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("CreatedBy")
                     .HasMaxLength(256)
@@ -2202,14 +2202,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("DiscountAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<DateTime>("DocumentDate")
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("IgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<bool>("InterState")
                     .HasColumnType("INTEGER");
@@ -2227,7 +2227,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("RoundOff")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("SerialNumber")
                     .IsRequired()
@@ -2236,14 +2236,14 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("SgstAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int?>("StockInwardId")
                     .HasColumnType("INTEGER");
 
                 b.Property<decimal>("SubTotal")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SupplierId")
                     .HasColumnType("INTEGER");
@@ -2253,7 +2253,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TotalAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("UpdatedBy")
                     .HasMaxLength(256)
@@ -2284,7 +2284,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Amount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<string>("BatchNo")
                     .HasMaxLength(30)
@@ -2318,7 +2318,7 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("Rate")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<int>("SortOrder")
                     .HasColumnType("INTEGER");
@@ -2328,11 +2328,11 @@ public partial class AddCounterShifts : global::Microsoft.EntityFrameworkCore.Mi
 
                 b.Property<decimal>("TaxAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.Property<decimal>("TaxableAmount")
                     .HasPrecision(18, 2)
-                    .HasColumnType("TEXT");
+                    .HasColumnType("decimal(18,2)");
 
                 b.HasKey("Id");
 

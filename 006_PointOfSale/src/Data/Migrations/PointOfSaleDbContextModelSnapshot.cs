@@ -227,11 +227,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CardSales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("CashCollections")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CashCount")
                         .HasMaxLength(200)
@@ -239,11 +239,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CashRefunds")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("CashSales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Cashier")
                         .IsRequired()
@@ -255,7 +255,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CountedCash")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("CounterId")
                         .HasColumnType("INTEGER");
@@ -269,15 +269,15 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CreditSales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("Difference")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("ExpectedCash")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("HandedTo")
                         .HasMaxLength(256)
@@ -295,22 +295,22 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("OpeningCash")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("OtherSales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("ReceivedFromShiftId")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SalarySales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SalesTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -329,7 +329,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("UpiSales")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -427,7 +427,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("CounterShiftId")
                         .HasColumnType("INTEGER");
@@ -608,7 +608,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .HasMaxLength(200)
@@ -834,7 +834,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -909,7 +909,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CostPrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -920,7 +920,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("GstPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("HsnCode")
                         .HasMaxLength(10)
@@ -934,7 +934,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Mrp")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -943,7 +943,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("PackSize")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("PackUnit")
                         .HasMaxLength(20)
@@ -951,11 +951,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("ReorderLevel")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SalePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1038,11 +1038,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("AmountReceived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("CounterShiftId")
                         .HasColumnType("INTEGER");
@@ -1071,14 +1071,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1092,7 +1092,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("OtherChargesAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("OtherChargesLabel")
                         .HasMaxLength(100)
@@ -1107,11 +1107,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RecoveredFromSalary")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SalaryRunNumber")
                         .HasMaxLength(20)
@@ -1137,21 +1137,21 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("StaffEmployeeId")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1184,7 +1184,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1218,7 +1218,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1228,11 +1228,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1251,7 +1251,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1272,14 +1272,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1310,7 +1310,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1333,21 +1333,21 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Status")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1376,7 +1376,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1410,7 +1410,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SalesOrderId")
                         .HasColumnType("INTEGER");
@@ -1420,11 +1420,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1443,7 +1443,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("CounterShiftId")
                         .HasColumnType("INTEGER");
@@ -1464,14 +1464,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1492,7 +1492,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("SaleBillId")
                         .HasColumnType("INTEGER");
@@ -1504,18 +1504,18 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1548,7 +1548,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1582,7 +1582,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SalesReturnId")
                         .HasColumnType("INTEGER");
@@ -1592,11 +1592,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1615,7 +1615,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1626,14 +1626,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1650,7 +1650,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1659,18 +1659,18 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1697,7 +1697,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1731,7 +1731,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -1741,11 +1741,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -1764,7 +1764,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1775,14 +1775,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -1796,7 +1796,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -1805,11 +1805,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime?>("SupplierBillDate")
                         .HasColumnType("TEXT");
@@ -1826,7 +1826,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1855,7 +1855,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -1889,7 +1889,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -1899,11 +1899,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -2010,7 +2010,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("UnitValue")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -2029,7 +2029,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -2040,14 +2040,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -2061,7 +2061,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -2070,11 +2070,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("TaxInclusive")
                         .HasColumnType("INTEGER");
@@ -2087,7 +2087,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -2120,7 +2120,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -2154,7 +2154,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -2164,11 +2164,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
@@ -2187,7 +2187,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("CgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -2198,14 +2198,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("DiscountAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("DocumentDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("IgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("InterState")
                         .HasColumnType("INTEGER");
@@ -2223,7 +2223,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("RoundOff")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("SerialNumber")
                         .IsRequired()
@@ -2232,14 +2232,14 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("SgstAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("StockInwardId")
                         .HasColumnType("INTEGER");
 
                     b.Property<decimal>("SubTotal")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SupplierId")
                         .HasColumnType("INTEGER");
@@ -2249,7 +2249,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -2280,7 +2280,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("BatchNo")
                         .HasMaxLength(30)
@@ -2314,7 +2314,7 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("Rate")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("INTEGER");
@@ -2324,11 +2324,11 @@ namespace PointOfSale.Data.Migrations
 
                     b.Property<decimal>("TaxAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("TaxableAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.HasKey("Id");
 
