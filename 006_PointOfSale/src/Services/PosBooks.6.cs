@@ -50,6 +50,6 @@ public static partial class PosBooks
     }
 
     /// <summary>The name a sales person is listed under: the name on the bill, else the employee's number.</summary>
-    private static string SalesmanName(int? employeeId, string? name) =>
+    private static string SalesmanName(int? employeeId, string name) =>
         !string.IsNullOrWhiteSpace(name) ? name.Trim() : employeeId is { } id ? $"Employee #{id}" : string.Empty;
 }
