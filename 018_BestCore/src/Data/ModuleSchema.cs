@@ -65,8 +65,8 @@ public static class ModuleSchema
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
-                // Its target model is written without a schema as well; the seed rows and the table
-                // rebuilds of its operations look their tables up there, in this schema.
+                // Its target model is written without a schema as well; the tables SQLite rebuilds for
+                // its operations (a foreign key added to a table) are looked up there, in this schema.
                 if (migration.TargetModel is not null) TargetModel.SetValue(migration, TargetModelIn(migration, schema));
             }
             return migration;
