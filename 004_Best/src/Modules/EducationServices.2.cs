@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Best.Modules;
 
-public static class EducationServices
+public static partial class EducationServices
 {
     private sealed class DisabledEducationDbContextFactory : IDbContextFactory<Education.Data.EducationDbContext>
     {

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Best.Modules;
 
-public static class PointOfSaleServices
+public static partial class PointOfSaleServices
 {
     private sealed class DisabledPointOfSaleDbContextFactory : IDbContextFactory<PointOfSale.Data.PointOfSaleDbContext>
    {

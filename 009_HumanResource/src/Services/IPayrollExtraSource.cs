@@ -36,5 +36,5 @@ public interface IPayrollExtraSource
     /// that applied them.
     /// </summary>
     Task FinalisedAsync(string runNumber,
-        IReadOnlyList<(string KindCode, decimal Amount)> applied, CancellationToken cancellationToken = default);
+        IReadOnlyList<(string Key, decimal Amount)> applied, CancellationToken cancellationToken = default);
 }
