@@ -32,7 +32,7 @@ public static class EduSnapshot
 
         // Money in this month and last (the receipt's date, not when it was keyed, for a backdated entry).
         var receipts = await context.FeeReceipts.AsNoTracking()
-            .Where(r => !r.IsCancelled && r.PaymentMode != PaymentMode.Adjustment
+            .Where(r => !r.IsCancelled && r.PaymentMode != PayMode.Deposit
                         && r.ReceiptDate >= lastStart && r.ReceiptDate <= today)
             .Select(r => new { r.ReceiptDate, r.Amount }).ToListAsync(cancellationToken);
         var collectedThisMonth = receipts.Where(r => r.ReceiptDate >= monthStart).Sum(r => r.Amount);

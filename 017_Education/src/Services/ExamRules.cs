@@ -265,7 +265,7 @@ public static class ExamRules
         List<int> classIds = papers.Select(p => p.ClassId).ToList();
         List<Student> students = await context.Students.AsNoTracking().Where(s => classIds.Contains(s.ClassId) && s.Status == StudentStatus.Studying).ToListAsync(cancellationToken);
         List<(ExamPaper Paper, Queue<Student> Students)> queues = papers
-            .Select(p => (p, new Queue<Student>(students.Where(s => s.ClassId == p.ClassId).OrderBy(s => RollOf(s).Length).ThenBy(RollOf).ThenBy(s => s.Id))))
+            .Select(p => (Paper: p, Students: new Queue<Student>(students.Where(s => s.ClassId == p.ClassId).OrderBy(s => RollOf(s).Length).ThenBy(RollOf).ThenBy(s => s.Id))))
             .Where(q => q.Students.Count > 0).ToList();
         int candidates = queues.Sum(q => q.Students.Count);
         if (candidates == 0) return (0, "The classes sitting this session have no students on their rolls.");

@@ -64,11 +64,11 @@ public static class FeeRules
 
     // A cancelled invoice keeps its status; every other status is derived afresh, so paying in
     // full on a due of 930.00 gives Paid, and anything above zero but under it gives
-    // PartiallyPaid.
+    // PartlyPaid.
     if (invoice.Status != InvoiceStatus.Cancelled)
-      invoice.Status = invoice.PaidAmount <= 0 ? InvoiceStatus.Unpaid
+      invoice.Status = invoice.PaidAmount <= 0 ? InvoiceStatus.Pending
         : invoice.PaidAmount >= invoice.NetAmount ? InvoiceStatus.Paid
-        : InvoiceStatus.PartiallyPaid;
+        : InvoiceStatus.PartlyPaid;
   }
 
   /// <summary>What is wrong with an invoice, if anything - checked before it is saved.</summary>
@@ -154,7 +154,7 @@ public static class FeeRules
     if (invoice is null) return;
 
     // Cancelled receipts are left out, so cancelling a receipt and refreshing brings the invoice
-    // back to PartiallyPaid or Unpaid.
+    // back to PartlyPaid or Pending.
     var amounts = await context.FeeReceipts.Where(r => r.FeeInvoiceId == invoiceId && !r.IsCancelled)
       .Select(r => r.Amount).ToListAsync(cancellationToken);
     invoice.PaidAmount = amounts.Sum();

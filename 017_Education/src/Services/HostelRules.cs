@@ -312,6 +312,7 @@ public static class HostelRules
     }
 }
 
+#if LEFT_OUT_OF_BUILD // The other version of RoomOccupancy: the callers read Taken, the record in RoomOccupancy.cs.
 /// <summary>A room of a hostel with how many beds are taken.</summary>
 public class RoomOccupancy
 {
@@ -329,3 +330,4 @@ public class RoomOccupancy
     /// </summary>
     public bool Full => Free <= 0;
 }
+#endif

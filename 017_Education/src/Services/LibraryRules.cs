@@ -16,7 +16,7 @@ public static class LibraryRules
         // The exceptIssueId issue is left out so that re-saving an issue does not count its own
         // copy against it; a title with no row gives a total of 0 and so a negative or zero count.
         var gone = await context.BookIssues.CountAsync(i => i.BookId == bookId && i.Id != exceptIssueId
-                                                          && i.Status is BookIssueStatus.Issued or BookIssueStatus.Lost,
+                                                          && (i.Status == BookIssueStatus.Issued || i.Status == BookIssueStatus.Lost),
                                                        cancellationToken);
         return total - gone;
     }
@@ -28,7 +28,7 @@ public static class LibraryRules
         // Counting is done in memory after loading only the book ids; titles with no issues out
         // fall back to 0 gone, so they show their full TotalCopies.
         var gone = (await context.BookIssues.AsNoTracking()
-                           .Where(i => i.Status is BookIssueStatus.Issued or BookIssueStatus.Lost)
+                           .Where(i => i.Status == BookIssueStatus.Issued || i.Status == BookIssueStatus.Lost)
                            .Select(i => i.BookId).ToListAsync(cancellationToken))
                    .GroupBy(id => id).ToDictionary(g => g.Key, g => g.Count());
         var books = await context.Books.AsNoTracking().Select(b => new { b.Id, b.TotalCopies }).ToListAsync(cancellationToken);
@@ -117,7 +117,7 @@ public static class LibraryRules
         // A new book (Id 0) matches no issues and is never refused; a saved one may not own fewer
         // copies than are out or lost.
         var gone = await context.BookIssues.CountAsync(i => i.BookId == book.Id
-                                                          && i.Status is BookIssueStatus.Issued or BookIssueStatus.Lost,
+                                                          && (i.Status == BookIssueStatus.Issued || i.Status == BookIssueStatus.Lost),
                                                        cancellationToken);
         return book.Id != 0 && book.TotalCopies < gone
             ? $"{gone} copies are out or lost - the copies owned cannot be fewer." : null;

@@ -18,7 +18,7 @@ public sealed record PaperMark(int PaperId, string Subject, decimal MaxMarks, de
 }
 
 public sealed record StudentResult(Student Student, IReadOnlyList<PaperMark> Papers, string Grade,
-    string GradeRemark)
+    string? GradeRemark = null)
 {
     /// <summary>
     /// Absent and unentered papers add 0, so Total can be below the real score while the result is

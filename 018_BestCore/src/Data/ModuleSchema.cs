@@ -57,6 +57,11 @@ public static class ModuleSchema
                 // A migration need not be reversible: its Down is then filled if it is ever asked for.
                 try { foreach (var operation in migration.DownOperations) FillSchema(operation, schema); }
                 catch (NotSupportedException) { }
+                // Seed rows name their column types: the migration's own model holds their table without the schema.
+                var tables = currentContext.Context.Model.GetRelationalModel();
+                foreach (var insert in migration.UpOperations.OfType<InsertDataOperation>())
+                    if (insert.ColumnTypes is null && tables.FindTable(insert.Table, insert.Schema) is { } table)
+                        insert.ColumnTypes = insert.Columns.Select(c => table.FindColumn(c)!.StoreType).ToArray();
             }
             return migration;
         }
