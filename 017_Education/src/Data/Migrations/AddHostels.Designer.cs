@@ -466,7 +466,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PurchasePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("RoomId")
                         .HasColumnType("INTEGER");
@@ -528,7 +528,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Price")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Publisher")
                         .HasMaxLength(150)
@@ -587,7 +587,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("FinePaid")
                         .HasColumnType("INTEGER");
@@ -649,7 +649,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -820,11 +820,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DepositAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("NoDueCertificateId")
                         .HasColumnType("INTEGER");
@@ -835,7 +835,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("OtherDeduction")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("PaymentMode")
                         .HasColumnType("INTEGER");
@@ -846,7 +846,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("RefundAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("RefundDate")
                         .HasColumnType("TEXT");
@@ -932,7 +932,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .IsRequired()
@@ -1044,15 +1044,15 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("LateFineMax")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LateFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LibraryFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("LibraryLoanDays")
                         .HasColumnType("INTEGER");
@@ -1071,7 +1071,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PassPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("PeriodWiseAttendance")
                         .HasColumnType("INTEGER");
@@ -1110,7 +1110,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ExamFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ExamType")
                         .HasColumnType("INTEGER");
@@ -1174,11 +1174,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MaxMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("PassingMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Session")
                         .HasColumnType("INTEGER");
@@ -1264,7 +1264,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ConcessionAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1281,11 +1281,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("FineWaived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("FineWaiverReason")
                         .HasMaxLength(200)
@@ -1296,7 +1296,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("NetAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Notes")
                         .HasMaxLength(300)
@@ -1304,7 +1304,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PaidAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Period")
                         .HasMaxLength(60)
@@ -1323,7 +1323,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1354,11 +1354,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("Concession")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Description")
                         .HasMaxLength(200)
@@ -1390,7 +1390,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CancelReason")
                         .HasMaxLength(200)
@@ -1461,7 +1461,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ClassId")
                         .HasColumnType("INTEGER");
@@ -1618,7 +1618,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyRent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -1747,7 +1747,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyRent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("RoomNumber")
                         .IsRequired()
@@ -1886,7 +1886,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyMessFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -2018,7 +2018,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyCost")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -2067,7 +2067,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("DuesNote")
                         .HasMaxLength(300)
@@ -2683,7 +2683,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal?>("MarksObtained")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Remarks")
                         .HasMaxLength(100)
@@ -3034,7 +3034,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DistanceKm")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("EndPoint")
                         .HasMaxLength(150)
@@ -3045,7 +3045,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()

@@ -431,7 +431,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PurchasePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("RoomId")
                         .HasColumnType("INTEGER");
@@ -493,7 +493,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Price")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Publisher")
                         .HasMaxLength(150)
@@ -552,7 +552,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("FinePaid")
                         .HasColumnType("INTEGER");
@@ -614,7 +614,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -785,11 +785,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DepositAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("NoDueCertificateId")
                         .HasColumnType("INTEGER");
@@ -800,7 +800,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("OtherDeduction")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("PaymentMode")
                         .HasColumnType("INTEGER");
@@ -811,7 +811,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("RefundAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("RefundDate")
                         .HasColumnType("TEXT");
@@ -897,7 +897,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .IsRequired()
@@ -990,15 +990,15 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("LateFineMax")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LateFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LibraryFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("LibraryLoanDays")
                         .HasColumnType("INTEGER");
@@ -1008,7 +1008,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PassPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("PeriodWiseAttendance")
                         .HasColumnType("INTEGER");
@@ -1044,7 +1044,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ExamFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ExamType")
                         .HasColumnType("INTEGER");
@@ -1108,11 +1108,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MaxMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("PassingMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Session")
                         .HasColumnType("INTEGER");
@@ -1198,7 +1198,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ConcessionAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1215,11 +1215,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("FineWaived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("FineWaiverReason")
                         .HasMaxLength(200)
@@ -1230,7 +1230,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("NetAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Notes")
                         .HasMaxLength(300)
@@ -1238,7 +1238,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PaidAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Period")
                         .HasMaxLength(60)
@@ -1257,7 +1257,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1288,11 +1288,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("Concession")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Description")
                         .HasMaxLength(200)
@@ -1324,7 +1324,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CancelReason")
                         .HasMaxLength(200)
@@ -1395,7 +1395,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ClassId")
                         .HasColumnType("INTEGER");
@@ -1530,7 +1530,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("DuesNote")
                         .HasMaxLength(300)
@@ -2075,7 +2075,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal?>("MarksObtained")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Remarks")
                         .HasMaxLength(100)
@@ -2426,7 +2426,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DistanceKm")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("EndPoint")
                         .HasMaxLength(150)
@@ -2437,7 +2437,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()

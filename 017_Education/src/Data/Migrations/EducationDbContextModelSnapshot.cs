@@ -465,7 +465,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PurchasePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("RoomId")
                         .HasColumnType("INTEGER");
@@ -527,7 +527,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Price")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Publisher")
                         .HasMaxLength(150)
@@ -586,7 +586,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("FinePaid")
                         .HasColumnType("INTEGER");
@@ -648,7 +648,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -819,11 +819,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DepositAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("NoDueCertificateId")
                         .HasColumnType("INTEGER");
@@ -834,7 +834,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("OtherDeduction")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("PaymentMode")
                         .HasColumnType("INTEGER");
@@ -845,7 +845,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("RefundAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("RefundDate")
                         .HasColumnType("TEXT");
@@ -931,7 +931,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .IsRequired()
@@ -1043,15 +1043,15 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("LateFineMax")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LateFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LibraryFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("LibraryLoanDays")
                         .HasColumnType("INTEGER");
@@ -1070,7 +1070,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PassPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("PeriodWiseAttendance")
                         .HasColumnType("INTEGER");
@@ -1109,7 +1109,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ExamFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ExamType")
                         .HasColumnType("INTEGER");
@@ -1173,11 +1173,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MaxMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("PassingMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Session")
                         .HasColumnType("INTEGER");
@@ -1263,7 +1263,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ConcessionAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1280,11 +1280,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("FineWaived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("FineWaiverReason")
                         .HasMaxLength(200)
@@ -1295,7 +1295,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("NetAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Notes")
                         .HasMaxLength(300)
@@ -1303,7 +1303,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PaidAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Period")
                         .HasMaxLength(60)
@@ -1322,7 +1322,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1353,11 +1353,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("Concession")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Description")
                         .HasMaxLength(200)
@@ -1389,7 +1389,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CancelReason")
                         .HasMaxLength(200)
@@ -1460,7 +1460,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ClassId")
                         .HasColumnType("INTEGER");
@@ -1617,7 +1617,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyRent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -1746,7 +1746,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyRent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("RoomNumber")
                         .IsRequired()
@@ -1885,7 +1885,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyMessFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -2017,7 +2017,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyCost")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -2066,7 +2066,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("DuesNote")
                         .HasMaxLength(300)
@@ -2682,7 +2682,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal?>("MarksObtained")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Remarks")
                         .HasMaxLength(100)
@@ -3033,7 +3033,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DistanceKm")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("EndPoint")
                         .HasMaxLength(150)
@@ -3044,7 +3044,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()

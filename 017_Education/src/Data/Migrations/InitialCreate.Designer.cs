@@ -428,7 +428,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PurchasePrice")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int?>("RoomId")
                         .HasColumnType("INTEGER");
@@ -490,7 +490,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Price")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Publisher")
                         .HasMaxLength(150)
@@ -549,7 +549,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<bool>("FinePaid")
                         .HasColumnType("INTEGER");
@@ -605,7 +605,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -776,11 +776,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DepositAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("NoDueCertificateId")
                         .HasColumnType("INTEGER");
@@ -791,7 +791,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("OtherDeduction")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("PaymentMode")
                         .HasColumnType("INTEGER");
@@ -802,7 +802,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("RefundAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<DateTime>("RefundDate")
                         .HasColumnType("TEXT");
@@ -888,7 +888,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Fingerprint")
                         .IsRequired()
@@ -981,15 +981,15 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("LateFineMax")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LateFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("LibraryFinePerDay")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("LibraryLoanDays")
                         .HasColumnType("INTEGER");
@@ -999,7 +999,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PassPercent")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("ReceivableHeadCode")
                         .IsRequired()
@@ -1032,7 +1032,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ExamFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ExamType")
                         .HasColumnType("INTEGER");
@@ -1096,11 +1096,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MaxMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("PassingMarks")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("Session")
                         .HasColumnType("INTEGER");
@@ -1186,7 +1186,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("ConcessionAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CreatedBy")
                         .HasMaxLength(256)
@@ -1203,11 +1203,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("FineAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("FineWaived")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("FineWaiverReason")
                         .HasMaxLength(200)
@@ -1218,7 +1218,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("NetAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Notes")
                         .HasMaxLength(300)
@@ -1226,7 +1226,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("PaidAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Period")
                         .HasMaxLength(60)
@@ -1245,7 +1245,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("TotalAmount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("UpdatedBy")
                         .HasMaxLength(256)
@@ -1276,11 +1276,11 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<decimal>("Concession")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Description")
                         .HasMaxLength(200)
@@ -1312,7 +1312,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("CancelReason")
                         .HasMaxLength(200)
@@ -1383,7 +1383,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("Amount")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<int>("ClassId")
                         .HasColumnType("INTEGER");
@@ -1518,7 +1518,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DuesAdjusted")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("DuesNote")
                         .HasMaxLength(300)
@@ -1954,7 +1954,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal?>("MarksObtained")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Remarks")
                         .HasMaxLength(100)
@@ -2281,7 +2281,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("DistanceKm")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("EndPoint")
                         .HasMaxLength(150)
@@ -2292,7 +2292,7 @@ namespace Education.Data.Migrations
 
                     b.Property<decimal>("MonthlyFee")
                         .HasPrecision(18, 2)
-                        .HasColumnType("TEXT");
+                        .HasColumnType("decimal(18,2)");
 
                     b.Property<string>("Name")
                         .IsRequired()
