@@ -312,7 +312,7 @@ public static class HostelRules
     }
 }
 
-#if LEFT_OUT_OF_BUILD // The other version of RoomOccupancy: the callers read Taken, the record in RoomOccupancy.cs.
+#if OTHER_ROOM_OCCUPANCY // Another version of RoomOccupancy: the callers read Taken, from the record in RoomOccupancy.cs.
 /// <summary>A room of a hostel with how many beds are taken.</summary>
 public class RoomOccupancy
 {
