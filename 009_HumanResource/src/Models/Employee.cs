@@ -4,6 +4,7 @@ using Contracting.Models;
 
 namespace HumanResource.Models;
 
+#if OTHER_VERSIONS // another version of these enums; the callers use Models/Enums.cs
 /// <summary>How an employee is engaged: permanent &amp; full time,
 /// part-time or on contract.</summary>
 public enum EmploymentType { FullTime, PartTime, Contractual }
@@ -19,6 +20,7 @@ public enum RelievingStatus { Requested = 1, NoticeServed, NoDueIssued, Relieved
 
 /// <summary>Why an ID card was taken out of service.</summary>
 public enum IdCardDeactivationReason { Lost, Damaged, Duplicate, Expired, AccessData, Other }
+#endif
 
 /// <summary>
 /// An employee — the core identity for the HRMS, with the employment

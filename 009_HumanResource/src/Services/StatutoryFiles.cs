@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace HumanResource.Services;
 
+#if OTHER_VERSIONS // another version of these records; the callers use Services/StatutoryFile.cs
 /// <summary>
 /// A statutory file output for a Finalised month (the EPFO ECR or the ESIC contribution CSV), delivered as a download.
 /// </summary>
@@ -29,6 +30,7 @@ public sealed record PfEcrRow(string Uan, string Name, decimal GrossWages, decim
 /// the reason code for zero days, and the leaving date for a leaver.
 /// </summary>
 public sealed record EsiRow(string IpNumber, string Name, int Days, decimal Wages, string ReasonCode, string LastWorkingDay);
+#endif
 
 public static class StatutoryFiles
 {
