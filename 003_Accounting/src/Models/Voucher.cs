@@ -41,6 +41,9 @@ public class Voucher : AccountingEntity
         public int? ReversalOfId { get; set; }
         public Voucher? ReversalOf { get; set; }
 
+        /// <summary>Whether this voucher reverses another.</summary>
+        public bool IsReversal => ReversalOfId is not null;
+
         /// <summary>
         /// Which kind of contra this voucher is; null where it does not apply.
         /// </summary>

@@ -336,7 +336,7 @@ public sealed class AccountingApiService
         {
             // Page size 0 in this empty page marks the "no year" answer. It is distinct from a
             // real page, whose size is at least 1.
-            return new PagedResult<AccountGroupDto>(Array.Empty<AccountGroupDto>(), 1, 0, 0, refreshedUtc: DateTime.UtcNow);
+            return new PagedResult<AccountGroupDto>(Array.Empty<AccountGroupDto>(), 1, 0, 0, ServerTimeUtc: DateTime.UtcNow);
         }
 
         await using var context = await _books.CreateDbContextAsync();
@@ -442,7 +442,7 @@ public sealed class AccountingApiService
     {
         if (await NoYearAsync() is not null)
         {
-            return new PagedResult<AccountHeadDto>(Array.Empty<AccountHeadDto>(), 1, 0, 0, refreshedUtc: DateTime.UtcNow);
+            return new PagedResult<AccountHeadDto>(Array.Empty<AccountHeadDto>(), 1, 0, 0, ServerTimeUtc: DateTime.UtcNow);
         }
 
         await using var context = await _books.CreateDbContextAsync();
@@ -594,7 +594,7 @@ public sealed class AccountingApiService
     {
         if (await NoYearAsync() is not null)
         {
-            return new PagedResult<BankAccountDto>(Array.Empty<BankAccountDto>(), 1, 0, 0, refreshedUtc: DateTime.UtcNow);
+            return new PagedResult<BankAccountDto>(Array.Empty<BankAccountDto>(), 1, 0, 0, ServerTimeUtc: DateTime.UtcNow);
         }
 
         await using var context = await _books.CreateDbContextAsync();
@@ -680,7 +680,7 @@ public sealed class AccountingApiService
     {
         if (await NoYearAsync() is not null)
         {
-            return new PagedResult<CostCentreDto>(Array.Empty<CostCentreDto>(), 1, 0, 0, refreshedUtc: DateTime.UtcNow);
+            return new PagedResult<CostCentreDto>(Array.Empty<CostCentreDto>(), 1, 0, 0, ServerTimeUtc: DateTime.UtcNow);
         }
 
         await using var context = await _books.CreateDbContextAsync();
@@ -791,7 +791,7 @@ public sealed class AccountingApiService
     {
         if (await NoYearAsync() is not null)
         {
-            return new PagedResult<VoucherDto>(Array.Empty<VoucherDto>(), 1, 0, 0, refreshedUtc: DateTime.UtcNow);
+            return new PagedResult<VoucherDto>(Array.Empty<VoucherDto>(), 1, 0, 0, ServerTimeUtc: DateTime.UtcNow);
         }
 
         await using var context = await _books.CreateDbContextAsync();

@@ -502,13 +502,13 @@ public sealed class ContractingApiService
     {
         p.CustomerId = r.CustomerId;
         p.Name = (r.Name ?? string.Empty).Trim();
-        p.Category = ParseChoice(r.Category, "category", errors, ProjectCategory.Building);
+        p.Category = ParseChoice(r.Category, "category", errors, ProjectCategory.Construction);
         p.SiteAddress = Clean(r.SiteAddress);
         // The expected start date defaults to today when it is not given.
         p.ExpectedStartDate = DateOrToday(r.ExpectedStartDate);
         p.DurationValue = r.DurationValue;
-        p.DurationUnit = ParseChoice(r.DurationUnit, "durationUnit", errors, ProjectDurationUnit.Weeks);
-        p.Status = ParseChoice(r.Status, "status", errors, ProjectStatus.Yet_To_Start);
+        p.DurationUnit = ParseChoice(r.DurationUnit, "durationUnit", errors, ProjectDurationUnit.Days);
+        p.Status = ParseChoice(r.Status, "status", errors, ProjectStatus.Active);
         if (isSuperAdmin)
         {
             p.CostPerSquareFoot = r.CostPerSquareFoot;
@@ -870,7 +870,7 @@ public sealed class ContractingApiService
         {
             await LinkAdvancesAsync(created.Id, ticked);
             // Re-read so the response shows the receipts now linked.
-            result.Value = (await GetInvoiceAsync(created.Id)).Value;
+            result = result with { Value = (await GetInvoiceAsync(created.Id)).Value };
         }
         return result;
     }
@@ -982,7 +982,7 @@ public sealed class ContractingApiService
         receipt.ProposalId = r.ProposalId is > 0 ? r.ProposalId : null;
         receipt.InvoiceId = r.InvoiceId is > 0 ? r.InvoiceId : null;
         receipt.Amount = r.Amount;
-        receipt.PaymentMethod = ParseChoice(r.PaymentMethod, "paymentMethod", errors, PaymentMethod.Bank_Transfer);
+        receipt.PaymentMethod = ParseChoice(r.PaymentMethod, "paymentMethod", errors, PaymentMethod.Bank);
         receipt.ReceiptDate = DateOrToday(r.ReceiptDate);
         receipt.RefNo = Clean(r.RefNo);
         receipt.Remarks = Clean(r.Remarks);
@@ -1083,7 +1083,7 @@ public sealed class ContractingApiService
     private static async Task ApplyAndCheckAsync(ContractingDbContext context, ExpenseRequest r,
         ProjectExpense expense, ApiErrors errors)
     {
-        expense.ExpenseType = ParseChoice(r.ExpenseType, "expenseType", errors, ExpenseType.Project_Expense);
+        expense.ExpenseType = ParseChoice(r.ExpenseType, "expenseType", errors, ExpenseType.ProjectExpense);
         expense.ProjectId = r.ProjectId is > 0 ? r.ProjectId : null;
         expense.CustomerId = r.CustomerId is > 0 ? r.CustomerId : null;
         expense.ProposalId = r.ProposalId is > 0 ? r.ProposalId : null;
@@ -1096,7 +1096,7 @@ public sealed class ContractingApiService
             && !await context.ProjectStages.AnyAsync(s => s.Id == stageId
                                                           && s.ProjectId == expense.ProjectId))
             errors.Add("stageId", "That stage is not one of this project's stages.");
-        expense.Category = ParseChoice(r.Category, "category", errors, ExpenseCategory.Miscellaneous);
+        expense.Category = ParseChoice(r.Category, "category", errors, ExpenseCategory.Other);
         expense.Description = (r.Description ?? string.Empty).Trim();
         expense.Amount = r.Amount;
         expense.ExpenseDate = DateOrToday(r.ExpenseDate);

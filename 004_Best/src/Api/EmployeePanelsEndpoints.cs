@@ -35,7 +35,7 @@ public static class EmployeePanelsEndpoints
             var rows = await documents.ListAsync(id);
 
             return Results.Ok(new EmployeeDocumentsDto(
-                CanSeeFullNumbers: full,
+                CanSeeNumbers: full,
                 Documents: rows.Select(d => new EmployeeDocumentDto(
                     d.Id, d.DocumentType.ToString(), d.TypeLabel,
                     DocumentRules.DisplayNumber(d.DocumentType, d.DocumentNumber, full),
@@ -138,9 +138,9 @@ public static class EmployeePanelsEndpoints
             var lostCard = await cards.PendingLostCardAsync(id);
 
             return Results.Ok(new IdCardsDto(
-                CurrentCardNumber: history.FirstOrDefault(c => c.IsActive)?.CardNumber,
-                LostCardPending: lostCard?.CardNumber,
-                Cards: history.Select(c => new IdCardDto(
+                ActiveCard: history.FirstOrDefault(c => c.IsActive)?.CardNumber,
+                PendingLostCard: lostCard?.CardNumber,
+                History: history.Select(c => new IdCardDto(
                     c.Id, c.CardNumber, c.CardType.ToString(), c.IssueDate, c.Status.ToString(),
                     c.DeactivationReason?.ToString(), c.ReasonNote, c.DeactivatedDate,
                     c.CoversCardId is { } a && numbers.TryGetValue(a, out var covers) ? covers : null,

@@ -430,7 +430,7 @@ public static class ExtraApiEndpoints
             // 404.
             return built is null
                 ? Results.NotFound()
-                : Results.File(built.Value.Bytes, "application/pdf", built.Value.FileName);
+                : Results.File(built.Value.Pdf, "application/pdf", built.Value.FileName);
         }).WithTags("Documents")
           .WithSummary("A printed proposal, invoice or receipt as a PDF");
 

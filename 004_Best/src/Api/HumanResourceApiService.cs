@@ -78,7 +78,7 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         new(default, ApiStatus.Invalid, errors.ToDictionary());
 
     private static ApiOutcome<T> NotFound<T>() => new(default, ApiStatus.NotFound);
-    private static ApiOutcome<T> Ok<T>(T value) => new(value);
+    private static ApiOutcome<T> Ok<T>(T value) => new(value, ApiStatus.Ok);
     /// <summary>
     /// The conflict response carries the current record in place of the requested change.
     /// </summary>
@@ -350,7 +350,7 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         e.Phone = Clean(r.Phone);
         e.Email = Clean(r.Email);
         e.Address = Clean(r.Address);
-        e.EmploymentType = ParseChoice(r.EmploymentType, "employmentType", errors, EmploymentType.Permanent);
+        e.EmploymentType = ParseChoice(r.EmploymentType, "employmentType", errors, EmploymentType.RegularEmployee);
         e.PayPeriod = ParseChoice(r.PayPeriod, "payPeriod", errors, PayPeriod.Monthly);
         e.PayRate = r.PayRate;
         // A missing joined date defaults to today's local date, not a UTC date.
@@ -529,12 +529,12 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         ApiErrors errors)
     {
         l.EmployeeId = r.EmployeeId;
-        l.LeaveType = ParseChoice(r.LeaveType, "leaveType", errors, LeaveType.Annual);
+        l.LeaveType = ParseChoice(r.LeaveType, "leaveType", errors, LeaveType.Earned);
         l.FromDate = (r.FromDate ?? DateTime.Today).Date;
         // A missing end date means a one-day request on the from date.
         l.ToDate = (r.ToDate ?? l.FromDate).Date;
         l.HalfDay = r.HalfDay;
-        l.Status = ParseChoice(r.Status, "status", errors, LeaveStatus.Pending);
+        l.Status = ParseChoice(r.Status, "status", errors, LeaveStatus.Applied);
         l.Reason = Clean(r.Reason);
         l.DecisionNote = Clean(r.DecisionNote);
 
@@ -552,7 +552,7 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
 
         // Only pending and approved requests block overlapping leave. Rejected ones do not take up
         // days.
-        if (l.Status is LeaveStatus.Pending or LeaveStatus.Approved)
+        if (l.Status is LeaveStatus.Applied or LeaveStatus.Approved)
         {
             LeaveRequest? other = await LeaveRules.OverlapAsync(context, l);
             if (other is not null)

@@ -218,11 +218,11 @@ public static class ProjectApiEndpoints
         api.MapPost("/proposals/{id:int}/convert", async (int id, ExpressConvertRequest request, HttpContext http,
                 IDbContextFactory<ContractingDbContext> dbFactory) =>
         {
-            // An unrecognised or absent category falls back to aluminium and steel rather than
-            // failing the conversion.
+            // An unrecognised or absent category falls back to exterior work (aluminium and steel)
+            // rather than failing the conversion.
             var category = Enum.TryParse<ProjectCategory>(request.Category, ignoreCase: true, out var parsed)
                 ? parsed
-                : ProjectCategory.AluminiumSteel;
+                : ProjectCategory.Exterior;
 
             var result = await ExpressConversion.ConvertAsync(dbFactory, new ExpressConversionRequest(
                 id,

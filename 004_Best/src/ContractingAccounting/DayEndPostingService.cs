@@ -3,6 +3,7 @@ using Accounting.Models;
 using Accounting.Services;
 using Contracting.Data;
 using Contracting.Models;
+using Voucher = Accounting.Models.Voucher;
 using Microsoft.EntityFrameworkCore;
 
 namespace Best.ContractingAccounting;
@@ -275,7 +276,7 @@ public class DayEndPostingService
             // Supplier expenses always go to the supplier payments head. Every other expense goes
             // to the head set for its category. The code is trimmed here, and ResolveAsync and
             // Line look it up by the trimmed form.
-            string? head = e.ExpenseType == ExpenseType.Supplier ? settings.SupplierPaymentsHeadCode : settings.ExpenseCodeFor(e.Category);
+            string? head = e.ExpenseType == ExpenseType.SupplierPayment ? settings.SupplierPaymentsHeadCode : settings.ExpenseCodeFor(e.Category);
             entries.Add(new Entry(
                 "expense", e.Id, e.SerialNumber, e.Amount, e.PaymentMethod,
                 Trim(Join("Expense " + e.SerialNumber, e.Description, e.Supplier?.Name ?? e.PaidTo, e.Project?.Name), 500),

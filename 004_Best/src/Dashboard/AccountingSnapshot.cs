@@ -67,7 +67,7 @@ public static class AccountingSnapshot
                           "/accounting/module-summary"));
         }
         // Funds ahead of plan or over - the ones that need attention.
-        foreach (var row in review.Rows.Where(r => r.State is BudgetState.Over or BudgetState.AheadOfPlan)
+        foreach (var row in review.Rows.Where(r => r.State is BudgetState.Over or BudgetState.Watch)
                                  .OrderByDescending(r => r.State).ThenByDescending(r => r.Used - r.ExpectedByNow).Take(3))
         {
             notes.Add(new($"{row.Account}: {row.Indication.ToLowerInvariant()} ({ModuleSnapshot.Money(row.Used)} of {ModuleSnapshot.Money(row.Allocated)}).",

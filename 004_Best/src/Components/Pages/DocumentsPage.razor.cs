@@ -149,7 +149,7 @@ public class DocumentsPage : ComponentBase
 
                 __builder.OpenComponent<DxRichEdit>(40);
                 __builder.AddComponentParameter(41, "DocumentContent", content);
-                __builder.AddComponentParameter(42, "DocumentFormat", DocumentFormat.OpenXml);
+                __builder.AddComponentParameter(42, "DocumentFormat", global::DevExpress.Blazor.Office.DocumentFormat.OpenXml);
                 __builder.AddComponentParameter(43, "ReadOnly", true);
                 __builder.AddComponentParameter(44, "ViewType", ViewType.PrintLayout);
                 __builder.AddComponentParameter(45, "BarMode", BarMode.None);

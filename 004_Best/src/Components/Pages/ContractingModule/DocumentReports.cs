@@ -119,7 +119,8 @@ public static class DocumentReports
         // Zero-valued other charges and round off are left out so they don't print as empty rows.
         if (invoice.OtherChargesAmount != 0)
         {
-            data.Totals.Add(new DocumentReportLine(Invoices.OtherChargesCaption(invoice), IndianCurrency.Format(invoice.OtherChargesAmount)));
+            // The caption the Invoices page shows (Invoices.OtherChargesCaption; the page is not built with the server yet).
+            data.Totals.Add(new DocumentReportLine(string.IsNullOrWhiteSpace(invoice.OtherChargesLabel) ? "Other tax / charges" : invoice.OtherChargesLabel.Trim(), IndianCurrency.Format(invoice.OtherChargesAmount)));
         }
         if (invoice.RoundOff != 0)
         {

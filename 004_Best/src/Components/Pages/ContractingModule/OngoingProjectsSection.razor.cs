@@ -276,7 +276,7 @@ public class OngoingProjectsSection : ComponentBase {
     private static string StatusClass(StageStatus status) =>
         status switch {
             StageStatus.Completed => "done",
-            StageStatus.Active => "active",
+            StageStatus.InProgress => "active",
             StageStatus.OnHold => "hold",
             _ => "todo",
         };

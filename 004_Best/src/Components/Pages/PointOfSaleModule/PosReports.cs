@@ -52,7 +52,7 @@ public static class PosReports
             shift.UpiSales = totals.Of(PaymentMode.Upi);
             // Cheque, bank transfer and other modes share one line on the slip.
             shift.OtherSales = totals.Of(PaymentMode.Cheque,
-                PaymentMode.BankTransfer, PaymentMode.Other);
+                PaymentMode.BankTransfer, PaymentMode.DemandDraft);
             shift.CreditSales = totals.Of(PaymentMode.Credit);
             shift.CashCollections = totals.CashCollections;
             shift.CashRefunds = totals.CashRefunds;
@@ -144,7 +144,7 @@ public static class PosReports
             Columns =
             [
                 new("What", string.Empty, 4.5f),
-                new("Amount", "Amount", 1.5f, alignRight: true)
+                new("Amount", "Amount", 1.5f, Right: true)
             ],
             Rows = rows,
             Sections =
@@ -254,8 +254,8 @@ public static class PosReports
 
         string summary = string.Join(Environment.NewLine,
             PosTotals.TaxSummary(bill).Select(t => bill.InterState
-                ? $"GST {t.Percent:0.##}%: taxable {t.Taxable:N2}, IGST {t.Percent:0.##}% {t.Tax:N2}"
-                : $"GST {t.Percent:0.##}%: taxable {t.Taxable:N2}, CGST {t.Percent / 2:0.##}% {Math.Round(t.Tax / 2, 2, MidpointRounding.AwayFromZero):N2}, SGST {t.Percent / 2:0.##}% {t.Tax - Math.Round(t.Tax / 2, 2, MidpointRounding.AwayFromZero):N2}"));
+                ? $"GST {t.GstPercent:0.##}%: taxable {t.Taxable:N2}, IGST {t.GstPercent:0.##}% {t.Tax:N2}"
+                : $"GST {t.GstPercent:0.##}%: taxable {t.Taxable:N2}, CGST {t.GstPercent / 2:0.##}% {Math.Round(t.Tax / 2, 2, MidpointRounding.AwayFromZero):N2}, SGST {t.GstPercent / 2:0.##}% {t.Tax - Math.Round(t.Tax / 2, 2, MidpointRounding.AwayFromZero):N2}"));
 
         DevelopmentReportBuilder.Options options = new()
         {
@@ -284,11 +284,11 @@ public static class PosReports
                 new("No", "#", 0.4f),
                 new("Item", "Item", 4.2f),
                 new("Hsn", "HSN", 0.9f),
-                new("Qty", "Qty", 1.2f, alignRight: true),
-                new("Rate", "Rate", 1.2f, alignRight: true),
-                new("Disc", "Disc %", 0.8f, alignRight: true),
-                new("Gst", "GST %", 0.8f, alignRight: true),
-                new("Amount", "Amount", 1.4f, alignRight: true)
+                new("Qty", "Qty", 1.2f, Right: true),
+                new("Rate", "Rate", 1.2f, Right: true),
+                new("Disc", "Disc %", 0.8f, Right: true),
+                new("Gst", "GST %", 0.8f, Right: true),
+                new("Amount", "Amount", 1.4f, Right: true)
             ],
             Rows = rows,
             Footer = footer,
@@ -369,7 +369,7 @@ public static class PosReports
                 new("No", "#", 0.4f),
                 new("Code", "Code", 1.4f),
                 new("Item", "Product", 4.0f),
-                new("Qty", "Qty", 1.2f, alignRight: true),
+                new("Qty", "Qty", 1.2f, Right: true),
                 new("Pack", "Packs", 1.2f),
                 new("Bin", "Bin", 1.0f),
                 new("Batch", "Batch", 1.0f),
@@ -486,9 +486,9 @@ public static class PosReports
                 new("Date", "Date", 1.3f),
                 new("Number", "Document", 1.2f),
                 new("What", "What it is", 3.9f),
-                new("Debit", "Debit", 1.4f, alignRight: true),
-                new("Credit", "Credit", 1.4f, alignRight: true),
-                new("Balance", "Balance", 1.5f, alignRight: true)
+                new("Debit", "Debit", 1.4f, Right: true),
+                new("Credit", "Credit", 1.4f, Right: true),
+                new("Balance", "Balance", 1.5f, Right: true)
             ],
             Rows = rows,
             Footer = $"Opening {statement.Opening:N2}     Debit {statement.TotalDebit:N2}     Credit {statement.TotalCredit:N2}     CLOSING BALANCE {statement.Closing:N2}",

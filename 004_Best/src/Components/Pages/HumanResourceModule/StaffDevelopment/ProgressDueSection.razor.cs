@@ -139,7 +139,7 @@ public class ProgressDueSection : ComponentBase
         await using var context = await DbFactory.CreateDbContextAsync();
         // The due window is measured from today's local date, so the Days text and the overdue
         // flags shift when the date changes, even between refreshes.
-        var all = await ProgressReminders.LoadAsync(context, visible, DateTime.Today);
+        var all = await ProgressReminders.LoadAsync(context, visible, DateTime.Today, ProgressReminders.DefaultDaysAhead);
         rows = all
             .Select(r => new Row(r.Serial, r.Trainee, r.ReportNo, r.DueDate, r.DaysText, r.IsOverdue))
             .ToList();
