@@ -234,7 +234,7 @@ public static class ProjectApiEndpoints
                 request.SiteAddress,
                 category,
                 request.ExpectedStart),
-                userName: http.User.Identity?.Name);
+                user: http.User.Identity?.Name);
 
             return result.Success
                 ? Results.Ok(new ExpressConvertResultDto(result.ProjectId, result.ProjectSerial,

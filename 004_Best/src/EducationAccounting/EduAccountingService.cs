@@ -112,7 +112,7 @@ public partial class EduAccountingService
         // An active, unreversed Import voucher with the same SourceRef means this document is
         // already in the books without an Education record; posting again would book it twice.
         string? existing = await acct.Vouchers.AsNoTracking().Where(v => v.Source == VoucherSource.Import
-                && v.SourceRef == entry.SourceRef && v.Status == VoucherStatus.Active && v.ReversalOfId == null)
+                && v.SourceRef == entry.SourceRef && v.Status == VoucherStatus.Posted && v.ReversalOfId == null)
             .Select(v => v.SerialNumber).FirstOrDefaultAsync(cancellationToken);
         if (existing is not null)
             throw new EduPostingException($"{what}: voucher {existing} in the books for {year.Name} already carries it, but Education has no record of that voucher - nothing was posted again. Reverse it under Accounting if it is stale.");
@@ -221,7 +221,7 @@ public partial class EduAccountingService
         if (year is null) return false;
         await using AccountingDbContext books = await _yearContext.CreateDbContextForAsync(year, cancellationToken);
         Voucher? voucher = await books.Vouchers.AsNoTracking().FirstOrDefaultAsync(v => v.Id == record.VoucherId, cancellationToken);
-        if (voucher is null || voucher.Status != VoucherStatus.Reversal) return false;
+        if (voucher is null || voucher.Status != VoucherStatus.Reversed) return false;
         record.Status = EduPostingStatus.Reversed;
         // The reversing voucher's number is taken from the voucher whose ReversalOfId points at
         // the original; it is null if none is found.
@@ -240,8 +240,8 @@ public partial class EduAccountingService
         {
             roles[code.Trim()] = type;
         }
-        Set(s.FeeIncomeHeadCode, AccountType.Revenue);
-        Set(s.FineIncomeHeadCode, AccountType.Revenue);
+        Set(s.FeeIncomeHeadCode, AccountType.Income);
+        Set(s.FineIncomeHeadCode, AccountType.Income);
         Set(s.ReceivableHeadCode, AccountType.Asset);
         Set(s.DepositHeadCode, AccountType.Liability);
         return roles;

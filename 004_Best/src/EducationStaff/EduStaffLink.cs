@@ -89,7 +89,7 @@ public class EduStaffLink
             Email = teacher.Email, 
             Designation = teacher.Designation,
             DepartmentId = department.Id, 
-            EmploymentType = HumanResource.Models.EmploymentType.Contract,
+            EmploymentType = HumanResource.Models.EmploymentType.LaborContract,
             PayPeriod = HumanResource.Models.PayPeriod.Monthly, 
             PayRate = 0m,
             JoinedDate = today.Date, 

@@ -162,7 +162,7 @@ public class PayrollAccountingService
             // excluded by ReversalOfId, and a reversed original no longer has Posted status, so a
             // centre that was reversed can be posted again.
             string? existing = await books.Vouchers.AsNoTracking()
-                .Where(v => v.Source == VoucherSource.Payroll && v.SourceRef == runRef && v.ReferenceNo == reference && v.Status == VoucherStatus.Posted && v.ReversalOfId == null)
+                .Where(v => v.Source == VoucherSource.HrPayroll && v.SourceRef == runRef && v.ReferenceNo == reference && v.Status == VoucherStatus.Posted && v.ReversalOfId == null)
                 .Select(v => v.SerialNumber)
                 .FirstOrDefaultAsync(cancellationToken);
             if (existing != null)
@@ -223,7 +223,7 @@ public class PayrollAccountingService
             lines.RemoveAll(l => l.Debit == 0m && l.Credit == 0m);
             VoucherRequest request = VoucherBuilder.Journal(run.PayDate, lines, narration, reference) with
             {
-                Source = VoucherSource.Payroll,
+                Source = VoucherSource.HrPayroll,
                 SourceRef = runRef
             };
             PostingResult result;

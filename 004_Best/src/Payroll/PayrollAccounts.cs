@@ -22,7 +22,7 @@ namespace Best.Payroll
         /// expense.
         /// </summary>
         public static readonly (string Code, string Name, AccountType Type) CardFee =
-       ("4201", "ID Card Fee Recovery", AccountType.Revenue);
+       ("4201", "ID Card Fee Recovery", AccountType.Income);
 
         public static readonly (string Code, string Name, AccountType Type) PfPayable =
             ("2203", "Provident Fund Payable", AccountType.Liability);

@@ -133,7 +133,7 @@ public partial class PosAccountingService(
         // Sale has no record of it: refuse before a second voucher doubles the
         // amounts.
         var existing = await acct.Vouchers.AsNoTracking()
-            .Where(v => v.Source == VoucherSource.PosDesk && v.SourceRef == entry.SourceRef
+            .Where(v => v.Source == VoucherSource.PointOfSale && v.SourceRef == entry.SourceRef
                         && v.Status == VoucherStatus.Posted && v.ReversalOfId == null)
             .Select(v => v.SerialNumber).FirstOrDefaultAsync(cancellationToken);
         if (existing is not null)
@@ -175,7 +175,7 @@ public partial class PosAccountingService(
             // The voucher is tagged with the PosDesk source and the document's reference, which is
             // what the duplicate check above looks for on the next attempt.
             posted = await new PostingService(new FixedYearDbContextFactory(_yearContext, year, userName)).PostAsync(
-                request with { Source = VoucherSource.PosDesk, SourceRef = entry.SourceRef }, userName, cancellationToken);
+                request with { Source = VoucherSource.PointOfSale, SourceRef = entry.SourceRef }, userName, cancellationToken);
         }
         catch (PostingException e)
         {

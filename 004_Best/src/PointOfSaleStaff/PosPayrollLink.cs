@@ -66,7 +66,7 @@ public class PosPayrollLink : IPayrollExtraSource
             // long as no salary run has claimed them yet.
             List<SaleBill> staffBills = await pos.SaleBills
                 .AsNoTracking()
-                .Where(b => b.PaymentMode == PaymentTermsMode.AtSalary
+                .Where(b => b.PaymentMode == PaymentMode.Salary
                             && b.StaffEmployeeId != null
                             && b.DocumentDate < next && b.SalaryRunNumber == null)
                 .OrderBy(b => b.DocumentDate).ThenBy(b => b.Id)

@@ -127,7 +127,7 @@ public class DocumentReportBuilder
         }
 
         // The job normally carries the letterhead; otherwise it is resolved here.
-        Development.ReportBrand? brand = job.Letterhead;
+        HumanResource.Reports.Development.ReportBrand? brand = job.Letterhead;
 
         // Resolving the letterhead needs scoped services, so a scope is created for it alone and
         // disposed straight after.

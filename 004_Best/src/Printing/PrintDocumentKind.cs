@@ -12,5 +12,7 @@ public enum PrintDocumentKind
     /// <summary>A test page.</summary>
     TestPage,
     /// <summary>A sale's bill.</summary>
-    SaleBill
+    SaleBill,
+    /// <summary>A printer's alignment page.</summary>
+    AlignmentPage
 }

@@ -28,7 +28,7 @@ public sealed class EducationReceivables(IDbContextFactory<EducationDbContext> f
         // included; a strict less-than keeps the next day out.
         var next = asOn.Date.AddDays(1);
         var invoices = await db.FeeInvoices.AsNoTracking()
-            .Where(i => i.Status != FeeInvoiceStatus.Cancelled && i.InvoiceDate < next)
+            .Where(i => i.Status != InvoiceStatus.Cancelled && i.InvoiceDate < next)
             .Select(i => new { i.Id, i.StudentId, i.InvoiceDate, i.NetAmount })
             .ToListAsync(cancellationToken);
         // All receipts are loaded once and filtered per student in memory, so a student's receipts

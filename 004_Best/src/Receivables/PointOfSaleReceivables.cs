@@ -35,7 +35,7 @@ public sealed class PointOfSaleReceivables(IDbContextFactory<PointOfSaleDbContex
         // Returns and collections are loaded once for all customers and filtered per group in
         // memory.
         var returns = await db.SalesReturns.AsNoTracking()
-            .Where(r => r.CustomerId != null && r.RefundMode == RefundMode.CreditNote && r.DocumentDate < next)
+            .Where(r => r.CustomerId != null && r.RefundMode == PaymentMode.Credit && r.DocumentDate < next)
             .Select(r => new { CustomerId = r.CustomerId!.Value, r.DocumentDate, Total = r.TotalAmount })
             .ToListAsync(cancellationToken);
         var collections = await db.Collections.AsNoTracking()
