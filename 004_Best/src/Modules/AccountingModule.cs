@@ -122,10 +122,22 @@ public sealed class AccountingSignedInUser(AuthenticationStateProvider authentic
     /// <summary>
     /// This never awaits. The name is returned only when the authentication task has already
     /// completed successfully. A pending, faulted or cancelled state gives null instead of blocking
-    /// the caller.
+    /// the caller. Outside a component's scope (an API request) the provider refuses, which also gives null.
     /// </summary>
-    public string? UserName =>
-        authentication.GetAuthenticationStateAsync() is { IsCompletedSuccessfully: true } state
-            ? state.Result.User.Identity?.Name
-            : null;
+    public string? UserName
+    {
+        get
+        {
+            try
+            {
+                return authentication.GetAuthenticationStateAsync() is { IsCompletedSuccessfully: true } state
+                    ? state.Result.User.Identity?.Name
+                    : null;
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+    }
 }
