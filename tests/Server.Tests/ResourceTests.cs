@@ -81,7 +81,8 @@ public sealed class ResourceTests(ServerFixture fixture)
 
         var voucher = await client.CreateAsync("/api/v1/accounting/receipts", new
         {
-            date = DateTime.Today, settlementHeadId = cash, counterHeadId = income.Id(), amount = 1500m, narration = "Fee",
+            date = DateTime.Today, settlementHeadId = cash, amount = 1500m, narration = "Fee",
+            lines = new[] { new { accountHeadId = income.Id(), amount = 1500m } },
         });
         var reworded = await (await client.UpdateAsync($"/api/v1/accounting/receipts/{voucher.Id()}",
             new { narration = "Consulting fee" }, Api.Version(voucher))).JsonAsync();

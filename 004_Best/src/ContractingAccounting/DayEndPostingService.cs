@@ -125,6 +125,89 @@ public class DayEndPostingService
     // ---------------------------------------------------------------- posting
 
     /// <summary>
+    /// Closes the day: every receipt and expense of it becomes one voucher in the year the date lies in
+    /// (accounts the settings name by a default are created when the year lacks them), and the day end is
+    /// recorded with its postings. A day already posted, an empty day or any problem the preview would
+    /// show stops it before anything is written; a voucher the books refuse part-way has the vouchers
+    /// already posted reversed.
+    /// </summary>
+    public async Task<DayEndResult> PostAsync(DateTime date, string? userName = null, CancellationToken cancellationToken = default)
+    {
+        date = date.Date;
+        await using ContractingDbContext contracting = await dca.CreateDbContextAsync(cancellationToken);
+        if (await contracting.DayEnds.AnyAsync(d => d.Date == date && d.Status == DayEndStatus.Posted, cancellationToken))
+        {
+            throw new DayEndException($"{date:dd-MMM-yyyy} is already posted.");
+        }
+
+        DayEndSettings settings = await dcb.GetAsync(cancellationToken);
+        List<Entry> entries = await EntriesAsync(contracting, date, settings, cancellationToken);
+        if (entries.Count == 0)
+        {
+            throw new DayEndException($"Nothing was entered on {date:dd-MMM-yyyy}.");
+        }
+
+        var problems = new List<string>();
+        FinancialYear year = await YearForAsync(date, problems, cancellationToken)
+            ?? throw new DayEndException(string.Join(" ", problems));
+        Accounts accounts;
+        await using (AccountingDbContext acct = await dcd.CreateDbContextForAsync(year, cancellationToken))
+        {
+            acct.UserNameProvider = () => userName;
+            await YearOpenProblemAsync(acct, year, date, problems, cancellationToken);
+            accounts = await ResolveAsync(acct, settings, entries, year, create: problems.Count == 0, cancellationToken);
+            problems.AddRange(accounts.Problems);
+        }
+        if (problems.Count > 0)
+        {
+            throw new DayEndException(string.Join(" ", problems));
+        }
+
+        var posting = new Accounting.Services.PostingService(new Best.Payroll.FixedYearDbContextFactory(dcd, year, userName));
+        var made = new List<DayEndPosting>();
+        foreach (Entry entry in entries)
+        {
+            int cashBank = accounts.CashBank[entry.Method]!.Id;
+            int ledger = accounts.Ledger[entry.Kind == DayEndPosting.ReceiptKind ? settings.ReceiptsHeadCode.Trim() : entry.ExpenseCode!]!.Id;
+            VoucherRequest request = entry.Kind == DayEndPosting.ReceiptKind
+                ? VoucherBuilder.Receipt(date, cashBank, [(ledger, entry.Amount, entry.LineNarration)], entry.Narration, entry.Serial)
+                : VoucherBuilder.Payment(date, cashBank, [(ledger, entry.Amount, entry.LineNarration)], entry.Narration, entry.Serial);
+            try
+            {
+                PostingResult posted = await posting.PostAsync(
+                    request with { Source = VoucherSource.ContractingDayEnd, SourceRef = SourceRefFor(entry.Kind, entry.Id) }, userName, cancellationToken);
+                made.Add(new DayEndPosting
+                {
+                    SourceKind = entry.Kind, SourceId = entry.Id, SourceSerial = entry.Serial,
+                    VoucherId = posted.VoucherId, VoucherNumber = posted.VoucherNumber, Amount = entry.Amount,
+                });
+            }
+            catch (PostingException error)
+            {
+                string? stuck = await UndoAsync(posting, made, date, userName);
+                throw new DayEndException($"{entry.Serial}: Accounting refused the voucher - {error.Message} "
+                    + (stuck ?? "The day was not posted."));
+            }
+        }
+
+        var dayEnd = new DayEnd
+        {
+            Date = date,
+            YearName = year.Name,
+            ReceiptsTotal = entries.Where(e => e.Kind == DayEndPosting.ReceiptKind).Sum(e => e.Amount),
+            PaymentsTotal = entries.Where(e => e.Kind != DayEndPosting.ReceiptKind).Sum(e => e.Amount),
+            EntryCount = entries.Count,
+            Status = DayEndStatus.Posted,
+            PostedUtc = DateTime.UtcNow,
+            PostedBy = userName,
+            Postings = made,
+        };
+        contracting.DayEnds.Add(dayEnd);
+        await contracting.SaveChangesAsync(cancellationToken);
+        return new DayEndResult(dayEnd, accounts.ToCreate);
+    }
+
+    /// <summary>
     /// Reverses every voucher in <paramref name="made"/>, in the order given. Returns null when all are
     /// reversed, otherwise a message naming the vouchers the books refused.
     /// </summary>

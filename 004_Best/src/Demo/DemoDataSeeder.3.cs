@@ -1,3 +1,4 @@
+using Best.Core.Entry;
 using Microsoft.EntityFrameworkCore;
 
 namespace Best.Demo;
@@ -25,11 +26,11 @@ public sealed partial class DemoDataSeeder
 
         (int Customer, string Name, Contracting.Models.ProjectCategory Category, string Site, decimal Area, decimal Rate, int DaysAgo, int Done, Contracting.Models.ProjectStatus Status)[] jobs =
         {
-            (0, "Senthil Residence - G+1", Contracting.Models.ProjectCategory.Building, "Plot 14, 5th Cross, Thillai Nagar", 2400m, 2150m, 119, 2, Contracting.Models.ProjectStatus.Execution),
-            (1, "Lakshmi Villa interiors", Contracting.Models.ProjectCategory.Interior, "North Uthra Street, Srirangam", 1600m, 1250m, 67, 1, Contracting.Models.ProjectStatus.Execution),
-            (2, "Prakash Clinic building", Contracting.Models.ProjectCategory.Building, "Main Road, Thuraiyur", 3200m, 1950m, 158, 3, Contracting.Models.ProjectStatus.Execution),
-            (3, "Balaji Textiles godown", Contracting.Models.ProjectCategory.Building, "SIDCO Estate, Karur", 5000m, 1400m, 175, 5, Contracting.Models.ProjectStatus.Completed),
-            (4, "Murugan house - elevation", Contracting.Models.ProjectCategory.Elevation, "Bazaar Street, Lalgudi", 900m, 1450m, 48, 1, Contracting.Models.ProjectStatus.Execution),
+            (0, "Senthil Residence - G+1", Contracting.Models.ProjectCategory.Construction, "Plot 14, 5th Cross, Thillai Nagar", 2400m, 2150m, 119, 2, Contracting.Models.ProjectStatus.Active),
+            (1, "Lakshmi Villa interiors", Contracting.Models.ProjectCategory.Interior, "North Uthra Street, Srirangam", 1600m, 1250m, 67, 1, Contracting.Models.ProjectStatus.Active),
+            (2, "Prakash Clinic building", Contracting.Models.ProjectCategory.Construction, "Main Road, Thuraiyur", 3200m, 1950m, 158, 3, Contracting.Models.ProjectStatus.Active),
+            (3, "Balaji Textiles godown", Contracting.Models.ProjectCategory.Construction, "SIDCO Estate, Karur", 5000m, 1400m, 175, 5, Contracting.Models.ProjectStatus.Completed),
+            (4, "Murugan house - elevation", Contracting.Models.ProjectCategory.Exterior, "Bazaar Street, Lalgudi", 900m, 1450m, 48, 1, Contracting.Models.ProjectStatus.Active),
         };
 
         var projects = new List<(Contracting.Models.Project Project, decimal Contract, List<Contracting.Models.ProjectStage> Stages)>();
@@ -46,7 +47,7 @@ public sealed partial class DemoDataSeeder
                 AreaSquareFeet = spec.Area,
                 CostPerSquareFoot = spec.Rate,
                 ExpectedStartDate = start,
-                DurationValue = spec.Category == Contracting.Models.ProjectCategory.Building ? 8 : 3,
+                DurationValue = spec.Category == Contracting.Models.ProjectCategory.Construction ? 8 : 3,
                 DurationUnit = Contracting.Models.ProjectDurationUnit.Month,
                 Status = spec.Status,
                 CreatedDate = start.AddDays(-12)
@@ -55,7 +56,7 @@ public sealed partial class DemoDataSeeder
             var names = spec.Category switch
             {
                 Contracting.Models.ProjectCategory.Interior => new[] { "Design and approvals", "Carpentry and false ceiling", "Painting and handover" },
-                Contracting.Models.ProjectCategory.Elevation => new[] { "Scaffolding and surface preparation", "Elevation cladding and grooves", "Exterior painting and handover" },
+                Contracting.Models.ProjectCategory.Exterior => new[] { "Scaffolding and surface preparation", "Elevation cladding and grooves", "Exterior painting and handover" },
                 _ => null
             };
             // Interior and elevation jobs take only the first three stages of the library shape
@@ -98,7 +99,7 @@ public sealed partial class DemoDataSeeder
             {
                 ProjectId = project.Id,
                 ProposalDate = start.AddDays(-10),
-                Status = Contracting.Models.ProposalStatus.Accepted,
+                Status = Contracting.Models.ProposalStatus.Confirmed,
                 Notes = "Rates valid for 60 days. Materials as per approved brands.",
                 Lines =
                 {
@@ -224,8 +225,8 @@ public sealed partial class DemoDataSeeder
                     {
                         ProjectId = project.Id,
                         StageId = activeStageId,
-                        ExpenseType = Contracting.Models.ExpenseType.Direct,
-                        Category = Contracting.Models.ExpenseCategory.Labour,
+                        ExpenseType = Contracting.Models.ExpenseType.DirectPurchase,
+                        Category = Contracting.Models.ExpenseCategory.Labor,
                         Description = $"Mason and helpers - {rng.Next(3, 7)} nos",
                         Amount = 900m * rng.Next(3, 7) + 650m * rng.Next(2, 5),
                         ExpenseDate = day,
@@ -238,7 +239,7 @@ public sealed partial class DemoDataSeeder
                         await c.AddAndNumberAsync(new Contracting.Models.ProjectExpense
                         {
                             ProjectId = project.Id,
-                            ExpenseType = Contracting.Models.ExpenseType.Direct,
+                            ExpenseType = Contracting.Models.ExpenseType.DirectPurchase,
                             Category = rng.Next(0, 2) == 0 ? Contracting.Models.ExpenseCategory.Material : Contracting.Models.ExpenseCategory.Transport,
                             Description = rng.Next(0, 2) == 0 ? "Tractor load - sand" : "Unloading cement bags",
                             Amount = 600m + 100m * rng.Next(0, 12),
@@ -281,10 +282,10 @@ public sealed partial class DemoDataSeeder
                 if (paidOn <= plan.LastDay && rng.Next(0, 5) > 0) // ~80% paid; the rest are open payables
                     await c.AddAndNumberAsync(new Contracting.Models.ProjectExpense
                     {
-                        ExpenseType = Contracting.Models.ExpenseType.Supplier,
+                        ExpenseType = Contracting.Models.ExpenseType.SupplierPayment,
                         SupplierId = supplier.Id,
                         PurchaseBillId = purchase.Id,
-                        Category = Contracting.Models.ExpenseCategory.Misc,
+                        Category = Contracting.Models.ExpenseCategory.Other,
                         Description = $"Payment for bill {purchase.BillNumber}",
                         Amount = purchase.Amount,
                         ExpenseDate = paidOn,
@@ -297,6 +298,6 @@ public sealed partial class DemoDataSeeder
         // One token advance yet to convert and one expense booked against the customer before any project
         await c.AddAndNumberAsync(new Contracting.Models.Receipt { CustomerId = customers[5].Id, Amount = 25000m, PaymentMethod = Contracting.Models.PaymentMethod.Upi, ReceiptDate = plan.Ago(5), RefNo = "UPI 4471029", Remarks = "Token advance - kitchen interiors" }, "Receipt", "R");
         // This expense is booked against the same customer, again with no project.
-        await c.AddAndNumberAsync(new Contracting.Models.ProjectExpense { ExpenseType = Contracting.Models.ExpenseType.Wastage, CustomerId = customers[5].Id, Category = Contracting.Models.ExpenseCategory.Misc, Description = "Laminate samples", Amount = 3800m, ExpenseDate = plan.Ago(4), PaymentMethod = Contracting.Models.PaymentMethod.Cash }, "Expense", "EX");
+        await c.AddAndNumberAsync(new Contracting.Models.ProjectExpense { ExpenseType = Contracting.Models.ExpenseType.DirectPurchase, CustomerId = customers[5].Id, Category = Contracting.Models.ExpenseCategory.Other, Description = "Laminate samples", Amount = 3800m, ExpenseDate = plan.Ago(4), PaymentMethod = Contracting.Models.PaymentMethod.Cash }, "Expense", "EX");
     }
 }

@@ -149,7 +149,7 @@ public sealed partial class DemoDataSeeder
         // only when none does. Either way the seeded dates land in a year the day-end pass can
         // post to.
         FinancialYear? year = all.FirstOrDefault(y => y.Contains(plan.Today))
-            ?? await years.CreateAsync(plan.YearName, plan.YearStart, plan.YearEnd, createdBy: User, cancellationToken: cancellationToken);
+            ?? await years.CreateAsync(plan.YearName, plan.YearStart, plan.YearEnd, userName: User, cancellationToken: cancellationToken);
 
         // The day-end and voucher screens work against the current year, so the seeded year is
         // made current.
