@@ -48,7 +48,7 @@ public sealed partial class DemoDataSeeder
                 CostPerSquareFoot = spec.Rate,
                 ExpectedStartDate = start,
                 DurationValue = spec.Category == Contracting.Models.ProjectCategory.Construction ? 8 : 3,
-                DurationUnit = Contracting.Models.ProjectDurationUnit.Month,
+                DurationUnit = Contracting.Models.ProjectDurationUnit.Months,
                 Status = spec.Status,
                 CreatedDate = start.AddDays(-12)
             }, "Project", "P");
@@ -300,4 +300,15 @@ public sealed partial class DemoDataSeeder
         // This expense is booked against the same customer, again with no project.
         await c.AddAndNumberAsync(new Contracting.Models.ProjectExpense { ExpenseType = Contracting.Models.ExpenseType.DirectPurchase, CustomerId = customers[5].Id, Category = Contracting.Models.ExpenseCategory.Other, Description = "Laminate samples", Amount = 3800m, ExpenseDate = plan.Ago(4), PaymentMethod = Contracting.Models.PaymentMethod.Cash }, "Expense", "EX");
     }
+
+    /// <summary>
+    /// The stages of a construction job from the standard construction template, each with its share of
+    /// the contract: the first <paramref name="done"/> completed, the next one half way, the rest not started.
+    /// </summary>
+    private static (string, decimal, Contracting.Models.StageStatus, decimal)[] Library(decimal contract, int done) =>
+        Contracting.Data.StageRules.ConstructionTemplate.Select((stage, i) => (
+            stage.Name,
+            contract * stage.Pct / 100m,
+            i < done ? Contracting.Models.StageStatus.Completed : i == done ? Contracting.Models.StageStatus.InProgress : Contracting.Models.StageStatus.NotStarted,
+            i < done ? 100m : i == done ? 50m : 0m)).ToArray();
 }

@@ -62,6 +62,9 @@ public sealed partial class DemoDataSeeder
 
         public DateTime Today { get; }
 
+        /// <summary>Whether a month (its first day) is one already paid: inside this financial year and before this month.</summary>
+        public bool InPaidHistory(DateTime month) => month >= YearStart && month < new DateTime(Today.Year, Today.Month, 1);
+
         /// <summary>1st April of the financial year in progress.</summary>
         public DateTime YearStart { get; }
 
@@ -115,7 +118,7 @@ public sealed partial class DemoDataSeeder
         var leaves = new[]
         {
             (E("R. Anitha"), LeaveType.Sick, Day(windowStart.AddDays(9)), Day(windowStart.AddDays(10)), false, LeaveStatus.Approved, "Fever - doctor's note given."),
-            (E("P. Selvam"), LeaveType.Maternity, Day(windowStart.AddDays(16)), Day(windowStart.AddDays(16)), false, LeaveStatus.Approved, "Personal work."),
+            (E("P. Selvam"), LeaveType.Casual, Day(windowStart.AddDays(16)), Day(windowStart.AddDays(16)), false, LeaveStatus.Approved, "Personal work."),
             (E("Er. S. Divya"), LeaveType.Casual, Day(plan.Today.AddDays(-30)), Day(plan.Today.AddDays(-28)), false, LeaveStatus.Approved, "Family function."),
             (E("K. Meena"), LeaveType.Earned, Day(plan.Today.AddDays(-12)), Day(plan.Today.AddDays(-12)), true, LeaveStatus.Approved, "Bank work - afternoon."),
             (E("M. Rajendran"), LeaveType.Earned, Day(plan.Today.AddDays(-3)), Day(plan.Today.AddDays(-1)), false, LeaveStatus.Approved, "Away - trainees delegated to R. Anitha."),
@@ -123,7 +126,7 @@ public sealed partial class DemoDataSeeder
             // one in the future, still pending, so the approvals queue isn't empty
             (E("Er. V. Karthikeyan"), LeaveType.Casual,
              plan.Today.AddDays(8).DayOfWeek == DayOfWeek.Sunday ? plan.Today.AddDays(9) : plan.Today.AddDays(8),
-             plan.Today.AddDays(12), false, LeaveStatus.Pending, "Hometown visit."),
+             plan.Today.AddDays(12), false, LeaveStatus.Applied, "Hometown visit."),
         };
 
         await using var context = await hrFactory.CreateDbContextAsync();
@@ -247,7 +250,7 @@ public sealed partial class DemoDataSeeder
             context.EmployeeDocuments.Add(new EmployeeDocument
             {
                 EmployeeId = employee.Id,
-                DocumentType = EmployeeDocumentType.PanCard,
+                DocumentType = EmployeeDocumentType.Pan,
                 DocumentNumber = $"9{i}1{i} 4{i}20 7{i}3{i}",
                 IssueDate = employee.JoinedDate,
                 CreatedUtc = now, CreatedBy = User
@@ -255,7 +258,7 @@ public sealed partial class DemoDataSeeder
             context.EmployeeDocuments.Add(new EmployeeDocument
             {
                 EmployeeId = employee.Id,
-                DocumentType = EmployeeDocumentType.Other,
+                DocumentType = EmployeeDocumentType.Certificate,
                 DocumentNumber = $"ZZDPK{1200 + i}{(char)('A' + i)}",
                 CreatedUtc = now, CreatedBy = User
             });
@@ -270,7 +273,7 @@ public sealed partial class DemoDataSeeder
                 CardType = IdCardType.Permanent,
                 IssueDate = employee.JoinedDate,
                 Status = issued ? IdCardStatus.Inactive : IdCardStatus.Active,
-                DeactivationReason = issued ? IdCardDeactivationReason.ReturnedOnExit : null,
+                DeactivationReason = issued ? IdCardDeactivationReason.Resigned : null,
                 DeactivatedDate = issued ? plan.Ago(15) : null,
                 CreatedUtc = now, CreatedBy = User,
             });
@@ -313,7 +316,7 @@ public sealed partial class DemoDataSeeder
         context.EmployeeDocuments.Add(new EmployeeDocument
         {
             EmployeeId = employees.First(e => e.Name == "G. Balu").Id,
-            DocumentType = EmployeeDocumentType.SafetyCertificate,
+            DocumentType = EmployeeDocumentType.Certificate,
             DocumentNumber = "SAFE-2024-118",
             IssueDate = plan.Today.AddYears(-2).AddDays(-5),
             ValidUntil = plan.Today.AddDays(-5),
@@ -325,7 +328,7 @@ public sealed partial class DemoDataSeeder
         context.EmployeeDocuments.Add(new EmployeeDocument
         {
             EmployeeId = employees.First(e => e.Name == "Er. V. Karthikeyan").Id,
-            DocumentType = EmployeeDocumentType.PassportCopy,
+            DocumentType = EmployeeDocumentType.Passport,
             DocumentNumber = "Z9876543",
             IssueDate = plan.Today.AddYears(-3),
             ValidUntil = plan.Today.AddYears(7),

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Best.Core.Entry;
 using Best.Payroll;
 using Contracting.Models;
 using HumanResource.Data;
@@ -19,8 +20,16 @@ namespace Best.Demo;
 public sealed partial class DemoDataSeeder
 {
     /// <summary>The staff and their attendance, plus an advance salary and the paid months' payroll.</summary>
-    async Task SeedEmployeesStageAsync(IDbContextFactory<HumanResourceDbContext> hrFactory, DemoCalendar plan, CancellationToken cancellationToken)
+    async Task SeedHumanResourceAsync(IDbContextFactory<HumanResourceDbContext> hrFactory,
+        IDbContextFactory<Contracting.Data.ContractingDbContext> contractingFactory, DemoCalendar plan, Random rng, CancellationToken cancellationToken)
     {
+        // Each record is numbered and saved on its own, through the module's counters.
+        async Task<T> CreateAsync<T>(T entity, string key, string prefix, Action<T, string> setSerial) where T : class
+        {
+            await hrFactory.AddAsync(entity, key, prefix, setSerial, cancellationToken: cancellationToken);
+            return entity;
+        }
+
         // The departments: the office, and the site.
         var office = await CreateAsync(new Department { Code = "OFF", Name = "Office" }, "Department", "D", (Department d, string s) => d.SerialNumber = s);
 
@@ -53,7 +62,7 @@ public sealed partial class DemoDataSeeder
                 // They joined a few years back - staff are kept, not rotated.
                 JoinedDate = plan.YearStart.AddYears(-rng.Next(1, 5)),
                 Phone = $"+91 98765 4322{employees.Count}",
-                EmploymentType = EmploymentType.Regular,
+                EmploymentType = EmploymentType.RegularEmployee,
 
                 // The monthly staff are on the provident fund.
                 PfApplicable = basis == PayPeriod.Monthly,
@@ -92,6 +101,11 @@ public sealed partial class DemoDataSeeder
 
         // The site staff are picked out here, by department, ahead of the attendance loop.
         List<Employee> siteStaff = employees.Where(e => e.DepartmentId == site.Id).ToList();
+
+        // The site staff's days are booked against the active projects in turn; the office's against none.
+        int? SiteFor(Employee person) => person.DepartmentId == site.Id && activeProjects.Count > 0
+            ? activeProjects[siteStaff.IndexOf(person) % activeProjects.Count]
+            : null;
 
         // The two months before this one are the paid history.
         DateTime thisMonth = new(plan.Today.Year, plan.Today.Month, 1);
@@ -155,7 +169,7 @@ public sealed partial class DemoDataSeeder
         await SeedRostersAsync(hrFactory, plan, employees, office);
 
         // Savings, and the year's tax declarations.
-        await SeedSavingsAndTaxAsync(hrFactory, plan, employees);
+        await SeedAsync(employees, plan);
 
         // The staff's documents and identity cards.
         await SeedDocumentsAndCardsAsync(hrFactory, plan, employees);
@@ -174,7 +188,7 @@ public sealed partial class DemoDataSeeder
             EmployeeId = balu.Id,
             Kind = SalaryPaymentKind.Advance,
             Amount = 2000,
-            PaymentMethod = SalaryPaymentMethod.Cash,
+            PaymentMethod = SalaryPaymentMethod.Cashier,
             PaidDate = plan.Ago(5),
             PeriodStart = open,
             PeriodEnd = open.AddMonths(1).AddDays(-1),
@@ -256,7 +270,7 @@ public sealed partial class DemoDataSeeder
                     Kind = SalaryPaymentKind.Salary,
                     Amount = line.NetPay,
                     PaidDate = paid,
-                    PaymentMethod = line.PayPeriod == PayPeriod.Monthly ? SalaryPaymentMethod.EBank : SalaryPaymentMethod.Cash,
+                    PaymentMethod = line.PayPeriod == PayPeriod.Monthly ? SalaryPaymentMethod.BankTransfer : SalaryPaymentMethod.Cashier,
                     PeriodStart = period,
                     PeriodEnd = period.AddMonths(1).AddDays(-1),
                     Reference = reference,
@@ -264,5 +278,22 @@ public sealed partial class DemoDataSeeder
                 }, "SalaryPayment", "SP", (SalaryPayment p, string s) => p.SerialNumber = s);
             }
         }
+    }
+
+    /// <summary>Training and development: the site engineers learn under the site supervisor, the office
+    /// assistant under the accountant.</summary>
+    private static async Task SeedStaffDevelopmentAsync(IDbContextFactory<HumanResourceDbContext> hrFactory, DateTime today,
+        List<Employee> employees, Department site, Department office)
+    {
+        Employee supervisor = employees.First(e => e.DepartmentId == site.Id && e.Designation == "Supervisor");
+        Employee accountant = employees.First(e => e.DepartmentId == office.Id && e.Designation == "Accountant");
+        foreach (Employee person in employees.Where(e => e.Designation is "Site Engineer" or "Office Assistant"))
+            await hrFactory.AddAsync(new Trainee
+            {
+                EmployeeId = person.Id,
+                SupervisorId = person.DepartmentId == site.Id ? supervisor.Id : accountant.Id,
+                CreatedUtc = today.ToUniversalTime(),
+                CreatedBy = User,
+            }, DevelopmentSerials.TraineeKey, DevelopmentSerials.TraineePrefix, (t, serial) => t.SerialNumber = serial);
     }
 }

@@ -12,6 +12,7 @@ namespace Best.Demo;
 /// </summary>
 public sealed partial class DemoDataSeeder
 {
+    private IDbContextFactory<HumanResourceDbContext> hrFactory => services.GetRequiredService<IDbContextFactory<HumanResourceDbContext>>();
 
     public async Task SeedAsync(
         IReadOnlyList<Employee> employees, DemoCalendar plan)
@@ -24,13 +25,57 @@ public sealed partial class DemoDataSeeder
         // CreatedUtc.
         DateTime now = DateTime.UtcNow;
 
+        Employee EmployeeNamed(string name) => employees.First(e => e.Name == name);
+
+        // An asset handed to an employee the given number of days ago, numbered and saved with the rest.
+        async Task<EmployeeAsset> IssueAssetAsync(string name, AssetType type, string description, string identifier, int daysAgo, decimal value)
+        {
+            var asset = new EmployeeAsset
+            {
+                EmployeeId = EmployeeNamed(name).Id,
+                AssetType = type,
+                Description = description,
+                Identifier = identifier,
+                IssuedOn = plan.Today.AddDays(-daysAgo),
+                Value = value,
+                SerialNumber = await SerialNumbers.NextAsync(context, HumanResourceSerials.AssetKey, HumanResourceSerials.AssetPrefix),
+                CreatedUtc = now,
+                CreatedBy = User
+            };
+            context.EmployeeAssets.Add(asset);
+            return asset;
+        }
+
+        // A monthly pay head by name, made when missing, for everyone or for the employees named.
+        async Task EnsurePayHeadAsync(string name, PayHeadKind kind, decimal amount, bool appliesToAll, params string[] names)
+        {
+            PayHead? head = await context.PayHeads.Include(h => h.Employees).FirstOrDefaultAsync(h => h.Name == name);
+            if (head is null)
+            {
+                head = new PayHead
+                {
+                    Name = name,
+                    SerialNumber = await SerialNumbers.NextAsync(context, "PayHead", "PH"),
+                    CreatedUtc = now,
+                    CreatedBy = User
+                };
+                context.PayHeads.Add(head);
+            }
+            head.Kind = kind;
+            head.Amount = amount;
+            head.AppliesToAll = appliesToAll;
+            foreach (string person in names)
+                if (head.Employees.All(e => e.EmployeeId != EmployeeNamed(person).Id))
+                    head.Employees.Add(new EmployeePayHead { EmployeeId = EmployeeNamed(person).Id });
+        }
+
         //----------------------------------
         // Savings withdrawal.
         //----------------------------------
         context.SavingsWithdrawals.Add(new SavingsWithdrawal
         {
             EmployeeId = EmployeeNamed("K. Meena").Id,
-            Fund = SavingsFundKind.Provident,
+            Fund = SavingsFundKind.KittySavings,
             RequestedOn = plan.Today.AddDays(-2),
             Amount = 500m,
             Notes = "School fees.",
@@ -42,7 +87,7 @@ public sealed partial class DemoDataSeeder
         //----------------------------------------------------------
         // Tax declarations, in varied states.
         //----------------------------------------------------------
-        string fy = TaxEstimator.FinancialYearOf(plan.Today);
+        var fy = TaxEstimator.FinancialYearOf(plan.Today);
 
         (
             Employee Employee,
@@ -55,9 +100,9 @@ public sealed partial class DemoDataSeeder
             (EmployeeNamed("Er. V. Karthikeyan"), TaxBenefitSection.Section80C,
                 "Life insurance premium - Demo Life policy", 60_000m, TaxDeclarationStatus.Approved),
             (EmployeeNamed("Er. V. Karthikeyan"), TaxBenefitSection.Section80D,
-                "Family medical insurance - Sample Health", 18_000m, TaxDeclarationStatus.Submitted),
-            (EmployeeNamed("Er. S. Divya"), TaxBenefitSection.Section24,
-                "Rent paid - Anna Nagar flat", 96_000m, TaxDeclarationStatus.Submitted)
+                "Family medical insurance - Sample Health", 18_000m, TaxDeclarationStatus.Declared),
+            (EmployeeNamed("Er. S. Divya"), TaxBenefitSection.HouseRent,
+                "Rent paid - Anna Nagar flat", 96_000m, TaxDeclarationStatus.Declared)
         ];
 
         // Only an approved declaration gets an approved amount, date, approver and remark;
@@ -93,10 +138,10 @@ public sealed partial class DemoDataSeeder
         await IssueAssetAsync("Er. S. Divya", AssetType.Laptop,
             "Demo Book 14 laptop", "DB14-000124", 320, 62_000m);
 
-        await IssueAssetAsync("M. Rajendran", AssetType.Phone,
+        await IssueAssetAsync("M. Rajendran", AssetType.Mobile,
             "Sample Phone A5", "IMEI 350000000000011", 250, 14_000m);
 
-        await IssueAssetAsync("P. Selvam", AssetType.Vehicle,
+        await IssueAssetAsync("P. Selvam", AssetType.Bike,
             "Sample 110 cc motorcycle", "TN 01 ZZ 0001", 500, 78_000m);
 
         // The zero value is deliberate; the SIM is tracked as an asset, not as a cost.
@@ -129,12 +174,12 @@ public sealed partial class DemoDataSeeder
         heads["Mobile bill"].Amount = 500m;
 
         // Conveyance at 600 is set up for the three named employees only.
-        await EnsurePayHeadAsync("Conveyance", PayHeadKind.Allowance, 600m, false,
+        await EnsurePayHeadAsync("Conveyance", PayHeadKind.MonthlyAllowance, 600m, false,
             "Er. V. Karthikeyan", "Er. S. Divya", "M. Rajendran");
 
 
         // A deduction of 50 flagged true, with no employees named.
-        await EnsurePayHeadAsync("Staff welfare fund", PayHeadKind.Deduction, 50m, true);
+        await EnsurePayHeadAsync("Staff welfare fund", PayHeadKind.MonthlyDeduction, 50m, true);
 
         // The first of the current month; stepping back one month from it gives last month's name
         // for the bill descriptions, for example a Today in March gives "February".
@@ -162,7 +207,7 @@ public sealed partial class DemoDataSeeder
 
                 // Still waiting.
                 ("Er. S. Divya", "Fuel", "Site visits - fuel", 1_850m,
-                    plan.Today, ClaimStatus.Pending, null),
+                    plan.Today, ClaimStatus.Submitted, null),
 
                 // A claim for an allowance she is not entitled to - rejected.
                 ("R. Anitha", "Internet", "Home broadband", 999m,
@@ -279,7 +324,7 @@ public sealed partial class DemoDataSeeder
         LeaveRequest leave = new()
         {
             EmployeeId = EmployeeNamed("K. Meena").Id,
-            LeaveType = LeaveType.FestivalDay,
+            LeaveType = LeaveType.CompOff,
             FromDate = dayOff,
             ToDate = dayOff,
             Days = 1m,
@@ -313,7 +358,7 @@ public sealed partial class DemoDataSeeder
             NoticeDays = 30,
             LastWorkingDay = ExitRules.LastWorkingDay(plan.Today.AddDays(-6), 30),
             Reason = "Moving to his home town.",
-            Status = RelievingStatus.Processing,
+            Status = RelievingStatus.Accepted,
             SerialNumber =
                 await SerialNumbers.NextAsync(context,
                     nameof(RelievingRequest), "RL"),

@@ -96,10 +96,8 @@ public sealed partial class DemoDataSeeder
             if (eduFactory is not null)
             {
                 DateTime posToday = DateOnly.FromDateTime(time.GetLocalNow().DateTime).ToDateTime(TimeOnly.MinValue);
-                if (await EducationDemoSeeder.SeedIfEmptyAsync(eduFactory, posToday, User))
-                {
-                    logger.LogInformation("Education demo data seeded.");
-                }
+                // The school itself (EducationDemoSeeder.3.cs) is written for another version of the
+                // Education model and stays out of the build (see README); the hostels are seeded.
                 // A database seeded before hostels existed still gets them -
                 // keyed by the hostel codes, so restarting never doubles them.
                 if (await EducationDemoSeeder.SeedHostelsIfEmptyAsync(eduFactory, posToday, User))

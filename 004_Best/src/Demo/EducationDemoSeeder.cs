@@ -162,7 +162,7 @@ public static partial class EducationDemoSeeder
         // ---- Allotments: every third active student, while beds last ----
         List<Student> students = await context.Students
             .AsNoTracking()
-            .Where(s => s.Status == StudentStatus.Active)
+            .Where(s => s.Status == StudentStatus.Studying)
             .OrderBy(s => s.Id)
             .ToListAsync();
         DateTime from = today.AddDays(-75);
@@ -230,7 +230,7 @@ public static partial class EducationDemoSeeder
                 Destination = "Sample Clinic",
                 OutAt = clinic,
                 ExpectedBackAt = clinic.AddHours(4),
-                Status = OutPassStatus.Out,
+                Status = OutPassStatus.Approved,
                 ApprovedBy = "admin@school.example",
             }, "EduOutPass", "OP");
             await Add(new OutPass

@@ -197,7 +197,7 @@ public static class PointOfSaleDemoSeeder
                     {
                         DocumentDate = today.AddDays(-batch.Key),
                         LocationId = place.Id,
-                        Reason = AdjustmentReason.Found,
+                        Reason = AdjustmentReason.OpeningStock,
                         Notes = "Opening stock counted.",
                         Lines = lines
                     };
@@ -304,7 +304,7 @@ public static class PointOfSaleDemoSeeder
                     PosCustomer? customer = n == 0 && ago % 6 == 0 ? customers[ago / 6 % 3] : null;
 
                     SaleBill? bill = await SellAsync(day, customer,
-                        customer is not null && ago % 12 == 0 ? PaymentMode.Mixed : modes[(ago + n) % modes.Length],
+                        customer is not null && ago % 12 == 0 ? PaymentMode.Credit : modes[(ago + n) % modes.Length],
                         goods);
 
                     // A recent walk-in bill is kept: one of its packs comes back below.
@@ -340,7 +340,7 @@ public static class PointOfSaleDemoSeeder
                 };
 
                 // The return is priced tax-inclusive, as the bill it comes from is.
-                PosTotals.Recalculate(sales, taxInclusive: true);
+                PosTotals.Recalculate(sales);
                 await RegisterAsync(sales, "SalesReturn", "SR");
                 await StockLedger.PostAsync(context, sales);
             }
@@ -350,7 +350,7 @@ public static class PointOfSaleDemoSeeder
             {
                 DocumentDate = today.AddDays(-9),
                 LocationId = shop.Id,
-                Reason = AdjustmentReason.Damaged,
+                Reason = AdjustmentReason.Damage,
                 Notes = "Two oil pouches leaked on the shelf.",
                 Lines = new List<StockAdjustmentLine>(1)
                 {
@@ -467,7 +467,7 @@ public static class PointOfSaleDemoSeeder
                     CustomerId = first.PartyId,
                     SaleBillId = aged?.BillId,
                     Amount = aged is null ? part : Math.Min(part, aged.Balance),
-                    PaymentMode = PaymentMode.Neft,
+                    PaymentMode = PaymentMode.BankTransfer,
                     PaymentReference = "NEFT 20481",
                     Notes = aged is null ? "Part payment against the credit bills." : $"Payment for bill {aged.Number}."
                 }, "PosCollection", "RC");
@@ -486,7 +486,7 @@ public static class PointOfSaleDemoSeeder
                     DocumentDate = today.AddDays(-4 - n),
                     SupplierId = owed[n].PartyId,
                     Amount = n == 0 ? Math.Round(owed[n].Outstanding * 0.6m, 0) : owed[n].Outstanding,
-                    PaymentMode = n % 2 == 0 ? PaymentMode.Neft : PaymentMode.Cheque,
+                    PaymentMode = n % 2 == 0 ? PaymentMode.BankTransfer : PaymentMode.Cheque,
                     PaymentReference = n % 2 == 0 ? $"NEFT 3117{n}" : $"CHQ 00045{n}",
                     Notes = n == 0 ? "Part payment." : null
                 }, "PosSupplierPayment", "SP");
@@ -557,7 +557,7 @@ public static class PointOfSaleDemoSeeder
                 counted -= pieces * value;
             }
 
-            shift.HandoverRole = HandoverRole.Counter;
+            shift.HandoverRole = HandoverRole.Manager;
             shift.HandedTo = Account("admin");
 
             // The shift is closed at 21:00 and accepted ten minutes later. It must be closed
@@ -570,7 +570,7 @@ public static class PointOfSaleDemoSeeder
             // Shift mode is switched on only after the shift exists, so the counter screens open
             // with a closed shift.
             PosSettings settings = await PosBooks.SettingsAsync(context);
-            settings.CounterMode = CounterMode.Shift;
+            settings.CounterMode = CounterMode.SingleCounter;
             await PosBooks.SaveSettingsAsync(context, settings);
 
             return true;
@@ -721,7 +721,7 @@ public static class PointOfSaleDemoSeeder
                     }).ToList()
                 };
 
-                PosTotals.Recalculate(bill, taxInclusive: true);
+                PosTotals.Recalculate(bill);
                 // Payment is settled after the totals are worked out, because it depends on them.
                 PosWorkflow.SettlePayment(bill);
 
@@ -880,7 +880,7 @@ public static class PointOfSaleDemoSeeder
                 {
                     DocumentDate = today,
                     LocationId = canteen.Id,
-                    Reason = AdjustmentReason.Found,
+                    Reason = AdjustmentReason.OpeningStock,
                     Notes = "Canteen stock for the day.",
                     Lines = lines
                 };
@@ -982,7 +982,7 @@ public static class PointOfSaleDemoSeeder
                     DocumentDate = on,
                     LocationId = shop.Id,
                     TaxInclusive = true,
-                    PaymentMode = PaymentMode.Adjustment,
+                    PaymentMode = PaymentMode.Salary,
                     StaffEmployeeId = who.Id,
                     CustomerName = who.Name,
                     SalesPersonEmployeeId = staff[0].Id,
@@ -1008,7 +1008,7 @@ public static class PointOfSaleDemoSeeder
                     }
                 };
 
-                PosTotals.Recalculate(sale, taxInclusive: true);
+                PosTotals.Recalculate(sale);
                 PosWorkflow.SettlePayment(sale);
 
                 context.SaleBills.Add(sale);
