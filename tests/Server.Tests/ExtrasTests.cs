@@ -129,11 +129,14 @@ public sealed class OtherStartTests
     }
 
     [Fact]
-    public async Task Demo_seeding_on_start_fills_the_modules()
+    public async Task Demo_seeding_on_start_fills_the_shop_and_contracting_until_the_trial_ends()
     {
         await using var server = await Server.StartAsync(("Demo__SeedOnStart", "true"));
         var client = await server.SignedInAsync();
+        Assert.True(Convert.ToInt64(await server.SqlAsync("best_pos", "select count(*) from SaleBills")) > 0);
         Assert.True((int)(await client.GetJsonAsync("/api/v1/customers"))["total"]! > 0);
-        Assert.True((int)(await client.GetJsonAsync("/api/v1/employees"))["total"]! > 0);
+        // The demo's proposals, invoices, receipts, expenses and bills count against the trial like any others.
+        Assert.False((await client.PostAsJsonAsync("/api/v1/receipts",
+            new { customerId = 1, amount = 100m, paymentMethod = "Cash" })).IsSuccessStatusCode);
     }
 }
