@@ -145,8 +145,20 @@ public sealed class BestApi
     private Task SendAsync<TRequest>(HttpMethod method, string path, TRequest body) =>
         CallAsync(http, root, method, path, body is null ? null : Body(body), null, NothingAsync, default);
 
-    private Task<(byte[] Bytes, string FileName)> DownloadAsync(string path, string fallback) =>
+    /// <summary>A file the server sends, under the name it gives (else <paramref name="fallback"/>).</summary>
+    public Task<(byte[] Bytes, string FileName)> DownloadAsync(string path, string fallback) =>
         CallAsync(http, root, HttpMethod.Get, path, null, null, r => FileAsync(r, fallback), default);
+
+    /// <summary>A form post (multipart): the fields and, when given, a file under the field name <c>file</c>.</summary>
+    public Task<JsonNode?> PostFormAsync(string path, IEnumerable<KeyValuePair<string, string>> fields, (byte[] Bytes, string FileName)? file)
+    {
+        var form = new MultipartFormDataContent();
+        foreach (var (name, value) in fields)
+            form.Add(new StringContent(value), name);
+        if (file is { } f)
+            form.Add(new ByteArrayContent(f.Bytes), "file", f.FileName);
+        return CallAsync(http, root, HttpMethod.Post, path, form, null, ReadNodeAsync, default);
+    }
 
     /// <summary>A read of any JSON answer, or null for an empty one.</summary>
     public Task<JsonNode?> GetJsonAsync(string path) =>

@@ -4,9 +4,9 @@ using Microsoft.Maui.Dispatching;
 namespace Mobile.Tests;
 
 /// <summary>What a phone or Windows gives MAUI and plain .NET does not: settings, an app folder, a
-/// network state, the device's platform and a UI dispatcher. Installed afresh for each test through
+/// network state, the device's platform and screen, the app's version and a UI dispatcher. Installed afresh for each test through
 /// Essentials' own (internal) setters.</summary>
-public sealed class Device : IPreferences, IFileSystem, IConnectivity, IDeviceInfo, IDispatcherProvider, IDispatcher
+public sealed class Device : IPreferences, IFileSystem, IConnectivity, IDeviceInfo, IDeviceDisplay, IAppInfo, IDispatcherProvider, IDispatcher
 {
     private readonly Dictionary<string, object?> settings = [];
 
@@ -17,6 +17,8 @@ public sealed class Device : IPreferences, IFileSystem, IConnectivity, IDeviceIn
         Install(typeof(FileSystem), "SetCurrent", this);
         Install(typeof(Connectivity), "SetCurrent", this);
         Install(typeof(DeviceInfo), "SetCurrent", this);
+        Install(typeof(DeviceDisplay), "SetCurrent", this);
+        Install(typeof(AppInfo), "SetCurrent", this);
         DispatcherProvider.SetCurrent(this);
     }
 
@@ -51,6 +53,22 @@ public sealed class Device : IPreferences, IFileSystem, IConnectivity, IDeviceIn
     public DevicePlatform Platform => DevicePlatform.Unknown;
     public DeviceIdiom Idiom => DeviceIdiom.Desktop;
     public DeviceType DeviceType => DeviceType.Virtual;
+
+    // IDeviceDisplay: one full-HD screen.
+    public bool KeepScreenOn { get; set; }
+    public DisplayInfo MainDisplayInfo => new(1920, 1080, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
+    public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
+
+    // IAppInfo
+    public string PackageName => "test";
+    string IAppInfo.Name => "test";
+    string IAppInfo.VersionString => "1.0.0";
+    Version IAppInfo.Version => new(1, 0);
+    public string BuildString => "1";
+    public void ShowSettingsUI() { }
+    public AppTheme RequestedTheme => AppTheme.Light;
+    public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
+    public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
 
     // The UI dispatcher runs work where it is asked for.
     public IDispatcher? GetForCurrentThread() => this;

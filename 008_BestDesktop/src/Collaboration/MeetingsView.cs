@@ -111,19 +111,17 @@ public sealed class MeetingsView : ContentView
 
         save = CollabUi.Primary("Schedule and invite", SaveAsync);
 
-        var form = new FluidForm
-        {
-            { FieldEditors.FloatingBox("Title", titleBox, "what is the meeting about", true).Item1, 12 },
-            { FieldEditors.FloatingBox("Starts on", startDate, null, true).Item1, 3 },
-            { FieldEditors.FloatingBox("at", startTime, null, false).Item1, 3 },
-            { FieldEditors.FloatingBox("Ends on", endDate, null, true).Item1, 3 },
-            { FieldEditors.FloatingBox("at", endTime, null, false).Item1, 3 },
-            { FieldEditors.FloatingBox("Invite people", invite, null, false).Item1, 12 },
-            { FieldEditors.FloatingBox("Invite by e-mail (outside guests)", guests, null, false).Item1, 12 },
-            { FieldEditors.FloatingBox("About (project)", about, null, false).Item1, 8 },
-            { FieldEditors.FloatingBox("Reminder", reminder, null, false).Item1, 4 },
-            { FieldEditors.FloatingBox("Notes", notes, null, false).Item1, 12 }
-        };
+        var form = new FluidForm()
+            .Add(FieldEditors.FloatingBox("Title", titleBox, "what is the meeting about", true).Item1, 12)
+            .Add(FieldEditors.FloatingBox("Starts on", startDate, null, true).Item1, 3)
+            .Add(FieldEditors.FloatingBox("at", startTime, null, false).Item1, 3)
+            .Add(FieldEditors.FloatingBox("Ends on", endDate, null, true).Item1, 3)
+            .Add(FieldEditors.FloatingBox("at", endTime, null, false).Item1, 3)
+            .Add(FieldEditors.FloatingBox("Invite people", invite, null, false).Item1, 12)
+            .Add(FieldEditors.FloatingBox("Invite by e-mail (outside guests)", guests, null, false).Item1, 12)
+            .Add(FieldEditors.FloatingBox("About (project)", about, null, false).Item1, 8)
+            .Add(FieldEditors.FloatingBox("Reminder", reminder, null, false).Item1, 4)
+            .Add(FieldEditors.FloatingBox("Notes", notes, null, false).Item1, 12);
 
         formCard = CollabUi.Card(new VerticalStackLayout
         {
@@ -193,7 +191,7 @@ public sealed class MeetingsView : ContentView
         }
         catch (Best.ApiClient.ApiException ex)
         {
-            CollabUi.Say(banner, ex.FullMessage, failed: true);
+            CollabUi.Say(banner, ex.FullMessage, error: true);
         }
     }
 
@@ -350,7 +348,7 @@ public sealed class MeetingsView : ContentView
             CollabUi.Say(banner,
                 saved.Note is null
                     ? "Meeting saved and invitations sent."
-                    : $"Meeting saved. {saved.Note}", failed: false);
+                    : $"Meeting saved. {saved.Note}", error: false);
             await LoadListAsync();
         }
         catch (Best.ApiClient.ApiException ex)
@@ -374,7 +372,7 @@ public sealed class MeetingsView : ContentView
         }
         catch (Best.ApiClient.ApiException ex)
         {
-            CollabUi.Say(banner, ex.FullMessage, failed: true);
+            CollabUi.Say(banner, ex.FullMessage, error: true);
         }
     }
 
@@ -394,12 +392,12 @@ public sealed class MeetingsView : ContentView
             CollabUi.Say(banner,
                 cancelled.Note is null
                     ? "Meeting cancelled - the people invited were told."
-                    : $"Meeting cancelled. {cancelled.Note}", failed: false);
+                    : $"Meeting cancelled. {cancelled.Note}", error: false);
             await LoadListAsync();
         }
         catch (Best.ApiClient.ApiException ex)
         {
-            CollabUi.Say(banner, ex.FullMessage, failed: true);
+            CollabUi.Say(banner, ex.FullMessage, error: true);
         }
     }
 
@@ -411,14 +409,14 @@ public sealed class MeetingsView : ContentView
             // The room opens in the browser; its address is also copied so it can
             // be pasted to anyone they want in the meeting.
             await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.SetTextAsync(room.JoinUrl);
-            CollabUi.Say(banner, "Instant meeting opened in the browser - its address is copied, paste it to the people you want in it.", failed: false);
+            CollabUi.Say(banner, "Instant meeting opened in the browser - its address is copied, paste it to the people you want in it.", error: false);
             // Copied and announced before the browser opens, so the address is on the clipboard
             // even if the browser is slow to appear.
             await CollabUi.OpenInBrowserAsync(room.JoinUrl);
         }
         catch (Best.ApiClient.ApiException ex)
         {
-            CollabUi.Say(banner, ex.FullMessage, failed: true);
+            CollabUi.Say(banner, ex.FullMessage, error: true);
         }
     }
 

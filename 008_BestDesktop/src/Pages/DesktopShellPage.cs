@@ -32,9 +32,9 @@ public sealed class DesktopShellPage : PageBase
     // The web menu routes the desktop draws with its own screens.
     static readonly Dictionary<string, Func<SessionService, View>> WindowsScreens = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["/contracting/auditor-extract"] = s => new ReportView(s, "auditor-extract"),
-        ["/reports/day-book"] = s => new ReportView(s, "day-book"),
-        ["/reports/project-profit"] = s => new ReportView(s, "project-profit", group: true),
+        ["/contracting/auditor-extract"] = s => new ReportView(s, "auditor-extract", optionalPeriod: false),
+        ["/reports/day-book"] = s => new ReportView(s, "day-book", optionalPeriod: false),
+        ["/reports/project-profit"] = s => new ReportView(s, "project-profit", optionalPeriod: true),
         ["/contracting/company-setup"] = s => new CompanySetupView(s),
     };
 
@@ -179,7 +179,7 @@ public sealed class DesktopShellPage : PageBase
                     case Windows.System.VirtualKey.Left: shown.Step(-1); break;
                     case Windows.System.VirtualKey.Down: shown.StepRow(1); break;
                     case Windows.System.VirtualKey.Up: shown.StepRow(-1); break;
-                    case Windows.System.VirtualKey.Tab: shown.Step(shift ? -1 : 1, tab: true); break;
+                    case Windows.System.VirtualKey.Tab: shown.Step(shift ? -1 : 1, wrap: true); break;
                     case Windows.System.VirtualKey.Enter or Windows.System.VirtualKey.Space:
                         // Enter and Space set Handled before the await. The event args are only
                         // honoured synchronously, so after the await it would be too late.
@@ -492,13 +492,13 @@ public sealed class DesktopShellPage : PageBase
         }
         AddWindows("/contracting/auditor-extract",
             new("auditor-extract", "Auditor Extract", "report", "Every invoice, purchase bill and receipt in a period, with totals.",
-                () => new ReportView(session, "auditor-extract")));
+                () => new ReportView(session, "auditor-extract", optionalPeriod: false)));
         AddWindows("/reports/day-book",
             new("day-book", "Day Book", "list", "Every day that had anything processed on it, with the day's net cash flow.",
-                () => new ReportView(session, "day-book")));
+                () => new ReportView(session, "day-book", optionalPeriod: false)));
         AddWindows("/reports/project-profit",
             new("project-profit", "Project Profit/Loss", "kpi_scorecard", "Every project's quoted, invoiced, received and cost figures with profit and margin.",
-                () => new ReportView(session, "project-profit", group: true)));
+                () => new ReportView(session, "project-profit", optionalPeriod: true)));
         AddWindows("/contracting/company-setup",
             new("company-setup", "Company Setup", "organization", "Company name, address, GSTIN and bank details printed on the documents.",
                 () => new CompanySetupView(session)));
@@ -621,7 +621,7 @@ public sealed class DesktopShellPage : PageBase
         // The card of the module just left stays selected.
         int record = reachable.FindIndex(m => current == m.Key || current.StartsWith(m.Key + "/", StringComparison.Ordinal));
         current = "home";
-        SetPath();
+        SetPath([]);
         SetRailPage(false);
         // The home is the module cards, with the dashboard above them when Contracting is there.
         var home = reachable.Any(m => m.Key == "Contracting") ? new HomeDashboardView(session, OpenRouteOrBrowser) : null;
@@ -711,7 +711,7 @@ public sealed class DesktopShellPage : PageBase
         current = module.Key;
         expanded.Clear();
         expanded.Add(module.Key);
-        SetPath((module.Title, null, null));
+        SetPath([(module.Title, null, null)]);
         var screens = ScreensOf(module);
         // A module with no screens still shows one card of its own, which does nothing when
         // clicked.
@@ -738,7 +738,7 @@ public sealed class DesktopShellPage : PageBase
         current = module.Key + "/" + screen.Key;
         expanded.Clear();
         expanded.Add(module.Key);
-        SetPath((module.Title, null, () => ShowModule(module)), (screen.Title, null, null));
+        SetPath([(module.Title, null, () => ShowModule(module)), (screen.Title, null, null)]);
         var built = screen.Build();
         // A record screen may ask to open another screen with values; those are handed to
         // the next record screen built here.

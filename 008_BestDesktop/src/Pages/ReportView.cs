@@ -42,8 +42,8 @@ public sealed class ReportView : ContentView
         // The financial year starts on 1 April: on 15 Mar 2025 the default is 1 Apr 2024, and on
         // 15 Apr 2025 it is 1 Apr 2025.
         DateTime fromDate = new(toDate.Month >= 4 ? toDate.Year : toDate.Year - 1, 4, 1);
-        from = new DateBox(withSeparator: true) { Date = fromDate };
-        to = new DateBox(withSeparator: true) { Date = toDate, RelativeTo = fromDate };
+        from = new DateBox(required: true) { Date = fromDate };
+        to = new DateBox(required: true) { Date = toDate, RelativeTo = fromDate };
         // Keeps the "To" box anchored to the chosen "From" date, so a later start moves the
         // reference the end date is picked against.
         from.DateChanged += (_, _) => to.RelativeTo = from.Date;
@@ -236,7 +236,7 @@ public sealed class ReportView : ContentView
                 // A null path shows the returned message in the danger colour; otherwise only the
                 // file name is shown, not the full path.
                 status.TextColor = path == null ? BestTheme.Danger : BestTheme.Success;
-                status.Text = path == null ? message : "Saved to your Downloads folder: " + Path.GetFileName(path);
+                status.Text = path == null ? message : "Saved to your Downloads folder: " + System.IO.Path.GetFileName(path);
             }
             catch (ApiException exception)
             {

@@ -355,7 +355,7 @@ public static class FieldEditors
             field,
             row,
             read: () => JsonValue.Create(check.IsChecked),
-            write: node => check.IsChecked = node is JsonValue v && v.TryGetValue(out bool b) && b,
+            write: node => check.IsChecked = node is JsonValue v && v.TryGetValue(out bool b) ? b : field.DefaultText == "true",
             setError: _ => { });
         return result;
     }

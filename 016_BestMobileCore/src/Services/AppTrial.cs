@@ -127,4 +127,18 @@ public static class AppTrial
 		}
 		if (over) throw new ApiException(HttpStatusCode.Forbidden, Ended);
 	}
+
+	/// <summary>The trial's note for the sign-in card: none where the trial does not apply or the
+	/// server's licence covers the app; the message <see cref="CheckAsync"/> refuses with once it
+	/// is over; else the days left.</summary>
+	public static async Task<string?> NoteAsync(string server)
+	{
+		if (!Applies) return null;
+		var left = DaysLeft;
+		LicenseInfoDto? license = null;
+		try { license = await BestApi.GetLicenseAsync(server); }
+		catch (ApiException) { }
+		if (license?.Licensed == true) return null;
+		return left == 0 ? Ended : $"Trial: {left} of {Days} days left on this computer.";
+	}
 }

@@ -65,13 +65,13 @@ public sealed class IdCardsPanel : ContentView
         Content = new Border { Stroke = BestTheme.CardBorder, StrokeThickness = 1, Padding = new Thickness(10, 8),
             StrokeShape = new RoundRectangle { CornerRadius = 6 }, Content = new VerticalStackLayout { Spacing = 6, Children = { header, body } } };
         IsVisible = false;
-        // The history is loaded only when the form reports a Status change, not on construction;
-        // until then the panel keeps its hidden state.
-        form.FieldChanged += async name => { if (name == "Status") await LoadAsync(); };
+        // The history is loaded when the form opens a record (an empty name); a blank form (null) hides the panel.
+        form.FieldChanged += async name => { if (string.IsNullOrEmpty(name)) await LoadAsync(); };
     }
 
     private async Task LoadAsync()
     {
+        IsVisible = form.RecordId is not null;
         if (form.RecordId is not { } id)
         {
             return;

@@ -75,7 +75,10 @@ public sealed class ProjectProfitPanel : ContentView
     async Task LoadAsync()
     {
         if (form.RecordId is not int id)
+        {
+            IsVisible = false;
             return; // a new project - nothing has spent yet
+        }
 
         try
         {
@@ -95,6 +98,7 @@ public sealed class ProjectProfitPanel : ContentView
 
     void Show(JsonObject p, JsonObject s)
     {
+        IsVisible = true;
         // Every tile reads its figure from the profit reply through this one helper.
         decimal N(string name) => Values.Number(p, name);
 

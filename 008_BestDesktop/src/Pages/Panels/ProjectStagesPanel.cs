@@ -130,6 +130,8 @@ public sealed class ProjectStagesPanel : ContentView
 
         form.FieldChanged += async name =>
         {
+            // A record opened (an empty name) or a blank form (null) binds the panel to that project, or hides it.
+            if (string.IsNullOrEmpty(name)) { projectId = form.RecordId; IsVisible = projectId is not null; await LoadAsync(); return; }
             // Templates are refetched only while the panel is open and bound to a project.
             if (name != "category" || body.IsVisible is false || projectId is null) return;
             JsonNode? found = await session.Api.GetJsonAsync($"api/v1/stage-templates?category={Values.Text(JsonNode.Parse("{\"c\":" + (form.Value("category")?.ToJsonString() ?? "\"\"") + "}"), "c")}");
