@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace HumanResource.Models;
 
+#if OTHER_VERSIONS // another version of EmployeeDocumentType; the callers use Models/Enums.cs
 /// <summary>What kind of identity document an
 /// <see cref="EmployeeDocument"/> is.</summary>
 public enum EmployeeDocumentType
@@ -13,6 +14,7 @@ public enum EmployeeDocumentType
     /// </summary>
     Photo, Certificate, BankDetails, Aadhaar, Pan, DrivingLicence, Passport, ExperienceCertificate
 }
+#endif
 
 /// <summary>
 /// Display/validation helpers for <see cref="EmployeeDocumentType"/>.
@@ -122,8 +124,10 @@ public class EmployeeDocument : HrRecord
     [NotMapped] public string TypeLabel => EmployeeDocumentTypes.Label(DocumentType);
 }
 
+#if OTHER_VERSIONS // another version of AssetStatus; the callers use Models/Enums.cs
 /// <summary>Lifecycle of an issued asset.</summary>
 public enum AssetStatus { Issued, Returned, PartiallyReturned }
+#endif
 
 /// <summary>
 /// An asset one employee has been issued — laptops, mobile phones, ID
@@ -171,8 +175,7 @@ public class EmployeeAsset : HrEntity
 
 /// <summary>
 /// An employee-exit / relieving case. <see cref="Status"/> advances
-/// through Requested → NoticeServed → NoDueIssued → Relieved (or
-/// Cancelled).
+/// through Requested → Accepted → Relieved (or Withdrawn).
 /// </summary>
 public class RelievingRequest : HrEntity
 {
@@ -201,12 +204,14 @@ public class RelievingRequest : HrEntity
     [StringLength(300)] public string? Notes { get; set; }
 
     /// <summary>
-    /// Requested, NoticeServed and NoDueIssued count as live; Relieved and Cancelled do not.
+    /// Requested and Accepted count as live; Relieved and Withdrawn do not.
     /// </summary>
     [NotMapped] public bool IsLive =>
         Status is RelievingStatus.Requested
-            or RelievingStatus.NoticeServed
-            or RelievingStatus.NoDueIssued;
+            or RelievingStatus.Accepted;
+
+    /// <summary>True once the No Due Certificate has been issued.</summary>
+    [NotMapped] public bool HasNoDue => NoDueIssuedOn != null;
 }
 
 /// <summary>

@@ -312,6 +312,7 @@ public static class HostelRules
     }
 }
 
+#if OTHER_ROOM_OCCUPANCY // Another version of RoomOccupancy: the callers read Taken, from the record in RoomOccupancy.cs.
 /// <summary>A room of a hostel with how many beds are taken.</summary>
 public class RoomOccupancy
 {
@@ -329,3 +330,4 @@ public class RoomOccupancy
     /// </summary>
     public bool Full => Free <= 0;
 }
+#endif
