@@ -176,6 +176,7 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
         Services.AddSingleton<CampaignOfferService>();
         Services.AddSingleton<SignInAddressGuard>();
         Services.AddSingleton<UserPreferencesCache>();
+        Services.AddSingleton<UserGridSettings>();
         Services.AddSingleton<BusinessRuleService>();
         Services.AddScoped<AppFormatSettingsService>();
         Services.AddScoped<UserPasswordResetService>();

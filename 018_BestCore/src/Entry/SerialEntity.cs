@@ -1,4 +1,6 @@
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Best.Controls;
 
 namespace Best.Core.Entry;
 
@@ -29,4 +31,12 @@ public abstract class SerialEntity : ISerialNumbered
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
 
     public DateTime? UpdatedUtc { get; set; }
+
+    /// <summary>When it was made, in the user's time (the lists' Created column).</summary>
+    [NotMapped]
+    public DateTime CreatedLocal => CreatedUtc.ToClient();
+
+    /// <summary>When it was last changed, in the user's time (the lists' Updated column).</summary>
+    [NotMapped]
+    public DateTime? UpdatedLocal => UpdatedUtc.ToClient();
 }
