@@ -1,4 +1,3 @@
-using Accounting.Branding;
 using Accounting.Services;
 using DevExpress.Blazor;
 using Microsoft.AspNetCore.Authorization;

@@ -1,12 +1,9 @@
-using Best.Components.ModuleSupport;
 
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Layout;
-using Best.Core.Components.Pickers;
 using Best.Core.Entry;
-using Best.Core.Navigation;
 
 using Contracting.Data;
 using Contracting.Models;

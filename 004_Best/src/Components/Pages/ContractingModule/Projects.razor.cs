@@ -6,7 +6,6 @@ using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Entry;
 using Best.Data;
-using Best.Data.Hosting.Access;
 using Best.Host;
 using DevExpress.Blazor;
 using DevExpress.Blazor.Grid;

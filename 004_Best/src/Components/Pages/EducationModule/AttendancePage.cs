@@ -5,7 +5,6 @@ using Best.Core.Components.Entry;
 using Best.Core.Components.Layout;
 using Best.Core.Components.Pages;
 using Best.Core.Entry;
-using Best.Core.Extensions;
 using DevExpress.Blazor;
 using Education.Data;
 using Education.Models;

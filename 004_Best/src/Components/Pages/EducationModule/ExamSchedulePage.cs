@@ -4,7 +4,6 @@ using Best.Core;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Layout;
 using Best.Core.Components.Pages;
-using Best.Core.Services;
 using DevExpress.Blazor;
 using Education.Data;
 using Education.Models;

@@ -1,8 +1,6 @@
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Entry;
-using Best.Core.Forms;
-using Best.Host.Entry;
 using DevExpress.Blazor;
 using Education.Data;
 using Education.Models;

@@ -1,11 +1,9 @@
-using Best.Components.Components.Edu;
 using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Layout;
 using Best.Core.Components.Pages;
 using Best.Core.Data;
 using Best.Core.Entry;
-using Best.Core.Services;
 using Best.EducationAccounting;
 
 using DevExpress.Blazor;

@@ -1,8 +1,6 @@
 using System.Linq.Expressions;
-using Best.Api.Permissions;
 using Best.Components;
 using Best.Controls;
-using Best.Core.Announcements;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Layout;
 using Best.Core.Components.Pages;

@@ -1,8 +1,6 @@
 using System.Linq.Expressions;
 using Best.Controls;
 using Best.Core.Entry;
-using Best.Core.Services;
-using Best.Host.Services;
 using DevExpress.Blazor;
 using Education.Data;
 using Education.Models;

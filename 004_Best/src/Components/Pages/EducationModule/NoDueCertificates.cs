@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
-using Best.Api.Contracts.Entry;
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Components.Entry;

@@ -1,4 +1,3 @@
-using Best.Components.Controls;
 using Best.Core.Entry;
 using DevExpress.Blazor;
 using HumanResource.Data;

@@ -4,8 +4,6 @@ using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Pages;
 using Best.Core.Entry;
-using Best.Core.Navigation;
-using Best.Core.Web;
 using DevExpress.Blazor;
 using HumanResource.Data;
 using HumanResource.Models;

@@ -4,7 +4,6 @@ using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Pages;
 using Best.Core.Entry;
-using Best.Core.Logging;
 using Best.Core.Security;
 using DevExpress.Blazor;
 using Microsoft.AspNetCore.Authorization;

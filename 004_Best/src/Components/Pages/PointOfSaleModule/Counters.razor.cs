@@ -1,5 +1,4 @@
 using Best.Core.Entry;
-using Best.Core.Queries;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using PointOfSale.Data;

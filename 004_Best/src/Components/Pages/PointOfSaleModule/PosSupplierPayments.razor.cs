@@ -6,8 +6,6 @@ using Best.Core.Components;
 using Best.Core.Components.Entry;
 using Best.Core.Components.Pages;
 using Best.Core.Entry;
-using Best.Core.Filters;
-using Contracting.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -1,7 +1,5 @@
 using System.Linq.Expressions;
 using Best.Core.Entry;
-using Best.Core.ImportExport;
-using Best.Core.Pages;
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Components.Entry;
@@ -9,7 +7,6 @@ using Best.Core.Components.Pages;
 using Best.Printing;
 using DevExpress.Blazor;
 using Best.Api.Contracts;
-using Best.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

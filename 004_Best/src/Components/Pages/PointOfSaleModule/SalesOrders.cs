@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Best.Components.Controls;
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Components.Entry;

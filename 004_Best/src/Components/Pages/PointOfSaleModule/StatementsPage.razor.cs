@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Best.Components;
-using Best.Components.Pages.PointOfSaleModule.Shared;
 using Best.Controls;
 using Best.Core.Components;
 using Best.Core.Components.Entry;

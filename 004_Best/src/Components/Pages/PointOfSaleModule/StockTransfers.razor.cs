@@ -1,6 +1,4 @@
 using Best.Controls;
-using Best.Core.Helpers;
-using Best.Core.Setup;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;

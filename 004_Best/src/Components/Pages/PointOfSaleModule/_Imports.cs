@@ -1,16 +1,10 @@
 namespace Best.Components.Pages.PointOfSaleModule
 {
-    using Best.Api.Contracts.PointOfSale;
     using Best.Components.Pages;
-    using Best.Components.Shared;
     using Best.Controls;
     using DevExpress.Blazor;
     using DevExpress.Blazor.Reporting;
     using Best.Components.Pages.HumanResourceModule;
-    using Best.Components.Pages.PointOfSaleModule.Master;
-    using Best.Components.Pages.PointOfSaleModule.Transactions;
-    using Best.Host.Components;
-    using Best.Services.Grading;
     using PointOfSale.Data;
     using PointOfSale.Models;
     using Microsoft.AspNetCore.Components;

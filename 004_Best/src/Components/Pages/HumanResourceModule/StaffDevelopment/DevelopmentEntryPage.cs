@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 
-using Best.Components.Dialogs;
 
 using HumanResource.Data;
 using HumanResource.Models;

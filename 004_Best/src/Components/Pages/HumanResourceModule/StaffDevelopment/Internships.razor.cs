@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Linq.Expressions;
-using Best.Api.Contracts.HumanResourceModule.StaffDevelopment;
 using HumanResource.Models;
 using HumanResource.Data;
 using Microsoft.AspNetCore.Authorization;
@@ -8,8 +7,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Best.Controls;
 using Best.Core.Entry;
-using Best.Host.Services;
-using Best.Models;
 using DevExpress.Blazor;
 
 namespace Best.Components.Pages.HumanResourceModule.StaffDevelopment;

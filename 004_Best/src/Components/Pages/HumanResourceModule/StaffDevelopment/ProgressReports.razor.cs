@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Best.Controls;
 using Best.Core.Components.Entry;
 using Best.Core.Entry;
-using Best.Core.Exceptions;
 using DevExpress.Blazor;
 using HumanResource.Data;
 using HumanResource.Models;

@@ -2,11 +2,7 @@ using System.Net.Http;
 using System.Security.Claims;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Best.Controls.ElementExtensions;
-using Best.Controls.Forms;
-using Best.Controls.Grids;
 using Best.Controls;
-using Best.Host.Components;
 using DevExpress.Blazor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -17,7 +13,6 @@ using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
-using Best.Host.Components.StaffAppraisal;
 namespace Best.Components.Pages.HumanResourceModule.StaffDevelopment;
 
 /// <summary>
