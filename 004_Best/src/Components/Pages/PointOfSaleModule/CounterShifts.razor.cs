@@ -89,7 +89,7 @@ public class CounterShiftsPage : PosEntryPage<CounterShift>
                 {
                     // Opening a shift with the cash is offered only for a cashier hand-over. A
                     // hand-over to a manager can only be accepted.
-                    var id = shift.Id; var open = shift.HandoverRole == HandoverRole.Cashier;
+                    var id = shift.Id; var open = shift.HandoverRole == HandoverRole.NextCashier;
                     __builder2.OpenElement(10, "div"); __builder2.AddAttribute(11, "class", "d-flex align-items-center gap-2 flex-wrap py-1 shift-waiting-row"); __builder2.AddAttribute(12, "data-shift", shift.SerialNumber);
                     __builder2.OpenComponent<StatusBadge>(13); __builder2.AddAttribute(14, "Tone", BadgeTone.Warn); __builder2.AddAttribute(15, "Text", "Handed to you"); __builder2.CloseComponent();
                     __builder2.AddMarkupContent(16, "\r\n                            ");

@@ -74,7 +74,7 @@ public partial class Counters : PosEntryPage<PosCounter>
         if (!Entity.IsActive && Entity.Id != 0)
         {
             var open = await context.CounterShifts.AsNoTracking()
-                .FirstOrDefaultAsync(s => s.CounterId == Entity.Id && s.Status == CounterShiftStatus.Open);
+                .FirstOrDefaultAsync(s => s.CounterId == Entity.Id && s.Status == ShiftStatus.Open);
 
             if (open is not null)
             {

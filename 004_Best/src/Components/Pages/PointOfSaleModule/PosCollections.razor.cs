@@ -361,9 +361,9 @@ public class PosCollections : PosEntryPage<PosCollection>
         // balances, so the bill it was made against still shows what was owed before it. Bills
         // paid by credit card are never offered here.
         billChoices = Entity.CustomerId > 0
-            ? (await PosBooks.BillBalancesAsync(context, Entity.CustomerId, ledgerOnly: true,
-                    excludeCollectionId: Entity.Id != 0 ? Entity.Id : null))
-                .Where(b => b.Mode != PaymentMode.CreditCard).ToList()
+            ? (await PosBooks.BillBalancesAsync(context, Entity.CustomerId, onlyOwing: true,
+                    exceptCollectionId: Entity.Id != 0 ? Entity.Id : null))
+                .Where(b => b.Mode != PaymentMode.Card).ToList()
             : [];
     }
 
@@ -426,7 +426,7 @@ public class PosCollections : PosEntryPage<PosCollection>
         // rows stay on theirs, so opening one afterwards cannot move it.
         if (Entity.Id == 0)
         {
-            var (shift, _) = await CounterShifts.ShiftForAsync(context, SignedInUser);
+            var (shift, _) = await CounterShifts.ShiftForAsync(context, SignedInUser, null, false);
             Entity.CounterShiftId = shift?.Id;
         }
         return true;

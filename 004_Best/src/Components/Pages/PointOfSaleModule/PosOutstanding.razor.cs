@@ -12,7 +12,7 @@ using PointOfSale.Services;
 namespace Best.Components.Pages.PointOfSaleModule
 {
 	[Authorize(Policy = "PageAccess")]
-	public partial class OutstandingPage : PosViewPage
+	public partial class PosOutstanding : PosViewPage
 	{
 		private List<PosPartyBalance> customers = [];
 		private List<PosPartyBalance> suppliers = [];
@@ -32,10 +32,8 @@ namespace Best.Components.Pages.PointOfSaleModule
 			// concurrent operations.
 			customers = await PosBooks.CustomerBalancesAsync(context);
 			suppliers = await PosBooks.SupplierBalancesAsync(context);
-			var allBillBalances = await PosBooks.BillBalancesAsync(context, includePostponedInstallments: true);
-			// A refund is an amount handed OUT to the person, not money they owe.
+			var allBillBalances = await PosBooks.BillBalancesAsync(context, onlyOwing: true);
 			unpaidBills = allBillBalances
-				.Where(b => b.Mode != PaymentMode.Refund)
 				.ToList();
 		}
 	}

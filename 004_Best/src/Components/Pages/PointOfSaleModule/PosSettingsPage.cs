@@ -60,8 +60,8 @@ namespace Best.Components.Pages.PointOfSaleModule
         /// <summary>What the chosen shift mode means, shown under the selector.</summary>
         string CounterModeHelp => CounterShifts.ModeOf(settings) switch
         {
-            CounterMode.PerLocation => "One cash drawer per location, nothing to set up: a shift opens on the location (Counter Shifts) and every bill made there goes on it, whoever bills. At the end the cash is counted and handed over.",
-            CounterMode.PerCounter => "Several counters per location (set them up under Counters): each cashier opens their own shift on a counter, bills on it at that counter's location, and hands the cash over at the end.",
+            CounterMode.SingleCounter => "One cash drawer per location, nothing to set up: a shift opens on the location (Counter Shifts) and every bill made there goes on it, whoever bills. At the end the cash is counted and handed over.",
+            CounterMode.MultipleCounters => "Several counters per location (set them up under Counters): each cashier opens their own shift on a counter, bills on it at that counter's location, and hands the cash over at the end.",
             _ => "No shifts: bills are saved without a shift and no cash is counted or handed over."
         };
 

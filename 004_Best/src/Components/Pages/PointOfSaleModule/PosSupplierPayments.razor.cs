@@ -360,10 +360,10 @@ public class PosSupplierPayments : PosEntryPage<PosSupplierPayment>
     /// <inheritdoc/>
     protected override Task<bool> ValidateBeforeSaveAsync()
     {
-        // Credit and Split are PaymentMode values that PosModeBox may offer, but a payout records
+        // Credit and Salary are PaymentMode values that PosModeBox may offer, but a payout records
         // money actually handed over, so only a concrete mode may be saved; returning false stops
         // the save.
-        if (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Split)
+        if (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Salary)
         {
             ShowError("Pick how the money was paid - cash, card, UPI, cheque, demand draft or bank transfer.");
             return Task.FromResult(false);

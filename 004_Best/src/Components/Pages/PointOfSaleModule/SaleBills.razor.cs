@@ -397,7 +397,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
             mode.CloseComponent();
         });
 
-        if (Entity.PaymentMode == PaymentMode.Staff)
+        if (Entity.PaymentMode == PaymentMode.Salary)
         {
             Item(builder, 292, "Staff buyer", 8, _ => staff =>
             {
@@ -441,7 +441,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
         // recovery, a later collection, or a part payment at the counter. A cash bill with nothing
         // entered as received shows none.
         var owing = balance > 0m
-            && (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Staff
+            && (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Salary
                 || collectedLater > 0m
                 || Entity.AmountReceived > 0m && Entity.AmountReceived < Entity.TotalAmount);
         if (owing)
@@ -917,7 +917,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
         await base.OnLoadedAsync(context);
         customers = await context.Customers.AsNoTracking().OrderBy(c => c.Name).ToListAsync();
         collected = await PosBooks.CollectedByBillAsync(context);
-        (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId);
+        (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId, true);
     }
 
     /// <summary>
@@ -934,7 +934,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
         ApplySupply();
         // The counter here may be another branch's - their shift is the one to count this bill into.
         await using var context = await DbFactory.CreateDbContextAsync();
-        (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId);
+        (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId, true);
     }
 
     private void CustomerPicked()
@@ -1015,11 +1015,11 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
     /// <summary>Credit and salary recovery take no money at the counter; a staff buyer is not a customer.</summary>
     private void PaymentModeChanged()
     {
-        if (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Staff)
+        if (Entity.PaymentMode is PaymentMode.Credit or PaymentMode.Salary)
         {
             Entity.AmountReceived = 0m;
         }
-        if (Entity.PaymentMode == PaymentMode.Staff)
+        if (Entity.PaymentMode == PaymentMode.Salary)
         {
             // A staff purchase is taken from the employee's salary, so no customer stays on the
             // bill.
@@ -1053,8 +1053,8 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
         {
             await using var context = await DbFactory.CreateDbContextAsync();
             problems.AddRange(await StockLedger.ShortagesAsync(
-                context, Entity.LocationId, StockLedger.Wanted(Entity.Lines), StockMovementKind.SaleOut,
-                documentId: Entity.Id, orderId: Entity.SalesOrderId));
+                context, Entity.LocationId, StockLedger.Wanted(Entity.Lines), StockMovementKind.Sale,
+                sourceId: Entity.Id, exceptOrderId: Entity.SalesOrderId));
             // Only a bill already saved can have collections against it.
             if (problems.Count == 0 && Entity.Id != 0)
             {
@@ -1067,7 +1067,7 @@ public class SaleBills : PosDocumentPage<SaleBill, SaleBillLine>
         if (problems.Count == 0 && Entity.Id == 0 && Entity.SalesOrderId is null)
         {
             await using var context = await DbFactory.CreateDbContextAsync();
-            (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId);
+            (myShift, shiftProblem) = await CounterShifts.ShiftForAsync(context, SignedInUser, Entity.LocationId, true);
             if (shiftProblem is not null)
             {
                 problems.Add(shiftProblem);

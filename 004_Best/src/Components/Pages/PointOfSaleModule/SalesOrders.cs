@@ -578,7 +578,7 @@ public class SalesOrders : PosDocumentPage<SalesOrder, SalesOrderLine>
 
         // A line short of stock is a warning, not a refusal: the order is saved
         // and cannot be picked until the goods come in.
-        var problems = PosWorkflow.LineProblems(Entity, takesStock: false, requiresStock: true);
+        var problems = PosWorkflow.LineProblems(Entity);
         // This check is put first so it is shown even when the list is cut to four problems.
         if (Entity.CustomerId <= 0)
             problems.Insert(0, "Pick the customer.");
@@ -594,7 +594,7 @@ public class SalesOrders : PosDocumentPage<SalesOrder, SalesOrderLine>
         // OwnOrderId is null for a new order. For a saved one, its own stored quantities are left
         // out, so the order is not counted as short against itself.
         var shortages = await StockLedger.ShortagesAsync(
-            context, Entity.LocationId, StockLedger.Wanted(Entity.Lines), ignoreOrderId: OwnOrderId);
+            context, Entity.LocationId, StockLedger.Wanted(Entity.Lines), exceptOrderId: OwnOrderId);
         // Shortages only warn. The method still returns true and the order is saved.
         if (shortages.Count > 0)
             ShowWarning("Saved with stock short - it cannot be picked until the goods come in. "

@@ -180,7 +180,7 @@ public partial class SalesReturns : PosDocumentPage<SalesReturn, SalesReturnLine
             await using var db = await DbFactory.CreateDbContextAsync();
 
             // A user with no open shift leaves CounterShiftId null rather than failing the save.
-            Entity.CounterShiftId = (await CounterShifts.ShiftForAsync(db, SignedInUser, Entity.LocationId))
+            Entity.CounterShiftId = (await CounterShifts.ShiftForAsync(db, SignedInUser, Entity.LocationId, false))
                 .Shift?.Id;
         }
 

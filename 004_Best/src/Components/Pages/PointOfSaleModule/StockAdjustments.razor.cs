@@ -13,7 +13,7 @@ namespace Best.Components.Pages.PointOfSaleModule;
 
 /// <summary>
 /// Stock adjustments: a stocktake gain or loss, a breakage, an expiry, a return to supplier.
-/// Reasons that take stock off (negative-stock-taking, damaged, expired, return-to-supplier)
+/// Reasons that take stock off (damage, expired, returned to supplier)
 /// save the quantities as minus; opening balance saves them as plus; the others keep the
 /// sign as entered.
 /// </summary>
@@ -57,8 +57,8 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
     /// <summary>The reasons that take stock off. Their quantities save as minus.</summary>
     public static bool TakesOff(AdjustmentReason reason) => reason switch
     {
-        AdjustmentReason.NegativeStockTaking or AdjustmentReason.Damaged or
-        AdjustmentReason.Expired or AdjustmentReason.ReturnToSupplier => true,
+        AdjustmentReason.Damage or
+        AdjustmentReason.Expired or AdjustmentReason.ReturnedToSupplier => true,
         _ => false
     };
 
@@ -292,7 +292,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
             // default reason.
             Entity.Reason = PrefillReason switch
             {
-                "return" => AdjustmentReason.ReturnToSupplier,
+                "return" => AdjustmentReason.ReturnedToSupplier,
                 "expired" => AdjustmentReason.Expired,
                 _ => Entity.Reason
             };
@@ -322,7 +322,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
         }
     }
 
-    private void Recalculate() => PosTotals.Recalculate(Entity, withVat: false);
+    private void Recalculate() => PosTotals.Recalculate(Entity);
 
     protected override async Task<bool> ValidateBeforeSaveAsync()
     {
@@ -338,7 +338,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
             // mistake.
             Entity.Lines.ForEach(l => l.Quantity = -Math.Abs(l.Quantity));
         }
-        else if (Entity.Reason == AdjustmentReason.OpeningBalance)
+        else if (Entity.Reason == AdjustmentReason.OpeningStock)
         {
             // Opening balance forces every quantity positive, so -5 saves as 5. Other reasons keep
             // the sign as entered.
@@ -348,7 +348,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
         // Totals are recomputed after the signs change, so the value shown and checked matches the
         // saved quantities.
         Recalculate();
-        List<string> problems = PosWorkflow.LineProblems(Entity, requireItems: true, requireLocation: true);
+        List<string> problems = PosWorkflow.LineProblems(Entity, signed: true);
 
         // The stock check opens a database context, so it only runs once the lines pass the
         // cheaper checks.
@@ -364,7 +364,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
                 StockLedger.Wanted(Entity.Lines).Where(x => x.Value < 0)
                     .ToDictionary(x => x.Key, x => -x.Value),
                 StockMovementKind.Adjustment,
-                excludingDocumentId: Entity.Id));
+                sourceId: Entity.Id));
         }
 
         if (problems.Count > 0)
@@ -385,7 +385,7 @@ public class StockAdjustments : PosDocumentPage<StockAdjustment, StockAdjustment
         entity.DocumentDate = entity.DocumentDate.Date;
         // Totals are recomputed on the entity actually being saved, which may differ from the one
         // shown on screen.
-        PosTotals.Recalculate(entity, withVat: false);
+        PosTotals.Recalculate(entity);
     }
 
     protected override async Task AfterSavedAsync(StockAdjustment entity, bool wasEditing)

@@ -88,9 +88,9 @@ public class StockMovementPage : PosViewPage
     /// <summary>A coloured tag for each movement class.</summary>
     static RenderFragment MovementBadge(ProductInsight i) => builder =>
     {
-        // Products of the Unsold class get no tag at all, so the Movement cell stays empty rather
+        // Products of the None class get no tag at all, so the Movement cell stays empty rather
         // than showing a neutral badge.
-        if (i.Movement == MovementClass.Unsold) return;
+        if (i.Movement == MovementClass.None) return;
         builder.OpenComponent<Best.Controls.StatusBadge>(0);
         builder.AddAttribute(1, nameof(Best.Controls.StatusBadge.Tone), i.Movement switch
         {
