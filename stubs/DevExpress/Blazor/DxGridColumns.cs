@@ -2,6 +2,7 @@
 // DxGridSelectionColumn, DxGridSummaryItem): they draw nothing themselves but tell the DxGrid around them
 // what to show: field, caption, width, format, alignment, sort permission and cell template.
 using System.Globalization;
+using System.Reflection;
 using Microsoft.AspNetCore.Components;
 
 namespace DevExpress.Blazor;
@@ -33,6 +34,37 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
     }
 
     protected override void OnInitialized() => Grid?.AddColumn(this);
+
+    /// <summary>
+    /// A column written inside another component (a date or amount column) gets that component's
+    /// captured attributes as the text of the markup (VisibleIndex="3"); such text is read into the
+    /// parameter's own type before the parameters are set.
+    /// </summary>
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        var values = new Dictionary<string, object?>();
+        var converted = false;
+        foreach (var parameter in parameters)
+        {
+            if (parameter.Cascading)
+            {
+                if (parameter.Value is DxGrid grid) Grid = grid;
+                continue;
+            }
+            var value = parameter.Value;
+            var type = GetType().GetProperty(parameter.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.PropertyType;
+            if (value is string text && type is not null && type != typeof(string) && type != typeof(object))
+            {
+                var target = Nullable.GetUnderlyingType(type) ?? type;
+                value = target.IsEnum ? Enum.Parse(target, text, true) : Convert.ChangeType(text, target, CultureInfo.InvariantCulture);
+                converted = true;
+            }
+            values[parameter.Name] = value;
+        }
+        if (!converted) return base.SetParametersAsync(parameters);
+        ParameterView.FromDictionary(values).SetParameterProperties(this);
+        return base.SetParametersAsync(ParameterView.Empty);
+    }
 
     protected override void OnParametersSet()
     {
