@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Hosting;
 using Best.Core.Branding;
 using Best.Core.Campaigns;
 using Best.Core.Collaboration;
@@ -192,6 +193,9 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
             .PersistKeysToFileSystem(new DirectoryInfo(AppDataPaths.Combine(Branding.DataFolderName, "keys")));
         Builder.Host.UseWindowsService(options => options.ServiceName = Branding.ServiceName ?? Branding.Name);
 
+        // Run from a build (not a published folder), the pages' files stay where the build's manifest
+        // names them: wwwroot, the libraries' _content and the framework's script.
+        Builder.WebHost.UseStaticWebAssets();
         var app = Builder.Build();
         if (tenancy.Enabled) app.UseTenantResolution();
         app.UseWhen(context => StaticAssets.IsCompressible(context.Request.Path), branch => branch.UseResponseCompression());
