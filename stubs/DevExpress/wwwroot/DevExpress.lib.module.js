@@ -62,6 +62,8 @@ document.addEventListener('click', e => {
 });
 
 export function beforeWebStart() { addStyles(); }
-export function afterWebStarted() { addStyles(); }
+// Blazor's enhanced navigation brings the head in line with the next page's, dropping the added sheet:
+// it is added again after each such load.
+export function afterWebStarted(blazor) { addStyles(); blazor.addEventListener('enhancedload', addStyles); }
 export function beforeStart() { addStyles(); }
 export function afterStarted() { addStyles(); }
