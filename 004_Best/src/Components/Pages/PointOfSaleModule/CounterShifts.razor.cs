@@ -71,6 +71,9 @@ public class CounterShiftsPage : PosEntryPage<CounterShift>
 
     protected override string EntityLabel => "shift";
 
+    /// <summary>A new shift is the signed-in cashier's from the start, so the form's required cashier is filled.</summary>
+    protected override CounterShift CreateNew() => new() { Cashier = SignedInUser ?? string.Empty };
+
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         // When the page is disabled, only the not-found content is rendered and nothing else is
