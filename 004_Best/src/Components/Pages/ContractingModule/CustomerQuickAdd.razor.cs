@@ -46,7 +46,7 @@ public partial class CustomerQuickAdd : ComponentBase
         // The serial is assigned through the setter during the add, with "Customer" and "C" passed
         // as given, so SerialNumber is only meaningful once this call completes.
         await SerialNumbers.AddAsync(DbFactory, customer, "Customer", "C",
-            set: (c, s) => c.SerialNumber = s);
+            setSerial: (c, s) => c.SerialNumber = s);
         // Read after the save so the Id reflects the stored record.
         return customer.Id;
     }

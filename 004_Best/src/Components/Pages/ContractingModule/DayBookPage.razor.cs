@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Best.Components.Pages.ContractingModule
 {
-    [Authorize(Policy = nameof(BestPolicies.PageAccess))]
+    [Authorize(Policy = Best.Core.Modules.PageAccessService.PolicyName)]
     [Route("/reports/day-book")]
     [DayBookPage.NoPrerenderRenderModeAttribute]
     public class DayBookPage : ComponentBase

@@ -166,7 +166,7 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
 
         // Only the reference fields of the current type are rendered. Region sequences 3-8 stay
         // distinct per branch so the diff keeps editors apart across type changes.
-        if (Entity.ExpenseType == ExpenseType.ValueWork)
+        if (Entity.ExpenseType == ExpenseType.ProjectExpense)
         {
             AddItem(builder, 3, "Project", 8, b =>
             {
@@ -216,7 +216,7 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
                 b.CloseComponent();
             });
         }
-        else if (Entity.ExpenseType == ExpenseType.Miscellaneous)
+        else if (Entity.ExpenseType == ExpenseType.DirectPurchase)
         {
             AddItem(builder, 5, "For Customer (optional)", 6, b =>
             {
@@ -511,17 +511,17 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
     {
         // Each type keeps only its own pair, so at most one of the three pairs stays filled after
         // a type change.
-        if (Entity.ExpenseType != ExpenseType.ValueWork)
+        if (Entity.ExpenseType != ExpenseType.ProjectExpense)
         {
             Entity.ProjectId = null;
             Entity.StageId = null;
         }
-        if (Entity.ExpenseType != ExpenseType.Miscellaneous)
+        if (Entity.ExpenseType != ExpenseType.DirectPurchase)
         {
             Entity.CustomerId = null;
             Entity.ProposalId = null;
         }
-        if (Entity.ExpenseType != ExpenseType.AgainstBill)
+        if (Entity.ExpenseType != ExpenseType.SupplierPayment)
         {
             Entity.SupplierId = null;
             Entity.PurchaseBillId = null;
@@ -585,17 +585,17 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
     {
         // Runs again at save time, the same as OnTypeChanged, so a record that was loaded or
         // prefilled with another type's references still saves with only its own pair.
-        if (entity.ExpenseType != ExpenseType.ValueWork)
+        if (entity.ExpenseType != ExpenseType.ProjectExpense)
         {
             entity.ProjectId = null;
             entity.StageId = null;
         }
-        if (entity.ExpenseType != ExpenseType.Miscellaneous)
+        if (entity.ExpenseType != ExpenseType.DirectPurchase)
         {
             entity.CustomerId = null;
             entity.ProposalId = null;
         }
-        if (entity.ExpenseType != ExpenseType.AgainstBill)
+        if (entity.ExpenseType != ExpenseType.SupplierPayment)
         {
             entity.SupplierId = null;
             entity.PurchaseBillId = null;
@@ -636,12 +636,12 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
         {
             // A supplier prefill is the Against-Bill type - the only type that carries a
             // supplier - so the form shows the supplier pair, not the project default.
-            entity.ExpenseType = ExpenseType.AgainstBill;
+            entity.ExpenseType = ExpenseType.SupplierPayment;
             entity.SupplierId = PrefillSupplierId;
         }
         else if (PrefillCustomerId is > 0)
         {
-            entity.ExpenseType = ExpenseType.Miscellaneous;
+            entity.ExpenseType = ExpenseType.DirectPurchase;
             entity.CustomerId = PrefillCustomerId;
         }
         else
@@ -700,7 +700,7 @@ public class Expenses : EntryPage<ProjectExpense, ContractingDbContext>
         // Day-end dates are read as stored, then cut to their date part in memory, so a stored
         // time of day never stops a match against Entity.ExpenseDate.Date in BuildFields.
         postedDays = (await context.DayEnds.AsNoTracking()
-            .Where(d => d.Status == DayEndStatus.Active)
+            .Where(d => d.Status == DayEndStatus.Posted)
             .Select(d => d.Date).ToListAsync()).Select(d => d.Date).ToHashSet();
 
         // Every lookup list is loaded in full and untracked. The pickers and the filtered views

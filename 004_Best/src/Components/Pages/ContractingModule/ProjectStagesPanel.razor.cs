@@ -98,7 +98,7 @@ namespace Best.Components.Pages.ContractingModule
         private string AllocationClass => Allocation.State switch
         {
             AllocationState.Over => "stages-over",
-            AllocationState.Balanced => "stages-exact",
+            AllocationState.Exact => "stages-exact",
             AllocationState.Under => "stages-under",
             _ => string.Empty,
         };
@@ -139,7 +139,7 @@ namespace Best.Components.Pages.ContractingModule
                 case AllocationState.Under:
                     RenderAllocationBadge(builder, BadgeTone.Warn, "Not fully allocated");
                     break;
-                case AllocationState.Balanced:
+                case AllocationState.Exact:
                     RenderAllocationBadge(builder, BadgeTone.Ok, "Fully allocated");
                     break;
             }

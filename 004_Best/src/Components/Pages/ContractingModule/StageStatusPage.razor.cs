@@ -566,7 +566,7 @@ public class StageStatusPage : ComponentBase
             // Running ones first : the projects being watched are the ones
             // on everybody's mind.
             projects = (await context.Projects.AsNoTracking().Include(p => p.Customer)
-                .ToListAsync()).OrderBy(p => p.Status == ProjectStatus.Running ? 0 : 1).ThenByDescending(p => p.Id).ToList();
+                .ToListAsync()).OrderBy(p => p.Status == ProjectStatus.Active ? 0 : 1).ThenByDescending(p => p.Id).ToList();
 
             // Arriving with a project asked for it is chosen already - else
             // the first one.

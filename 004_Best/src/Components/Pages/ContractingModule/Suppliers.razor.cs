@@ -103,7 +103,7 @@ public class Suppliers : EntryPage<Supplier, ContractingDbContext>
         // same supplier are left out.
         supplierPayments = await context.ProjectExpenses.AsNoTracking()
             .Include(e => e.PurchaseBill)
-            .Where(e => e.SupplierId == supplierId && e.ExpenseType == ExpenseType.Payment)
+            .Where(e => e.SupplierId == supplierId && e.ExpenseType == ExpenseType.SupplierPayment)
             .OrderByDescending(e => e.ExpenseDate)
             .ThenByDescending(e => e.Id)
             .ToListAsync();
