@@ -39,10 +39,10 @@ public partial class BudgetAllocations : AccountingEntryPage<BudgetLine>
         centres.Where(c => c.IsActive || c.Id == Entity.CostCentreId);
 
     /// <summary>
-    /// The form's Module box: "Every module" first, then each voucher source except <c>Fixed</c>.
+    /// The form's Module box: "Every module" first, then each voucher source except <c>Import</c>.
     /// </summary>
     private static readonly List<ModuleChoice> ModuleChoices = new[] { new ModuleChoice(0, "Every module") }
-        .Concat(Enum.GetValues<VoucherSource>().Where(s => s != VoucherSource.Fixed)
+        .Concat(Enum.GetValues<VoucherSource>().Where(s => s != VoucherSource.Import)
             .Select(s => new ModuleChoice((int)s, Budgets.ModuleName(s))))
         .ToList();
 

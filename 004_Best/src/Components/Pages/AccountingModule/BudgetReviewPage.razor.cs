@@ -393,7 +393,7 @@ public class BudgetReviewPage : AccountingViewPage
 
     // The over-spent and approaching-the-allocation lines, for the cards.
     int overCount => review?.Rows.Count(r => r.State == BudgetState.Over) ?? 0;
-    int watchCount => review?.Rows.Count(r => r.State == BudgetState.Near) ?? 0;
+    int watchCount => review?.Rows.Count(r => r.State == BudgetState.Watch) ?? 0;
 
     /// <summary>
     /// Starts the review at today, which runs before the first load asks for data up to asOn.
@@ -414,7 +414,7 @@ public class BudgetReviewPage : AccountingViewPage
     static BadgeTone ToneOf(BudgetState state) => state switch
     {
         BudgetState.Over => BadgeTone.Danger,
-        BudgetState.Near => BadgeTone.Warn,
+        BudgetState.Watch => BadgeTone.Warn,
         BudgetState.NotStarted => BadgeTone.Info,
         _ => BadgeTone.Muted,
     };
