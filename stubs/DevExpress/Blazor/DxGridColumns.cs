@@ -32,6 +32,23 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
+    /// <summary>
+    /// A column that wraps this one (an amount or date column) hands the caller's VisibleIndex on among its
+    /// other attributes, as the text written in the markup; it is read as the number it spells.
+    /// </summary>
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        if (!parameters.TryGetValue<object>(nameof(VisibleIndex), out var index) || index is not string text)
+            return base.SetParametersAsync(parameters);
+        var direct = new Dictionary<string, object?>();
+        foreach (var parameter in parameters)
+        {
+            if (parameter.Cascading) { if (parameter.Value is DxGrid grid) Grid = grid; }
+            else direct[parameter.Name] = parameter.Name == nameof(VisibleIndex) ? int.Parse(text, CultureInfo.InvariantCulture) : parameter.Value;
+        }
+        return base.SetParametersAsync(ParameterView.FromDictionary(direct));
+    }
+
     protected override void OnInitialized() => Grid?.AddColumn(this);
 
     protected override void OnParametersSet()
