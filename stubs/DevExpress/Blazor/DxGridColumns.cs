@@ -81,7 +81,8 @@ public class DxGridDataColumn : DxGridColumn
     /// <summary>The caption the column shows: its own, or the field name split into words ("SerialNumber" reads "Serial Number").</summary>
     internal string HeaderText => Caption ?? System.Text.RegularExpressions.Regex.Replace(FieldName ?? string.Empty, "(?<=[a-z])(?=[A-Z])", " ");
 
-    internal object? ValueOf(object item) => UnboundType != default || FieldName is null ? Fields.Get(item, FieldName) : Fields.Get(item, FieldName);
+    /// <summary>The cell's value; a column without a field (a spacer, or one drawn by its template) has none.</summary>
+    internal object? ValueOf(object item) => FieldName is null ? null : Fields.Get(item, FieldName);
 
     internal string Format(object? value) => Formatting.Display(value, DisplayFormat);
 
