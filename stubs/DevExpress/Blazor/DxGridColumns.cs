@@ -32,6 +32,23 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
+    /// <summary>
+    /// A column that wraps this one (an amount or date column) hands the caller's VisibleIndex on among its
+    /// other attributes, as the text written in the markup; it is read as the number it spells.
+    /// </summary>
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        if (!parameters.TryGetValue<object>(nameof(VisibleIndex), out var index) || index is not string text)
+            return base.SetParametersAsync(parameters);
+        var direct = new Dictionary<string, object?>();
+        foreach (var parameter in parameters)
+        {
+            if (parameter.Cascading) { if (parameter.Value is DxGrid grid) Grid = grid; }
+            else direct[parameter.Name] = parameter.Name == nameof(VisibleIndex) ? int.Parse(text, CultureInfo.InvariantCulture) : parameter.Value;
+        }
+        return base.SetParametersAsync(ParameterView.FromDictionary(direct));
+    }
+
     protected override void OnInitialized() => Grid?.AddColumn(this);
 
     protected override void OnParametersSet()
@@ -64,7 +81,8 @@ public class DxGridDataColumn : DxGridColumn
     /// <summary>The caption the column shows: its own, or the field name split into words ("SerialNumber" reads "Serial Number").</summary>
     internal string HeaderText => Caption ?? System.Text.RegularExpressions.Regex.Replace(FieldName ?? string.Empty, "(?<=[a-z])(?=[A-Z])", " ");
 
-    internal object? ValueOf(object item) => UnboundType != default || FieldName is null ? Fields.Get(item, FieldName) : Fields.Get(item, FieldName);
+    /// <summary>The cell's value; a column without a field (a spacer, or one drawn by its template) has none.</summary>
+    internal object? ValueOf(object item) => FieldName is null ? null : Fields.Get(item, FieldName);
 
     internal string Format(object? value) => Formatting.Display(value, DisplayFormat);
 
