@@ -2,7 +2,6 @@
 // DxGridSelectionColumn, DxGridSummaryItem): they draw nothing themselves but tell the DxGrid around them
 // what to show: field, caption, width, format, alignment, sort permission and cell template.
 using System.Globalization;
-using System.Reflection;
 using Microsoft.AspNetCore.Components;
 
 namespace DevExpress.Blazor;
@@ -33,38 +32,24 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized() => Grid?.AddColumn(this);
-
     /// <summary>
-    /// A column written inside another component (a date or amount column) gets that component's
-    /// captured attributes as the text of the markup (VisibleIndex="3"); such text is read into the
-    /// parameter's own type before the parameters are set.
+    /// A column that wraps this one (an amount or date column) hands the caller's VisibleIndex on among its
+    /// other attributes, as the text written in the markup; it is read as the number it spells.
     /// </summary>
     public override Task SetParametersAsync(ParameterView parameters)
     {
-        var values = new Dictionary<string, object?>();
-        var converted = false;
+        if (!parameters.TryGetValue<object>(nameof(VisibleIndex), out var index) || index is not string text)
+            return base.SetParametersAsync(parameters);
+        var direct = new Dictionary<string, object?>();
         foreach (var parameter in parameters)
         {
-            if (parameter.Cascading)
-            {
-                if (parameter.Value is DxGrid grid) Grid = grid;
-                continue;
-            }
-            var value = parameter.Value;
-            var type = GetType().GetProperty(parameter.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.PropertyType;
-            if (value is string text && type is not null && type != typeof(string) && type != typeof(object))
-            {
-                var target = Nullable.GetUnderlyingType(type) ?? type;
-                value = target.IsEnum ? Enum.Parse(target, text, true) : Convert.ChangeType(text, target, CultureInfo.InvariantCulture);
-                converted = true;
-            }
-            values[parameter.Name] = value;
+            if (parameter.Cascading) { if (parameter.Value is DxGrid grid) Grid = grid; }
+            else direct[parameter.Name] = parameter.Name == nameof(VisibleIndex) ? int.Parse(text, CultureInfo.InvariantCulture) : parameter.Value;
         }
-        if (!converted) return base.SetParametersAsync(parameters);
-        ParameterView.FromDictionary(values).SetParameterProperties(this);
-        return base.SetParametersAsync(ParameterView.Empty);
+        return base.SetParametersAsync(ParameterView.FromDictionary(direct));
     }
+
+    protected override void OnInitialized() => Grid?.AddColumn(this);
 
     protected override void OnParametersSet()
     {
@@ -96,7 +81,8 @@ public class DxGridDataColumn : DxGridColumn
     /// <summary>The caption the column shows: its own, or the field name split into words ("SerialNumber" reads "Serial Number").</summary>
     internal string HeaderText => Caption ?? System.Text.RegularExpressions.Regex.Replace(FieldName ?? string.Empty, "(?<=[a-z])(?=[A-Z])", " ");
 
-    internal object? ValueOf(object item) => UnboundType != default || FieldName is null ? Fields.Get(item, FieldName) : Fields.Get(item, FieldName);
+    /// <summary>The cell's value; a column without a field (a spacer, or one drawn by its template) has none.</summary>
+    internal object? ValueOf(object item) => FieldName is null ? null : Fields.Get(item, FieldName);
 
     internal string Format(object? value) => Formatting.Display(value, DisplayFormat);
 
