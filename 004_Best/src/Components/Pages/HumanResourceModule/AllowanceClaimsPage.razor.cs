@@ -225,7 +225,7 @@ namespace Best.Components.Pages.HumanResourceModule
             // A bill picked this session counts as attached, even though it is stored only after
             // the save.
             var problems = AllowanceClaims.Problems(Entity, Head?.Name, Limit, used,
-                billAttached: Entity.HasBill || pendingFileBytes is not null);
+                hasBill: Entity.HasBill || pendingFileBytes is not null);
             if (problems.Count > 0)
             {
                 ShowError(string.Join(" ", problems));

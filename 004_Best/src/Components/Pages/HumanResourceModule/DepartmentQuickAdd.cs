@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Best.Controls;
+using Best.Core.Entry;
 using DevExpress.Blazor;
 using HumanResource.Data;
 using HumanResource.Models;

@@ -203,7 +203,7 @@ namespace Best.Components.Pages.HumanResourceModule
             // rows with a null number never reach the page. Rows are not tracked because the page
             // only reads them.
             List<EmployeeDocument> loaded = await context.EmployeeDocuments.AsNoTracking()
-                .Include(d => d.Employee).Where(d => !d.IsSuperseded && (d.DocumentType == EmployeeDocumentType.AadhaarCard || d.DocumentType == EmployeeDocumentType.PanCard) && d.DocumentNumber != null)
+                .Include(d => d.Employee).Where(d => !d.IsSuperseded && (d.DocumentType == EmployeeDocumentType.Aadhaar || d.DocumentType == EmployeeDocumentType.Pan) && d.DocumentNumber != null)
                 .ToListAsync();
             // Sorts in memory by employee code and then document type, so an employee's two cards
             // sit together. Rows without an employee have a null code and sort first.

@@ -141,7 +141,7 @@ public partial class EmployeeDocumentsPanel : ComponentBase
     private int fileInputKey;
     private string? pendingName;
     private bool busy;
-    private EmployeeDocumentType newType = EmployeeDocumentType.NationalId;
+    private EmployeeDocumentType newType = EmployeeDocumentType.Aadhaar;
 
     private void OnRowClick(GridRowClickEventArgs e)
     {
@@ -188,7 +188,7 @@ public partial class EmployeeDocumentsPanel : ComponentBase
     private void CancelEdit()
     {
         editingId = null;
-        newType = EmployeeDocumentType.NationalId;
+        newType = EmployeeDocumentType.Aadhaar;
         newNumber = null;
         numberLocked = false;
         newIssue = null;

@@ -51,8 +51,8 @@ public partial class Employees : HrEntryPage<Employee>
     /// <summary>The period's word - "day", "week" or "month".</summary>
     private static string PeriodWordOf(PayPeriod period) => period switch
     {
-        PayPeriod.Day => "day",
-        PayPeriod.Week => "week",
+        PayPeriod.Daily => "day",
+        PayPeriod.Weekly => "week",
         _ => "month"
     };
 
@@ -63,7 +63,7 @@ public partial class Employees : HrEntryPage<Employee>
     {
         // New employees start as monthly-paid and joined today; PeriodWordOf also falls back to
         // "month" for any other period.
-        return new Employee { JoinedDate = Today, PayPeriod = PayPeriod.Month };
+        return new Employee { JoinedDate = Today, PayPeriod = PayPeriod.Monthly };
     }
 
     /// <inheritdoc />
@@ -135,7 +135,7 @@ public partial class Employees : HrEntryPage<Employee>
         // Ordering by descending Id means that if more than one photo is not superseded, the
         // newest one with a stored file is shown.
         photoDocumentId = await context.EmployeeDocuments.AsNoTracking()
-            .Where(d => d.EmployeeId == employeeId && d.DocumentType == DocumentTypeCode.Photo
+            .Where(d => d.EmployeeId == employeeId && d.DocumentType == EmployeeDocumentType.Photo
                         && !d.IsSuperseded && d.StoredFileName != null)
             .OrderByDescending(d => d.Id).Select(d => (int?)d.Id).FirstOrDefaultAsync();
 
@@ -185,7 +185,7 @@ public partial class Employees : HrEntryPage<Employee>
     protected override IQueryable<Employee> Query(HumanResourceDbContext context) => context.Employees
         .Include(e => e.Department)
         .Include(e => e.IdCards.Where(c => c.Status == IdCardStatus.Active))
-        .Include(e => e.Documents.Where(d => d.DocumentType == DocumentTypeCode.Photo && !d.IsSuperseded))
+        .Include(e => e.Documents.Where(d => d.DocumentType == EmployeeDocumentType.Photo && !d.IsSuperseded))
         .AsSplitQuery()
         .OrderByDescending(e => e.CreatedUtc).ThenByDescending(e => e.Id);
 

@@ -34,7 +34,7 @@ public partial class IdCardsPanel
     private DateTime? expiry;
     private decimal fee;
     private string? note;
-    private IdCardDeactivationReason reason = IdCardDeactivationReason.Replaced;
+    private IdCardDeactivationReason reason = IdCardDeactivationReason.Damaged;
 
     [CascadingParameter] private Task<AuthenticationState>? AuthenticationStateTask { get; set; }
     [Parameter, EditorRequired] public int EmployeeId { get; set; }
@@ -131,7 +131,7 @@ public partial class IdCardsPanel
         note = null;
         // Replace defaults to the Replaced reason and every other action to Other, so the reason
         // combo box never starts empty.
-        reason = next == CardAction.Replace ? IdCardDeactivationReason.Replaced : IdCardDeactivationReason.Other;
+        reason = next == CardAction.Replace ? IdCardDeactivationReason.Damaged : IdCardDeactivationReason.Other;
     }
 
     private void Close()
@@ -235,9 +235,9 @@ public partial class IdCardsPanel
     private static BadgeTone StatusTone(IdCardStatus status) => status switch
     {
         IdCardStatus.Active => BadgeTone.Ok,
-        IdCardStatus.Expired => BadgeTone.Muted,
+        IdCardStatus.Inactive => BadgeTone.Muted,
         IdCardStatus.Lost => BadgeTone.Warn,
-        IdCardStatus.Deactivated => BadgeTone.Muted,
+        IdCardStatus.Replaced => BadgeTone.Muted,
         _ => BadgeTone.Info,
     };
 

@@ -106,7 +106,7 @@ public class LeaveRequests : HrEntryPage<LeaveRequest>
         // Overlap and comp-off cover are checked only when the entry's own rules pass and the
         // leave still holds days, that is Pending or Approved. A rejected request is saved without
         // either check, so rejecting never fails on a clash.
-        if (problems.Count == 0 && Entity.Status is LeaveStatus.Pending or LeaveStatus.Approved)
+        if (problems.Count == 0 && Entity.Status is LeaveStatus.Applied or LeaveStatus.Approved)
         {
             // A second fresh context for the overlap and cover queries, so entities the page's own
             // context is tracking do not feed into them.

@@ -41,13 +41,13 @@ public partial class PayHeads : HrEntryPage<PayHead>
     ];
 
     /// <summary>What the amount box means for this kind.</summary>
-    private string AmountCaption => Entity.Kind == PayHeadKind.Allowance ? "Monthly limit (0 = none)" : "Amount a month";
+    private string AmountCaption => Entity.Kind == PayHeadKind.AllowanceClaim ? "Monthly limit (0 = none)" : "Amount a month";
 
     /// <summary>The explanation under the list.</summary>
     private string Hint => Entity.Kind switch
     {
-        PayHeadKind.Allowance => "Allowance Claims offers this allowance. The claims of one employee under it in one month are approved up to the monthly limit in all.",
-        PayHeadKind.Earning   => "Added to every employee's pay in each payroll run, as an earning with this name.",
+        PayHeadKind.AllowanceClaim => "Allowance Claims offers this allowance. The claims of one employee under it in one month are approved up to the monthly limit in all.",
+        PayHeadKind.MonthlyAllowance   => "Added to every employee's pay in each payroll run, as an earning with this name.",
         _                     => "Taken from every employee's pay in each payroll run, as a deduction with this name.",
     };
 

@@ -995,8 +995,8 @@ public class PayrollRunPanel : ComponentBase
     private static string BasisText(PayrollLine line)
         => line.PayPeriod switch
         {
-            PayPeriod.Day => $"{line.Units:0.##} days x {line.PayRate:N2}",
-            PayPeriod.Week => $"{line.Units:0.##} weeks x {line.PayRate:N2}",
+            PayPeriod.Daily => $"{line.Units:0.##} days x {line.PayRate:N2}",
+            PayPeriod.Weekly => $"{line.Units:0.##} weeks x {line.PayRate:N2}",
             _ => $"Monthly {line.PayRate:N2}",
         };
 

@@ -37,7 +37,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
     private int usualNotice = 30;
 
     /// <summary>The assets the shown employee still holds - each must come back before the certificate.</summary>
-    private List<EmployeeAsset> held => assets.Where(a => a.Status == AssetStatus.WithEmployee).ToList();
+    private List<EmployeeAsset> held => assets.Where(a => a.Status == AssetStatus.Issued).ToList();
 
     /// <summary>Employees to raise a request for - an inactive one only when it is the request's own employee.</summary>
     private IEnumerable<Employee> EmployeeChoices =>
@@ -146,7 +146,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
                 builder.CloseElement();
 
                 builder.OpenElement(84, "td");
-                bool withEmployee = asset.Status == AssetStatus.WithEmployee;
+                bool withEmployee = asset.Status == AssetStatus.Issued;
                 AddBadge(builder, 85,
                     withEmployee ? BadgeTone.Danger : asset.ReturnCondition == AssetCondition.Good ? BadgeTone.Ok : BadgeTone.Warn,
                     withEmployee ? "With employee" : $"Returned - {asset.ReturnCondition}",
@@ -173,14 +173,14 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
 
         // Open and Accepted are the only states in which issuing, relieving and withdrawing are
         // offered.
-        bool stillOpen = Entity.Status is RelievingStatus.Open or RelievingStatus.Accepted;
+        bool stillOpen = Entity.Status is RelievingStatus.Requested or RelievingStatus.Accepted;
 
         builder.OpenElement(100, "div");
         builder.AddAttribute(101, "class", "d-flex flex-wrap gap-2 mt-2");
         builder.AddAttribute(102, "id", "relievingSteps");
         AddButton(builder, 110, "Accept", "relievingAcceptBtn",
             EventCallback.Factory.Create<MouseEventArgs>(this, AcceptAsync),
-            CanStep && Entity.Status == RelievingStatus.Open,
+            CanStep && Entity.Status == RelievingStatus.Requested,
             ButtonRenderStyle.Secondary, null, "Accept the request with this last working day");
         // The screen does not check the held assets here; ExitRules.IssueNoDueAsync decides
         // whether the certificate can be issued and returns the reason when it cannot.
@@ -470,7 +470,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
 
     private static BadgeTone StatusTone(RelievingStatus status) => status switch
     {
-        RelievingStatus.Open => BadgeTone.Info,
+        RelievingStatus.Requested => BadgeTone.Info,
         RelievingStatus.Accepted => BadgeTone.Warn,
         RelievingStatus.Relieved => BadgeTone.Ok,
         _ => BadgeTone.Muted
@@ -585,7 +585,7 @@ public class RelievingRequests : HrEntryPage<RelievingRequest>
         // checked here again because another user may have moved the request since the screen was
         // drawn.
         var request = await context.RelievingRequests.FirstOrDefaultAsync(r => r.Id == Entity.Id);
-        if (request is null || request.Status is not (RelievingStatus.Open or RelievingStatus.Accepted))
+        if (request is null || request.Status is not (RelievingStatus.Requested or RelievingStatus.Accepted))
         {
             return "Only an open request can be withdrawn.";
         }

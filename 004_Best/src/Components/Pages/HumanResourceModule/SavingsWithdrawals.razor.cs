@@ -358,7 +358,7 @@ public class SavingsWithdrawals : HrEntryPage<SavingsWithdrawal>
         entity.Employee?.Name ?? employees.FirstOrDefault(e => e.Id == entity.EmployeeId)?.Name ?? string.Empty;
 
     protected override SavingsWithdrawal CreateNew() =>
-        new() { RequestedOn = Today, Fund = SavingsFundKind.Deposit };
+        new() { RequestedOn = Today, Fund = SavingsFundKind.KittySavings };
 
     protected override async Task OnLoadedAsync(HumanResourceDbContext context)
     {
@@ -454,7 +454,7 @@ public class SavingsWithdrawals : HrEntryPage<SavingsWithdrawal>
         }
 
         // A Cleared request keeps no settlement columns.
-        if (entity.Status == SavingsWithdrawalStatus.Cleared)
+        if (entity.Status == SavingsWithdrawalStatus.Cancelled)
         {
             // Clearing drops the link to any draft run and its amount so the request no longer
             // reads as scheduled on that run.

@@ -620,10 +620,10 @@ public class TaxDeclarations : HrEntryPage<TaxDeclaration>
         // the page is left without saving.
         pendingFileBytes = buffer.ToArray();
         pendingFileName = file.Name;
-        // Picking a proof moves only Proposed to Submitted. Approved or Rejected stay as they are.
-        if (Entity.Status == TaxDeclarationStatus.Proposed)
+        // Picking a proof moves only Declared to ProofSubmitted. Approved or Rejected stay as they are.
+        if (Entity.Status == TaxDeclarationStatus.Declared)
         {
-            Entity.Status = TaxDeclarationStatus.Submitted;
+            Entity.Status = TaxDeclarationStatus.ProofSubmitted;
         }
         StateHasChanged();
     }
@@ -636,7 +636,7 @@ public class TaxDeclarations : HrEntryPage<TaxDeclaration>
     {
         TaxDeclarationStatus.Approved => BadgeTone.Ok,
         TaxDeclarationStatus.Rejected => BadgeTone.Danger,
-        TaxDeclarationStatus.Submitted => BadgeTone.Warn,
+        TaxDeclarationStatus.ProofSubmitted => BadgeTone.Warn,
         _ => BadgeTone.Muted
     };
 

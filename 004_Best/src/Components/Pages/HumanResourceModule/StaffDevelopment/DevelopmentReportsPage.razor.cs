@@ -72,7 +72,7 @@ public class DevelopmentReportsPage : ComponentBase
    [CascadingParameter] private Task<AuthenticationState> AuthenticationStateTask { get; set; }
 
    private List<PickItem> departments = [];
-   private DevelopmentReportKind kind = DevelopmentReportKind.ContactReport;
+   private DevelopmentReportKind kind = DevelopmentReportKind.TraineesOnDevelopment;
    /// <summary>
    /// The range defaults to January 1 of the current year through today.
    /// </summary>
@@ -175,10 +175,10 @@ public class DevelopmentReportsPage : ComponentBase
 
          // The end date box serves two uses: it is To for range reports and Due By for Overdue. It
          // is hidden for every other kind.
-         if (DevelopmentReportCatalog.Uses(kind).Item1 || kind == DevelopmentReportKind.Overdue)
+         if (DevelopmentReportCatalog.Uses(kind).Item1 || kind == DevelopmentReportKind.OutstandingProgressReports)
          {
             layout.OpenComponent<DxFormLayoutItem>(46);
-            layout.AddComponentParameter(47, "Caption", kind == DevelopmentReportKind.Overdue ? "Due By" : "To");
+            layout.AddComponentParameter(47, "Caption", kind == DevelopmentReportKind.OutstandingProgressReports ? "Due By" : "To");
             layout.AddComponentParameter(48, "ColSpanMd", 2);
             layout.AddAttribute(49, "ChildContent", (RenderFragment<object>)(_ => item =>
             {

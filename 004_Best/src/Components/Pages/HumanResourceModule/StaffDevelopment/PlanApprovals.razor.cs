@@ -47,12 +47,12 @@ public partial class PlanApprovals : DevelopmentEntryPage<PlanApprovalEntry>
             .Where(p => p.Id == Entity.DevelopmentPlanId)
             .Select(p => p.ApprovalStep)
             .FirstOrDefaultAsync();
-        // Relies on the enum's numeric order: any step at or beyond CancelledByTrainer is taken as
+        // Relies on the enum's numeric order: any step at or beyond Approved is taken as
         // final and kept as is, and every earlier step is followed by the value one higher.
         // Reordering or inserting enum members changes what gets suggested. A plan that has not
-        // reached any step yet starts at AwaitingApproval.
-        Entity.Step = latest is null ? PlanApprovalStep.AwaitingApproval
-            : latest >= PlanApprovalStep.CancelledByTrainer ? latest!.Value          // Done / Cancelled are stops
+        // reached any step yet starts at InductionMeeting.
+        Entity.Step = latest is null ? PlanApprovalStep.InductionMeeting
+            : latest >= PlanApprovalStep.Approved ? latest!.Value          // Approved is the stop
             : (PlanApprovalStep)((int)latest.Value + 1);                             // the next step along
     }
 
@@ -80,7 +80,7 @@ public partial class PlanApprovals : DevelopmentEntryPage<PlanApprovalEntry>
         InScope(context.PlanApprovals
             .Include(s => s.DevelopmentPlan)
                 .ThenInclude(p => p.Trainee)
-                    .ThenInclude(t => t.Employee))
+                    .ThenInclude(t => t.Employee), s => s.DevelopmentPlan!.TraineeId)
         .OrderByDescending(s => s.DevelopmentPlan.TraineeId).ThenByDescending(s => s.CreatedUtc).ThenByDescending(s => s.Id);
 
     /// <summary>

@@ -52,7 +52,7 @@ public class ProgressRemindersPage : ComponentBase
         : [
             new("Overdue", rows.Count(r => r.IsOverdue).ToString()) { Id = "remindersOverdue", ValueCssClass = rows.Any(r => r.IsOverdue) ? "text-danger" : null },
             new("Due soon", rows.Count(r => !r.IsOverdue).ToString()) { Id = "remindersDueSoon" },
-            new("Received, to complete", rows.Count(r => r.Stage is StageReceived or StageSigned or StageReleased).ToString()) { Id = "remindersToComplete" },
+            new("Received, to complete", rows.Count(r => r.ReceivedOn is not null).ToString()) { Id = "remindersToComplete" },
         ];
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -44,14 +44,14 @@ public partial class ProgressReports
         $"report {entity.ReportNo}";
 
     /// <summary>
-    /// Taken up is the most urgent stage, notices a warning, dismissed a closed case; any other
+    /// Action is the most urgent stage, information and surveillance a warning, cleared a closed case; any other
     /// stage is neutral.
     /// </summary>
     private static BadgeTone StageTone( BeStage stage ) => stage switch
     {
-        BeStage.TakenUp => BadgeTone.Danger,
-        BeStage.Notice or BeStage.Notice2 => BadgeTone.Warn,
-        BeStage.Dismissed => BadgeTone.Ok,
+        BeStage.Action => BadgeTone.Danger,
+        BeStage.Information or BeStage.Surveillance => BadgeTone.Warn,
+        BeStage.Cleared => BadgeTone.Ok,
         _ => BadgeTone.Muted
     };
 
@@ -59,7 +59,7 @@ public partial class ProgressReports
     protected override async Task OnLoadedAsync( HumanResourceDbContext context )
     {
         _plans = await DevelopmentPicks.PlansAsync(
-            context, VisibleTrainees, includeClosed: false );
+            context, VisibleTrainees, openOnly: true );
 
         // Only a new report with no plan chosen yet is filled from the query; an edited report or
         // one already tied to a plan keeps its own.
@@ -238,7 +238,7 @@ public partial class ProgressReports
 
         // A BE case takes the warning in place of the promotion notice; only one of the two is
         // shown.
-        if ( current.BeStage == BeStage.TakenUp )
+        if ( current.BeStage == BeStage.Action )
         {
             ShowWarning(
                 $"Report {current.SerialNumber} is the trainee's BE report no. {current.BeCount} - the case goes to the BE committee for action." );

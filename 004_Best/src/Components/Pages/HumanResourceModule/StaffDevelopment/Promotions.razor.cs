@@ -65,7 +65,7 @@ public partial class Promotions : DevelopmentEntryPage<HumanResource.Models.Prom
     /// New entries start as planned and dated today, so a switch straight to completed already
     /// passes the date check.
     /// </summary>
-    protected override HumanResource.Models.Promotion CreateNew() => new() { Status = PromotionStatus.Planned, StatusDate = Today };
+    protected override HumanResource.Models.Promotion CreateNew() => new() { Status = PromotionStatus.Initiated, StatusDate = Today };
 
     protected override async Task OnLoadedAsync(HumanResourceDbContext context)
     {

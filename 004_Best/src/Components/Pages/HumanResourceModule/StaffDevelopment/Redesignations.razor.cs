@@ -454,12 +454,12 @@ public class Redesignations : DevelopmentEntryPage<Redesignation>
         trainees.FirstOrDefault(d => d.Id == entity.TraineeId)?.Display ?? entity.SerialNumber;
 
     /// <summary>
-    /// A new record starts Confirmed with today's memo date and no effective date. Switching it to
-    /// Completed therefore fails validation until a date is given.
+    /// A new record starts Draft with today's memo date and no effective date. Switching it to
+    /// CompletedByHR therefore fails validation until a date is given.
     /// </summary>
     protected override Redesignation CreateNew() => new()
     {
-        Status = RedesignationStatus.Confirmed,
+        Status = RedesignationStatus.Draft,
         MemoDate = Today,
     };
 
@@ -495,7 +495,7 @@ public class Redesignations : DevelopmentEntryPage<Redesignation>
         }
 
         // The date is required only for Completed. Other statuses save without it.
-        if (Entity.Status == RedesignationStatus.Completed && Entity.EffectiveDate is null)
+        if (Entity.Status == RedesignationStatus.CompletedByHR && Entity.EffectiveDate is null)
         {
             ShowError("Give the date it takes effect before marking it completed.");
             return Task.FromResult(false);
@@ -510,7 +510,7 @@ public class Redesignations : DevelopmentEntryPage<Redesignation>
     {
         // The check uses the Applied flag of the entity passed in, so a completed record that is
         // already applied is skipped and saving it again does not repeat the write.
-        if (entity.Status == RedesignationStatus.Completed && !entity.Applied)
+        if (entity.Status == RedesignationStatus.CompletedByHR && !entity.Applied)
         {
             // A separate context is opened for the apply step. The record is only known by its id
             // at this point, so it must already be saved.
