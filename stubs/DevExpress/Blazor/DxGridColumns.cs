@@ -64,7 +64,7 @@ public class DxGridDataColumn : DxGridColumn
     /// <summary>The caption the column shows: its own, or the field name split into words ("SerialNumber" reads "Serial Number").</summary>
     internal string HeaderText => Caption ?? System.Text.RegularExpressions.Regex.Replace(FieldName ?? string.Empty, "(?<=[a-z])(?=[A-Z])", " ");
 
-    internal object? ValueOf(object item) => UnboundType != default || FieldName is null ? Fields.Get(item, FieldName) : Fields.Get(item, FieldName);
+    internal object? ValueOf(object item) => string.IsNullOrEmpty(FieldName) ? null : Fields.Get(item, FieldName);
 
     internal string Format(object? value) => Formatting.Display(value, DisplayFormat);
 
