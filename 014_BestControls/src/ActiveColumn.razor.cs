@@ -20,8 +20,6 @@ public sealed partial class ActiveColumn
     /// <summary>Host handler for a toggle. When set, the cell shows an editable
     /// checkbox; leave unset for the plain display.</summary>
     [Parameter] public EventCallback<ActiveChange> OnToggle { get; set; }
-    /// <summary>Where the column stands among the grid's columns (-1: in markup order); a number, so it is not forwarded as text.</summary>
-    [Parameter] public int VisibleIndex { get; set; } = -1;
     /// <summary>Anything else is forwarded to the generated grid column.</summary>
     [Parameter(CaptureUnmatchedValues = true)] public IReadOnlyDictionary<string, object>? AdditionalAttributes { get; set; }
 

@@ -14,8 +14,6 @@ public sealed partial class AmountColumn
     [Parameter] public string? Caption { get; set; }
     /// <summary>Column width. Default 120px.</summary>
     [Parameter] public string Width { get; set; } = "120px";
-    /// <summary>Where the column stands among the grid's columns (-1: in markup order); a number, so it is not forwarded as text.</summary>
-    [Parameter] public int VisibleIndex { get; set; } = -1;
     /// <summary>Anything else is forwarded to the generated grid column.</summary>
     [Parameter(CaptureUnmatchedValues = true)] public IReadOnlyDictionary<string, object>? AdditionalAttributes { get; set; }
 }

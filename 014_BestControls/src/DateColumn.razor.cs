@@ -15,8 +15,6 @@ public sealed partial class DateColumn
     [Parameter] public string? Caption { get; set; }
     /// <summary>Column width. Default 105px.</summary>
     [Parameter] public string Width { get; set; } = "105px";
-    /// <summary>Where the column stands among the grid's columns (-1: in markup order); a number, so it is not forwarded as text.</summary>
-    [Parameter] public int VisibleIndex { get; set; } = -1;
     /// <summary>Anything else is forwarded to the generated grid column.</summary>
     [Parameter(CaptureUnmatchedValues = true)] public IReadOnlyDictionary<string, object>? AdditionalAttributes { get; set; }
 }
