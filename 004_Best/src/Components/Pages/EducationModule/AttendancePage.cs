@@ -746,7 +746,7 @@ public class AttendancePage : EduViewPage
             .Include(s => s.Section)
             .Where(s => s.ClassId == classId
                 && (sectionId == null || s.SectionId == sectionId)
-                && s.Status == StudentStatus.Enrolled)
+                && s.Status == StudentStatus.Studying)
             .ToListAsync();
 
         var ids = students.Select(s => s.Id).ToList();

@@ -45,13 +45,13 @@ public class BookIssues : EduEntryPage<BookIssue>
         books.Where(b => b.IsActive || b.Id == Entity.BookId);
 
     private IEnumerable<Student> StudentChoices =>
-        students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+        students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     /// <summary>
     /// The fine on the screen was set off against the member's caution deposit by a No Due Certificate.
     /// </summary>
     private bool FineFromDeposit =>
-        Entity.FinePaid && Entity.FinePayMode == PayMode.CautionDeposit;
+        Entity.FinePaid && Entity.FinePayMode == PayMode.Deposit;
 
     /// <summary>
     /// A book not in the list, or no book at all (Id 0), prices at 0.
@@ -215,7 +215,7 @@ public class BookIssues : EduEntryPage<BookIssue>
 
         // Only a No Due Certificate sets a fine off against the caution deposit - a loan may keep that mode,
         // but is not given it here.
-        if (Entity.FinePayMode == PayMode.CautionDeposit && Original?.FinePayMode != PayMode.CautionDeposit)
+        if (Entity.FinePayMode == PayMode.Deposit && Original?.FinePayMode != PayMode.Deposit)
         {
             // A new loan has no Original, so it can never be saved with the caution-deposit mode
             // from this screen.

@@ -36,7 +36,7 @@ public class CanteenPage : EduViewPage
         return;
     }
     if (SwitchedOff) {
-        __builder.OpenComponent<global::EduSwitchedOff>(1);
+        __builder.OpenComponent<EduSwitchedOff>(1);
         __builder.AddComponentParameter(2, "Title", "Canteen");
         __builder.AddComponentParameter(3, "What", "The canteen");
         __builder.CloseComponent();

@@ -23,7 +23,7 @@ public partial class CautionDeposits : EduEntryPage<CautionDeposit>
     /// <summary>Students a deposit can be taken from: active ones, plus the one already
     /// on this row so editing an old deposit never blanks the field.</summary>
     private IEnumerable<Student> StudentChoices =>
-        students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+        students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     protected override string SequenceKey => "EduCautionDeposit";
     protected override string SerialPrefix => "CD";
@@ -75,7 +75,7 @@ public partial class CautionDeposits : EduEntryPage<CautionDeposit>
     protected override Task<bool> ValidateBeforeSaveAsync()
     {
         // Unknown is the only PayMode value refused here; every other mode passes.
-        if (Entity.PaymentMode == PayMode.Unknown)
+        if (Entity.PaymentMode == default(PayMode))
         {
             ShowError("Pick how the deposit was received - cash, card, UPI, cheque, "
                 + "demand draft or bank transfer.");

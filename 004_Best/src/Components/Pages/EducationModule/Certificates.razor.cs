@@ -17,7 +17,7 @@ public partial class Certificates : EduEntryPage<Certificate>
 {
     private List<Student> students = [];
     private List<Exam> exams = [];
-    private CertificateKind nextKind = CertificateKind.Hall;
+    private CertificateKind nextKind = CertificateKind.HallTicket;
 
     private static readonly (string, string)[] ValidatedFields =
     [
@@ -37,8 +37,8 @@ public partial class Certificates : EduEntryPage<Certificate>
 
     /// <summary>The students to choose from - on a new transfer you only pick a student who is still on the rolls.</summary>
     private IEnumerable<Student> StudentChoices =>
-        Entity.Id == 0 && Entity.Kind == CertificateKind.Transfer
-            ? students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId)
+        Entity.Id == 0 && Entity.Kind == CertificateKind.TransferCertificate
+            ? students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId)
             : students;
 
     /// <summary>The examinations a hall ticket or a mark sheet can be tied to.</summary>
@@ -48,7 +48,7 @@ public partial class Certificates : EduEntryPage<Certificate>
     /// <summary>
     /// The serial series and prefix follow the kind, so each kind is numbered on its own.
     /// </summary>
-    protected override string SequenceKey => EducationSerials.For(KindOrDefault).Series;
+    protected override string SequenceKey => EducationSerials.For(KindOrDefault).Key;
     protected override string SerialPrefix => EducationSerials.For(KindOrDefault).Prefix;
     protected override string EntityLabel => "certificate";
     public override string SerialInputId => "certificateSerialInput";
@@ -89,21 +89,21 @@ public partial class Certificates : EduEntryPage<Certificate>
 
         if (!CertificateRules.NeedsExam(kind)) Entity.ExamId = null;
 
-        if (kind == CertificateKind.Transfer)
+        if (kind == CertificateKind.TransferCertificate)
         {
             var chosen = students.FirstOrDefault(s => s.Id == Entity.StudentId);
             // A student already off the rolls is cleared for a transfer; StudentChoices would not
             // list them anyway.
-            if (chosen is not null && chosen.Status != StudentStatus.Active) Entity.StudentId = 0;
+            if (chosen is not null && chosen.Status != StudentStatus.Studying) Entity.StudentId = 0;
         }
     }
 
     private static string HintFor(CertificateKind kind) => kind switch
     {
-        CertificateKind.Hall => "A hall ticket is issued when the class has papers in the examination and - if Education Settings says so - the examination fee is paid.",
+        CertificateKind.HallTicket => "A hall ticket is issued when the class has papers in the examination and - if Education Settings says so - the examination fee is paid.",
         CertificateKind.MarkSheet => "A mark sheet is issued once the results of the examination are published and the student's result is complete.",
-        CertificateKind.Transfer => "A transfer certificate needs a No Due Certificate that still stands. Saving it takes the student off the rolls on the leaving date.",
-        CertificateKind.Conduct => "A conduct certificate can be issued at any time, and more than once.",
+        CertificateKind.TransferCertificate => "A transfer certificate needs a No Due Certificate that still stands. Saving it takes the student off the rolls on the leaving date.",
+        CertificateKind.ConductCertificate => "A conduct certificate can be issued at any time, and more than once.",
         _ => "A provisional certificate is issued for passing a final examination whose results are published."
     };
 
@@ -122,7 +122,7 @@ public partial class Certificates : EduEntryPage<Certificate>
 
         // Only the date parts are compared, so a leaving date on the issue day passes whatever the
         // time of day.
-        if (Entity.Kind == CertificateKind.Transfer && Entity.LeavingDate is { } leaving && leaving.Date > Entity.IssueDate.Date)
+        if (Entity.Kind == CertificateKind.TransferCertificate && Entity.LeavingDate is { } leaving && leaving.Date > Entity.IssueDate.Date)
         {
             ShowError("The leaving date cannot be after the issue date.");
             return false;
@@ -163,7 +163,7 @@ public partial class Certificates : EduEntryPage<Certificate>
         if (entity.Id == 0 || string.IsNullOrWhiteSpace(entity.IssuedBy))
             entity.IssuedBy = SignedInUser;
 
-        if (entity.Kind == CertificateKind.Transfer)
+        if (entity.Kind == CertificateKind.TransferCertificate)
         {
             // An empty leaving date falls back to the issue date, e.g. issued on the 10th with no
             // leaving date gives a leaving date of the 10th.
@@ -178,7 +178,7 @@ public partial class Certificates : EduEntryPage<Certificate>
 
         // Conduct is kept only on transfer and conduct certificates, the two kinds whose form
         // shows the field.
-        if (entity.Kind is not (CertificateKind.Transfer or CertificateKind.Conduct))
+        if (entity.Kind is not (CertificateKind.TransferCertificate or CertificateKind.ConductCertificate))
             entity.Conduct = null;
 
         entity.Remarks = string.IsNullOrWhiteSpace(entity.Remarks) ? null : entity.Remarks.Trim();
@@ -198,7 +198,7 @@ public partial class Certificates : EduEntryPage<Certificate>
 
         // Only a transfer changes the student; it runs after the save on a fresh context, using
         // the certificate as stored, so the leaving date it reads has already been normalised.
-        if (entity.Kind != CertificateKind.Transfer) return;
+        if (entity.Kind != CertificateKind.TransferCertificate) return;
 
         await using var context = await DbFactory.CreateDbContextAsync();
 

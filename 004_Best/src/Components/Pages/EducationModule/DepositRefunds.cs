@@ -42,7 +42,7 @@ public class DepositRefunds : EduEntryPage<DepositRefund>
 
     /// <summary>Active students, plus the one the refund already holds.</summary>
     IEnumerable<Student> StudentChoices => students
-        .Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+        .Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     protected override string SequenceKey => "EduDepositRefund";
     protected override string SerialPrefix => "RF";
@@ -439,7 +439,7 @@ public class DepositRefunds : EduEntryPage<DepositRefund>
     {
         // The payment mode is checked before anything touches the database, so a missing mode is
         // reported without working out the refund.
-        if (Entity.PaymentMode == PayMode.NotSpecified)
+        if (Entity.PaymentMode == default(PayMode))
         {
             ShowError("Pick how the refund is paid - cash, cheque, demand draft or bank transfer.");
             return false;

@@ -24,7 +24,7 @@ public class EduPayModeBox : ComponentBase
     // The Company mode is left out unless it is the current value.
     private IEnumerable<Choice> Choices =>
         Enum.GetValues<PayMode>()
-            .Where(m => m != PayMode.Company || m == Value)
+            .Where(m => m != PayMode.Deposit || m == Value)
             .Select(m => new Choice(m, FeeRules.Label(m)));
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -44,7 +44,7 @@ public class EduPayModeBox : ComponentBase
         builder.AddComponentParameter(7, "ValidationEnabled", (bool?)false);
         // Read-only exactly when Company is the value: Company can then be shown but not chosen
         // again, and it cannot be left either.
-        builder.AddComponentParameter(8, "ReadOnly", Value == PayMode.Company);
+        builder.AddComponentParameter(8, "ReadOnly", Value == PayMode.Deposit);
         builder.AddComponentParameter(9, "SearchMode", ListSearchMode.AutoSearch);
         builder.AddComponentParameter(10, "SearchTextParseMode", ListSearchTextParseMode.ExactMatch);
         builder.AddComponentParameter(11, "SearchFilterCondition", ListSearchFilterCondition.StartsWith);

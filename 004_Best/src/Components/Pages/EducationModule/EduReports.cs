@@ -55,7 +55,7 @@ public static class EduReports {
 	}
 
 	/// <summary>The status worded for people.</summary>
-	public static string FeeStatus(InvoiceStatus status) => status == InvoiceStatus.Partial ? "Partly paid" : status.ToString();
+	public static string FeeStatus(InvoiceStatus status) => status == InvoiceStatus.PartlyPaid ? "Partly paid" : status.ToString();
 
 	/// <summary>A fee receipt: the amount in words, against which invoice, how taken, and a cancelled one marked as such.</summary>
 	public static async Task<DevExpress.XtraReports.UI.XtraReport?> ReceiptAsync(EducationDbContext db, int id, ReportBrand brand) {
@@ -217,7 +217,7 @@ public static class EduReports {
 			return Build(brand, title, certificate, certificate.Student, fields, null, Array.Empty<ReportColumn>(), null, null, new ReportSection("Reason for leaving", certificate.Reason), new ReportSection("Conduct", certificate.Conduct ?? "Good"), new ReportSection("Certificate", $"Certified that {certificate.Student.Name} was a student of this institution from {certificate.Student.AdmissionDate:dd MMMM yyyy} to {(certificate.LeavingDate ?? certificate.IssueDate):dd MMMM yyyy}, and that all dues to the institution have been cleared."), new ReportSection("Remarks", certificate.Remarks), new ReportSection("Signatures", Signatures));
 		}
 
-		if (certificate.Kind == CertificateKind.ProvisionalResult) {
+		if (certificate.Kind == CertificateKind.MarkSheet) {
 			Exam? examRule = certificate.Exam;
 			// As with the hall ticket, a missing exam gives a bare certificate; a missing result
 			// still gives the marks layout with no rows and no footer.
@@ -232,7 +232,7 @@ public static class EduReports {
 
 		// Conduct is trimmed and lower-cased to sit inside the sentence; blank or missing conduct
 		// reads "good".
-		if (certificate.Kind == CertificateKind.CharacterCertificate)
+		if (certificate.Kind == CertificateKind.ConductCertificate)
 			return Build(brand, title, certificate, certificate.Student, fields, null, Array.Empty<ReportColumn>(), null, null, new ReportSection("Certificate", $"This is to certify that {certificate.Student.Name}, admission number {certificate.Student.SerialNumber}, is a student of {@class} of this institution. To the best of my knowledge the conduct and character of the student are {(string.IsNullOrWhiteSpace(certificate.Conduct) ? "good" : certificate.Conduct!.Trim().ToLowerInvariant())}."), new ReportSection("Remarks", certificate.Remarks), new ReportSection("Signature", "Head of the institution: ____________________"));
 
 		if (certificate.Kind == CertificateKind.ProvisionalCertificate) {

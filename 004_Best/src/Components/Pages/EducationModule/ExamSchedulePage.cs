@@ -558,7 +558,7 @@ public class ExamSchedulePage : EduViewPage
                 ClassId = classId,
                 SubjectId = subjectId,
                 ExamDate = NextFreeDay(exam),
-                Session = ExamSession.Morning,
+                Session = ExamSession.Forenoon,
                 StartTime = "10:00",
                 MaxMarks = 100,
                 PassingMarks = PassOf(100)
@@ -574,7 +574,7 @@ public class ExamSchedulePage : EduViewPage
         // skipped and Monday is returned. The loop ends because papers is finite.
         var day = exam.StartDate.Date;
         while (day.DayOfWeek == DayOfWeek.Sunday
-               || papers.Any(p => p.ExamDate.Date == day && p.Session == ExamSession.Morning))
+               || papers.Any(p => p.ExamDate.Date == day && p.Session == ExamSession.Forenoon))
             day = day.AddDays(1);
         return day;
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Best.Core.Components;
+using Best.Core.Components.Entry;
 using Best.Core.Components.Pages;
 using Best.Core.Entry;
 using Best.Controls;
@@ -85,7 +86,7 @@ namespace Best.Components.Pages.EducationModule
 
         /// <summary>Students that can still take an invoice, and the one already picked even if lately left.</summary>
         private IEnumerable<Student> StudentChoices =>
-            students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+            students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
         /// <summary>Academic years to choose from, and the one the invoice already carries.</summary>
         private IEnumerable<AcademicYear> YearChoices =>
@@ -356,7 +357,6 @@ namespace Best.Components.Pages.EducationModule
             entity.Student = null;
             entity.AcademicYear = null;
             entity.Exam = null;
-            entity.Receipts = [];
             foreach (var line in entity.Lines)
             {
                 // Each line is pointed at the invoice by id; a new invoice passes 0 here.

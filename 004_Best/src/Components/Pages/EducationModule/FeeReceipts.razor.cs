@@ -57,7 +57,7 @@ public partial class FeeReceipts : EduEntryPage<FeeReceipt>
 
     /// <summary>the current students, plus the one the receipt is for</summary>
     private IEnumerable<Student> StudentChoices =>
-        students.Where(s => s.Status == StudentStatus.Current || s.Id == Entity.StudentId);
+        students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     /// <summary>the invoices the receipt can cover</summary>
     private IEnumerable<InvoiceChoice> InvoiceChoices =>
@@ -123,7 +123,7 @@ public partial class FeeReceipts : EduEntryPage<FeeReceipt>
         invoices = await context.FeeInvoices.AsNoTracking()
             .Include(i => i.Student)
             .Where(i => i.Id == own
-                        || (i.Status != FeeInvoiceStatus.Cancelled && i.NetAmount > i.PaidAmount))
+                        || (i.Status != InvoiceStatus.Cancelled && i.NetAmount > i.PaidAmount))
             .OrderBy(i => i.DueDate).ThenBy(i => i.Id)
             .ToListAsync();
     }

@@ -40,7 +40,7 @@ namespace Best.Components.Pages.EducationModule;
 [FeeRunPage.InteractiveNoPrerender]
 public class FeeRunPage : EduViewPage
 {
-    private List<FeeStructure> structure = [];
+    private List<Education.Models.FeeStructure> structure = [];
     private int yearId;
     private int classId;
     private string? period;
@@ -364,11 +364,11 @@ public class FeeRunPage : EduViewPage
                 item.CloseElement();
                 item.CloseElement();
 
-                item.OpenComponent<StandardGrid<FeeStructure>>(202);
-                item.AddComponentParameter(203, "Items", (IReadOnlyList<FeeStructure>)structure);
+                item.OpenComponent<StandardGrid<Education.Models.FeeStructure>>(202);
+                item.AddComponentParameter(203, "Items", (IReadOnlyList<Education.Models.FeeStructure>)structure);
                 item.AddComponentParameter(204, "OnRefresh", EventCallback.Factory.Create(this, LoadAsync));
                 item.AddComponentParameter(205, "FocusedRowEnabled", false);
-                item.AddComponentParameter(206, "SearchText", new Func<FeeStructure, string>(f => f.FeeCategory?.Code + " " + f.FeeCategory?.Name));
+                item.AddComponentParameter(206, "SearchText", new Func<Education.Models.FeeStructure, string>(f => f.FeeCategory?.Code + " " + f.FeeCategory?.Name));
                 item.AddAttribute(207, "Columns", (RenderFragment)(columns =>
                 {
                     columns.OpenComponent<DxGridDataColumn>(208);
@@ -700,11 +700,11 @@ public class FeeRunPage : EduViewPage
                 .OrderBy(f => f.FeeCategory!.Code)
                 .ToListAsync();
 
-        // Counts only students with Active status in the picked class and year. It stays 0 while
+        // Counts only students still studying in the picked class and year. It stays 0 while
         // either pick is missing, matching the empty structure.
         studentCount = classId == 0 || yearId == 0 ? 0
             : await context.Students.CountAsync(s => s.ClassId == classId && s.AcademicYearId == yearId
-                && s.Status == (int)StudentStatus.Active);
+                && s.Status == StudentStatus.Studying);
 
         // Recomputed on every load, so after a run the instalments now fully invoiced drop off the
         // list and the remaining counts shrink.

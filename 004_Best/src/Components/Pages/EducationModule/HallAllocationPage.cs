@@ -617,7 +617,7 @@ public class HallAllocationPage : EduViewPage
         // Active on-roll students counted per class. A class with no active students is missing
         // from the map and counts as 0 below.
         Dictionary<int, int> onRolls = (await context.Students.AsNoTracking()
-            .Where(s => classIds.Contains(s.ClassId) && (int)s.Status == (int)StudentStatus.Active)
+            .Where(s => classIds.Contains(s.ClassId) && (int)s.Status == (int)StudentStatus.Studying)
             .Select(s => s.ClassId).ToListAsync()).GroupBy(id => id).ToDictionary(g => g.Key, g => g.Count());
 
         // Papers are grouped by calendar day and session, so papers on the same day in the same

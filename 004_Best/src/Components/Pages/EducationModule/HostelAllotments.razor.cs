@@ -30,7 +30,7 @@ public partial class HostelAllotments : EduEntryPage<HostelAllotment>
     string StudentLine => PickedStudent is { } s ? $"{s.ClassAndSection} - {s.Gender}" : string.Empty;
 
     IEnumerable<Student> StudentChoices =>
-        students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+        students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     IEnumerable<RoomChoice> RoomChoices =>
         occupancy.Where(o => o.Room.Id == Entity.RoomId

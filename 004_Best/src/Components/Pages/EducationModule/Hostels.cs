@@ -115,12 +115,8 @@ public class Hostels : EduEntryPage<Hostel>
         // A blank curfew time is stored as null rather than as an empty or whitespace string, so
         // "no time set" has one form only.
         entity.InTime = string.IsNullOrWhiteSpace(entity.InTime) ? null : entity.InTime.Trim();
-        // Kitchen and warden are saved through their IDs - drop the loaded objects.
+        // Kitchen is saved through its ID - drop the loaded objects.
         entity.Kitchen = null;
-        entity.WardenTeacher = null;
-        // Rooms are not edited here - keep the collection empty so the change
-        // tracker does not try to detach or orphan the rooms when the hostel is saved.
-        entity.Rooms = [];
     }
 
     protected override IQueryable<Hostel> ApplySearch(IQueryable<Hostel> query, string text)

@@ -328,7 +328,7 @@ public class MarksPage : EduViewPage
         // The OR brings in students who have left the class or are no longer active but already
         // hold a mark for this paper, so their marks stay on the sheet and go back in the save.
         List<Student> students = await context.Students.AsNoTracking()
-            .Where(s => (s.ClassId == classId && s.Status == StudentStatus.Active) || marked.Contains(s.Id))
+            .Where(s => (s.ClassId == classId && s.Status == StudentStatus.Studying) || marked.Contains(s.Id))
             .ToListAsync();
         // Blank roll numbers sort last; the rest sort by trimmed length, then text, so "9" comes
         // before "10" without parsing numbers. Students sharing a roll fall back to name order.

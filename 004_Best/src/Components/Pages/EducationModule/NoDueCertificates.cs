@@ -54,7 +54,7 @@ namespace Best.Components.Pages.EducationModule
         /// active, so the combo box can still show its value.
         /// </summary>
         private IEnumerable<Student> StudentChoices
-            => students.Where(s => s.Status == StudentStatus.Active || s.Id == Entity.StudentId);
+            => students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
         private string ClassOf(int studentId)
             => students.FirstOrDefault(s => s.Id == studentId)?.ClassAndSection ?? string.Empty;
@@ -510,7 +510,7 @@ namespace Best.Components.Pages.EducationModule
             {
                 receiptIds = await context.FeeReceipts.AsNoTracking()
                     .Where(r => r.StudentId == entity.StudentId && r.ReceiptDate == day
-                        && r.PaymentMode == PayMode.FromCautionDeposit && !r.IsCancelled)
+                        && r.PaymentMode == PayMode.Deposit && !r.IsCancelled)
                     .OrderBy(r => r.Id).Select(r => r.Id).ToListAsync();
             }
             // Receipts are posted one at a time in Id order. If one posting throws, the ones after

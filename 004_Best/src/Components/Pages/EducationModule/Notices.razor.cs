@@ -29,7 +29,7 @@ namespace Best.Components.Pages.EducationModule
         protected override Notice CreateNew() => new()
         {
             ShowFrom = Today,
-            Kind = NoticeKind.Notice,
+            Kind = NoticeKind.General,
             IsPublished = true
         };
 
@@ -55,17 +55,17 @@ namespace Best.Components.Pages.EducationModule
             // Announcements sort first (true orders above false), then the latest start day, then
             // the highest Id so equal days keep a stable order.
             board = recent.Where(n => n.IsShownOn(today))
-                .OrderByDescending(n => n.Kind == NoticeKind.Announcement).ThenByDescending(n => n.ShowFrom).ThenByDescending(n => n.Id)
+                .OrderByDescending(n => n.Kind == NoticeKind.Urgent).ThenByDescending(n => n.ShowFrom).ThenByDescending(n => n.Id)
                 .ToList();
         }
 
         // Colour a notice by what it means.
         private static BadgeTone KindTone(NoticeKind kind) => kind switch
         {
-            NoticeKind.Announcement => BadgeTone.Warn,
+            NoticeKind.Urgent => BadgeTone.Warn,
             NoticeKind.Holiday => BadgeTone.Info,
             NoticeKind.Event => BadgeTone.Ok,
-            NoticeKind.Reminder => BadgeTone.Info,
+            NoticeKind.Examination => BadgeTone.Info,
             _ => BadgeTone.Muted
         };
 

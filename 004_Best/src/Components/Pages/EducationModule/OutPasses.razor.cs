@@ -35,7 +35,7 @@ public partial class OutPasses : EduEntryPage<OutPass>
     private static string Label(OutPassStatus status) => status switch
     {
         OutPassStatus.Requested => "Asked for",
-        OutPassStatus.Out => "Out (approved)",
+        OutPassStatus.Approved => "Out (approved)",
         OutPassStatus.Returned => "Back",
         _ => "Turned down",
     };
@@ -120,7 +120,7 @@ public partial class OutPasses : EduEntryPage<OutPass>
     {
         Entity.Status = status;
         // The approver is stamped only when the field is blank, so a name already typed is kept.
-        if (status == OutPassStatus.Out && string.IsNullOrWhiteSpace(Entity.ApprovedBy))
+        if (status == OutPassStatus.Approved && string.IsNullOrWhiteSpace(Entity.ApprovedBy))
         {
             Entity.ApprovedBy = SignedInUser;
         }
@@ -178,7 +178,7 @@ public partial class OutPasses : EduEntryPage<OutPass>
 
     protected override IQueryable<OutPass> Query(EducationDbContext context) => context.OutPasses
         .Include(p => p.Student)
-        .OrderBy(p => p.Status != OutPassStatus.Out).ThenByDescending(p => p.OutAt).ThenByDescending(p => p.Id);
+        .OrderBy(p => p.Status != OutPassStatus.Approved).ThenByDescending(p => p.OutAt).ThenByDescending(p => p.Id);
 
     protected override OutPass Clone(OutPass s) => new()
     {

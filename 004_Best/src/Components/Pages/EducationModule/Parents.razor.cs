@@ -36,7 +36,7 @@ namespace Best.Components.Pages.EducationModule
         /// <summary>The students a child line may pick: its own, plus every active student not already on another line of this parent.</summary>
         IEnumerable<Student> StudentChoicesFor(StudentParent child) =>
             students.Where(s => s.Id == child.StudentId ||
-                s.Status == StudentStatus.Active &&
+                s.Status == StudentStatus.Studying &&
                 !Entity.Children.Any(other => !ReferenceEquals(other, child) && other.StudentId == s.Id));
 
         /// <summary>The class a child is in, for the lines-grid's Class column — the roster is already here for the pickers, so nothing is asked twice.</summary>

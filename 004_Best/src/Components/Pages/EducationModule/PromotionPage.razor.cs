@@ -103,7 +103,7 @@ public partial class PromotionPage
         var students = await context.Students.AsNoTracking()
             .Include(s => s.Section)
             .Where(s => s.ClassId == classId && s.AcademicYearId == fromYearId
-                && s.Status == EnrollmentStatus.Active)
+                && s.Status == StudentStatus.Studying)
             .ToListAsync();
         // The result behind the decision: the annual examination, or the final one when the
         // session has an exam after the annual. When the session has nothing of the kind yet -

@@ -1100,9 +1100,9 @@ public class Students : EduEntryPage<Student>
     private static BadgeTone StatusTone(StudentStatus status) => status switch
     {
         StudentStatus.Studying => BadgeTone.Ok,
-        StudentStatus.Graduated => BadgeTone.Info,
-        StudentStatus.NotReturned => BadgeTone.Danger,
-        StudentStatus.Left => BadgeTone.Warn,
+        StudentStatus.PassedOut => BadgeTone.Info,
+        StudentStatus.Discontinued => BadgeTone.Danger,
+        StudentStatus.Transferred => BadgeTone.Warn,
         _ => BadgeTone.Muted
     };
 
@@ -1112,8 +1112,8 @@ public class Students : EduEntryPage<Student>
     private static BadgeTone ResultTone(YearResult result) => result switch
     {
         YearResult.Promoted => BadgeTone.Info,
-        YearResult.Repeated or YearResult.NotDecided => BadgeTone.Ok,
-        YearResult.TransferCertificate => BadgeTone.Danger,
+        YearResult.Detained or YearResult.InProgress => BadgeTone.Ok,
+        YearResult.Left => BadgeTone.Danger,
         _ => BadgeTone.Muted
     };
 
@@ -1181,7 +1181,7 @@ public class Students : EduEntryPage<Student>
 
         // A student who left or graduated has a date he left on; one who did not
         // has none.
-        if (Entity.Status is StudentStatus.Studying or StudentStatus.NotReturned)
+        if (Entity.Status is StudentStatus.Studying or StudentStatus.Discontinued)
         {
             if (Entity.LeftDate is not null)
             {

@@ -283,7 +283,7 @@ public class Transport : EduEntryPage<StudentTransport>
     /// have since left, so an entry can still be saved.
     /// </summary>
     private IEnumerable<Student> StudentChoices =>
-        students.Where(s => s.Status == StudentStatus.Joined || s.Id == Entity.StudentId);
+        students.Where(s => s.Status == StudentStatus.Studying || s.Id == Entity.StudentId);
 
     /// <summary>
     /// Only active routes, plus the one already on the entry - so editing does not lose it.
