@@ -2,6 +2,7 @@
 // DxGridSelectionColumn, DxGridSummaryItem): they draw nothing themselves but tell the DxGrid around them
 // what to show: field, caption, width, format, alignment, sort permission and cell template.
 using System.Globalization;
+using System.Reflection;
 using Microsoft.AspNetCore.Components;
 
 namespace DevExpress.Blazor;
@@ -33,6 +34,32 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
     }
 
     protected override void OnInitialized() => Grid?.AddColumn(this);
+
+    /// <summary>A column wrapped by another component (a date, amount or enum column) gets what the page
+    /// wrote on the wrapper through its captured attributes, where markup gives every value as text:
+    /// such text is turned into the parameter's own type (VisibleIndex="2", AllowSort="false").</summary>
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        static Type? TypeOf(DxGridColumn column, string name) =>
+            column.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.PropertyType;
+        var asText = false;
+        foreach (var p in parameters)
+            asText |= p.Value is string && TypeOf(this, p.Name) is { } t && t != typeof(string) && t != typeof(object);
+        if (!asText) return base.SetParametersAsync(parameters);
+        var unmatched = new Dictionary<string, object>();
+        foreach (var p in parameters)
+        {
+            var property = GetType().GetProperty(p.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (property is null || property.Name == nameof(AdditionalAttributes)) { unmatched[p.Name] = p.Value; continue; }
+            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            var value = p.Value is string text && type != typeof(string) && type != typeof(object)
+                ? type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture)
+                : p.Value;
+            property.SetValue(this, value);
+        }
+        AdditionalAttributes = unmatched;
+        return base.SetParametersAsync(ParameterView.Empty);
+    }
 
     protected override void OnParametersSet()
     {
