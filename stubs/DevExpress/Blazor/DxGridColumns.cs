@@ -2,7 +2,6 @@
 // DxGridSelectionColumn, DxGridSummaryItem): they draw nothing themselves but tell the DxGrid around them
 // what to show: field, caption, width, format, alignment, sort permission and cell template.
 using System.Globalization;
-using System.Reflection;
 using Microsoft.AspNetCore.Components;
 
 namespace DevExpress.Blazor;
@@ -33,33 +32,24 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized() => Grid?.AddColumn(this);
-
-    /// <summary>A column wrapped by another component (a date, amount or enum column) gets what the page
-    /// wrote on the wrapper through its captured attributes, where markup gives every value as text:
-    /// such text is turned into the parameter's own type (VisibleIndex="2", AllowSort="false").</summary>
+    /// <summary>
+    /// A column that wraps this one (an amount or date column) hands the caller's VisibleIndex on among its
+    /// other attributes, as the text written in the markup; it is read as the number it spells.
+    /// </summary>
     public override Task SetParametersAsync(ParameterView parameters)
     {
-        static Type? TypeOf(DxGridColumn column, string name) =>
-            column.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.PropertyType;
-        var asText = false;
-        foreach (var p in parameters)
-            asText |= p.Value is string && TypeOf(this, p.Name) is { } t && t != typeof(string) && t != typeof(object);
-        if (!asText) return base.SetParametersAsync(parameters);
-        var unmatched = new Dictionary<string, object>();
-        foreach (var p in parameters)
+        if (!parameters.TryGetValue<object>(nameof(VisibleIndex), out var index) || index is not string text)
+            return base.SetParametersAsync(parameters);
+        var direct = new Dictionary<string, object?>();
+        foreach (var parameter in parameters)
         {
-            var property = GetType().GetProperty(p.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (property is null || property.Name == nameof(AdditionalAttributes)) { unmatched[p.Name] = p.Value; continue; }
-            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-            var value = p.Value is string text && type != typeof(string) && type != typeof(object)
-                ? type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture)
-                : p.Value;
-            property.SetValue(this, value);
+            if (parameter.Cascading) { if (parameter.Value is DxGrid grid) Grid = grid; }
+            else direct[parameter.Name] = parameter.Name == nameof(VisibleIndex) ? int.Parse(text, CultureInfo.InvariantCulture) : parameter.Value;
         }
-        AdditionalAttributes = unmatched;
-        return base.SetParametersAsync(ParameterView.Empty);
+        return base.SetParametersAsync(ParameterView.FromDictionary(direct));
     }
+
+    protected override void OnInitialized() => Grid?.AddColumn(this);
 
     protected override void OnParametersSet()
     {
@@ -91,7 +81,8 @@ public class DxGridDataColumn : DxGridColumn
     /// <summary>The caption the column shows: its own, or the field name split into words ("SerialNumber" reads "Serial Number").</summary>
     internal string HeaderText => Caption ?? System.Text.RegularExpressions.Regex.Replace(FieldName ?? string.Empty, "(?<=[a-z])(?=[A-Z])", " ");
 
-    internal object? ValueOf(object item) => UnboundType != default || FieldName is null ? Fields.Get(item, FieldName) : Fields.Get(item, FieldName);
+    /// <summary>The cell's value; a column without a field (a spacer, or one drawn by its template) has none.</summary>
+    internal object? ValueOf(object item) => FieldName is null ? null : Fields.Get(item, FieldName);
 
     internal string Format(object? value) => Formatting.Display(value, DisplayFormat);
 
