@@ -67,7 +67,7 @@ public class AccessTests
         Assert.False(reloaded.RoleAllows("Admin", renumber));
         Assert.True(reloaded.RoleAllows("SuperAdmin", renumber));
 
-        // The "PageAccess" policy finds the page a path continues, and refuses a path no page has.
+        // The "PageAccess" policy finds the page a path continues; a path no page has opens to SuperAdmin only.
         async Task<bool> Opens(string path, ClaimsPrincipal user)
         {
             var http = new DefaultHttpContext();
@@ -78,7 +78,8 @@ public class AccessTests
         }
         Assert.True(await Opens("/books/customers/5", User("Cashier")));
         Assert.False(await Opens("/books/customers/5", User("Admin")));
-        Assert.False(await Opens("/books/unknown", User("SuperAdmin")));
+        Assert.True(await Opens("/books/unknown", User("SuperAdmin")));
+        Assert.False(await Opens("/books/unknown", User("Admin")));
     }
 
     [Fact]

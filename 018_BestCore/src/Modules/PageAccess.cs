@@ -76,7 +76,7 @@ public sealed class PageAccessRequirement : IAuthorizationRequirement;
 /// <summary>
 /// Decides the "PageAccess" policy: finds the module page at the address being opened (a request's
 /// path, or a routed component's route) and asks <see cref="PageAccessService"/>. A page no module
-/// lists is refused.
+/// lists (a print page reached from a listed page's grid) opens to SuperAdmin only.
 /// </summary>
 public sealed class PageAccessHandler(ModuleRegistry registry, PageAccessService access) : AuthorizationHandler<PageAccessRequirement>
 {
@@ -90,7 +90,8 @@ public sealed class PageAccessHandler(ModuleRegistry registry, PageAccessService
             _ => Array.Empty<string>()
         };
         await access.EnsureLoadedAsync();
-        if (routes.Select(registry.FindPage).Any(page => page is not null && access.CanOpen(context.User, page)))
+        if (context.User.IsInRole(PageAccessService.SuperAdmin)) context.Succeed(requirement);
+        else if (routes.Select(registry.FindPage).Any(page => page is not null && access.CanOpen(context.User, page)))
             context.Succeed(requirement);
     }
 }
