@@ -101,11 +101,11 @@ public static class BestWebApplicationExtensions
                         await registryDb.Database.MigrateAsync();
 
                     // This is set before the vendor tenant is ensured, so a tenant created during
-                    // provisioning can have its schemas prepared through it. It always uses
-                    // rolesOnly, like the per-tenant loop below.
+                    // provisioning can have its schemas prepared through it. Like the per-tenant
+                    // loop below, it seeds the roles and the seed accounts as a single-company start does.
                     app.Services.GetRequiredService<TenantSchemaPreparer>().Prepare = async _ =>
                     {
-                        await PrepareDatabaseAsync(app, registry, branding, rolesOnly: true);
+                        await PrepareDatabaseAsync(app, registry, branding, rolesOnly: false);
                         if (afterDatabaseReady is not null)
                         {
                             // A tenant's schemas have just been migrated: let the app seed its own
@@ -139,7 +139,7 @@ public static class BestWebApplicationExtensions
                                 // Only errors meaning "server not ready" escape this catch. They
                                 // abort the tenant loop and reach the outer retry, which starts
                                 // again with the registry migration and the vendor tenant.
-                                await PrepareDatabaseAsync(app, registry, branding, rolesOnly: true);
+                                await PrepareDatabaseAsync(app, registry, branding, rolesOnly: false);
                                 app.Logger.LogInformation("Tenant {Tenant}: schemas migrated.", tenant.Code);
                             }
                             catch (Exception ex) when (!IsSqlServerNotReady(ex))

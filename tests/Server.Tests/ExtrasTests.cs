@@ -117,14 +117,23 @@ public sealed class ExtrasTests(ServerFixture fixture)
 public sealed class OtherStartTests
 {
     [Fact]
-    public async Task With_tenancy_on_the_vendor_tenant_is_provisioned_and_a_request_answers_from_its_tenant()
+    public async Task With_tenancy_on_each_tenant_signs_in_at_its_host_with_the_seed_accounts_and_keeps_its_data_apart()
     {
-        await using var server = await Server.StartAsync(("Tenancy__Enabled", "true"));
-        Assert.Equal("localhost", await server.SqlAsync("best_tenancy", "select Host from Tenants"));
-        var client = await server.SignedInAsync(host: "localhost");
-        await client.CreateAsync("/api/v1/customers", new { name = "Tenant Customer" });
-        var code = (string)(await server.SqlAsync("best_tenancy", "select Code from Tenants"))!;
-        Assert.Equal("Tenant Customer", await server.SqlAsync("best_core", $"select Name from \"{code}_contracting.Customers\""));
+        var first = await Server.StartAsync(("Tenancy__Enabled", "true"));
+        Assert.Equal("localhost", await first.SqlAsync("best_tenancy", "select Host from Tenants"));
+        var vendor = (string)(await first.SqlAsync("best_tenancy", "select Code from Tenants"))!;
+        // A tenant is a registry row; the next start prepares it.
+        await first.SqlAsync("best_tenancy",
+            "insert into Tenants (Code, Name, Host, IsActive, CreatedUtc) values ('acme', 'Acme', 'acme.example', 1, '2026-01-01')");
+        await using var server = await first.RestartAsync();
+
+        var acme = await server.SignedInAsync("admin@company.example", host: "acme.example");
+        await acme.CreateAsync("/api/v1/customers", new { name = "Acme Customer" });
+        Assert.Equal("Acme Customer", (string)(await acme.GetJsonAsync("/api/v1/customers"))["items"]![0]!["name"]!);
+        var home = await server.SignedInAsync(host: "localhost");
+        Assert.Equal(0, (int)(await home.GetJsonAsync("/api/v1/customers"))["total"]!);
+        Assert.Equal("Acme Customer", await server.SqlAsync("best_core", "select Name from \"acme_contracting.Customers\""));
+        Assert.Null(await server.SqlAsync("best_core", $"select Name from \"{vendor}_contracting.Customers\""));
         Assert.Equal(HttpStatusCode.NotFound, (await server.Client("unknown.example").GetAsync("/api/v1/auth/about")).StatusCode);
     }
 

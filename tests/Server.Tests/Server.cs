@@ -15,11 +15,13 @@ public sealed class Server : IAsyncDisposable
 
     private readonly Process process;
     private readonly string root;
+    private readonly (string Name, string Value)[] settings;
 
-    private Server(Process process, string root, Uri address)
+    private Server(Process process, string root, Uri address, (string Name, string Value)[] settings)
     {
         this.process = process;
         this.root = root;
+        this.settings = settings;
         Address = address;
     }
 
@@ -27,9 +29,20 @@ public sealed class Server : IAsyncDisposable
 
     public string Databases => Path.Combine(root, "db");
 
-    public static async Task<Server> StartAsync(params (string Name, string Value)[] settings)
+    public static Task<Server> StartAsync(params (string Name, string Value)[] settings) =>
+        StartAsync(Directory.CreateTempSubdirectory("best-server-").FullName, settings);
+
+    /// <summary>Stops the program and starts it again over the same folders and settings.</summary>
+    public async Task<Server> RestartAsync()
     {
-        var root = Directory.CreateTempSubdirectory("best-server-").FullName;
+        process.Kill(entireProcessTree: true);
+        await process.WaitForExitAsync();
+        process.Dispose();
+        return await StartAsync(root, settings);
+    }
+
+    private static async Task<Server> StartAsync(string root, (string Name, string Value)[] settings)
+    {
         Directory.CreateDirectory(Path.Combine(root, "db"));
         var port = FreePort();
         var bin = AppContext.BaseDirectory;
@@ -49,7 +62,7 @@ public sealed class Server : IAsyncDisposable
         process.ErrorDataReceived += (_, line) => output.Enqueue(line.Data ?? "");
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        var server = new Server(process, root, new Uri($"http://127.0.0.1:{port}"));
+        var server = new Server(process, root, new Uri($"http://127.0.0.1:{port}"), settings);
         using var probe = new HttpClient { BaseAddress = server.Address };
         for (var until = DateTime.UtcNow.AddMinutes(4); DateTime.UtcNow < until && !process.HasExited; await Task.Delay(500))
         {

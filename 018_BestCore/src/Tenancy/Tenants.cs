@@ -32,7 +32,7 @@ public sealed class TenantDirectory(TenancyOptions options)
     }
 }
 
-/// <summary>Gets a tenant's schemas ready (migrated, roles seeded); the host sets what that takes at start.</summary>
+/// <summary>Gets a tenant's schemas ready (migrated, roles and seed accounts seeded); the host sets what that takes at start.</summary>
 public sealed class TenantSchemaPreparer
 {
     public Func<TenantInfo, Task>? Prepare { get; set; }
