@@ -208,6 +208,9 @@ public class Program
         }
         builder.Services.AddDevExpressServerSideBlazorReportViewer();
         builder.Services.AddScoped<DatabaseBackupService>();
+        // Identity's e-mail (the password reset link): the mail stand-in writes each message to the data folder's Mail.
+        builder.Services.AddSingleton<IEmailSender<Best.Core.Models.ApplicationUser>>(
+            new Best.Email.MailFolderSender<Best.Core.Models.ApplicationUser>(AppDataPaths.Combine("Best", "Mail")));
         Best.Printing.PrintingServices.AddDirectPrinting(builder.Services);
         // The HTTP API, described by Swagger.
         builder.Services.AddEndpointsApiExplorer();

@@ -31,6 +31,8 @@ public sealed class Server : IAsyncDisposable
     {
         var root = Directory.CreateTempSubdirectory("best-server-").FullName;
         Directory.CreateDirectory(Path.Combine(root, "db"));
+        // .NET takes XDG_DATA_HOME for the data folder only when the folder exists.
+        Directory.CreateDirectory(Path.Combine(root, "data"));
         var port = FreePort();
         var bin = AppContext.BaseDirectory;
         var configuration = new DirectoryInfo(bin).Parent!.Name;

@@ -27,7 +27,7 @@ public static class LockoutRelease
     }
 }
 
-/// <summary>A signed-in user changing their own password.</summary>
+/// <summary>A user setting their own password: signed in, or from a reset link.</summary>
 public sealed class UserPasswordResetService(UserManager<ApplicationUser> users)
 {
     /// <summary>Checks the current password, sets the new one and clears a must-change mark.</summary>
@@ -36,7 +36,15 @@ public sealed class UserPasswordResetService(UserManager<ApplicationUser> users)
         var user = await users.FindByIdAsync(userId);
         if (user is null)
             return IdentityResult.Failed(new IdentityError { Code = "UnknownUser", Description = "The account no longer exists." });
-        var result = await users.ChangePasswordAsync(user, currentPassword, newPassword);
+        return await ClearMustChangeAsync(user, await users.ChangePasswordAsync(user, currentPassword, newPassword));
+    }
+
+    /// <summary>Sets the new password with a reset link's token (the forgotten-password page) and clears a must-change mark.</summary>
+    public async Task<IdentityResult> ResetForgottenPasswordAsync(ApplicationUser user, string token, string newPassword) =>
+        await ClearMustChangeAsync(user, await users.ResetPasswordAsync(user, token, newPassword));
+
+    private async Task<IdentityResult> ClearMustChangeAsync(ApplicationUser user, IdentityResult result)
+    {
         if (result.Succeeded && user.MustChangePassword)
         {
             user.MustChangePassword = false;
