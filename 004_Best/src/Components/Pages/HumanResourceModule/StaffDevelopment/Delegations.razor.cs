@@ -67,8 +67,8 @@ public partial class Delegations : DevelopmentEntryPage<Delegation>
             .Where(d => (d.IsActive
                 && (d.SupervisorId == Entity.FromEmployeeId || d.CoachId == Entity.FromEmployeeId))
                 || onIt.Contains(d.Id))
-            .OrderBy(d => d.Name)
-            .Select(d => new PickItem(d.Id, d.Name + " (" + d.SerialNumber + ")")).ToListAsync();
+            .OrderBy(d => d.Employee!.Name)
+            .Select(d => new PickItem(d.Id, d.Employee!.Name + " (" + d.SerialNumber + ")")).ToListAsync();
 
         // A newly chosen From supervisor ticks all of their trainees by default; the
         // editor then unticks (or re-ticks) per delegation.
