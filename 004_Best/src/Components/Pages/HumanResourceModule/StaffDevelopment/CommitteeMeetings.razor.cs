@@ -60,7 +60,7 @@ public partial class CommitteeMeetings
     {
         members = await DevelopmentPicks.PeopleAsync(context, r => r.IsCommitteeMember);
 
-        traineeNames = await context.Trainees.AsNoTracking()
+        traineeNames = await context.Trainees.AsNoTracking().Include(d => d.Employee)
             .ToDictionaryAsync(d => d.Id, d => d.Name);
 
         reportSerials = await context.ProgressReports.AsNoTracking()
