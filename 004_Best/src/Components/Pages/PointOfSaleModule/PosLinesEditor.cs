@@ -59,13 +59,13 @@ public class PosLinesEditor<TLine> : ComponentBase, IDisposable where TLine : Po
     [Parameter] public bool ShowStock { get; set; }
 
     /// <summary>Shows the rate and amount columns.</summary>
-    [Parameter] public bool ShowRate { get; set; }
+    [Parameter] public bool ShowRate { get; set; } = true;
 
     /// <summary>Shows the 'Disc %' column.</summary>
-    [Parameter] public bool ShowDiscount { get; set; }
+    [Parameter] public bool ShowDiscount { get; set; } = true;
 
     /// <summary>Shows the 'GST %' column.</summary>
-    [Parameter] public bool ShowGst { get; set; }
+    [Parameter] public bool ShowGst { get; set; } = true;
 
     /// <summary>Shows the batch and expiry columns; picking a perishable
     /// product sets its expiry from the product's shelf life.</summary>
@@ -85,10 +85,10 @@ public class PosLinesEditor<TLine> : ComponentBase, IDisposable where TLine : Po
     [Parameter] public bool TaxInclusive { get; set; }
 
     /// <summary>The label for the rate column.</summary>
-    [Parameter] public string RateCaption { get; set; }
+    [Parameter] public string RateCaption { get; set; } = "Rate";
 
     /// <summary>The label for the quantity column.</summary>
-    [Parameter] public string QuantityCaption { get; set; }
+    [Parameter] public string QuantityCaption { get; set; } = "Qty";
 
     /// <summary>The CSS max-height of the scrolled table. Leave it unset and
     /// the table is as tall as its rows.</summary>
