@@ -197,10 +197,10 @@ public static class AccountingReportLayouts
         IReadOnlyList<AdHocColumn> columns, AcctReportHeader header, System.Collections.IList rows)
     {
         // An empty template name means this definition never matches a .repx file, so it is always
-        // built by BuildDefault.
+        // built by BuildDefault. A right-aligned column without a format of its own prints in the money format.
         var definition = new Definition(string.Empty, title, landscape,
             [.. columns.Select(c => new Column(c.Field, c.Caption, c.Weight,
-                c.RightAligned ? Right : TextAlignment.MiddleLeft, c.Format, c.Grow))]);
+                c.RightAligned ? Right : TextAlignment.MiddleLeft, c.Format ?? (c.RightAligned ? Money : null), c.Grow))]);
 
         var report = BuildDefault(rowType, definition);
         // The title passed in replaces the one in the header, so the title label and the display
