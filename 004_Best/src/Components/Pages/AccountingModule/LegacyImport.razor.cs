@@ -158,6 +158,14 @@ public partial class LegacyImport : ComponentBase
                 return;
             }
 
+            // A folder the book's tables were exported to (README, legacy import without Windows) is the book itself.
+            if (File.Exists(Path.Combine(folderPath, "main3.csv")))
+            {
+                files.Add(new FileChoice(folderPath, Path.GetFileName(Path.TrimEndingDirectorySeparator(folderPath))));
+                selectedFile = folderPath;
+                return;
+            }
+
             // Files starting "Copy of" and the file all.mdb are never listed, so only the yearly
             // books are offered.
             files = Directory.EnumerateFiles(folderPath, "*.mdb")
