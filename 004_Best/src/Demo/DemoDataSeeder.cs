@@ -97,7 +97,8 @@ public sealed partial class DemoDataSeeder
             {
                 DateTime posToday = DateOnly.FromDateTime(time.GetLocalNow().DateTime).ToDateTime(TimeOnly.MinValue);
                 // The school itself (EducationDemoSeeder.3.cs) is written for another version of the
-                // Education model and stays out of the build (see README); the hostels are seeded.
+                // Education model and stays out of the build (see README); the hostels go in only over
+                // a school that already has students.
                 // A database seeded before hostels existed still gets them -
                 // keyed by the hostel codes, so restarting never doubles them.
                 if (await EducationDemoSeeder.SeedHostelsIfEmptyAsync(eduFactory, posToday, User))
