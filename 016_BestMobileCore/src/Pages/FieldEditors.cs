@@ -487,11 +487,12 @@ public static class FieldEditors
     }
 
     /// <summary>
-    /// A read-only value: label on the left, value on the right. It never
-    /// reads a value of its own, so read returns no node.
+    /// A read-only value: label on the left, value on the right. It reads
+    /// back the value it shows; the form never saves it.
     /// </summary>
     private static FieldEditor InfoEditor(Field field)
     {
+        JsonNode? shown = null;
         // The label column takes the free width, the value column sizes to
         // its text.
         var value = new Label { FontAttributes = FontAttributes.Bold, TextColor = Strong, HorizontalOptions = LayoutOptions.End };
@@ -511,9 +512,10 @@ public static class FieldEditors
         return Make(
             field,
             row,
-            read: () => null,            // display-only - saving never sends it
+            read: () => shown,           // display-only - saving never sends it
             write: node =>
             {
+                shown = node;
                 // Hide the whole row while there is no value to show.
                 var hasValue = node is not null && !string.IsNullOrEmpty(node.ToString());
                 row.IsVisible = hasValue;
