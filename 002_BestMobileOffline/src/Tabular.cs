@@ -55,6 +55,11 @@ public sealed class RemoteResource<TRequest, TDto>(
     private static JsonObject ToObject(TDto dto)
         => JsonSerializer.SerializeToNode(dto, BestApi.Json)!.AsObject();
 
+    // A null value reads as one left out, so the request's own default stands (a bank account's
+    // AccountHeadId 0: the server makes its ledger).
+    private static TRequest ToRequest(JsonObject values) => JsonSerializer.Deserialize<TRequest>(
+        new JsonObject(values.Where(p => p.Value is not null).Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone()))), BestApi.Json)!;
+
     public async Task<PagedResult<JsonObject>> ListAsync(BestApi api, int page, int pageSize, string? search, DateTime? updatedSince, CancellationToken cancellationToken = default)
     {
         var result = await pick(api).ListAsync(page, pageSize, search, updatedSince: updatedSince, cancellationToken: cancellationToken);
@@ -67,12 +72,10 @@ public sealed class RemoteResource<TRequest, TDto>(
         => ToObject(await pick(api).GetAsync(id, cancellationToken));
 
     public async Task<JsonObject> CreateAsync(BestApi api, JsonObject values, string? idempotencyKey, CancellationToken cancellationToken = default)
-        => ToObject(await pick(api).CreateAsync(
-            JsonSerializer.Deserialize<TRequest>(values, BestApi.Json)!, idempotencyKey, cancellationToken));
+        => ToObject(await pick(api).CreateAsync(ToRequest(values), idempotencyKey, cancellationToken));
 
     public async Task<JsonObject> UpdateAsync(BestApi api, int id, JsonObject values, long? version, CancellationToken cancellationToken = default)
-        => ToObject(await pick(api).UpdateAsync(
-            id, JsonSerializer.Deserialize<TRequest>(values, BestApi.Json)!, version, cancellationToken));
+        => ToObject(await pick(api).UpdateAsync(id, ToRequest(values), version, cancellationToken));
 }
 
 /// <summary>Everything the engine needs to know about one synced resource,
