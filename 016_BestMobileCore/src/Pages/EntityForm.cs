@@ -492,6 +492,8 @@ public sealed partial class EntityForm : ContentView
                 var record = await session.Data.GetAsync(def.Key, existing);
                 if (record is not null) Fill(record);
             }
+            // A blank form's starting values, as ClearCore takes them, so an untouched one has no unsaved work.
+            else snapshot = ReadSnapshot();
         }
         catch (ApiException ex) when (!ex.IsSignedOut) { ShowBanner(ex.FullMessage, error: true); }
         catch (ApiException) { }
