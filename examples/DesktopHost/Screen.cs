@@ -10,7 +10,7 @@ public sealed class Screen
 {
     public const string Help = """
         show              the screen; [n] marks what can be typed into or tapped
-        type <n> <text>   type into field n (its old text is replaced)
+        type <n> <text>   type into field n (its old text is replaced), a time as 14:30
         enter <n>         press Enter in field n
         tap <n>           tap button, link, box, card or row n
         choose <n> <text> choose an item of drop-down n
@@ -78,6 +78,7 @@ public sealed class Screen
             case ("wait", _): await Task.Delay(TimeSpan.FromSeconds(parts.Length > 1 && double.TryParse(parts[1], out var s) ? s : 1)); break;
             case ("back", _): await Current().Navigation.PopAsync(); break;
             case ("type", InputView field): field.Focus(); field.Text = parts.Length > 2 ? parts[2] : string.Empty; break;
+            case ("type", TimePicker time) when DateTime.TryParse(parts.ElementAtOrDefault(2), out var at): time.Focus(); time.Time = at.TimeOfDay; break;
             case ("enter", Entry field): field.SendCompleted(); break;
             case ("choose", Picker picker): picker.SelectedIndex = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => i.Equals(parts.ElementAtOrDefault(2), StringComparison.OrdinalIgnoreCase)) ?? ""); break;
             case ("tap", Button { IsEnabled: true } button): ((IButtonController)button).SendClicked(); break;
@@ -169,6 +170,8 @@ public sealed class Screen
                 return [$"{Mark(picker)} {picker.SelectedItem} v ({string.Join(" | ", picker.Items)})"];
             case DatePicker date:
                 return [date.Date?.ToShortDateString() ?? ""];
+            case TimePicker time:
+                return [$"{Mark(time)} __{(time.Time is { } at ? DateTime.Today.Add(at).ToString(time.Format) : "")}__"];
             case ActivityIndicator { IsRunning: true }:
                 return ["(working...)"];
             case WebView web:
