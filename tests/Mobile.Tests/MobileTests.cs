@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using Best.Api.Contracts;
 using Best.ApiClient;
+using Best.Desktop.Pages.Panels;
 using Best.Mobile.Accounting;
 using Best.Mobile.Contracting;
 using Best.Mobile.Core;
@@ -181,5 +183,50 @@ public sealed class MobileTests : IAsyncLifetime
         Assert.Equal(855m, Values.Number(saved.Record, "cgstAmount"));
         Assert.Equal(855m, Values.Number(saved.Record, "sgstAmount"));
         Assert.Equal(11310m, Values.Number(saved.Record, "amount"));
+    }
+
+    [Fact]
+    public async Task UntouchedBlankFormHasNothingUnsaved()
+    {
+        var form = new EntityForm(session, Def("receipts"), null);
+        await form.EnsureLoadedAsync();
+
+        Assert.False(form.HasUnsavedWork);
+        form.SetValue("amount", 500m);
+        Assert.True(form.HasUnsavedWork);
+    }
+
+    [Fact]
+    public async Task AdvancesPanelSetsTheTickedAdvanceAgainstTheInvoiceTotal()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,
+            182664m, 0, 0, 182664m, 0, 182664m, null, true, [], DateTime.UtcNow, null));
+        office.Advances.Add(new AdvanceReceiptDto(7, "R0007", DateTime.Today, 50000m, "ADVANCE"));
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("invoices"), 1);
+        var panel = new InvoiceAdvancesPanel(session, form);
+        await form.EnsureLoadedAsync();
+        await Until(() => Tree(panel).OfType<CheckBox>().Any());
+
+        Tree(panel).OfType<CheckBox>().Single().IsChecked = true;
+
+        Assert.Equal($"Invoice total  {Values.Money(182664m)}\nLess: advance adjusted  {Values.Money(50000m)}\nBalance due  {Values.Money(132664m)}",
+            Tree(panel).OfType<Label>().Single(l => l.Text?.StartsWith("Invoice total") == true).Text);
+    }
+
+    [Fact]
+    public async Task BankAccountSavedWithTheLedgerLeftEmptyLeavesItToTheServer()
+    {
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("bank-accounts"), null);
+        await form.EnsureLoadedAsync();
+        string? said = null;
+        form.Saved += message => said = message;
+
+        form.SetValue("bankName", "State Bank of India");
+        await form.SaveAsync();
+
+        Assert.NotNull(said);
+        Assert.Equal(new BankAccountRequest("State Bank of India"), office.BankCreated);
     }
 }

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace Mobile.Tests;
 
 /// <summary>The office for the tests: cookie sign-in (a "clerk" address gets no admin role), the
-/// sign-in extras the app asks for, and the supplier routes as the API answers them.</summary>
+/// sign-in extras the app asks for, and the supplier, invoice and bank account routes as the API answers them.</summary>
 public sealed class Office : IAsyncDisposable
 {
     private readonly WebApplication app;
@@ -50,7 +50,24 @@ public sealed class Office : IAsyncDisposable
         });
         group.MapGet("/{id:int}", (int id) => Find(id) is { } s ? Results.Ok(s) : Results.NotFound());
         group.MapPost("/", (SupplierRequest r) => Results.Created("/api/v1/suppliers", Add(r.Name, r.Phone)));
+
+        // The invoices with the advances they may adjust, and the bank account create, which makes the
+        // ledger account when none is given.
+        var invoices = app.MapGroup("/api/v1/invoices").RequireAuthorization();
+        invoices.MapGet("/", () => new PagedResult<InvoiceDto>([.. Invoices], 1, Invoices.Count, Invoices.Count, DateTime.UtcNow));
+        invoices.MapGet("/{id:int}", (int id) => Invoices.FirstOrDefault(i => i.Id == id) is { } found ? Results.Ok(found) : Results.NotFound());
+        invoices.MapGet("/advances", (int customerId) => Advances);
+        app.MapPost("/api/v1/accounting/bank-accounts", (BankAccountRequest r) =>
+        {
+            BankCreated = r;
+            return Results.Created("/api/v1/accounting/bank-accounts", new BankAccountDto(1, "BA0001", r.BankName, r.Branch,
+                r.AccountNumber, r.IfscCode, r.AccountHeadId is 0 ? 1201 : r.AccountHeadId, r.BankName, r.IsActive, DateTime.UtcNow, null));
+        }).RequireAuthorization();
     }
+
+    public List<InvoiceDto> Invoices { get; } = [];
+    public List<AdvanceReceiptDto> Advances { get; } = [];
+    public BankAccountRequest? BankCreated { get; private set; }
 
     public string Url => app.Urls.First();
 
