@@ -42,6 +42,7 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
     private readonly List<IAppModule> modules = [];
     private readonly List<AdminLink> adminLinks = [];
     private readonly HashSet<string> excluded = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<System.Reflection.Assembly> pageAssemblies = [];
 
     private IServiceCollection Services => Builder.Services;
 
@@ -136,9 +137,12 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
 
     public BestAppBuilder AddCollaboration() => AddModule(new CollaborationModule());
 
+    /// <summary>The demo request form, on the Administration menu (its page is in Best.Core).</summary>
     public BestAppBuilder AddDemoRequests()
     {
         Services.AddScoped<DemoRequestService>();
+        adminLinks.Add(DemoRequestService.Link);
+        pageAssemblies.Add(typeof(DemoRequestService).Assembly);
         return this;
     }
 
@@ -213,7 +217,7 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
         foreach (var module in kept) module.MapEndpoints(app);
         app.MapRazorComponents<TRoot>()
             .AddInteractiveServerRenderMode()
-            .AddAdditionalAssemblies(kept.Select(m => m.GetType().Assembly).Where(a => a != typeof(TRoot).Assembly).Distinct().ToArray());
+            .AddAdditionalAssemblies(kept.Select(m => m.GetType().Assembly).Concat(pageAssemblies).Where(a => a != typeof(TRoot).Assembly).Distinct().ToArray());
         return app;
     }
 }

@@ -56,6 +56,17 @@ public sealed class ChatService(IDbContextFactory<CoreDbContext> factory, TimePr
             && (c.IsEveryone || context.Set<ChatMember>().Any(m => m.ChannelId == c.Id && m.UserId == userId)));
     }
 
+    /// <summary>The channel's members by name: every user for the everyone channel.</summary>
+    public async Task<IReadOnlyList<Person>> MembersAsync(int channelId)
+    {
+        await using var context = await factory.CreateDbContextAsync();
+        var people = await People.AllAsync(context);
+        var ids = await context.Set<ChatChannel>().AnyAsync(c => c.Id == channelId && c.IsEveryone)
+            ? people.Keys.ToList()
+            : await context.Set<ChatMember>().Where(m => m.ChannelId == channelId).Select(m => m.UserId).ToListAsync();
+        return ids.Where(people.ContainsKey).Select(id => people[id]).OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
     /// <summary>The channel's latest <paramref name="max"/> messages, oldest first.</summary>
     public async Task<IReadOnlyList<ChatMessageView>> GetMessagesAsync(int channelId, string userId, int max)
     {

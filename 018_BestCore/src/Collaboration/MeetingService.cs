@@ -49,6 +49,14 @@ public sealed class MeetingService(IDbContextFactory<CoreDbContext> factory, IEn
         return meeting is null ? null : await ViewAsync(context, meeting, await People.AllAsync(context));
     }
 
+    /// <summary>The meeting held in the room, or null when no meeting has it.</summary>
+    public async Task<MeetingView?> GetByRoomAsync(string room)
+    {
+        await using var context = await factory.CreateDbContextAsync();
+        var meeting = await context.Set<Meeting>().AsNoTracking().FirstOrDefaultAsync(m => m.RoomKey == room);
+        return meeting is null ? null : await ViewAsync(context, meeting, await People.AllAsync(context));
+    }
+
     /// <summary>
     /// Schedules a new meeting (id 0; it gets its id and room) or changes one; the invited users
     /// who stay keep their answers. Returns a note saying what was done.

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Best.Core.Data;
 using Best.Core.Models;
+using Best.Core.Modules;
 using Microsoft.EntityFrameworkCore;
 
 namespace Best.Core.DemoRequests;
@@ -23,6 +24,13 @@ public interface IDemoRequestPrefill
 /// <summary>Demonstration requests: the form, prefilled where a prefill is registered, and the requests kept.</summary>
 public sealed class DemoRequestService(IDbContextFactory<CoreDbContext> factory, TimeProvider clock, IDemoRequestPrefill? prefill = null)
 {
+    /// <summary>Who asks: the roles that keep the company profile the form is filled from.</summary>
+    public const string Roles = "SuperAdmin,Admin";
+
+    /// <summary>The form's entry on the Administration menu.</summary>
+    public static AdminLink Link { get; } = new("Request a Demo", "demo-request", "info", Roles,
+        "Ask for a demonstration of the product: who you are and how to reach you.");
+
     public async Task<DemoRequestForm> StartAsync(ClaimsPrincipal user) =>
         prefill is null ? new DemoRequestForm() : await prefill.PrefillAsync(user);
 
