@@ -9,9 +9,9 @@ public enum TicketPriority { Low, Normal, High, Urgent }
 
 /// <summary>
 /// Where a ticket stands: Open (in the queue, nobody on it), InProgress (an engineer has it),
-/// Waiting (for the requester's reply), Resolved (for the requester to accept or reopen), Closed.
+/// WaitingForUser (for the requester's reply), Resolved (for the requester to accept or reopen), Closed.
 /// </summary>
-public enum TicketStatus { Open, InProgress, Waiting, Resolved, Closed }
+public enum TicketStatus { Open, InProgress, WaitingForUser, Resolved, Closed }
 
 public sealed record TicketRow(Ticket Ticket, string Number, string RequesterName, string AssigneeName);
 
@@ -28,7 +28,7 @@ public sealed record TicketFeedbackLine(string EngineerName, int Closed, double 
 /// </summary>
 public sealed class TicketService(IDbContextFactory<CoreDbContext> factory, TimeProvider clock)
 {
-    private static readonly TicketStatus[] Queued = [TicketStatus.Open, TicketStatus.InProgress, TicketStatus.Waiting];
+    private static readonly TicketStatus[] Queued = [TicketStatus.Open, TicketStatus.InProgress, TicketStatus.WaitingForUser];
 
     public static string Number(int id) => $"T{id:00000}";
 
@@ -95,7 +95,7 @@ public sealed class TicketService(IDbContextFactory<CoreDbContext> factory, Time
         {
             if (t.Status == TicketStatus.Closed) return false;
             context.Add(new TicketComment { TicketId = id, AuthorId = userId, IsSupport = isSupport, Text = text.Trim(), IsInternal = isSupport && isInternal, CreatedUtc = now });
-            if (t.Status == TicketStatus.Waiting && t.RequesterId == userId) t.Status = TicketStatus.InProgress;
+            if (t.Status == TicketStatus.WaitingForUser && t.RequesterId == userId) t.Status = TicketStatus.InProgress;
             return true;
         });
 
@@ -114,8 +114,8 @@ public sealed class TicketService(IDbContextFactory<CoreDbContext> factory, Time
     public Task<bool> SetWaitingAsync(int id, bool waiting) =>
         ChangeAsync(id, (_, t, _) =>
         {
-            if (t.Status != (waiting ? TicketStatus.InProgress : TicketStatus.Waiting)) return false;
-            t.Status = waiting ? TicketStatus.Waiting : TicketStatus.InProgress;
+            if (t.Status != (waiting ? TicketStatus.InProgress : TicketStatus.WaitingForUser)) return false;
+            t.Status = waiting ? TicketStatus.WaitingForUser : TicketStatus.InProgress;
             return true;
         });
 

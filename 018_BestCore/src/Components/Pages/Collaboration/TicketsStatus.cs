@@ -9,7 +9,7 @@ public partial class TicketsStatus
     {
         TicketStatus.Open => "Waiting for support",
         TicketStatus.InProgress => "Being worked on",
-        TicketStatus.Waiting => "Waiting for your reply",
+        TicketStatus.WaitingForUser => "Waiting for your reply",
         TicketStatus.Resolved => "Resolved - accept or reopen",
         _ => "Closed"
     };
