@@ -603,9 +603,10 @@ public class PosLinesEditor<TLine> : ComponentBase, IDisposable where TLine : Po
         {
             line.Description = product.Name;
             // At cost, the line takes the cost price and no clearance discount. Otherwise it takes
-            // the sale price and any clearance discount on the product.
+            // the sale price and any clearance discount on the product. Without a GST column (a stock
+            // adjustment, valued at cost alone) the line charges none.
             line.Rate = AtCost ? product.CostPrice : product.SalePrice;
-            line.GstPercent = product.GstPercent;
+            line.GstPercent = ShowGst ? product.GstPercent : 0;
             line.DiscountPercent = AtCost ? 0 : product.ClearanceDiscountPercent;
             line.BinId = product.BinId;
 
