@@ -215,9 +215,12 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
         app.UseAuthorization();
         app.UseAntiforgery();
         foreach (var module in kept) module.MapEndpoints(app);
+        // Best.Core is routed for the demo request form too: its Collaboration pages match only with that module.
+        var collaboration = kept.Any(m => m is CollaborationModule);
         app.MapRazorComponents<TRoot>()
             .AddInteractiveServerRenderMode()
-            .AddAdditionalAssemblies(kept.Select(m => m.GetType().Assembly).Concat(pageAssemblies).Where(a => a != typeof(TRoot).Assembly).Distinct().ToArray());
+            .AddAdditionalAssemblies(kept.Select(m => m.GetType().Assembly).Concat(pageAssemblies).Where(a => a != typeof(TRoot).Assembly).Distinct().ToArray())
+            .Add(page => { if (!collaboration && page.Metadata.OfType<Microsoft.AspNetCore.Components.Endpoints.ComponentTypeMetadata>().Any(c => c.Type.Namespace == typeof(Best.Core.Components.Pages.Collaboration.Chat).Namespace)) page.Metadata.Add(new Microsoft.AspNetCore.Routing.SuppressMatchingMetadata()); });
         return app;
     }
 }

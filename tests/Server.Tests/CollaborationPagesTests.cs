@@ -88,7 +88,7 @@ public sealed class CollaborationPagesTests(ServerFixture fixture)
     }
 }
 
-/// <summary>A start-up of its own with the demo request form offered.</summary>
+/// <summary>Start-ups of their own with the demo request form offered.</summary>
 public sealed class DemoRequestStartTests
 {
     [Fact]
@@ -100,5 +100,15 @@ public sealed class DemoRequestStartTests
         var form = await client.GetAsync("/demo-request");
         Assert.Equal(HttpStatusCode.OK, form.StatusCode);
         Assert.EndsWith("/demo-request", form.RequestMessage!.RequestUri!.AbsolutePath);
+    }
+
+    [Fact]
+    public async Task With_collaboration_off_its_pages_are_not_found_beside_the_demo_request_form()
+    {
+        await using var server = await Server.StartAsync(("Features__Collaboration", "false"), ("DemoRequests__Enabled", "true"));
+        var client = await server.SignedInAsync();
+        foreach (var page in new[] { "/chat", "/meetings", "/support/tickets", "/meeting/x" })
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(page)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/demo-request")).StatusCode);
     }
 }
