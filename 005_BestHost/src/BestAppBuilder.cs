@@ -215,12 +215,14 @@ public sealed class BestAppBuilder(WebApplicationBuilder builder, AppBranding br
         app.UseAuthorization();
         app.UseAntiforgery();
         foreach (var module in kept) module.MapEndpoints(app);
-        // Best.Core is routed for the demo request form too: its Collaboration pages match only with that module.
-        var collaboration = kept.Any(m => m is CollaborationModule);
+        // Best.Core is routed for Collaboration and for the demo request form: each one's pages match only when it is added.
+        var off = new List<string?>();
+        if (!kept.Any(m => m is CollaborationModule)) off.Add(typeof(Best.Core.Components.Pages.Collaboration.Chat).Namespace);
+        if (!adminLinks.Contains(DemoRequestService.Link)) off.Add(typeof(DemoRequestService).Namespace);
         app.MapRazorComponents<TRoot>()
             .AddInteractiveServerRenderMode()
             .AddAdditionalAssemblies(kept.Select(m => m.GetType().Assembly).Concat(pageAssemblies).Where(a => a != typeof(TRoot).Assembly).Distinct().ToArray())
-            .Add(page => { if (!collaboration && page.Metadata.OfType<Microsoft.AspNetCore.Components.Endpoints.ComponentTypeMetadata>().Any(c => c.Type.Namespace == typeof(Best.Core.Components.Pages.Collaboration.Chat).Namespace)) page.Metadata.Add(new Microsoft.AspNetCore.Routing.SuppressMatchingMetadata()); });
+            .Add(page => { if (page.Metadata.OfType<Microsoft.AspNetCore.Components.Endpoints.ComponentTypeMetadata>().Any(c => off.Contains(c.Type.Namespace))) page.Metadata.Add(new Microsoft.AspNetCore.Routing.SuppressMatchingMetadata()); });
         return app;
     }
 }

@@ -22,6 +22,8 @@ public sealed class CollaborationPagesTests(ServerFixture fixture)
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
             Assert.Equal(page, answer.RequestMessage!.RequestUri!.AbsolutePath);
         }
+        // The demo request form, beside these pages in Best.Core, is off here and not found.
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/demo-request")).StatusCode);
 
         var everyone = (await admin.GetJsonAsync(Base + "/chat/channels")).AsArray().First(c => (bool)c!["isEveryone"]!)!.Id();
         var room = await admin.GetStringAsync($"/meeting/chat-{everyone}");
