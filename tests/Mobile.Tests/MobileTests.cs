@@ -215,6 +215,45 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AdvancesPanelFollowsTheTotalALineChangeGives()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,
+            20000m, 0, 0, 20000m, 0, 20000m, null, true, [new DocumentLineDto(1, 1, false, "Plastering", 1, null, 20000m, 20000m)], DateTime.UtcNow, null));
+        office.Advances.Add(new AdvanceReceiptDto(7, "R0007", DateTime.Today, 25000m, "ADVANCE"));
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("invoices"), 1);
+        var panel = new InvoiceAdvancesPanel(session, form);
+        await form.EnsureLoadedAsync();
+        await Until(() => Tree(panel).OfType<CheckBox>().Any());
+        Tree(panel).OfType<CheckBox>().Single().IsChecked = true;
+
+        var rate = Tree(form).OfType<Entry>().Single(e => e.Placeholder == "Rate");
+        string Totals() => Tree(panel).OfType<Label>().Single(l => l.Text?.StartsWith("Invoice total") == true).Text;
+        rate.Text = "45000";
+        await Until(() => Totals().StartsWith($"Invoice total  {Values.Money(45000m)}"));
+
+        rate.Text = "60000";
+
+        await Until(() => Totals() == $"Invoice total  {Values.Money(60000m)}\nLess: advance adjusted  {Values.Money(25000m)}\nBalance due  {Values.Money(35000m)}");
+    }
+
+    [Fact]
+    public async Task ReopenedInvoiceKeepsWhatWasReceivedWhenALineChangesItsTotal()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,
+            210040m, 0, 0, 210040m, 50000m, 160040m, null, true, [new DocumentLineDto(1, 1, false, "Foundation", 1, null, 210040m, 210040m)], DateTime.UtcNow, null));
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("invoices"), 1);
+        await form.EnsureLoadedAsync();
+
+        Tree(form).OfType<Entry>().Single(e => e.Placeholder == "Rate").Text = "250000";
+
+        await Until(() => (decimal?)form.Value("totalAmount") == 250000m);
+        Assert.Equal(50000m, (decimal?)form.Value("amountReceived"));
+        Assert.Equal(200000m, (decimal?)form.Value("amountOutstanding"));
+    }
+
+    [Fact]
     public async Task BankAccountSavedWithTheLedgerLeftEmptyLeavesItToTheServer()
     {
         await SignedInAsync();

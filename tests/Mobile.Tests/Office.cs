@@ -57,6 +57,12 @@ public sealed class Office : IAsyncDisposable
         invoices.MapGet("/", () => new PagedResult<InvoiceDto>([.. Invoices], 1, Invoices.Count, Invoices.Count, DateTime.UtcNow));
         invoices.MapGet("/{id:int}", (int id) => Invoices.FirstOrDefault(i => i.Id == id) is { } found ? Results.Ok(found) : Results.NotFound());
         invoices.MapGet("/advances", (int customerId) => Advances);
+        // The preview works the sheet out as a new invoice without GST, which nothing was received against.
+        invoices.MapPost("/preview", (System.Text.Json.Nodes.JsonObject sheet) =>
+        {
+            var total = sheet["lines"]!.AsArray().Sum(l => (decimal)l!["quantity"]! * (decimal)l["rate"]!);
+            return new InvoiceDto(0, "", 0, "", 0, "", null, DateTime.Today, false, 0, 0, total, 0, 0, total, 0, total, null, true, [], DateTime.UtcNow, null);
+        });
         app.MapPost("/api/v1/accounting/bank-accounts", (BankAccountRequest r) =>
         {
             BankCreated = r;

@@ -415,12 +415,12 @@ public sealed partial class EntityForm : ContentView
             catch (ApiException) { }
             finally { Busy(false); }
         }
-        else Clear();
+        else await ClearAsync();
     }
 
     private void SetSaveText() => save.Text = id is null ? "Save" : "Update";
 
-    private void Clear()
+    private async Task ClearAsync()
     {
         quiet++;
         try
@@ -433,9 +433,11 @@ public sealed partial class EntityForm : ContentView
         }
 
         // Rules and the host's panels run once for the blank form, after the quiet writes are
-        // done.
-        _ = RunRulesAsync(null, def.Rules);
+        // done; what the rules fill in counts among the blank form's starting values.
+        var rules = RunRulesAsync(null, def.Rules);
         FieldChanged?.Invoke(null);
+        await rules;
+        snapshot = ReadSnapshot();
     }
 
     private void ClearCore()
@@ -492,8 +494,13 @@ public sealed partial class EntityForm : ContentView
                 var record = await session.Data.GetAsync(def.Key, existing);
                 if (record is not null) Fill(record);
             }
-            // A blank form's starting values, as ClearCore takes them, so an untouched one has no unsaved work.
-            else snapshot = ReadSnapshot();
+            // A blank form's starting values, with what its rules fill in as after a Reset, so an
+            // untouched one has no unsaved work.
+            else
+            {
+                await RunRulesAsync(null, def.Rules);
+                snapshot = ReadSnapshot();
+            }
         }
         catch (ApiException ex) when (!ex.IsSignedOut) { ShowBanner(ex.FullMessage, error: true); }
         catch (ApiException) { }
@@ -513,7 +520,7 @@ public sealed partial class EntityForm : ContentView
             {
                 id = null;
                 SetSaveText();
-                Clear();
+                await ClearAsync();
                 note.IsVisible = false;
                 return;
             }
@@ -523,7 +530,7 @@ public sealed partial class EntityForm : ContentView
         }
         else
         {
-            Clear();
+            await ClearAsync();
         }
     }
 
@@ -853,11 +860,23 @@ public sealed partial class EntityForm : ContentView
             var answer = await session.Api.PreviewAsync(path, CollectValues());
             if (ticket != previewTicket) return;
 
+            // The server works the sheet out as a new record, with nothing received against it; a
+            // saved one keeps what its record says was received, and its balance is what the
+            // total now leaves of that.
+            if (current?["amountReceived"] is JsonValue received && answer.ContainsKey("amountOutstanding"))
+            {
+                answer["amountReceived"] = received.DeepClone();
+                answer["amountOutstanding"] = Values.Number(answer, "totalAmount") - Values.Number(current, "amountReceived");
+            }
+
             // Only info fields and disabled fields take the server's computed values, so a preview
             // never overwrites what the user is typing into an enabled field.
             foreach (var editor in editors.Where(e => (e.Field.Kind == FieldKind.Info || !e.View.IsEnabled) && answer.ContainsKey(e.Field.Name)))
             {
                 editor.Write(answer[editor.Field.Name]?.DeepClone());
+                // An info field's write raises no change of its own, so the host's panels hear of
+                // the figure here.
+                if (editor.Field.Kind == FieldKind.Info) FieldChanged?.Invoke(editor.Field.Name);
             }
         }
         catch (ApiException)
