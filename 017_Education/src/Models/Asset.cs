@@ -22,7 +22,7 @@ public class Asset : EduEntity, IActivatable
     public string? Category { get; set; }
 
     /// <summary>The date it was bought.</summary>
-    public DateTime PurchaseDate { get; set; }
+    public DateTime? PurchaseDate { get; set; }
 
     /// <summary>What it cost.</summary>
     [Range(typeof(decimal), "0", "9999999999999", ErrorMessage = "The price cannot be negative.")]

@@ -460,7 +460,7 @@ namespace Education.Data.Migrations
                         .HasMaxLength(300)
                         .HasColumnType("TEXT");
 
-                    b.Property<DateTime>("PurchaseDate")
+                    b.Property<DateTime?>("PurchaseDate")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("PurchasePrice")

@@ -419,7 +419,7 @@ namespace Education.Data.Migrations
                     Code = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                     Name = table.Column<string>(type: "TEXT", maxLength: 150, nullable: false),
                     Category = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
-                    PurchaseDate = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    PurchaseDate = table.Column<DateTime>(type: "TEXT", nullable: true),
                     PurchasePrice = table.Column<decimal>(type: "decimal(18,2)", precision: 18, scale: 2, nullable: false),
                     VendorId = table.Column<int>(type: "INTEGER", nullable: true),
                     RoomId = table.Column<int>(type: "INTEGER", nullable: true),
