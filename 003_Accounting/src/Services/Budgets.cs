@@ -104,8 +104,8 @@ public static class Budgets
     {
         // SingleOrDefault throws if more than one fiscal year row exists.
         var year = await context.FiscalYear.AsNoTracking().SingleOrDefaultAsync(cancellationToken);
-        var start = (year?.StartDate ?? new DateTime(asOn.Year, 4, 1)).Date;
-        // With no fiscal year row, the year is taken to run from 1 April of asOn's calendar year
+        var start = (year?.StartDate ?? new DateTime(asOn.Month >= 4 ? asOn.Year : asOn.Year - 1, 4, 1)).Date;
+        // With no fiscal year row, the year is taken to run from the latest 1 April on or before asOn
         // to the day before the next 1 April.
         var end = (year?.EndDate ?? start.AddYears(1).AddDays(-1)).Date;
         // Dates past the year's end are cut back to it, so a late review covers only the year
