@@ -185,6 +185,7 @@ public static class ChartOfAccounts
                 Name = head.Name,
                 Group = newGroups[head.AccountGroupId],
                 CashBankKind = head.CashBankKind,
+                IsDirectExpense = head.IsDirectExpense,
                 IsSystem = head.IsSystem,
                 IsActive = head.IsActive,
                 Description = head.Description,
