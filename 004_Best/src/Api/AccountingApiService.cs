@@ -304,9 +304,9 @@ public sealed class AccountingApiService
         if (g.ParentGroupId is { } parentId)
         {
             var parent = await context.AccountGroups.AsNoTracking().FirstOrDefaultAsync(p => p.Id == parentId);
-            // A group named as its own parent is rejected here, along with a parent id that does
-            // not exist.
-            if (parent is null || parentId == id)
+            // A group named as its own parent, or placed inside one of its own sub-groups, is
+            // rejected here, along with a parent id that does not exist.
+            if (parent is null || parentId == id || (id != 0 && await IsUnderAsync(context, parentId, id)))
             {
                 errors.Add("parentGroupId", "Pick another group to put it inside.");
             }
@@ -324,6 +324,24 @@ public sealed class AccountingApiService
         {
             errors.Add("code", "The code " + g.Code + " is already used by another group.");
         }
+    }
+
+    /// <summary>True when <paramref name="groupId"/> is <paramref name="ancestorId"/> or sits anywhere below it.</summary>
+    private static async Task<bool> IsUnderAsync(AccountingDbContext context, int groupId, int ancestorId)
+    {
+        var seen = new HashSet<int>();
+        int? current = groupId;
+        while (current is { } at && seen.Add(at))
+        {
+            if (at == ancestorId)
+            {
+                return true;
+            }
+
+            current = await context.AccountGroups.AsNoTracking().Where(x => x.Id == at).Select(x => x.ParentGroupId).FirstOrDefaultAsync();
+        }
+
+        return false;
     }
 
     /// <summary>
