@@ -885,8 +885,8 @@ public sealed class ContractingApiService
             return Conflict(await GetInvoiceAsync(id));
         var errors = new ApiErrors();
         Apply(request, invoice);
-        CheckGstRates(request, errors);
         CheckLines(request.Lines, "invoice", errors);
+        if (request.Lines is not null) CheckGstRates(request, errors);
         Validate(invoice, errors);
         var project = await FindProjectAsync(context, invoice.ProjectId, errors);
         // If the project changed, the invoice follows that project's customer. Unlike create, the
