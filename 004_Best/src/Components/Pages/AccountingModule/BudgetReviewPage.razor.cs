@@ -297,7 +297,7 @@ public class BudgetReviewPage : AccountingViewPage
                             content.AddComponentParameter(173, "Value", (double)Math.Min(row.Percent, 100m));
                             content.AddComponentParameter(174, "MinValue", 0d);
                             content.AddComponentParameter(175, "MaxValue", 100d);
-                            content.AddComponentParameter(176, "Size", "SizeMode.Small");
+                            content.AddComponentParameter(176, "SizeMode", (SizeMode?)SizeMode.Small);
                             content.AddComponentParameter(177, "ShowLabel", false);
                             // The CSS class follows the state name in lower case, such as
                             // budget-over or budget-near, so renaming a state also renames the
