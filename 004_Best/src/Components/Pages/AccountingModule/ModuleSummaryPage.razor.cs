@@ -25,9 +25,8 @@ public partial class ModuleSummaryPage : AccountingViewPage
 
     protected override void OnStart()
     {
-        // Without a financial year the range starts on 1 April of the current calendar year, even
-        // when today falls before April, which gives a From after To.
-        from = YearInfo?.StartDate.Date ?? new DateTime(Today.Year, 4, 1);
+        // Without a financial year the range starts on the most recent 1 April on or before today.
+        from = YearInfo?.StartDate.Date ?? new DateTime(Today.Month >= 4 ? Today.Year : Today.Year - 1, 4, 1);
 
         // A year that has already ended stops at its end date; otherwise the range ends today.
         to = YearInfo is not null && YearInfo.EndDate.Date < Today
