@@ -140,9 +140,11 @@ public partial class Invoices : EntryPage<Invoice, ContractingDbContext>
             return;
         }
 
+        var customerChanged = Entity.CustomerId != 0 && Entity.CustomerId != project.CustomerId;
         Entity.CustomerId = project.CustomerId;
-        // A GSTIN already typed is kept; the project's customer fills it only when it is blank.
-        if (string.IsNullOrWhiteSpace(Entity.CustomerGstin))
+        // A GSTIN already typed is kept while no customer or the same one was picked; the project's
+        // customer fills it when it is blank or the customer has changed.
+        if (customerChanged || string.IsNullOrWhiteSpace(Entity.CustomerGstin))
         {
             Entity.CustomerGstin = project.Customer?.Gstin;
         }
