@@ -28,6 +28,11 @@ public class Projects : EntryPage<Project, ContractingDbContext>
 {
     private List<Customer> customers = new();
 
+    [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = default!;
+
+    // Whether the user is a super admin, who alone may see the rate.
+    private bool isSuperAdmin;
+
     // The progress of each project (percent complete over its stages).
     private Dictionary<int, decimal> progress = new();
 
@@ -71,8 +76,8 @@ public class Projects : EntryPage<Project, ContractingDbContext>
         context.Projects.Include(p => p.Customer)
             .OrderByDescending(p => p.CreatedUtc).ThenByDescending(p => p.Id);
 
-    // The columns of the exported list.
-    protected override IReadOnlyList<ExportColumn> ExportColumns { get; } = new[]
+    // The columns of the exported list; the rate is left empty for anyone but super admins.
+    protected override IReadOnlyList<ExportColumn> ExportColumns => new[]
     {
         Col("Serial No", e => e.SerialNumber),
         Col("Project", e => e.Name),
@@ -85,7 +90,7 @@ public class Projects : EntryPage<Project, ContractingDbContext>
         Col("Site", e => e.SiteAddress),
         Col("Duration", e => e.DurationValue),
         Col("Duration Unit", e => e.DurationUnit),
-        Col("Cost Per Sq Ft", e => e.CostPerSquareFoot),
+        Col("Cost Per Sq Ft", e => isSuperAdmin ? e.CostPerSquareFoot : null),
         Col("Area Sq Ft", e => e.AreaSquareFeet),
         Col("Created", e => e.CreatedLocal),
         Col("Updated", e => e.UpdatedLocal)
@@ -134,6 +139,7 @@ public class Projects : EntryPage<Project, ContractingDbContext>
 
     protected override async Task OnLoadedAsync(ContractingDbContext context)
     {
+        isSuperAdmin = (await AuthenticationStateProvider.GetAuthenticationStateAsync()).User.IsInRole("SuperAdmin");
         // Inactive customers stay in the list while they have a project, so an existing project
         // can still show its customer.
         customers = await context.Customers.AsNoTracking()
@@ -577,9 +583,9 @@ public class Projects : EntryPage<Project, ContractingDbContext>
         FormItem(builder, 13, "Area (sq. ft.)", 4, content =>
             AmountEditor(content, Entity.AreaSquareFeet, value => Entity.AreaSquareFeet = value, () => Entity.AreaSquareFeet));
 
-        // The estimate needs both a rate and an area above zero. For example 1,850 per sq. ft.
+        // The estimate, for super admins only, needs both a rate and an area above zero. For example 1,850 per sq. ft.
         // over 1,200 sq. ft. shows 2,220,000 in Indian currency format.
-        if (Entity.CostPerSquareFoot > 0 && Entity.AreaSquareFeet > 0)
+        if (isSuperAdmin && Entity.CostPerSquareFoot > 0 && Entity.AreaSquareFeet > 0)
         {
             FormItem(builder, 14, "Estimated Total", 4, content =>
             {
