@@ -206,18 +206,20 @@ public class WeeklyMenuPage : EduViewPage
     async Task SaveAsync()
     {
         saving = true;
+        var saveKitchenId = kitchenId;
+        var saveCells = cells;
         try
         {
             await using var context = await DbFactory.CreateDbContextAsync();
             // These rows are tracked, unlike the ones read in LoadDataAsync, so the edits and
             // removals below are written by the single SaveChangesAsync call.
-            var existing = await context.MealMenus.Where(m => m.KitchenId == kitchenId).ToListAsync();
+            var existing = await context.MealMenus.Where(m => m.KitchenId == saveKitchenId).ToListAsync();
             // Every day and meal pair is visited, not only those in cells, so a cell that was
             // cleared or never loaded still has its row removed.
             foreach (var day in Days)
                 foreach (var meal in Meals)
                 {
-                    var items = cells.GetValueOrDefault((day, meal))?.Trim();
+                    var items = saveCells.GetValueOrDefault((day, meal))?.Trim();
                     // Blank or whitespace-only text becomes null, which removes the stored row
                     // below rather than saving an empty menu. Longer text is cut to the first 300
                     // characters, so a 350-character entry keeps only its first 300.
@@ -230,12 +232,12 @@ public class WeeklyMenuPage : EduViewPage
                         if (menu != null) context.MealMenus.Remove(menu);
                     }
                     else if (menu == null)
-                        context.MealMenus.Add(new MealMenu { KitchenId = kitchenId, Day = day, Meal = meal, Items = items });
+                        context.MealMenus.Add(new MealMenu { KitchenId = saveKitchenId, Day = day, Meal = meal, Items = items });
                     else
                         menu.Items = items;
                 }
             await context.SaveChangesAsync();
-            message = $"The menu of {kitchens.FirstOrDefault(k => k.Id == kitchenId)?.Name} is saved.";
+            message = $"The menu of {kitchens.FirstOrDefault(k => k.Id == saveKitchenId)?.Name} is saved.";
         }
         finally
         {
