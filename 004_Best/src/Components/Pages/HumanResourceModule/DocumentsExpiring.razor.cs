@@ -75,7 +75,7 @@ public class DocumentsExpiring : ComponentBase
             || r.EmployeeName.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
             || r.EmployeeSerial.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
             || r.Document.TypeLabel.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
-            || (r.Document.DocumentNumber ?? string.Empty).Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
+            || (NumberOf(r) ?? string.Empty).Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
             || (r.Document.Remarks ?? string.Empty).Contains(search.Trim(), StringComparison.OrdinalIgnoreCase))
         .ToList();
 
@@ -458,7 +458,7 @@ public class DocumentsExpiring : ComponentBase
         text ??= string.Empty;
 
         // csvsec: text Excel or LibreOffice may read as a formula gets a leading single quote.
-        if (text.Length > 0 && text[0] is '=' or '+' or '@')
+        if (text.Length > 0 && text[0] is '=' or '+' or '-' or '@')
         {
             // "=SUM(A1)" becomes "'=SUM(A1)", so it is read as text, not as a formula.
             text = "'" + text;
