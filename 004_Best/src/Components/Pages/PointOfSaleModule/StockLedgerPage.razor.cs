@@ -307,12 +307,12 @@ public class StockLedgerPage : PosViewPage
         // since then do not appear in the combo box.
         if (products.Count == 0)
             products = await context.Products.AsNoTracking().OrderBy(p => p.Code).ToListAsync();
-        // Only the date part is used. The upper bound compares with <= against to.Date, so a
-        // movement carrying a time of day after midnight on the last day falls outside the range.
+        // Only the date part is used. The upper bound is the midnight after to.Date, compared with <,
+        // so a movement carrying a time of day on the last day stays inside the range.
         var start = from.Date;
         // If To is earlier than From, the range collapses to the single From day instead of
         // returning nothing.
-        var end = to.Date < start ? start : to.Date;
+        var end = (to.Date < start ? start : to.Date).AddDays(1);
 
         var scoped = context.StockMovements.AsNoTracking()
             .Where(m => LocationId == 0 || m.LocationId == LocationId);
@@ -326,7 +326,7 @@ public class StockLedgerPage : PosViewPage
             : await scoped.Where(m => m.Date < start).SumAsync(m => (decimal?)m.Quantity) ?? 0m;
 
         var movements = await scoped
-            .Where(m => m.Date >= start && m.Date <= end)
+            .Where(m => m.Date >= start && m.Date < end)
             .OrderBy(m => m.Date).ThenBy(m => m.Id)
             .Select(m => new
             {
