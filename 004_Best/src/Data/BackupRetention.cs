@@ -22,7 +22,7 @@ public static class BackupRetention
         return match.Success && DateTime.TryParseExact(match.Groups[1].Value + match.Groups[2].Value,
                    "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture,
                    System.Globalization.DateTimeStyles.None, out var taken)
-            ? (taken > fileTime ? taken : fileTime)
+            ? taken
             : fileTime;
     }
 
