@@ -273,6 +273,7 @@ public class DatabaseBackupService
 
         var results = new List<DatabaseOperationResult>();
         var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        int succeeded = 0;
         try
         {
             foreach (var (displayName, resolve) in ModuleDatabases())
@@ -295,15 +296,20 @@ public class DatabaseBackupService
                     command.CommandTimeout = 300;
                     command.Parameters.AddWithValue("@path", backupFilePath);
                     await command.ExecuteNonQueryAsync();
+                    succeeded++;
                     results.Add(new DatabaseOperationResult(databaseName, true));
                 }
                 catch (Exception ex) { results.Add(new DatabaseOperationResult(displayName, false, ex.Message)); }
             }
 
+            // When every database failed, no archive is written, so nothing counts as this
+            // month's backup and the error reaches the caller.
+            if (succeeded == 0)
+                throw new InvalidOperationException(
+                    $"No database could be backed up ({string.Join("; ", results.Select(r => $"{r.DatabaseName}: {r.ErrorMessage}"))}); no backup archive was written.");
+
             string fileName = $"Backup_{DateTime.Now:yyyyMMdd_HHmmss}.zip";
             string archivePath = Path.Combine(BackupDirectory, fileName);
-            // Runs even when every database failed, which yields an archive with no .bak files
-            // that still counts as this month's backup.
             ZipFile.CreateFromDirectory(scratchDirectory, archivePath, CompressionLevel.Optimal, includeBaseDirectory: false);
             return (fileName, results);
         }
