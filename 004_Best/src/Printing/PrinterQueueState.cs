@@ -96,7 +96,7 @@ internal static class PrinterQueueState
         (0x00040000, "out of toner"),
         (0x00100000, "needing attention"),
         (0x00400000, "with its door open"),
-        (0x00000400, "pending deletion"),
+        (0x00000004, "pending deletion"),
     ];
 
     /// <summary>Status and attribute flags of one queue at level 2, or null when the
