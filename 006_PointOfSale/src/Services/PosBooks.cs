@@ -269,8 +269,7 @@ public static partial class PosBooks
 	{
 		var problems = new List<string>();
 
-		var billId = bill.Id != 0 ? bill.Id : (int?)null;
-		var collectedByBill = await CollectedByBillAsync(context, exceptCollectionId: billId,
+		var collectedByBill = await CollectedByBillAsync(context,
 			cancellationToken: cancellationToken);
 		var cashReturned = PosCollection.CashReturnedOf(
 			[.. bill.Collections.Select(c => (c.PaymentMode, c.Amount))]);
@@ -319,7 +318,8 @@ public static partial class PosBooks
 		}
 
 		// A collection may not take more than a bill still owes.
-		var owing = await BillBalancesAsync(context, collection.CustomerId, cancellationToken: cancellationToken);
+		var owing = await BillBalancesAsync(context, collection.CustomerId,
+			exceptCollectionId: collection.Id != 0 ? collection.Id : (int?)null, cancellationToken: cancellationToken);
 		foreach (var line in collection.Bills)
 		{
 			// A line for a bill not found among this customer's bills is skipped here, since it
