@@ -253,6 +253,7 @@ public sealed class ChatView : ContentView
         try
         {
             IReadOnlyList<ChatMessageDto> initial = await session.Api.ChatMessagesAsync(channel.Id);
+            if (open != channel) return;
             Append(initial);
             // The channel is marked read only after its messages are shown. The list is then
             // reloaded so its unread badge clears and the open row is highlighted.
@@ -302,8 +303,9 @@ public sealed class ChatView : ContentView
         {
             if (open != null)
             {
-                IReadOnlyList<ChatMessageDto> fresh = await session.Api.ChatMessagesAsync(open.Id, lastId);
-                if (fresh.Count > 0)
+                ChatChannelDto polled = open;
+                IReadOnlyList<ChatMessageDto> fresh = await session.Api.ChatMessagesAsync(polled.Id, lastId);
+                if (fresh.Count > 0 && open == polled)
                 {
                     Append(fresh);
                     // Fresh messages in the open channel count as seen, so they are marked read at
@@ -336,11 +338,13 @@ public sealed class ChatView : ContentView
         {
             // The box is cleared only after the server accepts the message, so a failed send
             // leaves the text in place to try again.
-            ChatMessageDto sent = await session.Api.ChatSendAsync(open.Id, text);
+            ChatChannelDto to = open;
+            ChatMessageDto sent = await session.Api.ChatSendAsync(to.Id, text);
             write.Text = string.Empty;
-            // The sent message is drawn straight away instead of waiting for the next poll. Its Id
-            // moves lastId forward, so the poll does not add it again.
-            Append([sent]);
+            // The sent message is drawn straight away instead of waiting for the next poll, while
+            // its channel is still the open one. Its Id moves lastId forward, so the poll does not
+            // add it again.
+            if (open == to) Append([sent]);
         }
         catch (ApiException ex) { CollabUi.Say(banner, ex.FullMessage, true); }
         write.Focus();
