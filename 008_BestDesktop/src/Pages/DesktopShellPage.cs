@@ -65,6 +65,7 @@ public sealed class DesktopShellPage : PageBase
     readonly BoxView helpOutside = new() { Color = Colors.Transparent, IsVisible = false };
     string current = "home";
     readonly Dictionary<string, bool> menuGroups = new(StringComparer.OrdinalIgnoreCase);
+    Microsoft.UI.Xaml.UIElement? keyRoot;
 
     public DesktopShellPage(SessionService session, IEnumerable<IMobileModule> modules) : base(session, "Home", false, true)
     {
@@ -158,7 +159,8 @@ public sealed class DesktopShellPage : PageBase
         // The keys are read on the platform view once the page is loaded.
         Loaded += (_, _) =>
         {
-            if (Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement root) return;
+            if (Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement root || root == keyRoot) return;
+            keyRoot = root;
             // Ctrl+Alt+Up goes up one level, even from inside a text field, so it is read
             // before the guard below; the other keys move around the cards on show.
             root.PreviewKeyDown += async (_, e) =>
@@ -734,6 +736,8 @@ public sealed class DesktopShellPage : PageBase
     {
         // current is only changed after the leave check, so a refusal keeps the path, the menu and
         // the screen as they were.
+        var carried = pendingPrefill;
+        pendingPrefill = null;
         if (!await MayLeaveAsync()) return;
         current = module.Key + "/" + screen.Key;
         expanded.Clear();
@@ -749,13 +753,13 @@ public sealed class DesktopShellPage : PageBase
                 if (FindScreen(route) is (var targetModule, var targetScreen))
                 {
                     // The values are parked in the field because the new workspace is built inside
-                    // the next ShowScreen, after its own leave check. If that check refuses, the
-                    // values stay for the next record screen built.
+                    // the next ShowScreen, after its own leave check. That ShowScreen takes them
+                    // before the check, so a refusal drops them.
                     pendingPrefill = values;
                     ShowScreen(targetModule, targetScreen);
                 }
             };
-            if (pendingPrefill is { } carried)
+            if (carried is not null)
             {
                 // The values are cleared before use, so one set reaches exactly one screen.
                 pendingPrefill = null;
