@@ -128,6 +128,7 @@ public sealed class InvoiceAdvancesPanel : ContentView
         {
             IsVisible = false;
             offered = new();
+            shownFor = null;
             return;
         }
         var key = (c, form.RecordId ?? 0);
@@ -137,11 +138,17 @@ public sealed class InvoiceAdvancesPanel : ContentView
         shownFor = key;
         try
         {
-            // A failed request is treated as nothing on offer, so the ticks below are then all
-            // dropped and the panel still shows, with the empty-list message.
+            // A failed request leaves nothing on offer and the ticks untouched; the panel hides
+            // and the next load asks again.
             offered = ((await session.Api.GetJsonAsync($"api/v1/invoices/advances?customerId={c}&invoiceId={key.Item2}")) as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
         }
-        catch (Best.ApiClient.ApiException) { offered = new(); }
+        catch (Best.ApiClient.ApiException)
+        {
+            offered = new();
+            shownFor = null;
+            IsVisible = false;
+            return;
+        }
 
         // Ticks stay valid only among what is now on offer.
         ticked.RemoveWhere(id => !offered.Any(r => Values.Int(r, "id") == id));
