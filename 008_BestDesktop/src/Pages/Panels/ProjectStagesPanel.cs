@@ -134,8 +134,12 @@ public sealed class ProjectStagesPanel : ContentView
             if (string.IsNullOrEmpty(name)) { projectId = form.RecordId; IsVisible = projectId is not null; await LoadAsync(); return; }
             // Templates are refetched only while the panel is open and bound to a project.
             if (name != "category" || body.IsVisible is false || projectId is null) return;
-            JsonNode? found = await session.Api.GetJsonAsync($"api/v1/stage-templates?category={Values.Text(JsonNode.Parse("{\"c\":" + (form.Value("category")?.ToJsonString() ?? "\"\"") + "}"), "c")}");
-            template.Items = [.. found?.AsArray().OfType<JsonObject>().Cast<object>() ?? []];
+            try
+            {
+                JsonNode? found = await session.Api.GetJsonAsync($"api/v1/stage-templates?category={Uri.EscapeDataString(Values.Text(JsonNode.Parse("{\"c\":" + (form.Value("category")?.ToJsonString() ?? "\"\"") + "}"), "c"))}");
+                template.Items = [.. found?.AsArray().OfType<JsonObject>().Cast<object>() ?? []];
+            }
+            catch (Best.ApiClient.ApiException ex) { Say(ex.FullMessage, error: true); }
         };
     }
 
@@ -351,7 +355,7 @@ public sealed class ProjectStagesPanel : ContentView
             JsonObject holder = value is null ? [] : new JsonObject { ["c"] = value.DeepClone() };
             string category = Values.Text(holder, "c");
             // With no category the full template list is requested.
-            template.Items = [.. (await session.Api.GetJsonAsync("api/v1/stage-templates" + (category.Length > 0 ? "?category=" + category : string.Empty)) as JsonArray ?? []).OfType<JsonObject>().Cast<object>()];
+            template.Items = [.. (await session.Api.GetJsonAsync("api/v1/stage-templates" + (category.Length > 0 ? "?category=" + Uri.EscapeDataString(category) : string.Empty)) as JsonArray ?? []).OfType<JsonObject>().Cast<object>()];
         }
         catch (Best.ApiClient.ApiException ex) { Say(ex.FullMessage, error: true); }
     }
