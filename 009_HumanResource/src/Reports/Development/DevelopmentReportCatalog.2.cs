@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace HumanResource.Reports.Development;
 
 /// <summary>Development report definitions reusable by the reporting tool.</summary>
-public static class DevelopmentReportCatalog
+public static partial class DevelopmentReportCatalog
 {
     /// <summary>Development manager funnel step and count.</summary>
     public sealed record CountRow(string Step, int Plans);
