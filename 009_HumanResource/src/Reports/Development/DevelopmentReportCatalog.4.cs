@@ -250,8 +250,8 @@ public static partial class DevelopmentReportCatalog
             .Where(t => t.SupervisorEmployee!.EmployeeNo == supervisorNo);
 
         // From and To are cut to the date. The window is compared against midnight of each day.
-        if (req.From is { } f) { var d = f.Date; q = q.Where(t => t.DevelopmentPlan!.ReceivedOn >= d); }
-        if (req.To is { } to) { var d = to.Date; q = q.Where(t => t.DevelopmentPlan!.ReceivedOn <= d); }
+        if (req.From is { } f) { var d = f.Date; q = q.Where(t => t.DevelopmentPlan == null || t.DevelopmentPlan.ReceivedOn >= d); }
+        if (req.To is { } to) { var d = to.Date; q = q.Where(t => t.DevelopmentPlan == null || t.DevelopmentPlan.ReceivedOn <= d); }
 
         // One row per department to page by, then the trainees' plans by count.
         var depts = await q.Select(t => t.Department!)
@@ -791,9 +791,10 @@ public static partial class DevelopmentReportCatalog
         // the status and the dates are then applied in memory.
         var promotionIntentions = (await db.TraineePostings.AsNoTracking()
             .Include(t => t.Employee).ThenInclude(e => e!.Department)
+            .Include(t => t.PendingPromotionTitle)
             .Where(t => t.PendingPromotionTitle != null && t.PromotionStatus != null)
             .ToListAsync(ct))
-            .Where(t => req.Parameter1 is not { } status || Label(t.PromotionStatus!.Value) == status
+            .Where(t => NonEmpty(req.Parameter1) is not { } status || Label(t.PromotionStatus!.Value) == status
                         || t.PendingPromotionTitle!.Name == status)
             .Where(t => req.From is not { } f || t.PromotionStatusDate >= f)
             .Where(t => req.To is not { } to || t.PromotionStatusDate <= to)
