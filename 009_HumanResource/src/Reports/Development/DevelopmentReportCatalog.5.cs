@@ -87,6 +87,8 @@ public static partial class DevelopmentReportCatalog
 
                     var rows =
                         (await db.Delegations
+                            .Include(d => d.Lines).ThenInclude(l => l.Trainee).ThenInclude(t => t!.Employee)
+                            .Include(d => d.FromEmployee).Include(d => d.ToEmployee)
                             .Where(d => d.Status == DelegationStatus.Confirmed && d.ApprovalStep != DelegationApprovalStep.Approved
                                 && (!period || d.DateTo >= from) && d.DateFrom < toEnd)
                             .ToListAsync()).SelectMany(delegation).ToList();
@@ -268,9 +270,10 @@ public static partial class DevelopmentReportCatalog
                     var at = asAt.Date;
 
                     var positions = await db.Positions.Where(p => p.IsActive && p.Kind == PositionKind.Execution)
+                        .Include(p => p.Division).Include(p => p.Grade).Include(p => p.Department)
                         .ToListAsync();
                     var placed = visible == null ? (List<TraineePosition>?)null
-                        : await db.TraineePositions.Where(p => p.ToDate == null).ToListAsync();
+                        : await db.TraineePositions.Where(p => p.FromDate <= at && (p.ToDate == null || p.ToDate >= at)).ToListAsync();
 
                     var rows = new List<object>();
                     foreach (var p in positions)
@@ -278,16 +281,18 @@ public static partial class DevelopmentReportCatalog
                         string holder;
                         if (placed == null)
                         {
-                            holder = (await db.Trainees.Include(t => t.Employee).AsNoTracking()
-                                .FirstOrDefaultAsync(t => t.CurrentPositionId == p.Id))?.Employee?.Name ?? "";
+                            holder = string.Join(", ", await db.TraineePositions
+                                .Where(q => q.PositionId == p.Id && q.FromDate <= at && (q.ToDate == null || q.ToDate >= at))
+                                .Join(db.Trainees, a => a.TraineeId, t => (int?)t.Id, (a, t) => t.Employee!.Name)
+                                .ToListAsync());
                         }
                         else
                         {
                             // Visible trainees whose posting to that position covers `at`,
                             // each listed in its own right, never merged into one.
-                            var burden = placed.Where(q => q.ToDate == null
-                                    || (q.FromDate <= at && q.ToDate >= at))
-                                .Join(db.Trainees, a => a.TraineeId, t => (int?)t.Id, (a, t) => new { a.PositionId, a.BurdenPercent, t })
+                            var burden = placed.Where(q => q.FromDate <= at
+                                    && (q.ToDate == null || q.ToDate >= at))
+                                .Join(db.Trainees.Include(t => t.Employee), a => a.TraineeId, t => (int?)t.Id, (a, t) => new { a.PositionId, a.BurdenPercent, t })
                                 .Where(x => x.PositionId == p.Id && visible!.Contains(x.t.Id));
                             holder = string.Join(", ", burden.Select(x => x.t.Employee!.Name));
                         }
