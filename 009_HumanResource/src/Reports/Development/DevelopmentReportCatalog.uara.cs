@@ -189,7 +189,8 @@ public static partial class DevelopmentReportCatalog
             case DevelopmentReportKind.PlanApprovalSummary:
             {
                 var counts = await db.DevelopmentPlans.AsNoTracking()
-                    .Where(p => p.IsActive && traineeIds.Contains(p.TraineeId))
+                    .Where(p => p.IsActive && p.ApprovalStep != PlanApprovalStep.Approved
+                                            && traineeIds.Contains(p.TraineeId))
                     .GroupBy(p => p.ApprovalStep)
                     .Select(g => new { g.Key, Count = g.Count() })
                     .ToListAsync();
