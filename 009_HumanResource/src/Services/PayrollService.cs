@@ -195,13 +195,13 @@ public class PayrollService(IDbContextFactory<HumanResourceDbContext> factory, T
         }
 
         var eligibleIds = employees.Select(e => e.Id).ToHashSet();
-        // A line for someone no longer eligible is deleted only if it is already saved and carries
-        // no pay-head adjustment. A line holding any pay-head adjustment is kept, so its
-        // adjustments are never orphaned.
-        foreach (var old in run.Lines.Where(l => l.Id != 0 && !eligibleIds.Contains(l.EmployeeId) && l.Adjustments.All(a => a.PayHeadId == null)).ToList())
+        // A saved line for someone no longer eligible is deleted together with all of its
+        // adjustments, so none of them is orphaned.
+        foreach (var old in run.Lines.Where(l => l.Id != 0 && !eligibleIds.Contains(l.EmployeeId)).ToList())
         {
             context.PayrollAdjustments.RemoveRange(old.Adjustments);
             context.PayrollLines.Remove(old);
+            run.Lines.Remove(old);
         }
 
         // Before the totals: a fixed repayment uses up the balance, so its amount has to be known here.
