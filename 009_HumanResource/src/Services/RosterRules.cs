@@ -60,9 +60,9 @@ namespace HumanResource.Services
 			}
 
 			//..a bare "9-5" is meant as 5 in the afternoon, the way it is
-			//..read out, not as a twenty hour stretch
-			if (match.Groups["p1"].Length == 0 && match.Groups["p2"].Length == 0 &&
-			    finishes <= begins && finishes < TimeSpan.FromHours(12) && finishes + TimeSpan.FromHours(12) > begins)
+			//..read out, not as a twenty hour stretch - only where both hours fit a 12 hour clock
+			if (match.Groups["p1"].Length == 0 && match.Groups["p2"].Length == 0 && begins < TimeSpan.FromHours(13) &&
+			    finishes >= TimeSpan.FromHours(1) && finishes <= begins && finishes < TimeSpan.FromHours(12) && finishes + TimeSpan.FromHours(12) > begins)
 			{
 				finishes += TimeSpan.FromHours(12);
 			}
