@@ -719,6 +719,8 @@ public sealed class ContractingCatalog
         o["total"] = subtotal;
         // Example: a subtotal of 250000 with a 40% advance gives 100000.
         o["advanceAmount"] = Round(subtotal * Values.Number(o, "advancePercent") / 100m);
+        o["progressAmount"] = Round(subtotal * Values.Number(o, "progressPercent") / 100m);
+        o["completionAmount"] = Round(subtotal * Values.Number(o, "completionPercent") / 100m);
     }
 
     private static void EnrichInvoice(
@@ -730,15 +732,17 @@ public sealed class ContractingCatalog
 
         var gst = Values.Bool(o, "includesGst");
         // Each tax is rounded on its own before adding. Example: subtotal 1000 at 9% + 9% gives 90
-        // + 90, so the total is 1180. With GST off both taxes are 0 and the total equals the
+        // + 90, so the total is 1180. With GST off all taxes are 0 and the total equals the
         // subtotal.
         var cgst = gst ? Round(subtotal * Values.Number(o, "cgstPercent") / 100m) : 0m;
         var sgst = gst ? Round(subtotal * Values.Number(o, "sgstPercent") / 100m) : 0m;
-        var total = subtotal + cgst + sgst;
+        var igst = gst ? Round(subtotal * Values.Number(o, "igstPercent") / 100m) : 0m;
+        var total = subtotal + cgst + sgst + igst;
 
         o["subTotal"] = subtotal;
         o["cgstAmount"] = cgst;
         o["sgstAmount"] = sgst;
+        o["igstAmount"] = igst;
         o["totalAmount"] = total;
 
         var received = Values.Number(o, "amountReceived");
