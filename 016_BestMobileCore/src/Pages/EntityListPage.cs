@@ -32,7 +32,7 @@ public sealed class EntityListPage : PageBase
 	/// Null means no filter; whitespace-only text is stored as null, other text trimmed.
 	/// </summary>
 	private string search;
-	private bool loading;
+	private bool loading, reloadPending;
 	private CancellationTokenSource searchDelay;
 
 	public EntityListPage (SessionService session, EntityDef def) : base(session, $"{def.Module}  >  {def.Plural}", true, false)
@@ -190,9 +190,9 @@ public sealed class EntityListPage : PageBase
 
 	private async Task ReloadAsync ()
 	{
-		// A load already running keeps its own page, so this reload is dropped, but the pull
-		// spinner must still be cleared.
-		if (loading) { SetRefreshing(false); return; }
+		// A load already running keeps its own page, so this reload waits until it ends, but the
+		// pull spinner must still be cleared.
+		if (loading) { reloadPending = true; SetRefreshing(false); return; }
 		page = 1;
 		await LoadPageAsync(replace: true);
 		SetRefreshing(false);
@@ -227,6 +227,7 @@ public sealed class EntityListPage : PageBase
 				rows.Add(new RowVm(o, def.RowTitle(o), def.RowSubtitle(o), def.RowTrailing?.Invoke(o) ?? string.Empty));
 		}
 		finally { loading = false; busy.IsVisible = busy.IsRunning = false; ShowPlaceholders(); }
+		if (reloadPending) { reloadPending = false; page = 1; await LoadPageAsync(replace: true); }
 	}
 
 	/// <summary>
