@@ -28,8 +28,8 @@ public sealed class HomeDashboardView : ContentView
         this.open = open;
         Content = host;
         // The async lambda is awaited inside the handler, so an exception other than ApiException
-        // escapes from an async void event handler. Each Loaded event runs the load again and
-        // appends a second copy of every section to host, because nothing clears it first.
+        // escapes from an async void event handler. Each Loaded event runs the load again, and
+        // LoadAsync clears host before it appends the sections.
         Loaded += async (_, _) => await LoadAsync();
     }
 
@@ -39,6 +39,7 @@ public sealed class HomeDashboardView : ContentView
     /// </summary>
     private async Task LoadAsync()
     {
+        host.Clear();
         HomeDashboardDto dto;
         try
         {
