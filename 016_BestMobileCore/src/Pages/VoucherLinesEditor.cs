@@ -214,8 +214,11 @@ public sealed class VoucherLinesEditor : ContentView, ILinesEditor
         {
             // Setting a debit clears the credit on the same row, so a line carries at most one
             // non-zero side; a zero typed in one box leaves the other box's value alone.
-            grid.Add(Boxed(Number(row.Debit, v => { row.Debit = v; if (v != 0) row.Credit = 0; ShowTotal(); })), column++, 0);
-            grid.Add(Boxed(Number(row.Credit, v => { row.Credit = v; if (v != 0) row.Debit = 0; ShowTotal(); })), column++, 0);
+            Entry? credit = null;
+            var debit = Number(row.Debit, v => { row.Debit = v; if (v != 0) { row.Credit = 0; if (credit != null) credit.Text = string.Empty; } ShowTotal(); });
+            credit = Number(row.Credit, v => { row.Credit = v; if (v != 0) { row.Debit = 0; debit.Text = string.Empty; } ShowTotal(); });
+            grid.Add(Boxed(debit), column++, 0);
+            grid.Add(Boxed(credit), column++, 0);
         }
         else
         {
