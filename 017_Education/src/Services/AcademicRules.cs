@@ -230,6 +230,7 @@ public static class AcademicRules
             {
                 day = new StudentAttendance { StudentId = studentId, Date = date };
                 context.Attendances.Add(day);
+                marked[studentId] = day;
             }
             day.ClassId = classId;
             // The student's own section wins. The sheet's section is used only for an id that is
@@ -332,6 +333,7 @@ public static class AcademicRules
             {
                 period = new PeriodAttendance { StudentId = studentId, Date = date, PeriodNumber = periodNumber };
                 context.PeriodAttendances.Add(period);
+                marked[studentId] = period;
             }
             period.ClassId = classId;
             // As with the day sheet, the student's own section wins over the sheet's section.
