@@ -107,6 +107,23 @@ public class AcademicTests
         Assert.Equal([100m, 0m], maths);
     }
 
+    [Fact]
+    public async Task A_student_listed_twice_on_a_sheet_is_marked_once_with_the_later_line()
+    {
+        var school = await School.OpenAsync();
+        var anu = await school.StudentAsync("Anu");
+        var monday = new DateTime(2026, 7, 13);
+        await using var db = school.Open();
+
+        await AcademicRules.SaveSheetAsync(db, school.Class.Id, school.A.Id, monday,
+            [(anu.Id, AttendanceStatus.Absent, null), (anu.Id, AttendanceStatus.Present, null)], "teacher");
+        await AcademicRules.SavePeriodSheetAsync(db, school.Class.Id, school.A.Id, monday, 1, school.Maths.Id,
+            [(anu.Id, AttendanceStatus.Absent), (anu.Id, AttendanceStatus.Late)], "teacher");
+
+        Assert.Equal(AttendanceStatus.Late, (await db.PeriodAttendances.AsNoTracking().SingleAsync(a => a.StudentId == anu.Id)).Status);
+        Assert.Equal(AttendanceStatus.Present, (await db.Attendances.AsNoTracking().SingleAsync(a => a.StudentId == anu.Id)).Status);
+    }
+
     [Theory]
     [InlineData(0, "09:00", "09:45", "The class already has a period then")]
     [InlineData(1, "09:30", "10:15", "Sita is already teaching then")]
