@@ -186,6 +186,22 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task InterStateInvoiceSavedOfflineCarriesItsIgst()
+    {
+        var saved = await session.Data.SaveAsync("invoices", null, new JsonObject
+        {
+            ["projectId"] = 1, ["includesGst"] = true, ["interState"] = true,
+            ["cgstPercent"] = 0m, ["sgstPercent"] = 0m, ["igstPercent"] = 18m,
+            ["lines"] = new JsonArray { new JsonObject { ["description"] = "Plastering", ["quantity"] = 1m, ["rate"] = 1000m } },
+        });
+
+        Assert.True(saved.Queued);
+        Assert.Equal(180m, Values.Number(saved.Record, "igstAmount"));
+        Assert.Equal(1180m, Values.Number(saved.Record, "totalAmount"));
+        Assert.Equal(1180m, Values.Number(saved.Record, "amountOutstanding"));
+    }
+
+    [Fact]
     public async Task UntouchedBlankFormHasNothingUnsaved()
     {
         var form = new EntityForm(session, Def("receipts"), null);
