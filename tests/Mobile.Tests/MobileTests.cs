@@ -170,6 +170,20 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task JournalLineEmptiesTheOtherSidesBox()
+    {
+        var form = new EntityForm(session, Def("acct-journal"), null);
+        await form.EnsureLoadedAsync();
+        var lines = Tree(form).OfType<VoucherLinesEditor>().Single();
+        lines.Load([new JsonObject { ["accountHeadId"] = 4, ["credit"] = 250 }]);
+        var boxes = Tree(lines).OfType<Entry>().Where(e => e.Keyboard == Keyboard.Numeric).ToList();
+
+        boxes[0].Text = "250";
+
+        Assert.Equal(string.Empty, boxes[1].Text);
+    }
+
+    [Fact]
     public async Task PurchaseBillSavedOfflineCarriesItsTax()
     {
         var saved = await session.Data.SaveAsync("purchase-bills", null, new JsonObject
