@@ -57,8 +57,10 @@ public static class ReceivablesCsv
 
     private static string Cell(string text)
     {
-        // Formula injection guard, same as OutstandingCsv
-        if (text.Length > 0 && text[0] is '=' or '+' or '@')
+        // Formula injection guard, same as OutstandingCsv; a leading minus counts unless the cell
+        // is a number, so a negative amount stays a number.
+        if (text.Length > 0 && (text[0] is '=' or '+' or '@' || text[0] == '-'
+            && !decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _)))
         {
             // The quote prefix goes in before the quoting check below, so a guarded cell that also
             // holds a comma still ends up as one quoted field.
