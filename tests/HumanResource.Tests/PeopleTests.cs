@@ -110,6 +110,21 @@ public class PeopleTests : IAsyncLifetime
     }
 
     [Fact]
+    public void A_night_shift_and_a_shift_to_midnight_keep_their_hours_when_kept_and_read_again()
+    {
+        var roster = new WeeklyRoster
+        {
+            WeekStart = new DateTime(2025, 8, 18),
+            Lines = [new() { EmployeeId = asha.Id, Monday = "19:00 - 07:30", Tuesday = "9:00 - 24:00", Wednesday = "9am - 12am" }]
+        };
+        RosterRules.Prepare(roster);
+        Assert.Equal(42.5m, roster.Lines[0].TotalHours);
+        // The days as they are kept read back to the same hours.
+        RosterRules.Prepare(roster);
+        Assert.Equal(42.5m, roster.Lines[0].TotalHours);
+    }
+
+    [Fact]
     public async Task Documents_keep_their_file_in_the_store_and_a_new_one_supersedes_the_old()
     {
         var documents = hr.Get<EmployeeDocumentService>();
