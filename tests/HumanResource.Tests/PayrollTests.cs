@@ -151,4 +151,24 @@ public class PayrollTests : IAsyncLifetime
         var paid = await check.AllowanceClaims.SingleAsync();
         Assert.Equal((ClaimStatus.Paid, run.SerialNumber), (paid.Status, paid.PayrollRunNumber));
     }
+
+    [Fact]
+    public async Task A_regenerate_drops_the_line_of_someone_relieved_before_the_period_with_its_standing_allowance()
+    {
+        await hr.AddAsync(new PayHead { Name = "Conveyance", Kind = PayHeadKind.MonthlyAllowance, Amount = 1000m, AppliesToAll = true },
+            HumanResourceSerials.PayHeadKey, HumanResourceSerials.PayHeadPrefix);
+        var run = await Payroll.CreateRunAsync(April, April.AddDays(29));
+        Assert.Contains((await LineAsync(run.Id, ravi)).Adjustments, a => a.PayHeadId != null);
+
+        await using (var context = hr.Context())
+        {
+            var relieved = await context.Employees.SingleAsync(e => e.Id == ravi.Id);
+            relieved.RelievedDate = April.AddDays(-1);
+            relieved.IsActive = false;
+            await context.SaveChangesAsync();
+        }
+        await Payroll.GenerateAsync(run.Id);
+
+        Assert.Equal([asha.Id], (await Payroll.LoadAsync(run.Id))!.Lines.Select(l => l.EmployeeId));
+    }
 }
