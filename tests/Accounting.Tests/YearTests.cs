@@ -128,6 +128,17 @@ public class YearTests
     }
 
     [Fact]
+    public async Task A_copied_chart_keeps_its_direct_expense_accounts()
+    {
+        await using var t = await TestBooks.StartAsync();
+        var y1 = await t.YearAsync(2025);
+        await t.ChartAsync(y1);
+        var y2 = await t.YearAsync(2026, copyChartFrom: y1.Id);
+        await using var books = await t.BooksAsync(y2);
+        Assert.Equal(["5101"], await books.AccountHeads.Where(h => h.IsDirectExpense).Select(h => h.Code).ToListAsync());
+    }
+
+    [Fact]
     public async Task Carrying_forward_opens_the_next_year_with_the_closing_balances_and_the_surplus()
     {
         await using var t = await TestBooks.StartAsync();
