@@ -95,6 +95,18 @@ public sealed class ResourceTests(ServerFixture fixture)
     }
 
     [Fact]
+    public async Task A_group_cannot_be_put_inside_its_own_sub_group()
+    {
+        var client = await Server.SignedInAsync();
+        var outer = await client.CreateAsync("/api/v1/accounting/account-groups", new { code = "9801", name = "Outer" });
+        var inner = await client.CreateAsync("/api/v1/accounting/account-groups", new { code = "9802", name = "Inner", parentGroupId = outer.Id() });
+        var refused = await (await client.UpdateAsync($"/api/v1/accounting/account-groups/{outer.Id()}",
+            new { code = "9801", name = "Outer", parentGroupId = inner.Id() }, null)).JsonAsync(HttpStatusCode.BadRequest);
+        Assert.NotNull(refused["errors"]!["parentGroupId"]);
+        Assert.Null((await client.GetJsonAsync($"/api/v1/accounting/account-groups/{outer.Id()}"))["parentGroupId"]);
+    }
+
+    [Fact]
     public async Task Lists_page_with_a_capped_page_size()
     {
         var client = await Server.SignedInAsync();
