@@ -840,14 +840,17 @@ public sealed class ContractingCatalog
             form.Set("igstPercent", inter ? Default(company, "defaultIgstPercent", 18) : 0m);
         }
 
-        // An empty customer GSTIN is filled from the chosen project's customer.
-        if (form.Changed == "projectId" && form.Text("customerGstin").Length == 0
+        // An empty customer GSTIN, or another customer's (filled from the project picked before), is
+        // filled from the chosen project's customer.
+        var gstinNow = form.Text("customerGstin");
+        if (form.Changed == "projectId"
             && form.Id("projectId") is { } pid
             && (await form.All("projects")).FirstOrDefault(p => Values.Int(p, "id") == pid) is { } proj
-            && (await form.All("customers")).FirstOrDefault(c => Values.Int(c, "id") == Values.Int(proj, "customerId")) is { } cust
-            && Values.Text(cust, "gstin") is { Length: > 0 } gstin)
+            && await form.All("customers") is { } customers
+            && customers.FirstOrDefault(c => Values.Int(c, "id") == Values.Int(proj, "customerId")) is { } cust
+            && (gstinNow.Length == 0 || customers.Any(c => c != cust && Values.Text(c, "gstin") == gstinNow)))
         {
-            form.Set("customerGstin", gstin);
+            form.Set("customerGstin", Values.Text(cust, "gstin"));
         }
     }
 
