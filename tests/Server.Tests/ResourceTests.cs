@@ -51,6 +51,20 @@ public sealed class ResourceTests(ServerFixture fixture)
     }
 
     [Fact]
+    public async Task An_invoice_changed_with_several_gst_rates_and_no_lines_is_refused_as_invalid()
+    {
+        var client = await Server.SignedInAsync();
+        var customer = await client.CreateAsync("/api/v1/customers", new { name = "Ravi Builders" });
+        var project = await client.CreateAsync("/api/v1/projects", new { customerId = customer.Id(), name = "Warehouse" });
+        var invoice = await client.CreateAsync("/api/v1/invoices", new { projectId = project.Id(), includesGst = true, severalRates = true, lines = Lines });
+
+        var response = await client.UpdateAsync($"/api/v1/invoices/{invoice.Id()}",
+            new { projectId = project.Id(), includesGst = true, severalRates = true }, Api.Version(invoice));
+        var problem = await response.JsonAsync(HttpStatusCode.BadRequest);
+        Assert.Contains("Add at least one line to the invoice.", problem["errors"]!["lines"]!.AsArray().Select(e => (string)e!));
+    }
+
+    [Fact]
     public async Task Human_resource_resources_are_listed_read_created_and_updated()
     {
         var client = await Server.SignedInAsync();
