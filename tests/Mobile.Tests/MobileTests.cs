@@ -268,6 +268,28 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task InvoiceSavedWhileTheAdvancesCannotBeReadKeepsItsAdjustedAdvance()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 1, "Tower", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,
+            20000m, 0, 0, 20000m, 0, 20000m, null, true, [new DocumentLineDto(1, 1, false, "Plastering", 1, null, 20000m, 20000m)], DateTime.UtcNow, null,
+            AdjustedReceiptIds: [7]));
+        office.Advances.Add(new AdvanceReceiptDto(7, "R0007", DateTime.Today, 5000m, "ADVANCE"));
+        office.AdvancesDown = true;
+        await SignedInAsync();
+        await session.Store.UpsertServerAsync("projects", new JsonObject { ["id"] = 1, ["name"] = "Tower", ["customerId"] = 3 }, "tower");
+        var form = new EntityForm(session, Def("invoices"), 1);
+        var panel = new InvoiceAdvancesPanel(session, form);
+        await form.EnsureLoadedAsync();
+        await Until(() => Tree(panel).OfType<Label>().Any(l => l.Text?.StartsWith("Invoice total") == true));
+
+        device.NetworkAccess = NetworkAccess.None;
+        await form.SaveAsync();
+
+        var change = Assert.Single(await session.Store.ChangesAsync("invoices"));
+        Assert.Equal("[7]", change.Payload["adjustedReceiptIds"]?.ToJsonString());
+    }
+
+    [Fact]
     public async Task ReopenedInvoiceKeepsWhatWasReceivedWhenALineChangesItsTotal()
     {
         office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,

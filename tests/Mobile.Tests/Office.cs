@@ -56,7 +56,7 @@ public sealed class Office : IAsyncDisposable
         var invoices = app.MapGroup("/api/v1/invoices").RequireAuthorization();
         invoices.MapGet("/", () => new PagedResult<InvoiceDto>([.. Invoices], 1, Invoices.Count, Invoices.Count, DateTime.UtcNow));
         invoices.MapGet("/{id:int}", (int id) => Invoices.FirstOrDefault(i => i.Id == id) is { } found ? Results.Ok(found) : Results.NotFound());
-        invoices.MapGet("/advances", (int customerId) => Advances);
+        invoices.MapGet("/advances", (int customerId) => AdvancesDown ? Results.StatusCode(503) : Results.Ok(Advances));
         // The preview works the sheet out as a new invoice without GST, which nothing was received against.
         invoices.MapPost("/preview", (System.Text.Json.Nodes.JsonObject sheet) =>
         {
@@ -73,6 +73,7 @@ public sealed class Office : IAsyncDisposable
 
     public List<InvoiceDto> Invoices { get; } = [];
     public List<AdvanceReceiptDto> Advances { get; } = [];
+    public bool AdvancesDown { get; set; }
     public BankAccountRequest? BankCreated { get; private set; }
 
     public string Url => app.Urls.First();
