@@ -8,17 +8,14 @@ using Microsoft.EntityFrameworkCore;
 namespace Accounting.Services;
 
 /// <summary>
-/// The single door through which a voucher reaches the books (capstone
-/// §"The PostingService").
+/// The single door through which a voucher reaches the books.
 ///
-/// Every place in the phase that writes a voucher - the manual entry Save
-/// (this session), auto-posting from a screen such as Cash Sale or Stock
-/// Purchase (Session 3+), the receipt and payment screens (1.12), and the
-/// year-end closing (1.15) - must come through here. There is no second way to
-/// write one and no backdoor.
+/// Every place that writes a voucher - the manual entry Save, auto-posting
+/// from a screen such as Cash Sale or Stock Purchase, the receipt and payment
+/// screens, and the year-end closing - must come through here. There is no
+/// second way to write one and no backdoor.
 ///
-/// PostAsync follows the capstone's numbered recipe to the letter. Nothing
-/// about how entries are saved leaks in here: no widget state, no view model,
+/// Nothing about how entries are saved leaks in here: no widget state, no view model,
 /// no business object. The Save in a widget builds the request; this decides.
 ///
 /// Concurrency: the serial number is taken from the SerialNumbers table, whose
@@ -79,7 +76,7 @@ public class PostingService
                 // back. Any counter bump from NextAsync is undone along with the insert.
                 await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
 
-                // --- Capstone recipe step 1: check every rule, collect every
+                // --- Check every rule, collect every
                 // problem, and throw once if there are any. Nothing is saved
                 // until the list comes back empty.
                 FiscalYearInfo year = await LoadYearAsync(context, cancellationToken);
@@ -103,7 +100,7 @@ public class PostingService
                     throw new PostingException(costCentreProblems);
                 }
 
-                // --- Steps 2-6: build the header with its calculated figures
+                // --- Build the header with its calculated figures
                 // and allocate the serial number.
                 Voucher voucher = Build(request, heads);
                 (string serialColumn, string serialParameter) = AccountingSerials.For(request.Type);
@@ -111,7 +108,7 @@ public class PostingService
                 // transaction, so a rejected voucher never consumes a serial.
                 voucher.SerialNumber = await context.NextAsync(serialColumn, serialParameter);
 
-                // --- Steps 7-8: record who posts it, then save inside the
+                // --- Record who posts it, then save inside the
                 // transaction.
                 context.Vouchers.Add(voucher);
                 voucher.CreatedBy = userName;
@@ -119,7 +116,7 @@ public class PostingService
                 await context.SaveChangesAsync(cancellationToken);
                 await transaction.CommitAsync(cancellationToken);
 
-                // --- Steps 9-11: the header now carries its id and serial
+                // --- The header now carries its id and serial
                 // number - done in EF Core, the id having already come back
                 // from SaveChanges. There is no bundle to feed a form.
                 return new PostingResult(voucher.Id, voucher.SerialNumber, voucher.TotalAmount);
@@ -246,7 +243,7 @@ public class PostingService
     /// Correct a voucher's words - narration and reference number - in place.
     ///
     /// These fields are not part of the figures, so rewriting them does not
-    /// touch the amounts in the books. No posting recipe: no new number and
+    /// touch the amounts in the books. Nothing is posted: no new number and
     /// no reversal. VoucherRules.EditProblem decides whether the voucher may
     /// still be edited.
     /// </summary>
