@@ -35,7 +35,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
 
     // Fields reversals may still change on a posted voucher - status,
     // narration/reference, and the audit stamps. Amounts, voucher number
-    // and date stay locked against direct UPDATEs (Appendix C).
+    // and date stay locked against direct UPDATEs.
     private static readonly HashSet<string> ReversalMayChange = new()
     {
         nameof(Voucher.Status), nameof(Voucher.Narration), nameof(Voucher.ReferenceNo),
@@ -132,7 +132,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
             voucher.HasIndex(v => v.Date);
             voucher.HasIndex(v => new { v.Source, v.SourceRef });
             voucher.HasIndex(v => v.LegacyId);
-            // At most one reversal per original (Appendix C).
+            // At most one reversal per original.
             voucher.HasIndex(v => v.ReversalOfId).IsUnique()
                 .HasFilter("[ReversalOfId] IS NOT NULL");
 
@@ -147,7 +147,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
                 // is rejected by the database.
                 voucher.ToTable(t => t.HasCheckConstraint(
                     "CK_Voucher_TotalPositive",
-                    "[TotalAmount] > 0")); // Appendix C
+                    "[TotalAmount] > 0"));
             }
         });
 
@@ -180,7 +180,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
                 // both sides set, is rejected.
                 line.ToTable(t => t.HasCheckConstraint(
                     "CK_VoucherLine_OneSidePositive",
-                    "[Debit] >= 0 AND [Credit] >= 0 AND (([Debit] = 0 AND [Credit] > 0) OR ([Debit] > 0 AND [Credit] = 0))")); // Appendix C
+                    "[Debit] >= 0 AND [Credit] >= 0 AND (([Debit] = 0 AND [Credit] > 0) OR ([Debit] > 0 AND [Credit] = 0))"));
             }
         });
 
@@ -210,13 +210,13 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
             // The constraint is added regardless of provider and pins the table to the single row
             // with Id 1.
             year.ToTable(t => t.HasCheckConstraint(
-                "CK_FiscalYearInfo_SingleRow", "[Id] = 1")); // Appendix C
+                "CK_FiscalYearInfo_SingleRow", "[Id] = 1"));
         });
 
         modelBuilder.Entity<AuditLogEntry>(log =>
         {
             // The audit viewer's date-range filter and the per-record
-            // history (Proposal Phase 7): timeframe searches by WhenUtc,
+            // history: timeframe searches by WhenUtc,
             // "history for this voucher" by entity + key.
             log.HasIndex(a => a.WhenUtc);
             log.HasIndex(a => new { a.EntityType, a.EntityKey });
@@ -255,7 +255,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
             if (entry.State is not (EntityState.Added or EntityState.Modified or EntityState.Deleted))
                 continue;
 
-            // Voucher integrity (proposal, Phase 1): the lines are the source
+            // Voucher integrity: the lines are the source
             // of truth, the header carries the total.
             if (entry.Entity is Voucher voucher)
                 GuardVoucher(entry, voucher);
@@ -311,7 +311,7 @@ public class AccountingDbContext : DbContext, Best.Core.Entry.IEntryDbContext
     }
 
     /// <summary>
-    /// Proposal Phase 1.5: a stored voucher is locked - its updates may
+    /// A stored voucher is locked - its updates may
     /// touch only the reversal fields and deletes are refused - and a new
     /// voucher must pass the stored-voucher checks (the lines, not the
     /// header, are the source of truth).
