@@ -6,7 +6,7 @@ namespace Accounting.Data;
 /// <summary>
 /// Design-time factory so EF tooling (dotnet ef) can create the
 /// Accounting module's DbContext without running the host, independent of
-/// the startup project. Matches the Appendix B pattern.
+/// the startup project.
 /// </summary>
 public sealed class AccountingDesignTimeFactory : IDesignTimeDbContextFactory<AccountingDbContext>
 {
