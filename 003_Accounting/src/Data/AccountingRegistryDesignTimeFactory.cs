@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Design;
 
 namespace Accounting.Data;
 
-/// <summary>Design-time factory for dotnet ef (Appendix B).</summary>
+/// <summary>Design-time factory for dotnet ef.</summary>
 public sealed class AccountingRegistryDesignTimeFactory : IDesignTimeDbContextFactory<AccountingRegistryDbContext>
 {
     /// <summary>
