@@ -6,14 +6,14 @@ using Microsoft.EntityFrameworkCore;
 namespace Contracting.Data;
 
 /// <summary>
-/// Turning an express estimate into a job (spec §6.3). For a small office
+/// Turning an express estimate into a job. For a small office
 /// that only ever does quick estimates this is normally the whole life it
-/// has - the spec is explicit on the success definition: the customer, a
+/// has. On success the customer, a
 /// project and the receipts already on the estimate all live, and the
 /// estimate now marks the project it became. The printed form the customer
 /// signed does not change.
 ///
-/// Failing is equally explicit: the estimate is untouched, so the operator
+/// On failure the estimate is untouched, so the operator
 /// can look at what went wrong and press again.
 /// </summary>
 public static class ExpressConversion
@@ -56,7 +56,7 @@ public static class ExpressConversion
             return ExpressConversionResult.Fail("Pick the project's category (Construction, Interior or Exterior).");
 
         // The serial counters shared with the original entry screens
-        // (spec §4.6) can lose a race. Each attempt gets its own context, so
+        // can lose a race. Each attempt gets its own context, so
         // a clash means a freshly minted serial - retry a few times before
         // giving up.
         for (var attempt = 1; ; attempt++)
