@@ -37,7 +37,7 @@ public sealed class ServerSyncLocalSafety : ISyncLocalSafety
 
         // Missing or locked databases are recorded per database rather than
         // thrown (see CreateBackupAsync); a sync's "made a restore point" claim
-        // is only true if the archive is actually complete (#941).
+        // is only true if the archive is actually complete.
         DatabaseOperationResult failed = results.FirstOrDefault(r => !r.Success);
         // Any one failed database makes the whole restore point count as failed, even though the
         // archive file already exists on disk.
