@@ -22,20 +22,20 @@ namespace Best.ContractingAccounting;
 /// </summary>
 public class DayEndPostingService
 {
-    private readonly IDbContextFactory<ContractingDbContext> dca;
-    private readonly DayEndSettingsService dcb;
-    private readonly Accounting.Services.FinancialYearService dcc;
-    private readonly Accounting.Services.IFinancialYearContext dcd;
+    private readonly IDbContextFactory<ContractingDbContext> contractingFactory;
+    private readonly DayEndSettingsService settingsService;
+    private readonly Accounting.Services.FinancialYearService years;
+    private readonly Accounting.Services.IFinancialYearContext yearContext;
 
     public DayEndPostingService(IDbContextFactory<ContractingDbContext> contractingFactory,
                                 DayEndSettingsService settingsService,
                                 Accounting.Services.FinancialYearService years,
                                 Accounting.Services.IFinancialYearContext yearContext)
     {
-        this.dca = contractingFactory;
-        this.dcb = settingsService;
-        this.dcc = years;
-        this.dcd = yearContext;
+        this.contractingFactory = contractingFactory;
+        this.settingsService = settingsService;
+        this.years = years;
+        this.yearContext = yearContext;
     }
 
     /// <summary>The accounting <c>SourceRef</c> of a contracting record, for searching the books later.</summary>
@@ -44,7 +44,7 @@ public class DayEndPostingService
     /// <summary>Every day end, newest first, each carrying the vouchers it posted.</summary>
     public async Task<List<DayEnd>> ListAsync(CancellationToken cancellationToken = default)
     {
-        await using ContractingDbContext context = await dca.CreateDbContextAsync(cancellationToken);
+        await using ContractingDbContext context = await contractingFactory.CreateDbContextAsync(cancellationToken);
         return await context.DayEnds.AsNoTracking()
             .Include(d => d.Postings)
             .OrderByDescending(d => d.Date).ThenByDescending(d => d.Id)
@@ -57,7 +57,7 @@ public class DayEndPostingService
     /// </summary>
     public async Task<List<DateTime>> PendingDaysAsync(int max = 31, CancellationToken cancellationToken = default)
     {
-        await using ContractingDbContext context = await dca.CreateDbContextAsync(cancellationToken);
+        await using ContractingDbContext context = await contractingFactory.CreateDbContextAsync(cancellationToken);
         var posted = await context.DayEnds.AsNoTracking()
             .Where(d => d.Status == DayEndStatus.Posted)
             .Select(d => d.Date)
@@ -93,12 +93,12 @@ public class DayEndPostingService
         // The time is dropped so the equality check on DayEnd.Date and the half-open range in
         // EntriesAsync both work on whole days.
         date = date.Date;
-        await using ContractingDbContext contracting = await dca.CreateDbContextAsync(cancellationToken);
+        await using ContractingDbContext contracting = await contractingFactory.CreateDbContextAsync(cancellationToken);
 
         DayEnd? posted = await contracting.DayEnds.AsNoTracking().Include(d => d.Postings)
             .FirstOrDefaultAsync(d => d.Date == date && d.Status == DayEndStatus.Posted, cancellationToken);
 
-        DayEndSettings settings = await dcb.GetAsync(cancellationToken);
+        DayEndSettings settings = await settingsService.GetAsync(cancellationToken);
         List<Entry> entries = await EntriesAsync(contracting, date, settings, cancellationToken);
 
         var problems = new List<string>();
@@ -111,7 +111,7 @@ public class DayEndPostingService
             return new DayEndPreview(date, year?.Name, entries.Select(e => Line(e, null, settings)).ToList(), problems, Array.Empty<string>(), posted);
         }
 
-        await using AccountingDbContext acct = await dcd.CreateDbContextForAsync(year, cancellationToken);
+        await using AccountingDbContext acct = await yearContext.CreateDbContextForAsync(year, cancellationToken);
         await YearOpenProblemAsync(acct, year, date, problems, cancellationToken);
 
         // create: false keeps the preview read-only. Heads that the post would add are listed in
@@ -134,13 +134,13 @@ public class DayEndPostingService
     public async Task<DayEndResult> PostAsync(DateTime date, string? userName = null, CancellationToken cancellationToken = default)
     {
         date = date.Date;
-        await using ContractingDbContext contracting = await dca.CreateDbContextAsync(cancellationToken);
+        await using ContractingDbContext contracting = await contractingFactory.CreateDbContextAsync(cancellationToken);
         if (await contracting.DayEnds.AnyAsync(d => d.Date == date && d.Status == DayEndStatus.Posted, cancellationToken))
         {
             throw new DayEndException($"{date:dd-MMM-yyyy} is already posted.");
         }
 
-        DayEndSettings settings = await dcb.GetAsync(cancellationToken);
+        DayEndSettings settings = await settingsService.GetAsync(cancellationToken);
         List<Entry> entries = await EntriesAsync(contracting, date, settings, cancellationToken);
         if (entries.Count == 0)
         {
@@ -151,7 +151,7 @@ public class DayEndPostingService
         FinancialYear year = await YearForAsync(date, problems, cancellationToken)
             ?? throw new DayEndException(string.Join(" ", problems));
         Accounts accounts;
-        await using (AccountingDbContext acct = await dcd.CreateDbContextForAsync(year, cancellationToken))
+        await using (AccountingDbContext acct = await yearContext.CreateDbContextForAsync(year, cancellationToken))
         {
             acct.UserNameProvider = () => userName;
             await YearOpenProblemAsync(acct, year, date, problems, cancellationToken);
@@ -163,7 +163,7 @@ public class DayEndPostingService
             throw new DayEndException(string.Join(" ", problems));
         }
 
-        var posting = new Accounting.Services.PostingService(new Best.Payroll.FixedYearDbContextFactory(dcd, year, userName));
+        var posting = new Accounting.Services.PostingService(new Best.Payroll.FixedYearDbContextFactory(yearContext, year, userName));
         var made = new List<DayEndPosting>();
         foreach (Entry entry in entries)
         {
@@ -251,7 +251,7 @@ public class DayEndPostingService
             throw new DayEndException("Say why the day is being reopened.");
         }
 
-        await using ContractingDbContext contracting = await dca.CreateDbContextAsync(cancellationToken);
+        await using ContractingDbContext contracting = await contractingFactory.CreateDbContextAsync(cancellationToken);
         DayEnd dayEnd = await contracting.DayEnds.Include(d => d.Postings).FirstOrDefaultAsync(d => d.Id == dayEndId, cancellationToken)
             ?? throw new DayEndException("The day end does not exist.");
         if (dayEnd.Status != DayEndStatus.Posted)
@@ -262,13 +262,13 @@ public class DayEndPostingService
         // The year is looked up by the name saved on the day end, not by the date. That way the
         // reversals go to the same books the vouchers were posted in, even if year boundaries have
         // changed since. The true argument also brings back years the plain listing leaves out.
-        FinancialYear year = (await dcc.ListAsync(true, cancellationToken))
+        FinancialYear year = (await years.ListAsync(true, cancellationToken))
             .FirstOrDefault(y => string.Equals(y.Name, dayEnd.YearName, StringComparison.OrdinalIgnoreCase))
             ?? throw new DayEndException($"The financial year {dayEnd.YearName} of {dayEnd.Date:dd-MMM-yyyy} no longer exists.");
 
         // The posting service is tied to that one year, so every reversal lands in the books that
         // hold the original vouchers.
-        var posting = new Accounting.Services.PostingService(new Best.Payroll.FixedYearDbContextFactory(dcd, year, userName));
+        var posting = new Accounting.Services.PostingService(new Best.Payroll.FixedYearDbContextFactory(yearContext, year, userName));
         var words = Trim($"Day end {dayEnd.Date:dd-MMM-yyyy} reopened: {reason.Trim()}", 500);
 
         // Postings are reversed in id order, which is the order they were posted. Each one is
@@ -280,7 +280,7 @@ public class DayEndPostingService
             // A record saying "posted" is not proof the voucher still stands: a reversal whose marking was
             // cut off has left it posted while the books have reversed it. What is still standing is
             // reversed; what is already reversed is only marked.
-            await using AccountingDbContext books = await dcd.CreateDbContextForAsync(year, cancellationToken);
+            await using AccountingDbContext books = await yearContext.CreateDbContextForAsync(year, cancellationToken);
             Voucher? already = await books.Vouchers.AsNoTracking().FirstOrDefaultAsync(v => v.Id == record.VoucherId, cancellationToken);
             if (already == null || already.Status == VoucherStatus.Reversed)
             {
@@ -389,7 +389,7 @@ public class DayEndPostingService
     {
         // The year is chosen by whether it contains the date, not by the year currently selected
         // on screen. If more than one contains it, the first listed wins.
-        FinancialYear? year = (await dcc.ListAsync(cancellationToken: cancellationToken)).FirstOrDefault(y => y.Contains(date));
+        FinancialYear? year = (await years.ListAsync(cancellationToken: cancellationToken)).FirstOrDefault(y => y.Contains(date));
         if (year == null)
         {
             problems.Add($"No financial year contains {date:dd-MMM-yyyy}. Create it under Administration > Financial Years.");
