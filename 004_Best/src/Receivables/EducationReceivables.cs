@@ -16,13 +16,13 @@ namespace Best.Receivables;
 /// </summary>
 public sealed class EducationReceivables(IDbContextFactory<EducationDbContext> factory) : IReceivableSource
 {
-    private readonly IDbContextFactory<EducationDbContext> cxo = factory;
+    private readonly IDbContextFactory<EducationDbContext> factory = factory;
 
     public string Module => "Education";
 
     public async Task<List<ReceivableItem>> OwedAsync(DateTime asOn, CancellationToken cancellationToken = default)
     {
-        await using EducationDbContext db = await cxo.CreateDbContextAsync(cancellationToken);
+        await using EducationDbContext db = await factory.CreateDbContextAsync(cancellationToken);
 
         // The cutoff is midnight after asOn, so everything dated on asOn at any time of day is
         // included; a strict less-than keeps the next day out.
