@@ -10,13 +10,13 @@ namespace Best.Receivables;
 /// everything else is on account, less returns and collections.</summary>
 public sealed class PointOfSaleReceivables(IDbContextFactory<PointOfSaleDbContext> factory) : IReceivableSource
 {
-    private readonly IDbContextFactory<PointOfSaleDbContext> cxn = factory;
+    private readonly IDbContextFactory<PointOfSaleDbContext> factory = factory;
 
     public string Module => "Point Of Sale";
 
     public async Task<List<ReceivableItem>> OwedAsync(DateTime asOn, CancellationToken cancellationToken = default)
     {
-        await using var db = await cxn.CreateDbContextAsync(cancellationToken);
+        await using var db = await factory.CreateDbContextAsync(cancellationToken);
 
         // Exclusive upper bound one day past asOn keeps every document timed on asOn itself; for
         // asOn 5 March 14:30 the cut-off is 6 March 00:00.
