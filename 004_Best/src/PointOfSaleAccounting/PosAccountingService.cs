@@ -312,8 +312,8 @@ public partial class PosAccountingService(
     private static async Task<AccountHead> ResolveHeadAsync(AccountingDbContext acct, string code,
         Dictionary<string, AccountType> roles, string what, FinancialYear year, List<string> created, CancellationToken cancellationToken)
     {
-        var house = await acct.AccountHeads.Include(h => h.Group).FirstOrDefaultAsync(h => h.Code == code, cancellationToken);
-        if (house is null)
+        var head = await acct.AccountHeads.Include(h => h.Group).FirstOrDefaultAsync(h => h.Code == code, cancellationToken);
+        if (head is null)
         {
             var name = PosSettings.DefaultNameFor(code);
             // A head is only recreated when both a default name and a role type are known for the
@@ -327,7 +327,7 @@ public partial class PosAccountingService(
             {
                 // The last argument is true only for code "5401", passing a flag that only that
                 // head gets when created.
-                house = (await ChartOfAccounts.EnsureHeadAsync(acct, code, name, type, cancellationToken, code == "5401")).Item1;
+                head = (await ChartOfAccounts.EnsureHeadAsync(acct, code, name, type, cancellationToken, code == "5401")).Item1;
             }
             catch (InvalidOperationException e)
             {
@@ -335,20 +335,20 @@ public partial class PosAccountingService(
             }
             // Each created head is listed as code, name and type label so the caller can report
             // what was added to the books.
-            created.Add($"{house.Code} - {house.Name} ({AccountTypes.Label(type)})");
+            created.Add($"{head.Code} - {head.Name} ({AccountTypes.Label(type)})");
         }
 
         // The checks apply to found and newly created heads alike; cash and bank accounts are
         // refused here because they belong on the receipt or payment side only.
-        if (house.CashBankKind != CashBankKind.None)
+        if (head.CashBankKind != CashBankKind.None)
         {
-            throw new PosPostingException($"{what}: the account {house.Display} is a cash or bank account - choose a ledger account under POS Settings.");
+            throw new PosPostingException($"{what}: the account {head.Display} is a cash or bank account - choose a ledger account under POS Settings.");
         }
-        if (!house.IsActive)
+        if (!head.IsActive)
         {
-            throw new PosPostingException($"{what}: the account {house.Display} is inactive - reactivate it or choose another under POS Settings.");
+            throw new PosPostingException($"{what}: the account {head.Display} is inactive - reactivate it or choose another under POS Settings.");
         }
-        return house;
+        return head;
     }
 
     /* The cash account of the sale's mode: the configured one where set; else
@@ -358,7 +358,7 @@ public partial class PosAccountingService(
         // Cash always uses a configured code; only a non-cash mode with no bank code set falls
         // back to searching the books.
         var code = mode == PaymentMode.Cash ? settings.CashHeadCode.Trim() : settings.BankHeadCode?.Trim();
-        AccountHead house;
+        AccountHead head;
         if (string.IsNullOrEmpty(code))
         {
             var candidates = await acct.AccountHeads.Where(h => h.CashBankKind == CashBankKind.Bank && h.IsActive).ToListAsync(cancellationToken);
@@ -370,25 +370,25 @@ public partial class PosAccountingService(
                     ? $"{what}: the books for {year.Name} have no bank account for {PosTotals.Label(mode)} - add one under Accounting > Bank Accounts."
                     : $"{what}: choose the bank account for {PosTotals.Label(mode)} under POS Settings (the books for {year.Name} have {candidates.Count}).");
             }
-            house = candidates[0];
+            head = candidates[0];
         }
         else
         {
-            house = await acct.AccountHeads.FirstOrDefaultAsync(h => h.Code == code, cancellationToken)
+            head = await acct.AccountHeads.FirstOrDefaultAsync(h => h.Code == code, cancellationToken)
                     ?? throw new PosPostingException($"{what}: the {(mode == PaymentMode.Cash ? "cash" : "bank")} account {code} (POS Settings) does not exist in the books for {year.Name}.");
         }
 
         // The configured account must be a cash or bank kind, the opposite of the ledger-line rule
         // in ResolveHeadAsync.
-        if (house.CashBankKind == CashBankKind.None)
+        if (head.CashBankKind == CashBankKind.None)
         {
-            throw new PosPostingException($"{what}: the account {house.Display} is not a cash or bank account - change it under POS Settings.");
+            throw new PosPostingException($"{what}: the account {head.Display} is not a cash or bank account - change it under POS Settings.");
         }
-        if (!house.IsActive)
+        if (!head.IsActive)
         {
-            throw new PosPostingException($"{what}: the account {house.Display} is inactive.");
+            throw new PosPostingException($"{what}: the account {head.Display} is inactive.");
         }
-        return house;
+        return head;
     }
 
     /// <summary>
