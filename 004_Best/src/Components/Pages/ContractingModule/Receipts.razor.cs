@@ -40,7 +40,7 @@ public partial class Receipts : EntryPage<Receipt, ContractingDbContext>
     /// Each pair links a validation field name to the input selector on this page; the selectors
     /// must match the InputIds in the markup.
     /// </summary>
-    private static readonly (string Bag, string Selector)[] ValidatedFields =
+    private static readonly (string Field, string Selector)[] ValidatedFields =
         [("ProjectId", "#receiptProjectInput"), ("Amount", "#receiptAmountInput")];
 
     [Inject] private NavigationManager Navigation { get; set; } = null!;
