@@ -156,9 +156,9 @@ public static class Aging
         // These limits must match the ones Compute uses, or a caller's label would differ from
         // where the amount was counted.
         if (ageDays <= 30) return "0-30";
-        if (ageDays <= 60) return "31-60";
-        if (ageDays <= 90) return "61-90";
-        if (ageDays <= 180) return "91-180";
+        if (ageDays <= Bucket31To60MaxDays) return "31-60";
+        if (ageDays <= Bucket61To90MaxDays) return "61-90";
+        if (ageDays <= Bucket91To180MaxDays) return "91-180";
         return "180+";
     }
 }
