@@ -92,10 +92,9 @@ public static class BestDatabase
 
         // The lookup order is name, then alternativeName, then throw. A connection string set to
         // empty under name is still returned as found.
-        string specific = configuration.GetConnectionString(name)
+        return configuration.GetConnectionString(name)
             ?? (alternativeName is not null ? configuration.GetConnectionString(alternativeName) : null)
             ?? throw new InvalidOperationException($"Connection string '{name}' not found.");
-        return specific;
     }
 
     /// <summary>
