@@ -55,8 +55,7 @@ public class Program
         ClientBrand.BandImagePath = overlay.FilePath("brandband.png");
         ClientBrand.BandColor = overlay.BrandColor;
 
-        var args2 = args;
-        var app = BestApp.Create(args2, new AppBranding
+        var app = BestApp.Create(args, new AppBranding
         {
             Name = "Best",
             HelpUrl = BestEdition.HelpPageForThisBuild,
