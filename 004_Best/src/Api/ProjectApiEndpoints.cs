@@ -121,7 +121,7 @@ public static class ProjectApiEndpoints
                     // Empty uploads and anything over 10 MB (10 × 1024 × 1024 = 10,485,760 bytes)
                     // are refused before a context is opened, so oversized files never reach the
                     // store.
-                    if (file.Length == 0 || file.Length > 10 * 1024 * 1024)
+                    if (file.Length == 0 || file.Length > PurchaseBillDocumentStore.MaxBytes)
                         return Results.ValidationProblem(new Dictionary<string, string[]>
                         {
                             ["file"] = ["The scan must be a PDF or picture of at most 10 MB."],
