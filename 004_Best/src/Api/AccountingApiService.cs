@@ -888,8 +888,8 @@ public sealed class AccountingApiService
         // lines carry their own debit and credit.
         VoucherRequest request = type switch
         {
-            VoucherType.Receipt => VoucherBuilder.Receipt(date, r.SettlementHeadId.Value, rows.Select(l => (l.AccountHeadId, l.Amount, Clean(l.Narration), (int?)l.CostCentreId)), narration, refNo, centre),
-            VoucherType.Payment => VoucherBuilder.Payment(date, r.SettlementHeadId.Value, rows.Select(l => (l.AccountHeadId, l.Amount, Clean(l.Narration), (int?)l.CostCentreId)), narration, refNo, centre),
+            VoucherType.Receipt => VoucherBuilder.Receipt(date, r.SettlementHeadId.Value, rows.Select(l => (l.AccountHeadId, l.Amount, Clean(l.Narration), l.CostCentreId)), narration, refNo, centre),
+            VoucherType.Payment => VoucherBuilder.Payment(date, r.SettlementHeadId.Value, rows.Select(l => (l.AccountHeadId, l.Amount, Clean(l.Narration), l.CostCentreId)), narration, refNo, centre),
             VoucherType.Contra => VoucherBuilder.Contra(date, r.SettlementHeadId.Value, r.CounterHeadId.Value, r.Amount, narration, refNo, centre),
             _ => VoucherBuilder.Journal(date, rows.Select(l => new VoucherLineRequest(l.AccountHeadId, l.Debit, l.Credit, Clean(l.Narration), l.CostCentreId)), narration, refNo, centre),
         };
