@@ -799,12 +799,12 @@ public sealed class LegacyImportService
         // Also counts openings on other heads, not cash or bank, so the fund balances the whole
         // opening trial balance.
         netOthers += existing.Where(o => o.AccountHeadId != fund.Id && wanted.All(w => w.HeadId != o.AccountHeadId)).Sum(o => o.Debit - o.Credit);
-        var have2 = existing.FirstOrDefault(o => o.AccountHeadId == fund.Id);
-        var netFund = have2 is null ? 0m : have2.Debit - have2.Credit;
+        var fundOpening = existing.FirstOrDefault(o => o.AccountHeadId == fund.Id);
+        var netFund = fundOpening is null ? 0m : fundOpening.Debit - fundOpening.Credit;
         // The fund takes the negative of the rest; for example cash 500 debit and bank 1,200 debit
         // give a fund opening of 1,700 credit.
         var needed = -netOthers;
-        if (have2 is null)
+        if (fundOpening is null)
         {
             if (needed != 0m)
             {
@@ -812,11 +812,11 @@ public sealed class LegacyImportService
                 written++;
             }
         }
-        else if (netFund != needed && have2.Source == OpeningBalanceSource.Import)
+        else if (netFund != needed && fundOpening.Source == OpeningBalanceSource.Import)
         {
             // A previous run of this import wrote it: refresh, so a re-run over fixed rows converges.
-            have2.Debit = needed > 0m ? needed : 0m;
-            have2.Credit = needed < 0m ? -needed : 0m;
+            fundOpening.Debit = needed > 0m ? needed : 0m;
+            fundOpening.Credit = needed < 0m ? -needed : 0m;
             written++;
         }
         else if (netFund != needed)
