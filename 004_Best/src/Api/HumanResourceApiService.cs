@@ -132,8 +132,8 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         // The stored resource name carries the "hr-" prefix. It must match what AddAsync writes,
         // or replays are never found.
         string opened = $"hr-{resource}";
-        await using ContractingDbContext rekod = await _keys.CreateDbContextAsync();
-        string? serial = await rekod.ApiCreations.Where(c => c.Key == trimmed && c.Resource == opened)
+        await using ContractingDbContext keyContext = await _keys.CreateDbContextAsync();
+        string? serial = await keyContext.ApiCreations.Where(c => c.Key == trimmed && c.Resource == opened)
             .Select(c => c.SerialNumber)
             .FirstOrDefaultAsync();
         // A missing key row means this key was never used for this resource, and the create goes
@@ -177,8 +177,8 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         if (key is not null && _keys is not null)
             try
             {
-                await using ContractingDbContext rekod = await _keys.CreateDbContextAsync();
-                rekod.ApiCreations.Add(new Contracting.Models.ApiCreation
+                await using ContractingDbContext keyContext = await _keys.CreateDbContextAsync();
+                keyContext.ApiCreations.Add(new Contracting.Models.ApiCreation
                 {
                     Key = key,
                     Resource = $"hr-{resource}",
@@ -186,7 +186,7 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
                     CreatedUtc = DateTime.UtcNow,
                     ClientAddress = _call?.ClientAddress
                 });
-                await rekod.SaveChangesAsync();
+                await keyContext.SaveChangesAsync();
             }
             catch (DbUpdateException)
             {
