@@ -131,9 +131,9 @@ public sealed class HumanResourceApiService(IDbContextFactory<HumanResourceDbCon
         string trimmed = key.Trim();
         // The stored resource name carries the "hr-" prefix. It must match what AddAsync writes,
         // or replays are never found.
-        string opened = $"hr-{resource}";
+        string storedResource = $"hr-{resource}";
         await using ContractingDbContext keyContext = await _keys.CreateDbContextAsync();
-        string? serial = await keyContext.ApiCreations.Where(c => c.Key == trimmed && c.Resource == opened)
+        string? serial = await keyContext.ApiCreations.Where(c => c.Key == trimmed && c.Resource == storedResource)
             .Select(c => c.SerialNumber)
             .FirstOrDefaultAsync();
         // A missing key row means this key was never used for this resource, and the create goes
