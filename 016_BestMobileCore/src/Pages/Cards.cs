@@ -86,7 +86,7 @@ public sealed class CardGrid : ContentView
         // Columns are counted as if each card needed MinWidth plus one gap, with one gap added
         // back because n cards have only n − 1 gaps between them. For example, a width of 880
         // gives (880 + 16) / 236, which floors to 3 columns; at least one column is always kept.
-        var n = Math.Max(1, (int)Math.Floor((width + Gap) / (MinWidth + 16)));
+        var n = Math.Max(1, (int)Math.Floor((width + Gap) / (MinWidth + Gap)));
         // Cards are only re-placed when the column count changes, so a resize within the same
         // count leaves the grid as it is.
         if (n == columns)
