@@ -278,7 +278,7 @@ public sealed class DesktopShellPage : PageBase
         bool pinned = pins.IsPinned(id);
         // Nine is the cap, matching the single digits 1-9. A pin that is already set still counts
         // as not full, so it can always be removed.
-        bool full = !pinned && pins.All.Count >= 9;
+        bool full = !pinned && pins.All.Count >= PinnedScreens.Most;
         var pin = new Label
         {
             Text = pinned ? "\uE841" : "\uE718",
