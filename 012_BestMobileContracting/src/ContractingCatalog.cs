@@ -77,7 +77,7 @@ public sealed class ContractingCatalog
                     && find("projects", p) is { } project
                     && Is(project, "customerId", c)),
             [
-                new("Date", r => D(r, "receiptDate"), Width: 100),
+                new("Date", r => DateText(r, "receiptDate"), Width: 100),
                 new("Receipt No", r => Values.Text(r, "serialNumber"), Width: 100),
                 new("Project", r => Values.Text(r, "projectName") is { Length: > 0 } p ? p : "(direct)", Width: 180),
                 new("Proposal", r => Values.Text(r, "proposalSerial"), Width: 90),
@@ -89,7 +89,7 @@ public sealed class ContractingCatalog
             "Direct Purchases", "expenses",
             (c, e, _) => Values.Text(e, "expenseType") == "DirectPurchase" && Is(e, "customerId", c),
             [
-                new("Date", e => D(e, "expenseDate"), Width: 100),
+                new("Date", e => DateText(e, "expenseDate"), Width: 100),
                 new("Expense No", e => Values.Text(e, "serialNumber"), Width: 100),
                 new("Category", e => Values.Text(e, "category"), Width: 110),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
@@ -105,7 +105,7 @@ public sealed class ContractingCatalog
             "Purchase Bills", "purchase-bills",
             (s, b, _) => Is(b, "supplierId", s),
             [
-                new("Date", b => D(b, "billDate"), Width: 100),
+                new("Date", b => DateText(b, "billDate"), Width: 100),
                 new("Bill No", b => Values.Text(b, "billNumber"), Width: 110),
                 new("Project", b => Values.Text(b, "projectName"), Width: 200),
                 new("Amount", M, Right: true, Width: 110),
@@ -115,7 +115,7 @@ public sealed class ContractingCatalog
             "Payments Made", "expenses",
             (s, e, _) => Values.Text(e, "expenseType") == "SupplierPayment" && Is(e, "supplierId", s),
             [
-                new("Date", e => D(e, "expenseDate"), Width: 100),
+                new("Date", e => DateText(e, "expenseDate"), Width: 100),
                 new("Expense No", e => Values.Text(e, "serialNumber"), Width: 100),
                 new("Against Bill", e => Values.Text(e, "purchaseBillSerial"), Width: 100),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
@@ -130,7 +130,7 @@ public sealed class ContractingCatalog
             "Purchase Bills", "purchase-bills",
             (p, b, _) => Is(b, "projectId", p),
             [
-                new("Date", b => D(b, "billDate"), Width: 100),
+                new("Date", b => DateText(b, "billDate"), Width: 100),
                 new("Bill No", b => Values.Text(b, "billNumber"), Width: 110),
                 new("Supplier", b => Values.Text(b, "supplierName"), Width: 200),
                 new("Amount", M, Right: true, Width: 110),
@@ -140,7 +140,7 @@ public sealed class ContractingCatalog
             "Paid Expenses", "expenses",
             (p, e, _) => Is(e, "projectId", p),
             [
-                new("Date", e => D(e, "expenseDate"), Width: 100),
+                new("Date", e => DateText(e, "expenseDate"), Width: 100),
                 new("Category", e => Values.Text(e, "category"), Width: 110),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
                 new("Paid To", e => Values.Text(e, "paidTo"), Width: 150),
@@ -151,7 +151,7 @@ public sealed class ContractingCatalog
             "Receipts", "receipts",
             (p, r, _) => Is(r, "projectId", p),
             [
-                new("Date", r => D(r, "receiptDate"), Width: 100),
+                new("Date", r => DateText(r, "receiptDate"), Width: 100),
                 new("Receipt No", r => Values.Text(r, "serialNumber"), Width: 100),
                 new("Invoice", r => Values.Text(r, "invoiceSerial"), Width: 100),
                 new("Towards", r => Values.Text(r, "remarks"), Width: 200),
@@ -163,7 +163,7 @@ public sealed class ContractingCatalog
     /// <summary>
     /// Values that are not dates are shown as their raw text.
     /// </summary>
-    private static string D(JsonObject o, string name) =>
+    private static string DateText(JsonObject o, string name) =>
         o[name] is JsonValue v && v.TryGetValue(out DateTime d)
             ? Values.ShortDate(d)
             : Values.Text(o, name);
