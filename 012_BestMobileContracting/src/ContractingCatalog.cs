@@ -82,7 +82,7 @@ public sealed class ContractingCatalog
                 new("Project", r => Values.Text(r, "projectName") is { Length: > 0 } p ? p : "(direct)", Width: 180),
                 new("Proposal", r => Values.Text(r, "proposalSerial"), Width: 90),
                 new("Towards", r => Values.Text(r, "remarks"), Width: 180),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "receiptDate", "amount"),
         new(
@@ -93,7 +93,7 @@ public sealed class ContractingCatalog
                 new("Expense No", e => Values.Text(e, "serialNumber"), Width: 100),
                 new("Category", e => Values.Text(e, "category"), Width: 110),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "expenseDate", "amount"),
     ];
@@ -108,7 +108,7 @@ public sealed class ContractingCatalog
                 new("Date", b => DateText(b, "billDate"), Width: 100),
                 new("Bill No", b => Values.Text(b, "billNumber"), Width: 110),
                 new("Project", b => Values.Text(b, "projectName"), Width: 200),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "billDate", "amount"),
         new(
@@ -119,7 +119,7 @@ public sealed class ContractingCatalog
                 new("Expense No", e => Values.Text(e, "serialNumber"), Width: 100),
                 new("Against Bill", e => Values.Text(e, "purchaseBillSerial"), Width: 100),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "expenseDate", "amount"),
     ];
@@ -133,7 +133,7 @@ public sealed class ContractingCatalog
                 new("Date", b => DateText(b, "billDate"), Width: 100),
                 new("Bill No", b => Values.Text(b, "billNumber"), Width: 110),
                 new("Supplier", b => Values.Text(b, "supplierName"), Width: 200),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "billDate", "amount"),
         new(
@@ -144,7 +144,7 @@ public sealed class ContractingCatalog
                 new("Category", e => Values.Text(e, "category"), Width: 110),
                 new("Description", e => Values.Text(e, "description"), Width: 220),
                 new("Paid To", e => Values.Text(e, "paidTo"), Width: 150),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "expenseDate", "amount"),
         new(
@@ -155,7 +155,7 @@ public sealed class ContractingCatalog
                 new("Receipt No", r => Values.Text(r, "serialNumber"), Width: 100),
                 new("Invoice", r => Values.Text(r, "invoiceSerial"), Width: 100),
                 new("Towards", r => Values.Text(r, "remarks"), Width: 200),
-                new("Amount", M, Right: true, Width: 110),
+                new("Amount", AmountText, Right: true, Width: 110),
             ],
             "receiptDate", "amount"),
     ];
@@ -168,7 +168,7 @@ public sealed class ContractingCatalog
             ? Values.ShortDate(d)
             : Values.Text(o, name);
 
-    private static string M(JsonObject o) => Values.Money(Values.Number(o, "amount"));
+    private static string AmountText(JsonObject o) => Values.Money(Values.Number(o, "amount"));
 
     /// <summary>
     /// A missing id on the record never matches.
