@@ -1,6 +1,6 @@
 using Microsoft.Maui.Controls;
 using MicrosoftUi = Microsoft.UI.Xaml.Controls;
-using MicrosoftUixaml = Microsoft.UI.Xaml;
+using MicrosoftUiXaml = Microsoft.UI.Xaml;
 using System.Linq;
 using Best.Mobile.Core.Pages;
 
@@ -237,7 +237,7 @@ public sealed class TypeaheadComboBox : ContentView
         // The hooks are added once per handler change, each time onto the new native view.
         box.HandlerChanged += (_, _) =>
         {
-            if (box.Handler?.PlatformView is not MicrosoftUixaml.UIElement native) return;
+            if (box.Handler?.PlatformView is not MicrosoftUiXaml.UIElement native) return;
             // Preview, so a claimed digit never reaches the native text box: with the box
             // empty, a caller may take a digit key for itself.
             native.PreviewKeyDown += (_, e) =>
@@ -258,7 +258,7 @@ public sealed class TypeaheadComboBox : ContentView
             };
             // Registered for handled events too: the native text box marks the arrow/Esc
             // keys handled itself, so a plain listener never sees them.
-            native.AddHandler(MicrosoftUixaml.UIElement.KeyDownEvent, new MicrosoftUixaml.Input.KeyEventHandler((_, keyArgs) =>
+            native.AddHandler(MicrosoftUiXaml.UIElement.KeyDownEvent, new MicrosoftUiXaml.Input.KeyEventHandler((_, keyArgs) =>
             {
                 if (keyArgs.Key == Windows.System.VirtualKey.Down)
                 {
