@@ -87,7 +87,7 @@ namespace DesktopHost
             [nameof(IView.Focus)] = (_, view, request) =>
             {
                 if (focused != view && focused is not null) focused.IsFocused = false;
-                ((IView)(focused = (IView)view)).IsFocused = true;
+                (focused = (IView)view).IsFocused = true;
                 ((FocusRequest)request!).TrySetResult(true);
             },
             [nameof(IView.Unfocus)] = (_, view, _) => { if (focused == view) { focused = null; ((IView)view).IsFocused = false; } },
