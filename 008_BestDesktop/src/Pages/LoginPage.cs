@@ -331,7 +331,7 @@ public sealed class LoginPage : ContentPage
         }
         else
         {
-            (string.IsNullOrWhiteSpace(email.Text) ? email : string.IsNullOrEmpty(password.Text) ? password : (View)next).Focus();
+            (string.IsNullOrWhiteSpace(email.Text) ? email : string.IsNullOrEmpty(password.Text) ? password : next).Focus();
         }
     }
 
