@@ -71,6 +71,6 @@ public static class ModuleMenu
             return own.OrderBy(m => m.SortOrder).ToList();
         // Modules are put in the server's order. A key this build does not know becomes a
         // WebModule, and registered modules the menu leaves out are dropped.
-        return menu.Select(m => own.FirstOrDefault(o => string.Equals(o.Key, m.Key, StringComparison.OrdinalIgnoreCase)) ?? new WebModule(m) as IMobileModule).ToList();
+        return menu.Select(m => own.FirstOrDefault(o => string.Equals(o.Key, m.Key, StringComparison.OrdinalIgnoreCase)) ?? new WebModule(m)).ToList();
     }
 }
