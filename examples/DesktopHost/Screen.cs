@@ -1,4 +1,3 @@
-using System.Collections;
 using Microsoft.Maui.Controls.Internals;
 
 namespace DesktopHost;
@@ -191,7 +190,7 @@ public sealed class Screen
     /// <summary>A list's rows, each built from the list's template as the platform would, for the first 40.</summary>
     private List<string> Rows(ItemsView items)
     {
-        var source = (items.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? [];
+        var source = items.ItemsSource?.Cast<object>().ToList() ?? [];
         if (source.Count == 0)
             return items.EmptyView switch { string text => [text], View view => Lines(view), _ => [] };
         var lines = new List<string>();
