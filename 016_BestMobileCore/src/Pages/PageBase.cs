@@ -207,7 +207,7 @@ public abstract class PageBase : ContentPage
         statusRow.Add(bellStatus, 0, 0);
         statusRow.Add(sync, 1, 0);
 
-        var panel = new Border
+        return new Border
         {
             IsVisible = false,
             WidthRequest = DeviceInfo.Idiom == DeviceIdiom.Phone ? -1 : 380,
@@ -232,7 +232,6 @@ public abstract class PageBase : ContentPage
                 }
             }
         };
-        return panel;
     }
 
     /// <summary>Hide the bell drop-down and its outside-click overlay together (single close path for the overlay,
