@@ -145,7 +145,7 @@ public sealed class ProjectStagesPanel : ContentView
 
     private static Button Button(string text, Func<Task> click, bool primary = false)
     {
-        Button button = new()
+        return new()
         {
             Text = text, HeightRequest = 34, CornerRadius = 6, Padding = new Thickness(12, 0), FontSize = 13,
             BackgroundColor = primary ? BestTheme.Primary : Colors.Transparent,
@@ -153,7 +153,6 @@ public sealed class ProjectStagesPanel : ContentView
             BorderColor = BestTheme.Primary, BorderWidth = primary ? 0 : 1,
             Command = new Command(async () => await click()),
         };
-        return button;
     }
 
     private void Changed()
