@@ -1,6 +1,6 @@
 namespace HumanResource.Models;
 
-/// <summary>Employee employment classification (HR-1). Integer codes align with production
+/// <summary>Employee employment classification. Integer codes align with production
 /// <c>Emp.EmploymentType</c> rows (0 = Regular, 1 = Labor Contract). Do not reorder/renumber.</summary>
 public enum EmploymentType
 {
@@ -12,7 +12,7 @@ public enum EmploymentType
     LaborContract = 1,
 }
 
-/// <summary>ID card lifecycle (HR-4). Integer codes are our own (ID-card schema is greenfield).</summary>
+/// <summary>ID card lifecycle. Integer codes are our own (ID-card schema is greenfield).</summary>
 public enum IdCardStatus
 {
     /// <summary>
@@ -28,7 +28,7 @@ public enum IdCardStatus
     Returned = 5,
 }
 
-/// <summary>Why a card was deactivated (HR-4). Carries the legacy description strings —
+/// <summary>Why a card was deactivated. Carries the legacy description strings —
 /// Resigned / Damaged / Other reads the same in legacy reports.</summary>
 public enum IdCardDeactivationReason
 {
@@ -38,7 +38,7 @@ public enum IdCardDeactivationReason
     Other = 4,
 }
 
-/// <summary>The kind of employee ID card (HR-4): a full profile for a <see cref="EmploymentType.RegularEmployee">
+/// <summary>The kind of employee ID card: a full profile for a <see cref="EmploymentType.RegularEmployee">
 /// regular employee</see>, or a simple identity card for everyone else.</summary>
 public enum IdCardType
 {
@@ -79,7 +79,7 @@ public enum AssetCondition
     Lost = 3,
 }
 
-/// <summary>What an employee document scan represents (HR-3). Integer codes are our own
+/// <summary>What an employee document scan represents. Integer codes are our own
 /// (the document store is greenfield).</summary>
 public enum EmployeeDocumentType
 {
@@ -126,7 +126,7 @@ public enum SalaryPaymentMethod
     Upi = 2,
 }
 
-/// <summary>Recorded kind of a salary payment (Phase 56.129). Storage form is
+/// <summary>Recorded kind of a salary payment. Storage form is
 /// <c>ToString()</c>. Advance payments are not deducted from future payroll.</summary>
 public enum SalaryPaymentKind
 {
@@ -137,11 +137,11 @@ public enum SalaryPaymentKind
     Salary = 1,
     Advance = 2,
 
-    /// <summary>Phase 56.144 part C: a payout of festival-fund savings (bank transfer /
+    /// <summary>A payout of festival-fund savings (bank transfer /
     /// UPI). Recorded only by the festival payout batch.</summary>
     FestivalFundPayout = 3,
 
-    /// <summary>Phase 56.144 part C: a payout of monthly kitty savings (same rail).
+    /// <summary>A payout of monthly kitty savings (same rail).
     /// Recorded only by the kitty savings payout batch.</summary>
     KittySavingsPayout = 4,
 }
@@ -170,7 +170,7 @@ public enum ClaimStatus
     Paid = 4,
 }
 
-/// <summary>Leave category (HR-9). Integer codes are our own (the legacy leave schema
+/// <summary>Leave category. Integer codes are our own (the legacy leave schema
 /// is greenfield, not probed against live data).</summary>
 public enum LeaveType
 {
@@ -182,8 +182,8 @@ public enum LeaveType
     CompOff = 5,
 }
 
-/// <summary>Leave request workflow status (HR-9). Codes are our own.</summary>
-/// <remarks>A leave request is a <b>task</b> (eml 320 — "HR – Task – Cancel this task"):
+/// <summary>Leave request workflow status. Codes are our own.</summary>
+/// <remarks>A leave request is a <b>task</b> ("HR – Task – Cancel this task"):
 /// Approved / Rejected / Cancelled close it by St="Cancel" — they are terminal states
 /// like Paid, not ones that go back to sleep. HR keeps an audit-first archive onto a
 /// parallel table and deletes the cancelled item, so there is no reopen transition.
@@ -201,7 +201,7 @@ public enum LeaveStatus
     Cancelled = 4,
 }
 
-/// <summary>Monthly pay period (HR-6, phase 56.17). <see cref="Daily"/> and
+/// <summary>Monthly pay period. <see cref="Daily"/> and
 /// <see cref="Weekly"/> are retained only so historic rows still load — day/week runs
 /// were retired; payroll and leave-for-pay are month-based only.</summary>
 public enum PayPeriod
@@ -215,8 +215,8 @@ public enum PayPeriod
     Monthly = 2,
 }
 
-/// <summary>OT adjustment line classification on a payroll run (HR-12, phase 56.51 /
-/// .156). An <see cref="Earning"/> adds to gross pay (holiday OT); a <see cref="Deduction"/>
+/// <summary>OT adjustment line classification on a payroll run.
+/// An <see cref="Earning"/> adds to gross pay (holiday OT); a <see cref="Deduction"/>
 /// subtracts from it (late mark, damage charge).</summary>
 public enum PayrollAdjustmentKind
 {
@@ -224,7 +224,7 @@ public enum PayrollAdjustmentKind
     Deduction = 2,
 }
 
-/// <summary>Catalog kind of a roster pay head (phase 56.87). <see cref="AllowanceClaim"/> = a
+/// <summary>Catalog kind of a roster pay head. <see cref="AllowanceClaim"/> = a
 /// per-person claim amount typed by accounts; <see cref="MonthlyAllowance"/> = payroll NET ADDITION;
 /// <see cref="MonthlyDeduction"/> = payroll NET DEDUCTION. Integer codes align with production
 /// <c>EmpSalaryCappedAbove.Type</c> — do not reorder.</summary>
@@ -236,13 +236,13 @@ public enum PayHeadKind
     AllowanceClaim = 1,
     MonthlyAllowance = 2,
 
-    /// <summary>Phase 56.132: a monthly DEDUCTION per person per month —
+    /// <summary>A monthly DEDUCTION per person per month —
     /// payroll subtracts it as a NET DEDUCTION. Integer code matches production
     /// <c>EmpWeeklyDeductionAbove.Type = 3</c>.</summary>
     MonthlyDeduction = 3,
 }
 
-/// <summary>Audit status of a daily salary calculation (Phase 56.6.3).</summary>
+/// <summary>Audit status of a daily salary calculation.</summary>
 public enum PayrollStatus
 {
     Draft = 1,
@@ -266,8 +266,8 @@ public enum Rating
     BelowExpectation = 3,
 }
 
-/// <summary>The fixed stacked approval steps for a development plan or competency dossier
-/// (Workforce Hub phase eml 329 Part 1, Option A). <c>Planned</c> → <c>InProgress</c> is
+/// <summary>The fixed stacked approval steps for a development plan or competency dossier.
+/// <c>Planned</c> → <c>InProgress</c> is
 /// automatic on the first step; steps step forward ONE at a time in this exact order; each
 /// step needs explicit <c>Planned</c> → <c>Completed</c> to advance (never auto-completes).
 /// <c>Discontinued</c> restarts everything back to the first step.</summary>
@@ -350,11 +350,11 @@ public enum DevelopmentLookupKind
     MeetingCategory,
     ActionBy,
     ActionStatus,
-    /// <summary>Lookup bucket "33" — the board-memo TYPE list (Task #55).</summary>
+    /// <summary>Lookup bucket "33" — the board-memo TYPE list.</summary>
     MemoType,
 }
 
-/// <summary>Tax regime selection (HR-7B). Integer codes align with production
+/// <summary>Tax regime selection. Integer codes align with production
 /// <c>EmpTaxRegime.DefaultRegime/Regime</c> (1 = New, 2 = Old) — do not reorder.</summary>
 public enum TaxRegime
 {
@@ -367,10 +367,10 @@ public enum TaxRegime
     Old = 2,
 }
 
-/// <summary>Approval state of a tax declaration (HR-7B).</summary>
+/// <summary>Approval state of a tax declaration.</summary>
 public enum TaxDeclarationStatus
 {
-    /// <summary>HR is assisting an employee without their own login (Task #161) —
+    /// <summary>HR is assisting an employee without their own login —
     /// the employee confirms in person; nothing is sent to accounts yet.</summary>
     Declared = 1,
     /// <summary>
@@ -381,7 +381,7 @@ public enum TaxDeclarationStatus
     Rejected = 4,
 }
 
-/// <summary>Classification of a deduction within a tax declaration (HR-7B decision 3):
+/// <summary>Classification of a deduction within a tax declaration:
 /// drives both the capped-section (80C/80D/80CCD/NPS) vs uncapped split and the
 /// new-regime Chapter VI-A eligibility.</summary>
 public enum TaxBenefitSection
@@ -399,7 +399,7 @@ public enum TaxBenefitSection
     Other = 8,
 }
 
-/// <summary>The relieving workflow stage of an employee (HR-8, eml 115/143/144). Derived
+/// <summary>The relieving workflow stage of an employee. Derived
 /// from the legacy <c>EmpData.Users</c> columns — see <c>EmployeeService.RelievingStageOf</c>.</summary>
 public enum RelievingStatus
 {
@@ -413,8 +413,8 @@ public enum RelievingStatus
     Withdrawn = 4,
 }
 
-/// <summary>The state of an Employee Redesignation request (HR-8, Task #62/#65/#159), on
-/// the divisional model (eml 368 "HR – Task – EmpRedesignation"). Stored as
+/// <summary>The state of an Employee Redesignation request, on
+/// the divisional model ("HR – Task – EmpRedesignation"). Stored as
 /// <c>Employment.RedesignationStatus</c> (string).</summary>
 public enum RedesignationStatus
 {
@@ -427,7 +427,7 @@ public enum RedesignationStatus
     Cancelled = 4,
 }
 
-/// <summary>The promotion workflow status (HR-8, Task #19). <c>Endorsed</c> is the terminal
+/// <summary>The promotion workflow status. <c>Endorsed</c> is the terminal
 /// success state — the endorsement act moved here from confirmation on 2026-07-30;
 /// <c>Approved</c> is retained on the constant for backward compat but never entered, and
 /// <c>Completed</c>/<c>Rejected</c> stay terminal too.</summary>
@@ -452,8 +452,7 @@ public enum PromotionStatus
 
 /// <summary>Whether a promotion is an <c>Interim</c> one (a period) or a
 /// <c>Confirmation</c> of a <c>ConfirmationDue</c> probation (a confirm-or-extend decision).</summary>
-/// <remarks>Confirmed (Phase 56.166, G2) — a HR New Promotion (eml 138/331-333
-/// flow 5) has a two-choice Confirmation-or-Temporary bar that drives a Type = "Confirmation"
+/// <remarks>A HR New Promotion has a two-choice Confirmation-or-Temporary bar that drives a Type = "Confirmation"
 /// row; until now every row read back as an <b>Interim</b> promotion, the enum default. Stored
 /// as the enum name on <c>Employment.PromotionKind</c>, with a null cell reading as
 /// <c>Interim</c>, so rows already in the table need no backfill.</remarks>
