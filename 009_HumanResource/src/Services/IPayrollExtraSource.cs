@@ -1,15 +1,15 @@
 namespace HumanResource.Services;
 
 /// <summary>
-/// Phase 62 -- map-patch seam for Workforce Hub Phase eml 324 (Activities
+/// Map-patch seam for Workforce Hub (Activities
 /// <c>PE</c> entries) to be credited on <c>HrPayrollExtra</c> by the Corporate
 /// Activities module. Every Payroll rule that asks "does this person have a
 /// pending manual extra for the pay period?" does so through this seam instead
 /// of reading the table itself, so the future CA-side implementation can swap
 /// the Payroll-side <c>HrPayrollExtra</c> lookup for an Activities-side one
 /// without touching a single Payroll rule. IMPORTANT: HR Payroll does NOT yet
-/// write a single row to <c>HrPayrollExtra</c> (haematite audit, 16/09/2026:
-/// ZERO writes anywhere under <c>hr/</c>, the CA advance pay-out drop-down does
+/// write a single row to <c>HrPayrollExtra</c>
+/// (ZERO writes anywhere under <c>hr/</c>, the CA advance pay-out drop-down does
 /// not even collect the kind the rules filter on) — so every granter predicate
 /// is vacuously false until the CA granter work lands.
 /// </summary>
@@ -21,7 +21,7 @@ public interface IPayrollExtraSource
     /// period's month, not yet finalised) and AMOUNT credits (always in effect
     /// while pending), each resolved against the credited acknowledgement.
     /// Vacuous on the HR side: <c>HrPayrollExtra</c> has ZERO writer classes
-    /// in the system (haematite audit, 16/09/2026), so no pending credit can
+    /// in the system, so no pending credit can
     /// ever exist until the CA granter work lands. Keep the predicates and
     /// this seam — do NOT delete them in a dead-code sweep.
     /// </summary>
