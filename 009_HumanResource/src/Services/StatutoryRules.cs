@@ -125,17 +125,17 @@ public static class StatutoryRules
         existing.PfEstablishmentCode = Clean(settings.PfEstablishmentCode);
         existing.EsiEmployerCode = Clean(settings.EsiEmployerCode);
         // A blank head code falls back to its fixed default rather than being stored empty.
-        existing.PfPayableHeadCode = Clean(settings.PfPayableHeadCode) ?? "2203";
-        existing.EsiPayableHeadCode = Clean(settings.EsiPayableHeadCode) ?? "2204";
-        existing.EmployerContributionHeadCode = Clean(settings.EmployerContributionHeadCode) ?? "5202";
-        existing.FestivalFundHeadCode = Clean(settings.FestivalFundHeadCode) ?? "2205";
-        existing.KittySavingsHeadCode = Clean(settings.KittySavingsHeadCode) ?? "2206";
-        existing.TdsPayableHeadCode = Clean(settings.TdsPayableHeadCode) ?? "2207";
-        existing.ProfessionalTaxHeadCode = Clean(settings.ProfessionalTaxHeadCode) ?? "2208";
+        existing.PfPayableHeadCode = Clean(settings.PfPayableHeadCode) ?? StatutorySettings.DefaultPfPayableCode;
+        existing.EsiPayableHeadCode = Clean(settings.EsiPayableHeadCode) ?? StatutorySettings.DefaultEsiPayableCode;
+        existing.EmployerContributionHeadCode = Clean(settings.EmployerContributionHeadCode) ?? StatutorySettings.DefaultEmployerContributionCode;
+        existing.FestivalFundHeadCode = Clean(settings.FestivalFundHeadCode) ?? StatutorySettings.DefaultFestivalFundCode;
+        existing.KittySavingsHeadCode = Clean(settings.KittySavingsHeadCode) ?? StatutorySettings.DefaultKittySavingsCode;
+        existing.TdsPayableHeadCode = Clean(settings.TdsPayableHeadCode) ?? StatutorySettings.DefaultTdsPayableCode;
+        existing.ProfessionalTaxHeadCode = Clean(settings.ProfessionalTaxHeadCode) ?? StatutorySettings.DefaultProfessionalTaxCode;
         existing.Tan = Clean(settings.Tan)?.ToUpperInvariant();
         existing.NoticePeriodDays = settings.NoticePeriodDays;
         existing.ClaimCutOffDay = settings.ClaimCutOffDay;
-        existing.ReimbursementHeadCode = Clean(settings.ReimbursementHeadCode) ?? "5203";
+        existing.ReimbursementHeadCode = Clean(settings.ReimbursementHeadCode) ?? StatutorySettings.DefaultReimbursementCode;
         existing.OvertimeMultiplier = settings.OvertimeMultiplier;
         // Duty hours of zero or less are stored as 8, matching the fallback in OvertimeHourRate.
         existing.DutyHoursPerDay = settings.DutyHoursPerDay <= 0 ? 8m : settings.DutyHoursPerDay;
