@@ -327,7 +327,7 @@ public partial class PosAccountingService(
             {
                 // The last argument is true only for code "5401", passing a flag that only that
                 // head gets when created.
-                head = (await ChartOfAccounts.EnsureHeadAsync(acct, code, name, type, cancellationToken, code == "5401")).Item1;
+                head = (await ChartOfAccounts.EnsureHeadAsync(acct, code, name, type, cancellationToken, code == PosSettings.DefaultPurchasesCode)).Item1;
             }
             catch (InvalidOperationException e)
             {
