@@ -16,14 +16,14 @@ public partial class EduAccountingService
         bool force = false, CancellationToken cancellationToken = default)
     {
         var result = new EduSyncResult();
-        await using var pos = await _eduFactory.CreateDbContextAsync(cancellationToken);
-        EduSettings settings = await FeeRules.SettingsAsync(pos, cancellationToken);
+        await using var edu = await _eduFactory.CreateDbContextAsync(cancellationToken);
+        EduSettings settings = await FeeRules.SettingsAsync(edu, cancellationToken);
         if (!force && !settings.AutoPost) return result;
 
         string[] kinds = EduBooks.KindsOf(documentKind);
-        List<EduEntry> desired = (await EduBooks.AllEntriesAsync(pos, settings, cancellationToken))
+        List<EduEntry> desired = (await EduBooks.AllEntriesAsync(edu, settings, cancellationToken))
             .Where(e => e.SourceId == id && kinds.Contains(e.Kind)).ToList();
-        List<EduPosting> live = await pos.Postings
+        List<EduPosting> live = await edu.Postings
             .Where(p => p.SourceId == id && kinds.Contains(p.SourceKind) && p.Status == EduPostingStatus.Posted)
             .ToListAsync(cancellationToken);
         List<FinancialYear> allYears = await _years.ListAsync(cancellationToken);
@@ -32,9 +32,9 @@ public partial class EduAccountingService
             foreach (EduPosting record in live.Where(p => !desired.Any(e => e.Kind == p.SourceKind && e.Fingerprint == p.Fingerprint)))
             {
                 if (await ReversedInBooksAsync(record, allYears, cancellationToken))
-                    await pos.SaveChangesAsync(cancellationToken);
+                    await edu.SaveChangesAsync(cancellationToken);
                 else
-                    await ReverseAsync(pos, record, allYears,
+                    await ReverseAsync(edu, record, allYears,
                         desired.Any(e => e.Kind == record.SourceKind) ? "changed" : "no longer in the books' scope",
                         userName, cancellationToken);
                 result.Reversed.Add($"{EduBooks.KindLabel(record.SourceKind)} {record.SourceSerial}: voucher {record.VoucherNumber}");
@@ -42,7 +42,7 @@ public partial class EduAccountingService
             foreach (EduEntry entry in desired.Where(e => !live.Any(p => p.Status == EduPostingStatus.Posted
                          && p.SourceKind == e.Kind && p.Fingerprint == e.Fingerprint)))
             {
-                EduPosting posted = await PostAsync(pos, entry, settings, allYears, userName, result.CreatedAccounts, cancellationToken);
+                EduPosting posted = await PostAsync(edu, entry, settings, allYears, userName, result.CreatedAccounts, cancellationToken);
                 result.Posted.Add($"{EduBooks.KindLabel(entry.Kind)} {entry.Serial}: voucher {posted.VoucherNumber}");
             }
         }

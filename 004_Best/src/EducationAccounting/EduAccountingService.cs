@@ -33,10 +33,10 @@ public partial class EduAccountingService
     /// writing anything.</summary>
     public async Task<List<EduPendingItem>> PendingAsync(CancellationToken cancellationToken = default)
     {
-        await using var pos = await _eduFactory.CreateDbContextAsync(cancellationToken);
-        EduSettings settings = await FeeRules.SettingsAsync(pos, cancellationToken);
-        List<EduEntry> desired = await EduBooks.AllEntriesAsync(pos, settings, cancellationToken);
-        List<EduPosting> live = await pos.Postings.AsNoTracking().Where(p => p.Status == EduPostingStatus.Posted).ToListAsync(cancellationToken);
+        await using var edu = await _eduFactory.CreateDbContextAsync(cancellationToken);
+        EduSettings settings = await FeeRules.SettingsAsync(edu, cancellationToken);
+        List<EduEntry> desired = await EduBooks.AllEntriesAsync(edu, settings, cancellationToken);
+        List<EduPosting> live = await edu.Postings.AsNoTracking().Where(p => p.Status == EduPostingStatus.Posted).ToListAsync(cancellationToken);
         // When a document has several live postings, only the one with the highest Id is compared;
         // the older ones are neither flagged nor reversed here.
         Dictionary<(string Kind, int Id), EduPosting> posted = live.GroupBy(p => (p.SourceKind, p.SourceId)).ToDictionary(g => g.Key, g => g.OrderByDescending(p => p.Id).First());
@@ -83,11 +83,11 @@ public partial class EduAccountingService
     /// <summary>Entries made in the Accounting books for the Education documents.</summary>
     public async Task<List<EduPosting>> PostingsAsync(int max = 500, CancellationToken cancellationToken = default)
     {
-        await using var pos = await _eduFactory.CreateDbContextAsync(cancellationToken);
-        return await pos.Postings.AsNoTracking().OrderByDescending(p => p.Id).Take(max).ToListAsync(cancellationToken);
+        await using var edu = await _eduFactory.CreateDbContextAsync(cancellationToken);
+        return await edu.Postings.AsNoTracking().OrderByDescending(p => p.Id).Take(max).ToListAsync(cancellationToken);
     }
 
-    private async Task<EduPosting> PostAsync(EducationDbContext pos, EduEntry entry, EduSettings settings,
+    private async Task<EduPosting> PostAsync(EducationDbContext edu, EduEntry entry, EduSettings settings,
         IReadOnlyList<FinancialYear> allYears, string? userName, List<string> created, CancellationToken cancellationToken)
     {
         string what = EduBooks.KindLabel(entry.Kind) + " " + entry.Serial;
@@ -175,8 +175,8 @@ public partial class EduAccountingService
         };
         // The Education record is saved only after Accounting has posted, so a save failure leaves
         // a voucher in the books with no Education record, which is what the message warns about.
-        pos.Postings.Add(record);
-        try { await pos.SaveChangesAsync(cancellationToken); }
+        edu.Postings.Add(record);
+        try { await edu.SaveChangesAsync(cancellationToken); }
         catch (DbUpdateException recordException)
         {
             throw new EduPostingException($"{what}: voucher {posted.VoucherNumber} was posted in Accounting but could not be recorded in Education ({recordException.GetBaseException().Message}). Do not post again - check it under Accounting.");
@@ -184,7 +184,7 @@ public partial class EduAccountingService
         return record;
     }
 
-    private async Task ReverseAsync(EducationDbContext pos, EduPosting record, IReadOnlyList<FinancialYear> allYears,
+    private async Task ReverseAsync(EducationDbContext edu, EduPosting record, IReadOnlyList<FinancialYear> allYears,
         string reason, string? userName, CancellationToken cancellationToken)
     {
         // The year is found by the name stored at posting time, ignoring case; if that year was
@@ -208,7 +208,7 @@ public partial class EduAccountingService
         // The record is marked Reversed only after Accounting accepts the reversal.
         record.Status = EduPostingStatus.Reversed;
         record.ReversalVoucherNumber = reversed.VoucherNumber;
-        await pos.SaveChangesAsync(cancellationToken);
+        await edu.SaveChangesAsync(cancellationToken);
     }
 
     /// <summary>True when the record's voucher has been reversed in the books; marks the record
