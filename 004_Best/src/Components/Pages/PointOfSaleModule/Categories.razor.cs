@@ -164,9 +164,9 @@ public class Categories : PosEntryPage<ProductCategory>
         // Blank names skip the lookup, so an empty name is never reported as a duplicate here.
         // Excluding the entity's own Id lets an existing category be saved again under its current
         // name.
-        var disabledDupe = Entity.Name.Length > 0
+        var duplicate = Entity.Name.Length > 0
             && await context.ProductCategories.AnyAsync(c => c.Name == Entity.Name && c.Id != Entity.Id);
-        if (disabledDupe)
+        if (duplicate)
         {
             ShowError($"There is already a category named {Entity.Name}.");
             return false;
