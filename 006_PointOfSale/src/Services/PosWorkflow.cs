@@ -98,7 +98,7 @@ public static class PosWorkflow
                         && l.SupplierReturnId != back.Id)
                     .Select(l => new { l.ProductId, l.Quantity })
                     .ToListAsync();
-                var back0 = backedAlready
+                var sentBack = backedAlready
                     .GroupBy(l => l.ProductId)
                     .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
 
@@ -110,7 +110,7 @@ public static class PosWorkflow
                 {
                     // A product the inward never took in has nothing left. For example, 10 in, 4
                     // already back and 7 asked for leaves 6, so it is refused.
-                    var left = taken.GetValueOrDefault(productId) - back0.GetValueOrDefault(productId);
+                    var left = taken.GetValueOrDefault(productId) - sentBack.GetValueOrDefault(productId);
                     if (qty > left)
                         problems.Add($"{products.GetValueOrDefault(productId)?.Display ?? "A product"}: {StockLedger.Qty(qty)} returned, but inward {inward.SerialNumber} has only {StockLedger.Qty(Math.Max(0, left))} left to return.");
                 }
