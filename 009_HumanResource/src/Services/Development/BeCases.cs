@@ -82,7 +82,7 @@ public static class BeCases
                 x.Rep.Supervisor))
             .ToList();
         // Sorting once by trainee name keeps each of the three stage lists in name order.
-        var cases2 = cases.OrderBy(r => r.Trainee).ToList();
+        var sortedCases = cases.OrderBy(r => r.Trainee).ToList();
 
         // Only open follow-up actions of the BE-case kind are listed, earliest due date first,
         // under the same trainee filter.
@@ -96,9 +96,9 @@ public static class BeCases
                 a.Status == null ? null : a.Status.Name))
             .ToListAsync();
         return new Agenda(
-            cases2.Where(r => r.Stage == BeStage.Information).ToList(),
-            cases2.Where(r => r.Stage == BeStage.Action).ToList(),
-            cases2.Where(r => r.Stage == BeStage.Surveillance).ToList(),
+            sortedCases.Where(r => r.Stage == BeStage.Information).ToList(),
+            sortedCases.Where(r => r.Stage == BeStage.Action).ToList(),
+            sortedCases.Where(r => r.Stage == BeStage.Surveillance).ToList(),
             actions);
     }
 }
