@@ -573,15 +573,15 @@ namespace Best.Components.Pages.PointOfSaleModule;
 
                     // What is still left to send back on this line; a line fully returned
                     // elsewhere is skipped.
-                    var unsold = line.Quantity - back;
-                    if (unsold <= 0)
+                    var left = line.Quantity - back;
+                    if (left <= 0)
                         continue;
 
                     lines.Add(new SupplierReturnLine
                     {
                         ProductId = line.ProductId,
                         Description = line.Description ?? ProductOf(line.ProductId)?.Name,
-                        Quantity = unsold,
+                        Quantity = left,
                         Rate = line.Rate,
                         DiscountPercent = line.DiscountPercent,
                         GstPercent = line.GstPercent,
