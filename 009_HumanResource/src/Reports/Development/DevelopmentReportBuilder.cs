@@ -117,9 +117,9 @@ public static class DevelopmentReportBuilder {
         if (hasTable) {
             PageHeaderBand page = new() { Name = "pageHeaderBand1", HeightF = 20 };
             XRTable captions = new() { Name = "captionsTable", LocationF = new PointF(0, 0), WidthF = width, HeightF = 20 };
-            XRTableRow captiontable = new() { HeightF = 20 };
+            XRTableRow captionRow = new() { HeightF = 20 };
             foreach (ReportColumn c in o.Columns) {
-                captiontable.Cells.Add(new() {
+                captionRow.Cells.Add(new() {
                     Text = c.Caption,
                     WidthF = width * c.Weight / total,
                     Font = Bold,
@@ -129,7 +129,7 @@ public static class DevelopmentReportBuilder {
                     TextAlignment = c.Right ? TextAlignment.MiddleRight : TextAlignment.MiddleLeft
                 });
             }
-            captions.Rows.Add(captiontable);
+            captions.Rows.Add(captionRow);
             page.Controls.Add(captions);
             bands.Add(page);
 
