@@ -69,7 +69,7 @@ using Microsoft.AspNetCore.Authorization;
             if (loading) {
                 __builder.OpenComponent<Best.Controls.Skeleton>(12);
                 __builder.AddComponentParameter(13, "Kind", Best.Controls.Skeleton.SkeletonKind.Table);
-                __builder.AddComponentParameter(14, "Count", (int)(1));
+                __builder.AddComponentParameter(14, "Count", 1);
                 __builder.CloseComponent();
             } else {
                 __builder.OpenElement(15, "div");
