@@ -230,7 +230,7 @@ public class Transport : EduEntryPage<StudentTransport>
         // There is no FieldName here, since the text comes from the template, so sorting is turned
         // off.
         __builder2.AddAttribute(136, "CellDisplayTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellDisplayTemplateContext>)((context) => (__builder3) => {
-        __builder3.AddContent(137, ((StudentTransport)(object)context.DataItem).Student?.Display);
+        __builder3.AddContent(137, ((StudentTransport)context.DataItem).Student?.Display);
         }));
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(138, "\r\n            ");
