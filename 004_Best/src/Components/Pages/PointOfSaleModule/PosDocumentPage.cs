@@ -84,8 +84,7 @@ public abstract class PosDocumentPage<TDocument, TLine> : PosEntryPage<TDocument
     {
         // The date is today and the store is the default one. When no location is active the id is
         // 0, and no stock is read for it.
-        var entity = new TDocument { DocumentDate = Today, LocationId = DefaultLocationId };
-        return entity;
+        return new TDocument { DocumentDate = Today, LocationId = DefaultLocationId };
     }
 
     protected override async Task OnLoadedAsync(PointOfSaleDocuments context)
