@@ -96,7 +96,7 @@ public sealed partial class DemoDataSeeder
             if (eduFactory is not null)
             {
                 DateTime posToday = DateOnly.FromDateTime(time.GetLocalNow().DateTime).ToDateTime(TimeOnly.MinValue);
-                // The school itself (EducationDemoSeeder.3.cs) is written for another version of the
+                // The school itself (EducationDemoSeeder.School.cs) is written for another version of the
                 // Education model and stays out of the build (see README); the hostels go in only over
                 // a school that already has students.
                 // A database seeded before hostels existed still gets them -
