@@ -85,7 +85,7 @@ public static partial class PosBooks
 		return problems;
 	}
 
-#if OTHER_VERSION // balances kept on ledger accounts per party and collections split over bill lines: another version; the build uses PosBooks.3, .5 and .8
+#if OTHER_VERSION // balances kept on ledger accounts per party and collections split over bill lines: another version; the build uses PosBooks.BillCollections, .CustomerBalances and .SupplierBalances
 	/// <summary>Every customer's balance - their opening balance plus everything posted to them.</summary>
 	public static async Task<List<PosPartyBalance>> CustomerBalancesAsync(
 		PointOfSaleDbContext context, int? customerId = null,
@@ -256,7 +256,7 @@ public static partial class PosBooks
 	public static decimal BalanceOf(SaleBill bill, IReadOnlyDictionary<int, decimal> collectedByBill)
 		=> bill.Balance - CollectedOn(bill, collectedByBill);
 
-#if OTHER_VERSION // a cash desk over bill lines: another version; the build uses PosBooks.3 and .4
+#if OTHER_VERSION // a cash desk over bill lines: another version; the build uses PosBooks.BillCollections and .CollectionProblems
 	/// <summary>
 	/// Why a bill cannot be saved as it now stands — a cash desk cannot take back more than
 	/// what a bill still owes. Checked against the database as it stands; the bill's own

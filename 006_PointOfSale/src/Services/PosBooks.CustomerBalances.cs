@@ -70,7 +70,7 @@ public static partial class PosBooks
             .ToList();
     }
 
-#if OTHER_VERSION // salesmen kept as staff records with pictures: another version; the build uses SalesByStaffAsync (PosBooks.6)
+#if OTHER_VERSION // salesmen kept as staff records with pictures: another version; the build uses SalesByStaffAsync (PosBooks.SalesByStaff)
     /// <summary>Per-salesman summary over the range, money read from the single
     /// canonical SaleBill source. Bill TotalAmount is the impact total (cash row also
     /// +AmountReceived, credit row Amount=0). Incentive = SalesValue × % (display
