@@ -1,5 +1,0 @@
-namespace HumanResource.Reports.Development;
-
-public static partial class DevelopmentReportCatalog
-{
-}
