@@ -49,7 +49,7 @@ public sealed class Server : IAsyncDisposable
         var port = FreePort();
         var bin = AppContext.BaseDirectory;
         var configuration = new DirectoryInfo(bin).Parent!.Name;
-        var program = Path.GetFullPath(Path.Combine(bin, "../../../../../004_Best/bin", configuration, "net10.0/Best.dll"));
+        var program = Path.GetFullPath(Path.Combine(bin, "../../../../../Best/bin", configuration, "net10.0/Best.dll"));
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
         start.ArgumentList.Add(program);
         start.ArgumentList.Add("--urls");
