@@ -273,7 +273,6 @@ public class DatabaseBackupService
 
         var results = new List<DatabaseOperationResult>();
         var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        int succeeded = 0;
         try
         {
             foreach (var (displayName, resolve) in ModuleDatabases())
@@ -296,7 +295,6 @@ public class DatabaseBackupService
                     command.CommandTimeout = 300;
                     command.Parameters.AddWithValue("@path", backupFilePath);
                     await command.ExecuteNonQueryAsync();
-                    succeeded++;
                     results.Add(new DatabaseOperationResult(databaseName, true));
                 }
                 catch (Exception ex) { results.Add(new DatabaseOperationResult(displayName, false, ex.Message)); }
@@ -304,7 +302,7 @@ public class DatabaseBackupService
 
             // When every database failed, no archive is written, so nothing counts as this
             // month's backup and the error reaches the caller.
-            if (succeeded == 0)
+            if (!results.Any(r => r.Success))
                 throw new InvalidOperationException(
                     $"No database could be backed up ({string.Join("; ", results.Select(r => $"{r.DatabaseName}: {r.ErrorMessage}"))}); no backup archive was written.");
 
