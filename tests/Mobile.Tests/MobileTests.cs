@@ -45,7 +45,12 @@ public sealed class MobileTests : IAsyncLifetime
 
     private async Task SignedInAsync()
     {
+        // The sign-in's own sync starts on the thread pool and may not be running yet when the
+        // sign-in returns, so its end is awaited: then the office's records are in.
+        var synced = new TaskCompletionSource();
+        session.Synced += (_, _) => synced.TrySetResult();
         await session.SignInAsync(office.Url, "admin@example.com", "secret", true);
+        await synced.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await Settled();
     }
 
