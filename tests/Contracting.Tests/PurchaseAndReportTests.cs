@@ -88,6 +88,11 @@ public class PurchaseAndReportTests
 
         Assert.Equal([new DayBookRow(AsOn.AddDays(-5), 295, 1180, 0, 0), new DayBookRow(AsOn.AddDays(-3), 0, 0, 500, 100)], rows);
         Assert.Equal([-295m, 400m], rows.Select(r => r.NetCashFlow));
+
+        var receipt = await context.Receipts.SingleAsync();
+        receipt.ReceiptDate = receipt.ReceiptDate.AddHours(10);
+        await context.SaveChangesAsync();
+        Assert.Equal(500m, (await DayBookReport.LoadAsync(context, AsOn.AddDays(-30), AsOn.AddDays(-3))).Last().Receipts);
     }
 
     [Fact]

@@ -9,28 +9,28 @@ public static class DayBookReport
 
     public static async Task<List<DayBookRow>> LoadAsync(ContractingDbContext context, DateTime from, DateTime to)
     {
-        // Both bounds are cut to midnight before filtering.
+        // Both bounds are cut to midnight; the end is the next day's midnight, so the whole last day counts.
         DateTime start = from.Date;
-        DateTime end = to.Date;
+        DateTime end = to.Date.AddDays(1);
 
         Dictionary<DateTime, decimal> bills = await SumByDate(context.PurchaseBills
-            .Where(b => b.BillDate >= start && b.BillDate <= end)
+            .Where(b => b.BillDate >= start && b.BillDate < end)
             .GroupBy(b => b.BillDate.Date)
             .Select(g => new DaySum(g.Key, g.Sum(b => b.Amount))));
 
         Dictionary<DateTime, decimal> sales = await SumByDate(context.Invoices
-            .Where(i => i.InvoiceDate >= start && i.InvoiceDate <= end)
+            .Where(i => i.InvoiceDate >= start && i.InvoiceDate < end)
             .GroupBy(i => i.InvoiceDate.Date)
             .Select(g => new DaySum(g.Key, g.Sum(i => i.TotalAmount))));
 
         Dictionary<DateTime, decimal> receipts = await SumByDate(context.Receipts
-            .Where(r => r.ReceiptDate >= start && r.ReceiptDate <= end)
+            .Where(r => r.ReceiptDate >= start && r.ReceiptDate < end)
             .GroupBy(r => r.ReceiptDate.Date)
             .Select(g => new DaySum(g.Key, g.Sum(r => r.Amount))));
 
         // Bill-payment expenses are left out of the expense total.
         Dictionary<DateTime, decimal> expenses = await SumByDate(context.ProjectExpenses
-            .Where(e => e.ExpenseType != ExpenseType.SupplierPayment && e.ExpenseDate >= start && e.ExpenseDate <= end)
+            .Where(e => e.ExpenseType != ExpenseType.SupplierPayment && e.ExpenseDate >= start && e.ExpenseDate < end)
             .GroupBy(e => e.ExpenseDate.Date)
             .Select(g => new DaySum(g.Key, g.Sum(e => e.Amount))));
 
