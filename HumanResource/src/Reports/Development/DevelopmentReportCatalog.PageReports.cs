@@ -142,13 +142,9 @@ public static partial class DevelopmentReportCatalog
                     // The trainees whose active (not archived) plan carries the caller
                     // as supervisor or coach.
                     if (filter.AssignedTo == AssignType.Supervisor)
-                        q = q.Where(t => t.Employee!.EmployeeId == null
-                            ? t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.SupervisorId == filter.EmployeeId.Value)
-                            : t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.SupervisorId == t.Employee.EmployeeId.Value));
+                        q = q.Where(t => t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.SupervisorId == filter.EmployeeId.Value));
                     else if (filter.AssignedTo == AssignType.Coach)
-                        q = q.Where(t => t.Employee!.EmployeeId == null
-                            ? t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.CoachId == filter.EmployeeId.Value)
-                            : t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.CoachId == t.Employee.EmployeeId.Value));
+                        q = q.Where(t => t.DevelopmentPlans.Any(p => p.ArchivedAt == null && p.CoachId == filter.EmployeeId.Value));
 
                     if (period) q = q.Where(t => t.HiredOn >= from);
 
