@@ -83,6 +83,24 @@ public sealed class ResourceTests(ServerFixture fixture)
     }
 
     [Fact]
+    public async Task An_approved_leave_re_saved_shorter_or_rejected_keeps_only_the_days_it_still_holds_on_attendance()
+    {
+        var client = await Server.SignedInAsync();
+        var employee = await client.CreateAsync("/api/v1/employees", new { name = "M. Leela", payRate = 18000m });
+        var monday = new DateTime(2030, 1, 7);
+        object Leave(int days, string status) => new { employeeId = employee.Id(), fromDate = monday, toDate = monday.AddDays(days - 1), status };
+        async Task<int> DaysOnLeave() => (await client.GetJsonAsync("/api/v1/attendance?pageSize=100&search=M. Leela"))["items"]!.AsArray()
+            .Count(a => (string)a!["status"]! == "OnLeave");
+
+        var leave = await client.CreateAsync("/api/v1/leave", Leave(3, "Approved"));
+        Assert.Equal(3, await DaysOnLeave());
+        await (await client.UpdateAsync($"/api/v1/leave/{leave.Id()}", Leave(1, "Approved"), null)).JsonAsync();
+        Assert.Equal(1, await DaysOnLeave());
+        await (await client.UpdateAsync($"/api/v1/leave/{leave.Id()}", Leave(1, "Rejected"), null)).JsonAsync();
+        Assert.Equal(0, await DaysOnLeave());
+    }
+
+    [Fact]
     public async Task Accounting_masters_and_vouchers_are_kept_and_a_voucher_is_reversed()
     {
         var client = await Server.SignedInAsync();

@@ -167,14 +167,23 @@ public static class LeaveRules
     /// working day of the range becomes "on leave", and a half day becomes
     /// "half day". Days that are already on the register are updated, not
     /// doubled up; Sundays and the calendar's holidays are left out, as
-    /// everywhere else.</summary>
+    /// everywhere else. The days an earlier approval of the same leave
+    /// marked and that it no longer holds are taken off the register.</summary>
     public static async Task<int> ApplyToAttendanceAsync(
         HumanResourceDbContext context, LeaveRequest leave, string user)
     {
-        // Only approved leave touches attendance; any other status writes nothing and reports zero
-        // days.
+        // The rows this leave marked before carry its number in their note.
+        var mark = $"On leave {leave.SerialNumber} (";
+        var earlier = await context.Attendances
+            .Where(a => a.Note != null && a.Note.StartsWith(mark))
+            .ToListAsync();
+
+        // Only approved leave marks attendance; any other status clears what an earlier approval
+        // marked, writes nothing else and reports zero days.
         if (leave.Status != LeaveStatus.Approved)
         {
+            context.Attendances.RemoveRange(earlier);
+            await context.SaveChangesAsync();
             return 0;
         }
 
@@ -220,6 +229,11 @@ public static class LeaveRules
             // follow its new status.
             row.SyncSessions();
         }
+
+        // Days marked before that the leave no longer holds - outside a shorter window, or another
+        // employee's - come off.
+        context.Attendances.RemoveRange(
+            earlier.Where(a => a.EmployeeId != leave.EmployeeId || !days.Contains(a.Date.Date)));
 
         // One save covers every day, so the whole range is written together.
         await context.SaveChangesAsync();

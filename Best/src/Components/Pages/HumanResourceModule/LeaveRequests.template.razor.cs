@@ -162,18 +162,19 @@ public class LeaveRequests : HrEntryPage<LeaveRequest>
         }
     }
 
-    // Rejected or still pending is not marked anywhere - no row, and none to clear.
+    // Rejected or still pending is not marked anywhere - and the days an earlier approval marked
+    // are cleared.
     protected override async Task AfterSavedAsync(LeaveRequest entity, bool wasEditing)
     {
-        // Only Approved writes into Attendance. Pending or Rejected does not touch Attendance at
-        // all, so this path never removes marks written by an earlier approval.
-        if (entity.Status != LeaveStatus.Approved) return;
-
         await using var context = await DbFactory.CreateDbContextAsync();
         // Gets its own context. This runs after the save, so the leave row is already stored
         // before any Attendance row is written. The count it returns is the one reported to the
         // user.
         var marked = await LeaveRules.ApplyToAttendanceAsync(context, entity, SignedInUser);
+
+        // Only Approved writes into Attendance and is reported. Pending or Rejected has only had
+        // the marks of an earlier approval removed.
+        if (entity.Status != LeaveStatus.Approved) return;
 
         // Say what did NOT count - a holiday left out pays nothing, and a page that
         // said "4 days" there would be paying for them.
