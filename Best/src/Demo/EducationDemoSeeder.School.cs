@@ -360,8 +360,8 @@ public static partial class EducationDemoSeeder
 
         // Seating in the exam halls for the first day, both sessions.
         var halls = rooms.Where(r => r.IsExamHall).Select(r => r.Id).ToList();
-        // MinAsync throws if the exam has no papers, so this step relies on AddExamAsync and
-        // ExamRules having produced papers for the half-yearly.
+        // MinAsync throws if the exam has no papers, so this step relies on AddExamAsync having
+        // produced papers for the half-yearly.
         var start = (await context.ExamPapers.AsNoTracking().Where(p => p.ExamId == halfYearly.Id)
             .MinAsync(p => p.ExamDate));
         // Both sessions of the first paper day are seated in H1 (4 by 5 seats) and H2 (4 by 4
@@ -556,7 +556,8 @@ public static partial class EducationDemoSeeder
                 }, refreshed, user);
         }
 
-        /// <summary>An examination with its start date and fee.</summary>
+        /// <summary>An examination with its start date and fee, and a paper for each subject of
+        /// each class.</summary>
         async Task<Exam> AddExamAsync(string name, ExamType type, DateTime startDate, decimal fee, bool published)
         {
             var exam = new Exam
@@ -565,6 +566,24 @@ public static partial class EducationDemoSeeder
                 StartDate = startDate, FeeAmount = fee, IsPublished = published
             };
             context.Add(exam);
+            await context.SaveChangesAsync();
+            // One subject a day from the start date, Sundays skipped; classes 9 and 10 sit in the
+            // forenoon, 11 and 12 in the afternoon.
+            foreach (var cls in classes.Values)
+            {
+                var date = startDate;
+                foreach (var subject in cls.Subjects.OrderBy(s => s.SortOrder))
+                {
+                    while (date.DayOfWeek == DayOfWeek.Sunday)
+                        date = date.AddDays(1);
+                    context.Add(new ExamPaper
+                    {
+                        ExamId = exam.Id, ClassId = cls.Id, SubjectId = subject.SubjectId, ExamDate = date,
+                        Session = cls.Level <= 10 ? ExamSession.FN : ExamSession.AN
+                    });
+                    date = date.AddDays(1);
+                }
+            }
             await context.SaveChangesAsync();
             return exam;
         }
