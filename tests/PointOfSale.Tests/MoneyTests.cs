@@ -44,6 +44,19 @@ public class MoneyTests
     }
 
     [Fact]
+    public async Task What_payroll_took_from_salary_on_a_bill_settles_it_for_the_customer()
+    {
+        var (shop, credit) = await TradedAsync();
+        await using var db = shop.Open();
+        (await db.SaleBills.SingleAsync(b => b.Id == credit.Id)).RecoveredFromSalary = 300m;
+        await db.SaveChangesAsync();
+
+        // Billed 1200; settled 600 at the counter, 100 returned and 300 from salary.
+        Assert.Equal(200m, Assert.Single(await PosBooks.CustomerBalancesAsync(db)).Outstanding);
+        Assert.Equal(300m, Assert.Single(await PosBooks.BillBalancesAsync(db, shop.Customer.Id, onlyOwing: true)).Balance);
+    }
+
+    [Fact]
     public async Task A_collection_settles_a_credit_bill_and_a_payment_settles_the_supplier()
     {
         var (shop, credit) = await TradedAsync();

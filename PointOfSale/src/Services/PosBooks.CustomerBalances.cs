@@ -12,8 +12,8 @@ public static partial class PosBooks
 {
     /// <summary>Billed and settled per customer, or for a single customer
     /// id. POS <b>sale bills, sales returns and collections</b> only. A sale's cash
-    /// <c>AmountReceived</c> nets off in the same row; a return refunds its full
-    /// <c>TotalAmount</c>. Balance = amount to pay − amount received.</summary>
+    /// <c>AmountReceived</c> and what payroll recovered from salary net off in the same row; a
+    /// return refunds its full <c>TotalAmount</c>. Balance = amount to pay − amount received.</summary>
     public static async Task<List<PosPartyBalance>> CustomerBalancesAsync(
         PointOfSaleDbContext context, int? customerId = null, CancellationToken cancellationToken = default)
     {
@@ -24,7 +24,7 @@ public static partial class PosBooks
                 .Where(b => b.CustomerId != null
                     && b.PaymentMode != PaymentMode.Salary
                     && (customerId == null || b.CustomerId == customerId))
-                .Select(b => new { Id = b.CustomerId!.Value, b.TotalAmount, b.AmountReceived })
+                .Select(b => new { Id = b.CustomerId!.Value, b.TotalAmount, b.AmountReceived, b.RecoveredFromSalary })
                 .ToListAsync(cancellationToken);
 
         // Only returns kept as credit affect the balance. Returns refunded another way are left
@@ -60,11 +60,11 @@ public static partial class PosBooks
                 int cid = p.Id;
                 decimal billsTotal = bills.Where(b => b.Id == cid).Sum(b => b.TotalAmount);
                 decimal returnsTotal = returns.Where(r => r.Id == cid).Sum(r => r.TotalAmount);
-                decimal received = bills.Where(b => b.Id == cid).Sum(b => b.AmountReceived);
+                decimal received = bills.Where(b => b.Id == cid).Sum(b => b.AmountReceived + b.RecoveredFromSalary);
                 decimal paid = collections.Where(c => c.Id == cid).Sum(c => c.Amount);
-                // Returns and collections both reduce what the customer owes. Example: bills 1000
-                // with 200 received, a 100 return and a 300 collection give 1000 − 100 − 200 − 300
-                // = 400.
+                // Returns, collections and salary recoveries all reduce what the customer owes.
+                // Example: bills 1000 with 200 received, a 100 return and a 300 collection give
+                // 1000 − 100 − 200 − 300 = 400.
                 return new PosPartyBalance(p.Id, p.Name, p.Phone, billsTotal, returnsTotal + received + paid);
             })
             .ToList();
