@@ -44,7 +44,7 @@ public class MoneyTests
     }
 
     [Fact]
-    public async Task What_payroll_took_from_salary_on_a_bill_settles_it_for_the_customer()
+    public async Task What_payroll_took_from_salary_on_a_bill_settles_it_in_the_balance_and_the_statement()
     {
         var (shop, credit) = await TradedAsync();
         await using var db = shop.Open();
@@ -54,6 +54,8 @@ public class MoneyTests
         // Billed 1200; settled 600 at the counter, 100 returned and 300 from salary.
         Assert.Equal(200m, Assert.Single(await PosBooks.CustomerBalancesAsync(db)).Outstanding);
         Assert.Equal(300m, Assert.Single(await PosBooks.BillBalancesAsync(db, shop.Customer.Id, onlyOwing: true)).Balance);
+        var statement = await PosBooks.StatementAsync(db, PosPartyKind.Customer, shop.Customer.Id, Shop.Today.AddDays(-30), Shop.Today);
+        Assert.Equal((200m, "Recovered from salary"), (statement!.Closing, statement.Lines[2].What));
     }
 
     [Fact]

@@ -48,8 +48,8 @@ namespace PointOfSale.Services {
       }
 
       // "order" ranks the document type within a day (0 bill/inward, 1 return, 2
-      // collection/payment). "lane" keeps the amount received on a bill directly after that bill's
-      // own line, since both share date, order and serial.
+      // collection/payment). "lane" keeps the amount received on a bill, then what was recovered
+      // from salary, directly after that bill's own line, since all share date, order and serial.
       var raw = new List<(DateTime date, int order, string serial, int lane, string narration, decimal debit, decimal credit)>();
 
       if (kind == PosPartyKind.Customer) {
@@ -57,7 +57,7 @@ namespace PointOfSale.Services {
 
         var bills = await context.SaleBills
           .AsNoTracking().Where(b => b.CustomerId == partyId && b.PaymentMode != PaymentMode.Salary && b.DocumentDate < next)
-          .Select(b => new { b.SerialNumber, b.DocumentDate, b.TotalAmount, b.AmountReceived, b.PaymentMode })
+          .Select(b => new { b.SerialNumber, b.DocumentDate, b.TotalAmount, b.AmountReceived, b.RecoveredFromSalary, b.PaymentMode })
           .ToListAsync(cancellationToken);
 
         foreach (var b in bills) {
@@ -69,6 +69,10 @@ namespace PointOfSale.Services {
           // received add no empty line.
           if (b.AmountReceived > 0m)
             raw.Add((b.DocumentDate.Date, 0, b.SerialNumber, 1, "Received on the bill (" + PosTotals.Label(b.PaymentMode) + ")", 0m, b.AmountReceived));
+
+          // What payroll took from salary for the bill settles it the same way.
+          if (b.RecoveredFromSalary > 0m)
+            raw.Add((b.DocumentDate.Date, 0, b.SerialNumber, 2, "Recovered from salary", 0m, b.RecoveredFromSalary));
         }
 
         // ... what was taken back ... (a return for money moves nothing - it is the same as any other collection)
