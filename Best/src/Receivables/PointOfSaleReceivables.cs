@@ -29,7 +29,7 @@ public sealed class PointOfSaleReceivables(IDbContextFactory<PointOfSaleDbContex
                 CustomerId = b.CustomerId!.Value,
                 b.DocumentDate,
                 Total = b.TotalAmount,
-                Received = b.AmountReceived
+                Received = b.AmountReceived + b.RecoveredFromSalary
             })
             .ToListAsync(cancellationToken);
         // Returns and collections are loaded once for all customers and filtered per group in
@@ -47,8 +47,8 @@ public sealed class PointOfSaleReceivables(IDbContextFactory<PointOfSaleDbContex
         return bills.GroupBy(b => b.CustomerId)
             .Select(group =>
             {
-                // Amounts paid at the bill are receipts against that bill, so a part-paid bill
-                // ages only on what is left.
+                // Amounts paid at the bill or recovered from salary for it are receipts against that
+                // bill, so a part-paid bill ages only on what is left.
                 var receipts = group.Where(b => b.Received > 0).Select(b => new AgingReceipt(b.Id, b.DocumentDate, b.Received))
                     .Concat(returns.Where(r => r.CustomerId == group.Key).Select(r => new AgingReceipt(null, r.DocumentDate, r.Total)))
                     .Concat(collections.Where(c => c.CustomerId == group.Key).Select(c => new AgingReceipt(c.SaleBillId, c.DocumentDate, c.Amount)));
