@@ -127,6 +127,29 @@ public sealed class ResourceTests(ServerFixture fixture)
     }
 
     [Fact]
+    public async Task A_voucher_is_reached_only_under_its_own_kind_of_route()
+    {
+        var client = await Server.SignedInAsync();
+        var heads = (await client.GetJsonAsync("/api/v1/accounting/accounts?pageSize=100"))["items"]!.AsArray();
+        var expenseGroup = (await client.GetJsonAsync("/api/v1/accounting/account-groups?pageSize=100"))["items"]!.AsArray()
+            .First(g => (string)g!["accountType"]! == "Expense")!.Id();
+        var rent = await client.CreateAsync("/api/v1/accounting/accounts", new { code = "5911", name = "Rent", accountGroupId = expenseGroup });
+        var journal = await client.CreateAsync("/api/v1/accounting/journal", new
+        {
+            narration = "Rent provision",
+            lines = new object[]
+            {
+                new { accountHeadId = rent.Id(), debit = 700m, credit = 0m },
+                new { accountHeadId = heads.First(h => (string)h!["code"]! == "3001")!.Id(), debit = 0m, credit = 700m },
+            },
+        });
+
+        var reverse = await client.PostAsJsonAsync($"/api/v1/accounting/receipts/{journal.Id()}/reverse", new { reason = "Wrong book" });
+        Assert.Equal(HttpStatusCode.BadRequest, reverse.StatusCode);
+        Assert.Equal("Posted", (string)(await client.GetJsonAsync($"/api/v1/accounting/journal/{journal.Id()}"))["status"]!);
+    }
+
+    [Fact]
     public async Task A_group_cannot_be_put_inside_its_own_sub_group()
     {
         var client = await Server.SignedInAsync();

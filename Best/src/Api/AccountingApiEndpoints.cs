@@ -202,7 +202,7 @@ public static class AccountingApiEndpoints
             // call is refused rests entirely on ReverseVoucherAsync and its request body.
             vouchers.MapPost("/{id:int}/reverse",
                     async (int id, ReverseVoucherRequest r, AccountingApiService s) =>
-                    Respond(await s.ReverseVoucherAsync(id, r))).WithName("Reverse"
+                    Respond(await s.ReverseVoucherAsync(type, id, r))).WithName("Reverse"
                 + name);
         }
     }

@@ -822,10 +822,11 @@ public sealed class AccountingApiService
         return await PageAsync(all, query, ToDto);
     }
 
-    public async Task<ApiOutcome<VoucherDto>> GetVoucherAsync(int id)
+    /// <summary>One voucher; when <paramref name="type"/> is given, a voucher of another kind is not found.</summary>
+    public async Task<ApiOutcome<VoucherDto>> GetVoucherAsync(int id, VoucherType? type = null)
     {
         await using var context = await _books.CreateDbContextAsync();
-        var voucher = await context.Vouchers.AsNoTracking().Include(v => v.Lines).ThenInclude(l => l.AccountHead).FirstOrDefaultAsync(v => v.Id == id);
+        var voucher = await context.Vouchers.AsNoTracking().Include(v => v.Lines).ThenInclude(l => l.AccountHead).FirstOrDefaultAsync(v => v.Id == id && (type == null || v.VoucherType == type));
 
         return voucher is null ? NotFound<VoucherDto>() : Ok(ToDto(voucher));
     }
@@ -947,9 +948,15 @@ public sealed class AccountingApiService
         }
     }
 
-    /// <summary>Reverses a voucher and answers with the reversing voucher.</summary>
-    public async Task<ApiOutcome<VoucherDto>> ReverseVoucherAsync(int id, ReverseVoucherRequest r)
+    /// <summary>Reverses a voucher of the given <paramref name="type"/> and answers with the reversing voucher.</summary>
+    public async Task<ApiOutcome<VoucherDto>> ReverseVoucherAsync(VoucherType type, int id, ReverseVoucherRequest r)
     {
+        // A voucher of another kind is answered as a missing one is.
+        if ((await GetVoucherAsync(id, type)).Status == ApiStatus.NotFound)
+        {
+            return Invalid<VoucherDto>(string.Empty, "The voucher does not exist.");
+        }
+
         try
         {
             // A missing date means today on the server's clock. The answer is the new reversing
