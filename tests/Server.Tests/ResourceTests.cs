@@ -146,7 +146,10 @@ public sealed class ResourceTests(ServerFixture fixture)
 
         var reverse = await client.PostAsJsonAsync($"/api/v1/accounting/receipts/{journal.Id()}/reverse", new { reason = "Wrong book" });
         Assert.Equal(HttpStatusCode.BadRequest, reverse.StatusCode);
-        Assert.Equal("Posted", (string)(await client.GetJsonAsync($"/api/v1/accounting/journal/{journal.Id()}"))["status"]!);
+        var update = await client.UpdateAsync($"/api/v1/accounting/payments/{journal.Id()}", new { narration = "Wrong book" }, null);
+        Assert.Equal(HttpStatusCode.NotFound, update.StatusCode);
+        var kept = await client.GetJsonAsync($"/api/v1/accounting/journal/{journal.Id()}");
+        Assert.Equal(("Posted", "Rent provision"), ((string)kept["status"]!, (string)kept["narration"]!));
     }
 
     [Fact]

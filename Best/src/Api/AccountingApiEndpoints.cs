@@ -196,7 +196,7 @@ public static class AccountingApiEndpoints
             vouchers.MapPut("/{id:int}", async (int id, VoucherRequestDto r,
                     [FromHeader(Name = "If-Match")] string? ifMatch,
                     AccountingApiService s) =>
-                Respond(await s.UpdateVoucherWordsAsync(id, r, RecordVersion.Parse(ifMatch))))
+                Respond(await s.UpdateVoucherWordsAsync(type, id, r, RecordVersion.Parse(ifMatch))))
                 .WithName("Update" + name + "Words");
             // Reversal takes no If-Match or Idempotency-Key header, so whether a repeated or stale
             // call is refused rests entirely on ReverseVoucherAsync and its request body.

@@ -919,10 +919,10 @@ public sealed class AccountingApiService
         }
     }
 
-    /// <summary>Changes the narration and reference number only; the amounts and accounts stay as posted.</summary>
-    public async Task<ApiOutcome<VoucherDto>> UpdateVoucherWordsAsync(int id, VoucherRequestDto r, long? ifMatch = null)
+    /// <summary>Changes a <paramref name="type"/> voucher's narration and reference number only; the amounts and accounts stay as posted.</summary>
+    public async Task<ApiOutcome<VoucherDto>> UpdateVoucherWordsAsync(VoucherType type, int id, VoucherRequestDto r, long? ifMatch = null)
     {
-        var current = await GetVoucherAsync(id);
+        var current = await GetVoucherAsync(id, type);
         if (current.Status == ApiStatus.NotFound)
         {
             return current;
