@@ -148,6 +148,7 @@ public sealed class ResourceTests(ServerFixture fixture)
         Assert.Equal(HttpStatusCode.BadRequest, reverse.StatusCode);
         var update = await client.UpdateAsync($"/api/v1/accounting/payments/{journal.Id()}", new { narration = "Wrong book" }, null);
         Assert.Equal(HttpStatusCode.NotFound, update.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/v1/accounting/receipts/{journal.Id()}")).StatusCode);
         var kept = await client.GetJsonAsync($"/api/v1/accounting/journal/{journal.Id()}");
         Assert.Equal(("Posted", "Rent provision"), ((string)kept["status"]!, (string)kept["narration"]!));
     }

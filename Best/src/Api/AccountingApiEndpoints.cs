@@ -161,7 +161,7 @@ public static class AccountingApiEndpoints
             .WithName("UpdateCostCentre");
 
         // All four voucher kinds get the same six-route surface; the type captured from each tuple
-        // fixes which kind a list or post works on.
+        // fixes which kind a list, post, read, update or reversal works on.
         foreach (var (route, type) in new[]
         {
             ("receipts", VoucherType.Receipt),
@@ -181,10 +181,9 @@ public static class AccountingApiEndpoints
                     Results.Ok(await s.ListVouchersAsync(type, ToQuery(page, pageSize,
                         search, updatedSince))))
                 .WithName("List" + name + "s");
-            // Get takes only the id, not the type, so whether a voucher of one kind is refused
-            // under another kind's route is up to GetVoucherAsync.
+            // A voucher of another kind than the route's is not found.
             vouchers.MapGet("/{id:int}", async (int id, AccountingApiService s) =>
-                Respond(await s.GetVoucherAsync(id))).WithName("Get" + name);
+                Respond(await s.GetVoucherAsync(id, type))).WithName("Get" + name);
             vouchers.MapPost("/", async (VoucherRequestDto r,
                     [FromHeader(Name = "Idempotency-Key")] string? key,
                     AccountingApiService s) =>
