@@ -311,6 +311,22 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ResetOfAnEditedRecordTheServerFailsToSendShowsTheFailure()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,
+            20000m, 0, 0, 20000m, 0, 20000m, null, true, [], DateTime.UtcNow, null));
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("invoices"), 1);
+        await form.EnsureLoadedAsync();
+        form.SetValue("notes", "Second floor");
+        office.InvoicesDown = true;
+
+        await form.ResetAsync();
+
+        Assert.Contains(Tree(form).OfType<Label>(), l => l.IsVisible && l.Text == "500 Internal Server Error");
+    }
+
+    [Fact]
     public async Task BankAccountSavedWithTheLedgerLeftEmptyLeavesItToTheServer()
     {
         await SignedInAsync();

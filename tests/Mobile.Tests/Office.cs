@@ -55,7 +55,8 @@ public sealed class Office : IAsyncDisposable
         // ledger account when none is given.
         var invoices = app.MapGroup("/api/v1/invoices").RequireAuthorization();
         invoices.MapGet("/", () => new PagedResult<InvoiceDto>([.. Invoices], 1, Invoices.Count, Invoices.Count, DateTime.UtcNow));
-        invoices.MapGet("/{id:int}", (int id) => Invoices.FirstOrDefault(i => i.Id == id) is { } found ? Results.Ok(found) : Results.NotFound());
+        invoices.MapGet("/{id:int}", (int id) => InvoicesDown ? Results.StatusCode(500)
+            : Invoices.FirstOrDefault(i => i.Id == id) is { } found ? Results.Ok(found) : Results.NotFound());
         invoices.MapGet("/advances", (int customerId) => AdvancesDown ? Results.StatusCode(503) : Results.Ok(Advances));
         // The preview works the sheet out as a new invoice without GST, which nothing was received against.
         invoices.MapPost("/preview", (System.Text.Json.Nodes.JsonObject sheet) =>
@@ -74,6 +75,7 @@ public sealed class Office : IAsyncDisposable
     public List<InvoiceDto> Invoices { get; } = [];
     public List<AdvanceReceiptDto> Advances { get; } = [];
     public bool AdvancesDown { get; set; }
+    public bool InvoicesDown { get; set; }
     public BankAccountRequest? BankCreated { get; private set; }
 
     public string Url => app.Urls.First();

@@ -525,8 +525,13 @@ public sealed partial class EntityForm : ContentView
                 return;
             }
 
-            var record = await session.Data.GetAsync(def.Key, existing);
-            if (record is not null) Fill(record);
+            try
+            {
+                var record = await session.Data.GetAsync(def.Key, existing);
+                if (record is not null) Fill(record);
+            }
+            catch (ApiException ex) when (!ex.IsSignedOut) { ShowBanner(ex.FullMessage, error: true); }
+            catch (ApiException) { }
         }
         else
         {
