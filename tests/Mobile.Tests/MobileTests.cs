@@ -133,6 +133,21 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ModuleLandingShowsUngroupedScreensAndEachGroupWhereTheMenuHasIt()
+    {
+        MenuPageDto Screen(string caption, string? group) => new(caption, "", "/reports/" + caption, "report", false, group);
+        office.Menu = [new MenuModuleDto("reports", "Reports", "", "/reports", "report",
+            [Screen("Overview", null), Screen("Day Book", "Books"), Screen("Stock List", "Goods"), Screen("Ledger", "Books")])];
+        await SignedInAsync();
+        var landing = new ModuleLandingPage(session, new WebModule(session.Menu![0]));
+        foreach (var grid in Tree(landing).OfType<CardGrid>().ToList()) ((IView)grid).Arrange(new Rect(0, 0, 880, 400));
+
+        string[] words = ["Overview", "Books", "Day Book", "Goods", "Stock List", "Ledger"];
+        Assert.Equal(["Overview", "Books", "Day Book", "Goods", "Stock List", "Books", "Ledger"],
+            Tree(landing).OfType<Label>().Where(l => l.IsVisible && words.Contains(l.Text)).Select(l => l.Text));
+    }
+
+    [Fact]
     public async Task FormRefusesEmptyRequiredFieldThenQueuesAndSyncsTheSave()
     {
         await SignedInAsync();

@@ -40,6 +40,7 @@ public sealed class Office : IAsyncDisposable
         auth.MapPost("/logout", async (HttpContext http) => { SignOuts++; await http.SignOutAsync(); return Results.NoContent(); });
         auth.MapGet("/formats", () => new FormatSettingsDto("dd/MM/yyyy", "Rs.")).RequireAuthorization();
         auth.MapGet("/pages", () => new[] { "/contracting/suppliers" }).RequireAuthorization();
+        auth.MapGet("/menu", () => Menu is { } menu ? Results.Ok(menu) : Results.NotFound()).RequireAuthorization();
 
         var group = app.MapGroup("/api/v1/suppliers").RequireAuthorization(p => p.RequireRole("Admin"));
         group.MapGet("/", (int? page, int? pageSize) =>
@@ -76,6 +77,7 @@ public sealed class Office : IAsyncDisposable
     public List<AdvanceReceiptDto> Advances { get; } = [];
     public bool AdvancesDown { get; set; }
     public bool InvoicesDown { get; set; }
+    public List<MenuModuleDto>? Menu { get; set; }
     public BankAccountRequest? BankCreated { get; private set; }
 
     public string Url => app.Urls.First();

@@ -14,25 +14,24 @@ public sealed class ModuleLandingPage : PageBase
         : base(session, module.Title, true, false)
     {
         Title = module.Title;
-        VerticalStackLayout group (string caption, IReadOnlyList<View> entries) =>
-            new() { Spacing = 12, Children = { new Label { Text = caption, FontSize = BestTheme.FontLabel, TextColor = BestTheme.TextMuted }, new CardGrid(entries) } };
+        VerticalStackLayout group (string? caption, IReadOnlyList<View> entries) =>
+            new() { Spacing = 12, Children = { new Label { Text = caption, IsVisible = caption != null, FontSize = BestTheme.FontLabel, TextColor = BestTheme.TextMuted }, new CardGrid(entries) } };
         View Card(MenuScreen screen) => Cards.Card(
             screen.Icon, screen.Caption, screen.Description,
             () => screen.Native is { } entity
                 ? Navigation.PushAsync(new EntityListPage(session, entity))
                 : Navigation.PushAsync(new WebScreenPage(session, module.Title, screen.Caption, screen.Route)));
 
-        // Screens with a null Group are left out when any group exists.
+        // Screens with a null Group sit in their place under no heading when any group exists.
         IReadOnlyList<MenuScreen> screens = ModuleMenu.Screens(session, module.Key, module.Entities);
         if (screens.Any(s => s.Group != null))
         {
-            // The desktop menu's groups verbatim, in first-seen order.
+            // The desktop menu's groups verbatim, in the menu's order.
             VerticalStackLayout groups = new VerticalStackLayout();
-            // GroupBy keeps the order in which each group key first appears, which gives the
-            // menu's order.
-            foreach (View section in screens
-                .Where(s => s.Group != null).GroupBy(s => s.Group)
-                .Select(g => group(g.Key!, g.Select(Card).ToList())))
+            // Sections starts a new section at each change of group, so a group that comes back
+            // later is headed again where it stands, as in the menu.
+            foreach (View section in ModuleMenu.Sections(screens, s => s.Group)
+                .Select(g => group(g.Key, g.Items.Select(Card).ToList())))
                 groups.Add(section);
             SetBody(new ScrollView { Content = groups });
         }
