@@ -326,6 +326,24 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PreviewWritingALockedTaxAmountIsNotHeardAsTheUsersChange()
+    {
+        office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, true, 9, 9,
+            20000m, 1800m, 1800m, 23600m, 0, 23600m, null, true, [new DocumentLineDto(1, 1, false, "Plastering", 1, null, 20000m, 20000m)], DateTime.UtcNow, null));
+        await SignedInAsync();
+        var form = new EntityForm(session, Def("invoices"), 1);
+        await form.EnsureLoadedAsync();
+        var heard = new List<string>();
+        form.FieldChanged += heard.Add;
+
+        Tree(form).OfType<Entry>().Single(e => e.Placeholder == "Rate").Text = "25000";
+
+        await Until(() => (decimal?)form.Value("totalAmount") == 25000m);
+        Assert.Equal(0m, (decimal?)form.Value("cgstAmount"));
+        Assert.DoesNotContain("cgstAmount", heard);
+    }
+
+    [Fact]
     public async Task ResetOfAnEditedRecordTheServerFailsToSendShowsTheFailure()
     {
         office.Invoices.Add(new InvoiceDto(1, "INV0001", 0, "", 3, "Asha Builders", null, DateTime.Today, false, 0, 0,

@@ -878,7 +878,9 @@ public sealed partial class EntityForm : ContentView
             // never overwrites what the user is typing into an enabled field.
             foreach (var editor in editors.Where(e => (e.Field.Kind == FieldKind.Info || !e.View.IsEnabled) && answer.ContainsKey(e.Field.Name)))
             {
-                editor.Write(answer[editor.Field.Name]?.DeepClone());
+                quiet++;
+                try { editor.Write(answer[editor.Field.Name]?.DeepClone()); }
+                finally { quiet--; }
                 // An info field's write raises no change of its own, so the host's panels hear of
                 // the figure here.
                 if (editor.Field.Kind == FieldKind.Info) FieldChanged?.Invoke(editor.Field.Name);
