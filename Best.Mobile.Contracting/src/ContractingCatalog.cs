@@ -778,6 +778,21 @@ public sealed class ContractingCatalog
         var cgst = Round(taxable * Values.Number(o, "cgstRate") / 100m);
         var sgst = Round(taxable * Values.Number(o, "sgstRate") / 100m);
         var igst = Round(taxable * Values.Number(o, "igstRate") / 100m);
+        // With several rates the per-rate rows hold the tax and the single-rate fields are left
+        // aside: each row's tax is rounded on its own (or kept as typed when the tax is altered
+        // manually) and the bill's figures are the rows added up.
+        if (o["taxLines"] is JsonArray { Count: > 0 } rows)
+        {
+            var manual = Values.Bool(o, "taxEditedManually");
+            decimal Tax(JsonObject row, string part) => manual
+                ? Values.Number(row, part + "Amount")
+                : Round(Values.Number(row, "taxableAmount") * Values.Number(row, part + "Rate") / 100m);
+            var lines = rows.OfType<JsonObject>().ToList();
+            taxable = lines.Sum(l => Values.Number(l, "taxableAmount"));
+            cgst = lines.Sum(l => Tax(l, "cgst"));
+            sgst = lines.Sum(l => Tax(l, "sgst"));
+            igst = lines.Sum(l => Tax(l, "igst"));
+        }
 
         o["taxableAmount"] = taxable;
         o["cgstAmount"] = cgst;

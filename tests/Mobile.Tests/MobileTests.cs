@@ -220,6 +220,25 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PurchaseBillWithSeveralRatesSavedOfflineTakesItsTaxFromTheRows()
+    {
+        var saved = await session.Data.SaveAsync("purchase-bills", null, new JsonObject
+        {
+            ["projectId"] = 1, ["supplierId"] = 1, ["severalRates"] = true, ["basicAmount"] = 5000m,
+            ["cgstRate"] = 9m, ["sgstRate"] = 9m, ["igstRate"] = 0m,
+            ["taxLines"] = new JsonArray
+            {
+                new JsonObject { ["taxableAmount"] = 5000m, ["cgstRate"] = 14m, ["sgstRate"] = 14m, ["igstRate"] = 0m },
+                new JsonObject { ["taxableAmount"] = 2000m, ["cgstRate"] = 2.5m, ["sgstRate"] = 2.5m, ["igstRate"] = 0m },
+            },
+        });
+
+        Assert.Equal(7000m, Values.Number(saved.Record, "taxableAmount"));
+        Assert.Equal(750m, Values.Number(saved.Record, "cgstAmount"));
+        Assert.Equal(8500m, Values.Number(saved.Record, "amount"));
+    }
+
+    [Fact]
     public async Task InterStateInvoiceSavedOfflineCarriesItsIgst()
     {
         var saved = await session.Data.SaveAsync("invoices", null, new JsonObject
