@@ -737,6 +737,17 @@ public sealed class ContractingCatalog
         var cgst = gst ? Round(subtotal * Values.Number(o, "cgstPercent") / 100m) : 0m;
         var sgst = gst ? Round(subtotal * Values.Number(o, "sgstPercent") / 100m) : 0m;
         var igst = gst ? Round(subtotal * Values.Number(o, "igstPercent") / 100m) : 0m;
+        // With several rates each line's GST % taxes it and the flat percentages are left aside:
+        // the lines are grouped by rate and each rate's tax is rounded once, halved into CGST and
+        // SGST, or all IGST inter-state. Example: 1000 at 18% and 1000 at 5% give 90 + 25 of each.
+        if (gst && Values.Bool(o, "severalRates") && o["lines"] is JsonArray lines)
+        {
+            var inter = Values.Bool(o, "interState");
+            var slabs = lines.OfType<JsonObject>().GroupBy(l => Values.Number(l, "gstPercent"))
+                .Select(g => (Rate: g.Key, Taxable: g.Sum(l => Values.Number(l, "amount")))).ToList();
+            cgst = sgst = inter ? 0m : slabs.Sum(s => Round(s.Taxable * s.Rate / 200m));
+            igst = inter ? slabs.Sum(s => Round(s.Taxable * s.Rate / 100m)) : 0m;
+        }
         var total = subtotal + cgst + sgst + igst;
 
         o["subTotal"] = subtotal;

@@ -255,6 +255,23 @@ public sealed class MobileTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task InvoiceWithSeveralRatesSavedOfflineTaxesEachLineAtItsOwnRate()
+    {
+        var saved = await session.Data.SaveAsync("invoices", null, new JsonObject
+        {
+            ["projectId"] = 1, ["includesGst"] = true, ["severalRates"] = true, ["cgstPercent"] = 9m, ["sgstPercent"] = 9m,
+            ["lines"] = new JsonArray
+            {
+                new JsonObject { ["description"] = "Plastering", ["quantity"] = 1m, ["rate"] = 1000m, ["gstPercent"] = 18m },
+                new JsonObject { ["description"] = "Tiles", ["quantity"] = 1m, ["rate"] = 1000m, ["gstPercent"] = 5m },
+            },
+        });
+
+        Assert.Equal(115m, Values.Number(saved.Record, "cgstAmount"));
+        Assert.Equal(2230m, Values.Number(saved.Record, "totalAmount"));
+    }
+
+    [Fact]
     public async Task UntouchedBlankFormHasNothingUnsaved()
     {
         var form = new EntityForm(session, Def("receipts"), null);
