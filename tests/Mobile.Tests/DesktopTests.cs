@@ -49,6 +49,5 @@ public sealed class DesktopTests : IAsyncLifetime
         Assert.IsType<DesktopShellPage>(pages.CurrentPage);
         Assert.Equal("admin@example.com", session.Current?.Email);
         for (var i = 0; session.Engine.IsRunning && i < 500; i++) await Task.Delay(10);
-        session.Store.Dispose();
     }
 }

@@ -33,8 +33,9 @@ public sealed class MobileTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        // The store stays open, as it does for the session's life: a sync that has just ended
+        // still has the session count its rejected changes in it.
         await Settled();
-        session.Store.Dispose();
         await office.DisposeAsync();
     }
 
